@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace App.Caching
+{
+	/// <summary>
+	/// Thread-safe FIFO where WaitForItemAsync completes once at least one item is present.
+	/// </summary>
+	class AsyncQueue<T>
+	{
+		private object monitor = new object();
+		private LinkedList<T> entities = new LinkedList<T>();
+		/// <summary>
+		/// Pending while empty; completed by the Enqueue that makes the queue non-empty, and
+		/// replaced when Dequeue empties it.
+		/// </summary>
+		private TaskCompletionSource<bool> tsc = new TaskCompletionSource<bool>();
+		private CancellationToken cancellationToken;
+
+		public AsyncQueue()
+		{
+			cancellationToken = new CancellationToken();
+		}
+
+		public AsyncQueue(CancellationToken cancellationToken)
+		{
+			this.cancellationToken = cancellationToken;
+		}
+
+		public async Task WaitForItemAsync()
+		{
+			TaskCompletionSource<bool> tscLocal = null;
+			lock (monitor)
+			{
+				tscLocal = tsc;
+			}
+			if (tscLocal != null)
+				await tscLocal.Task;
+		}
+
+		public void Enqueue(T t)
+		{
+			TaskCompletionSource<bool> tscLocal = null;
+			lock (monitor)
+			{
+				// Only the empty-to-non-empty change completes the task, since it is already
+				// completed otherwise.
+				if (entities.Count == 0)
+					tscLocal = tsc;
+
+				entities.AddLast(t);
+			}
+			// Completed outside the lock so continuations do not run while the monitor is held.
+			if (tscLocal != null)
+				tscLocal.SetResult(true);
+		}
+
+		public T Dequeue()
+		{
+			T t;
+			lock (monitor)
+			{
+				// Throws on an empty queue; call after WaitForItemAsync or IsEmpty.
+				t = entities.First.Value;
+				entities.RemoveFirst();
+				if (entities.Count == 0)
+					tsc = new TaskCompletionSource<bool>(cancellationToken);
+			}
+			return t;
+		}
+
+		public bool IsEmpty()
+		{
+			bool isEmpty;
+			lock (monitor)
+			{
+				isEmpty = entities.Count == 0;
+			}
+			return isEmpty;
+		}
+
+		public IEnumerable<T> Snapshot()
+		{
+			List<T> bucketSnapShot;
+			lock (monitor)
+			{   //a lock is needed to avoid collection being modified while creating the copy
+				bucketSnapShot = new List<T>(entities); // copying here to give the caller a snapshot of the data while receiving request
+			}
+			return bucketSnapShot;
+		}
+
+
+	}
+}

@@ -1,0 +1,61 @@
+using LORVIBEX.ServerObjects;
+using System.Threading.Tasks;
+using System;
+
+namespace App.Caching
+{
+    internal class PendingRequest
+    {
+        public TaskCompletionSource<ServerObjectMessage> ResponseSource;
+        public Task ResponseTask;
+        public ServerObjectMessage Message;
+		public bool IsSettled;
+        public bool IsTimerStarted;
+        public DateTime StartedAt;
+
+        public TaskCompletionSource<bool> CompletionSource;
+        public Task CompletionTask;
+        public bool Flagged;
+
+        public ulong Sequence;
+
+        /// <summary>
+        /// A request newer than the given sequence is never stale; older or equal ones are stale
+        /// once settled or timed out.
+        /// </summary>
+        public bool IsStale(ITimeService timeService, ulong sequence)
+        {
+            if(Sequence > sequence)
+            {
+                return false;
+            }
+            if (IsSettled)
+            {
+                return true;
+            }
+            return IsTimedOut(timeService);
+        }
+
+	    public bool IsTimedOut(ITimeService timeService)
+	    {
+	        // Requests whose timer has not started never time out.
+	        if (!IsTimerStarted)
+	        {
+                return false;
+            }
+			// Elapsed time uses local Now, so clock changes can shift the timeout.
+			if(timeService.Now - StartedAt > ServerObjectSyncer.DefaultTimeout )
+			{
+				return true;
+			}
+			return false;
+		}
+
+		public override string ToString()
+		{
+			string t = Message.GetType().Name;
+			return string.Format(global::App.Text.StringTable.GetString213(),
+			                     t,ResponseSource.Task.IsCompleted);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace LORVIBEX.ServerObjects
+{
+    public class InitContext
+    {
+        /// <summary>
+        /// Time source handed to syncers while they initialise.
+        /// </summary>
+        public ITimeService timeService;
+    }
+}

@@ -1,0 +1,83 @@
+namespace LORVIBEXEditor.AwsTypes
+{
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// One hosted DNS zone as read from a cloud reply; fields left absent keep their defaults, so
+    /// PrivateZone is false and the record count is 0.
+    /// </summary>
+    public class HostedZonesInfo
+    {
+        public class ConfigInfo
+        {
+            public string Comment;
+            public bool PrivateZone = false;
+        }
+
+        public string Id;
+        public string Name;
+        public string CallerReference;
+        public int ResourceRecordSetCount = 0;
+
+        public ConfigInfo Config;
+    }
+
+
+    public class ListHostedZoneOutput
+    {
+        /// <summary>
+        /// Null when the reply carries no HostedZones field.
+        /// </summary>
+        public List<HostedZonesInfo> HostedZones;
+    }
+
+    public class CertificateSummaryListInfo
+    {
+        public string CertificateArn;
+        public string DomainName;
+    }
+
+    public class ListCertificatesOutput
+    {
+        public List<CertificateSummaryListInfo> CertificateSummaryList;
+    }
+
+    public class AWSProfileInfo
+    {
+        public string UserId;
+        public string Account;
+        public string Arn;
+    }
+
+    public class VerifyKeyInfo
+    {
+        public string awsid;
+        public string key;
+    }
+
+    public class VerifyKeyResult
+    {
+        public string result;
+    }
+
+
+    public class Constants
+    {
+        public static string CERT_FILE_NAME = "cert.zip";
+        public static string LIB_LORVIBEX_SHARED_CORE_DLL = "libLORVIBEX.Shared.Core.dll";
+    }
+
+    /// <summary>
+    /// Editor settings for server stacks, holding the selected stack and per-stack settings keyed
+    /// by string.
+    /// </summary>
+    [System.Serializable]
+    public class LorvibexServerStacksSettings
+    {
+        /// <summary>
+        /// Starts as an empty identifier, so Empty is true until a stack is chosen.
+        /// </summary>
+        public StackIdentifier selectedStack = new StackIdentifier();
+        public Dictionary<string, LorvibexServerStackSettings> stackSettings = new Dictionary<string, LorvibexServerStackSettings>();
+    }
+}

@@ -1,0 +1,46 @@
+using UnityEngine;
+using UnityEditor;
+using UnityEditor.Build;
+using UnityEditor.Build.Reporting;
+using LORVIBEX;
+using LORVIBEXEditor;
+using LORVIBEXEditor.Build;
+
+namespace LORVIBEXEditor.Internal
+{
+    [InitializeOnLoad]
+    internal class RuntimeSettingsBuildStep : IPreprocessBuildWithReport
+    {
+        static RuntimeSettingsBuildStep()
+        {
+        }
+
+        public int callbackOrder
+        {
+            get { return 1; }
+        }
+
+        public void OnPreprocessBuild(BuildReport report)
+        {
+            CreateRuntimeSettings();
+        }
+
+        public static void CreateRuntimeSettings()
+        {
+            // Falls back to this path when no RuntimeSettings asset exists; otherwise the first
+            // match found is replaced.
+            string serverURI = "Resources/RuntimeSettings.asset";
+            var settingsItems = AssetDatabase.FindAssets("RuntimeSettings t:RuntimeSettings");
+            if (settingsItems != null && settingsItems.Length > 0)
+                serverURI = AssetDatabase.GUIDToAssetPath(settingsItems[0]);
+
+            RuntimeSettings rs = ScriptableObject.CreateInstance<RuntimeSettings>();
+            rs.deployEnv = DeployEnvUtil.GetDeployEnv();
+            rs.syncerDebugLevel = (int)LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.debugSettings.syncedentities_debug_level;
+            // A fresh instance is created on every build, so the deploy environment and debug
+            // level always come from current settings.
+            AssetDatabase.CreateAsset(rs, serverURI);
+            AssetDatabase.ImportAsset(serverURI, ImportAssetOptions.ForceUpdate | ImportAssetOptions.ForceSynchronousImport);
+        }
+    }
+}
