@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Caching;
 using LORVIBEX.Data;
+using DataStoreInternal = App.Caching.TreeNode;
+using DataStoreValue = App.Caching.Message;
+using DataStoreNotifications = App.Caching.EventBus;
 
 namespace LORVIBEX
 {

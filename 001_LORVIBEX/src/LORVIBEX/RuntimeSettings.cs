@@ -12,7 +12,7 @@ namespace LORVIBEX
     /// </summary>
     public class RuntimeSettings : ScriptableObject
     {
-        public const string fileName = "LORVIBEXRuntimeSettings";
+        public const string fileName = "RuntimeSettings";
         
         private static RuntimeSettings instance;
         public static RuntimeSettings Instance
@@ -22,7 +22,7 @@ namespace LORVIBEX
                 if (instance == null)
                 {
                     // This path must match fileName.
-                    instance = Resources.Load<RuntimeSettings>("LORVIBEXRuntimeSettings");
+                    instance = Resources.Load<RuntimeSettings>(fileName);
                 }
                 return instance;
             }

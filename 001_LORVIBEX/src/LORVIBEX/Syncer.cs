@@ -11,7 +11,6 @@ using LORVIBEX.ServerObjects;
 using LORVIBEX.SyncerInternal;
 using LORVIBEX.Networking;
 using LORVIBEX.FieldOperations;
-using LORVIBEX.Logging;
 using LORVIBEX.Simulation;
 
 namespace LORVIBEX
@@ -212,8 +211,8 @@ namespace LORVIBEX
 
 		    // Reconnect logging is turned off for a simulated backend; the flag is passed as
 		    // enableLogging to the tracker.
-		    bool allowReconnect = !configs.SimulateBackend;
-            return new Syncer(configs.DataStore, cloudControl, time, allowReconnect);
+		    bool enableLogging = !configs.SimulateBackend;
+            return new Syncer(configs.DataStore, cloudControl, time, enableLogging);
         }
 
 	    /// <summary>
@@ -651,7 +650,7 @@ namespace LORVIBEX
 
 		private async Task DisruptConnection(SimulatedDisruption disruptionType)
 		{
-			await processor.InjectDisruptionAsync(disruptionType, UpCommandType.status);
+			await processor.InjectDisruptionAsync(disruptionType, default(UpCommandType));
 		}
 
 		private async Task DisruptConnectionAfterCommand(SimulatedDisruption disruptionType, UpCommandType cmdType)
@@ -675,7 +674,7 @@ namespace LORVIBEX
 			state = State.CLOSED;
 
 			// Traces are saved under mLoadStart each time the connection closes.
-			SaveTracesCommand.Save(mrHistoryStore.GetTraces(), this.mLoadStart);
+			SaveTracesCommand.Save(mrHistoryStore.GetDispatcherTraceString(), this.mLoadStart);
 		}
 
 		internal void ApplyLocalUpdate(ServerObject so)
@@ -754,7 +753,7 @@ namespace LORVIBEX
                 try
                 {
                     MessageDest source = MessageDest.CreateFromString(update.Source);
-                    mrHistoryStore.StoreEvent(current_so, update.Order, source, update.SerializedMessage);
+                    mrHistoryStore.Add(current_so, update.Order, source, update.SerializedMessage);
                 }
                 catch (Exception e)
                 {
@@ -934,7 +933,7 @@ namespace LORVIBEX
 			// The field alias is also given to the history store so traces can refer to it by that
 			// name; the whole-object alias above is not.
 			mDataStore.Link(GetDataStorePath(soID)+"/"+field,alias);
-			mrHistoryStore.Alias(soID, alias);
+			mrHistoryStore.SetSimLivingObjectIdsStringForTrace(soID, alias);
 		}
 
 		public void Alias(LORVIBEX.ServerObjects.ServerObject so, string alias)
@@ -1138,5 +1137,18 @@ namespace LORVIBEX
 		{
 			return syncer.processor.TryGetMockCloud(out mockCloud);
 		}
+	}
+
+	// The parts of a server object's default data-store path, "Sync.<TypeName>{}"
+	// (GetDefaultPathAttribute; the editor's fallback in SyncerAutocomplete builds the same path).
+	internal static class SOData
+	{
+		public const string DataRootName = "Sync";
+	}
+
+	internal static class Constants
+	{
+		public const string DatastorePathSeparater = ".";
+		public const string IDSuffixName = "{}";
 	}
 }

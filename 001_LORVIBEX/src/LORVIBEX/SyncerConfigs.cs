@@ -1,6 +1,4 @@
-using LORVIBEX.Messages;
 using LORVIBEX.Settings;
-using LORVIBEX.Sharing;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -30,6 +30,10 @@ namespace LORVIBEX.ServerObjects
     public partial class MessageDest : ICloneable
     {
         private string destination;
+        private const string RESTDest = Networking.NetworkConstants.REST_SOURCE;
+        private const string SYNCER_OTHER_DEST = Networking.NetworkConstants.SYNCER_OTHER;
+        private const string SYNCER_SELF_DEST = Networking.NetworkConstants.SYNCER_SELF;
+        private const string STARTUPDEST = Networking.NetworkConstants.STARTUP;
 
         private MessageDest()
         {

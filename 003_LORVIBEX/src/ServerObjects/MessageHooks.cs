@@ -30,6 +30,10 @@ namespace LORVIBEX.ServerObjects
     {
         /// <summary>Additional SOs that are required to be loaded for serving a REST request.</summary>
         internal static HashSet<SOID> additionalRestLoads = new HashSet<SOID>();
+        // The same set under the names its other readers use.
+        internal static HashSet<SOID> inputSOids => additionalRestLoads;
+        internal static HashSet<SOID> az => additionalRestLoads;
+        internal static HashSet<SOID> Instance => additionalRestLoads;
 
         public static void SetSO(SOID soid, ServerObject so)
         {

@@ -27,6 +27,15 @@ namespace LORVIBEX.ServerObjects
         public bool isAsync = false;
         public bool useInputSOs;
 
+        // The names Registry reads.
+        public MethodInfo HookMethod => Info;
+        public HookPrediction Prediction => prediction;
+        public HookSecurity Security => security;
+        public bool HasTask => isAsync;
+        public bool HookInputSOs => useInputSOs;
+        public int HookContextParamIndex => ContextArgumentPos;
+        public int MessageParamIndex => MessageArgumentPos;
+
         private HookMethodMetaData()
         {
         }
@@ -103,7 +112,7 @@ namespace LORVIBEX.ServerObjects
             }
 
             var atribute = m.GetCustomAttribute<MessageHookAttribute>();
-            result.prediction = atribute.isClientPredictable ? HookPrediction.CLIENT_PREDICTABLE : HookPrediction.SERVER_ONLY;
+            result.prediction = atribute.isClientPredictable ? HookPrediction.CORRECTABLE : HookPrediction.UNPREDICTABLE;
             result.security = atribute.security;
             result.useInputSOs = atribute.useInputSOs;
 

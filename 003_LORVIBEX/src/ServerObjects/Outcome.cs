@@ -1,6 +1,4 @@
 using System;
-using Common.Util;
-using LORVIBEX.Common;
 using MsgPack;
 using MsgPack.Serialization;
 

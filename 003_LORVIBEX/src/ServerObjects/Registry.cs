@@ -17,7 +17,7 @@ namespace LORVIBEX.ServerObjects
     /// Process-wide registry filled once by Initialize from reflection over server-object
     /// assemblies; the lookup methods call Initialize themselves, so first use triggers the scan.
     /// </summary>
-    public static class Registry
+    public static partial class Registry
     {
         public const string customerLibName = "customerServerObjects";
         public const string generatedCodeNamespace = "LORVIBEX.Generated";
@@ -45,7 +45,7 @@ namespace LORVIBEX.ServerObjects
         /// One hook per message type or interface; the first one registered wins and later distinct
         /// ones are logged as duplicates.
         /// </summary>
-        static Dictionary<Type, HookParsing.MessageHookInfo> hookDict = new Dictionary<Type, HookParsing.MessageHookInfo>();
+        static Dictionary<Type, HookMethodMetaData> hookDict = new Dictionary<Type, HookMethodMetaData>();
         static Dictionary<string, Type> messageTypeDict = new Dictionary<string, Type>();
         static HashSet<Type> startupObjectsToInitialize = new HashSet<Type>(); 
         static bool warmDone = false;
@@ -166,7 +166,7 @@ namespace LORVIBEX.ServerObjects
                 {
                     try
                     {
-                        var hookInfo = HookParsing.MessageHookInfo.Parse(m, logger);
+                        var hookInfo = HookMethodMetaData.ExtractMetaData(m, logger);
                         if (!hookDict.ContainsKey(hookInfo.MessageType))
                         {
                             hookDict.Add(hookInfo.MessageType, hookInfo);
@@ -182,7 +182,7 @@ namespace LORVIBEX.ServerObjects
                             }
                         }
                     }
-                    catch (HookParsing.ParseException e)
+                    catch (InvalidHookException e)
                     {
                         logger.Error("Ignoring custom hook: " + e.Message);
                     }
@@ -234,7 +234,7 @@ namespace LORVIBEX.ServerObjects
                     var handlerInfo = soMessageType.Value;
                     handlerInfo.HookPredictionType = HookPrediction.NO_HOOK;
                     var messageTypeHooks = GetHookInfoPerType(messageType);
-                    handlerInfo.PerTypeHook = messageTypeHooks;
+                    handlerInfo.hooks = messageTypeHooks;
                     foreach (var hook in messageTypeHooks)
                     {
                         // UNPREDICTABLE dominates: once set it is kept, and CORRECTABLE only
@@ -367,9 +367,9 @@ namespace LORVIBEX.ServerObjects
         /// Order: interface hooks first, then class hooks from the root base class down to the
         /// message type itself.
         /// </summary>
-        static List<HookParsing.MessageHookInfo> GetHookInfoPerType(Type messageType)
+        static List<HookMethodMetaData> GetHookInfoPerType(Type messageType)
         {
-            var candidates = new List<HookParsing.MessageHookInfo>();
+            var candidates = new List<HookMethodMetaData>();
             var interfaces = messageType.GetInterfaces();
             foreach (var i in interfaces)
             {
@@ -381,7 +381,7 @@ namespace LORVIBEX.ServerObjects
             }
 
             var closestAncestor = messageType;
-            var baseHooks = new List<HookParsing.MessageHookInfo>();
+            var baseHooks = new List<HookMethodMetaData>();
             do
             {
                 if (hookDict.ContainsKey(closestAncestor))
@@ -470,10 +470,15 @@ namespace LORVIBEX.ServerObjects
 
         /// <summary>
         /// The logger is replaced on every call, even after initialization; callers that omit it
-        /// set it to null.
+        /// get a new UnityLogger.
         /// </summary>
         public static void Initialize(IGPFLogger logger = null, AuthServerConfigs authServerConfigs = null)
         {
+            if (logger == null)
+            {
+                logger = new LORVIBEX.Unity.UnityLogger();
+            }
+
             Registry.logger = logger;
             if (Initialized)
             {

@@ -10,39 +10,9 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
 
-public abstract class ServerObject {
-    public const string MessageHandlerFunctionName = "Handler";
-    public const int DefaultMaxHops = 10;
-    public const SerializationMethod SoSerializationMethod = SerializationMethod.Map;
-    public const EnumSerializationMethod SoEnumSerializationMethod = EnumSerializationMethod.ByName;
-    public static SerializationContext msgPackContext;
-
-    static ServerObject() {
-        msgPackContext = new(PackerCompatibilityOptions.None) {
-            SerializationMethod = SoSerializationMethod
-        };
-        msgPackContext.EnumSerializationOptions.SerializationMethod = SoEnumSerializationMethod;
-    }
-
-    [DataStoreIgnore]
-    [MessagePackIgnore]
-    protected IGPFLogger Logger;
-
-    [MessagePackIgnore]
-    public SOID Id { get; private set; }
-
-    [DataStoreIgnore] public ulong UpdateOrder;
-
-    private List<Outcome> _outcomes = new();
-
-    protected int RemainingHops { get; private set; }
+public abstract partial class ServerObject {
 
     protected ServerObject() { }
-
-    protected virtual void PreMessage(ServerObjectMessage message) { }
-    protected virtual async Task PreMessageAsync(ServerObjectMessage message) { }
-    protected virtual void PostMessage(ServerObjectMessage message) { }
-    protected virtual async Task PostMessageAsync(ServerObjectMessage message) { }
 
     protected virtual void OnMessageException(ServerObjectMessage message, Exception exception) {
         Logger.Exception(exception);
@@ -116,13 +86,6 @@ public abstract class ServerObject {
         return new SOUpdateResult() {
             Success = success
         };
-    }
-
-    public virtual void Init(InitContext context) {
-    }
-
-    protected void AddOutcome(Outcome outcome) {
-        _outcomes.Add(outcome);
     }
 
     protected void Send(SOID soid, ServerObjectMessage obj, float delaySeconds = 0) {
@@ -225,16 +188,6 @@ public abstract class ServerObject {
         return info;
     }
 
-    public static bool AllowFromClient(MethodInfo methodInfo) {
-        Attribute attr = Attribute.GetCustomAttribute(methodInfo, typeof(FromClientAttribute));
-        return attr != null;
-    }
-
-    public static bool AllowClientSession(MethodInfo methodInfo) {
-        Attribute attr = Attribute.GetCustomAttribute(methodInfo, typeof(ClientSessionAttribute));
-        return attr != null;
-    }
-
     public static bool HasOverridenHandler(MethodInfo method, string methodName) {
         if (method.Name == methodName) {
             var parms = method.GetParameters();
@@ -283,54 +236,6 @@ public abstract class ServerObject {
         if (messageHandlerInfo.IsTask) {
             var resTask = res as Task;
             await resTask;
-        }
-    }
-
-    public static List<Outcome> GetOutcomes(ServerObject so) {
-        return so._outcomes;
-    }
-
-    public static void ClearOutcomes(ServerObject so) {
-        so._outcomes = new List<Outcome>();
-    }
-
-    public static void SetID(ServerObject so, SOID ID) {
-        so.Id = ID;
-    }
-
-    /// <summary>
-    /// Deep copy by a MessagePack round trip; members marked MessagePackIgnore, such as Id, are
-    /// lost, so Id is set again afterwards.
-    /// </summary>
-    public static ServerObject Copy(ServerObject source) {
-        if (source == null) return null;
-
-        ServerObject copy;
-        var serializer = MessagePackSerializer.Get(source.GetType(), msgPackContext);
-
-        using (MemoryStream stream = new MemoryStream()) {
-            serializer.Pack(stream, source);
-            stream.Position = 0;
-            copy = serializer.Unpack(stream) as ServerObject;
-        }
-
-        SetID(copy, source.Id);
-
-        return copy;
-    }
-
-    public static byte[] Serialize(ServerObject obj, ServerObjInfo info) {
-        using (MemoryStream data = new MemoryStream()) {
-            // Layout: four-byte version header followed by the MessagePack map of the object.
-            int version = info.GetVersion(obj.GetType());
-            byte[] bytes = BitConverter.GetBytes(version);
-            data.Write(bytes, 0, bytes.Length);
-            var serializer = MessagePackSerializer.Get(obj.GetType(), msgPackContext);
-            serializer.Pack(data, obj);
-            data.Position = 0;
-            var rb = data.ToArray();
-
-            return rb;
         }
     }
 
@@ -479,4 +384,12 @@ public abstract class ServerObject {
         //no tool to migrate from current to latest found
         return false;
     }
+}
+
+/// <summary>
+/// Names the migration step that GetMigrationPath looks for: a static MigrateToLatest on a registered
+/// type that takes the previous registered version and returns the declaring type.
+/// </summary>
+public interface ISOMigration {
+    ServerObject MigrateToLatest(ServerObject previous);
 }

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using LORVIBEX.Common;
 using MsgPack.Serialization;
-using ServerCore.Network.ServerMessages;
 
 namespace LORVIBEX.ServerObjects
 {
@@ -34,9 +32,9 @@ namespace LORVIBEX.ServerObjects
             public bool IsAsync;
 
             // did we have any hooks written for this guy?
-            internal List<MessageHookInfo>
+            internal List<HookMethodMetaData>
                 hooks = new
-                    List<MessageHookInfo
+                    List<HookMethodMetaData
                     >(); // this only exists on servers, so it should not break across project Common versions
 
             /// <summary>

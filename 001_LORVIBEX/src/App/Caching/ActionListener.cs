@@ -10,7 +10,7 @@ namespace App.Caching
     /// A listener that wraps an object's method that will be invoked when
     /// a message is dispatched.
     /// </summary>
-    internal class ActionListener<T0> : IBindingSource
+    internal class DSListenerDummyReceiver<T0> : IBindingSource
     {
         /// <summary>
         /// Exactly one of these three delegates is set, chosen by the constructor that was used.
@@ -69,12 +69,16 @@ namespace App.Caching
         {
             this.m_Entries = t;
         }
+
+        DottedPath IBindingSource.Source { get { return this.Source(); } }
+        TreeNode IBindingSource.Owner { get { return this.Owner(); } set { this.Owner(value); } }
+        HashSet<TreeNode.NodeEntry> IBindingSource.Entries { get { return this.Entries(); } set { this.Entries(value); } }
         /// <summary>
         /// Method without parameters.
         /// </summary>
         /// <param name="t">The void method we are wrapping.</param>
         /// <param name="u">The path tied to this listener.</param>
-        public ActionListener(Action t, DottedPath u)
+        public DSListenerDummyReceiver(Action t, DottedPath u)
         {
             m_Listener = t;
             m_Source = u;
@@ -89,7 +93,7 @@ namespace App.Caching
         /// </summary>
         /// <param name="t">The method with one parameter we are wrapping.</param>
         /// <param name="u">The path tied to this listener.</param>
-        public ActionListener(Action<T0> t, DottedPath u)
+        public DSListenerDummyReceiver(Action<T0> t, DottedPath u)
         {
             m_ListenerArg = t;
             m_Source = u;
@@ -103,7 +107,7 @@ namespace App.Caching
         /// </summary>
         /// <param name="t">The method with two parameters we are wrapping.</param>
         /// <param name="u">The path tied to this listener.</param>
-        public ActionListener(Action<T0, T0> t, DottedPath u)
+        public DSListenerDummyReceiver(Action<T0, T0> t, DottedPath u)
         {
             m_ListenerAdd = t;
             m_Source = u;

@@ -20,5 +20,11 @@ namespace App.Caching
         {
             callback((TObject)target, fieldName, (TField)oldValue, (TField)newValue);
         }
+
+        public bool Validate(object record)
+        {
+            // Delegate equality with the caller's callback, as DSListenerDummyReceiver.Matches does.
+            return callback != null && callback.Equals(record);
+        }
     }
 }

@@ -126,6 +126,12 @@ namespace App.Caching
             return this.m_Bus;
         }
 
+        public TreeNode Node { get { return this.GetSource(); } }
+        public DottedPath Path { get { return this.GetDestination(); } }
+        public DottedPath LinkPath { get { return this.GetFallback(); } }
+        public bool IsResolving { get { return this.GetIsActive(); } set { this.SetIsActive(value); } }
+        public EventBus Bindings { get { return this.GetBus(); } }
+
         /// <summary>
         /// Gets the paths of this link.
         /// </summary>

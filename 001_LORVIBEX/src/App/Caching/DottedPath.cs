@@ -1,8 +1,8 @@
 using System;
+using PathSegment = App.Caching.TextSpan;
 
 namespace App.Caching
 {
-    [System.Reflection.DefaultMember("Item")]
     struct DottedPath
     {
         readonly static char dotChar   = '.';

@@ -304,5 +304,15 @@ namespace App.Caching
             }
             return results;
         }
+
+        public void Add(IBindingSource t) { this.AddListener(t); }
+        public void Remove(IBindingSource t) { this.RemoveListener(t); }
+        public IBindingSource Detach(object t) { return this.FindListener(t); }
+        public bool Contains(object t) { return this.HasListener(t); }
+        public void Notify(Message t, IBindingSource u) { this.PublishTo(t, u); }
+        public void Apply(Message t) { this.Publish(t); }
+        public List<Tuple<object, MethodInfo>> GetHandlers() { return this.GetListeners(); }
+        public static void PauseNotifications() { BeginBatch(); }
+        public static void ResumeNotifications() { EndBatch(); }
     }
 }

@@ -96,7 +96,7 @@ namespace App.Caching
             // is null.
             var attribute = method.GetCustomAttribute<MessageHookAttribute>();
             registration.Prediction = attribute.isClientPredictable
-                ? HookPrediction.CLIENT_PREDICTABLE
+                ? HookPrediction.CORRECTABLE
                 : HookPrediction.UNPREDICTABLE;
             registration.Security = attribute.security;
             registration.UsesInputSOs = attribute.useInputSOs;

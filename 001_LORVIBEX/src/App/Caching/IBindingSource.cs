@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
+using BindingRequest = App.Caching.Message;
 
 namespace App.Caching
 {
@@ -8,7 +9,7 @@ namespace App.Caching
     /// </summary>
     internal interface IBindingSource
     {
-        bool IsActive { get; }
+        bool IsActive();
 
         void Attach(BindingRequest request);
 
@@ -16,12 +17,12 @@ namespace App.Caching
 
         DottedPath Source { get; }
 
-        Binding Owner { get; set; }
+        TreeNode Owner { get; set; }
 
-        HashSet<Binding.Mark> Entries { get; set; }
+        HashSet<TreeNode.NodeEntry> Entries { get; set; }
 
-        object State { get; }
+        object State();
 
-        MethodInfo Callback { get; }
+        MethodInfo Callback();
     }
 }

@@ -145,5 +145,12 @@ namespace App.Caching
             // SetPayload with null still counts as not cleared.
             return this.GetBus().IsEmpty() && this.m_IsCleared;
         }
+
+        public EventBus Bindings { get { return this.GetBus(); } }
+        public object Value { get { return this.GetPayload(); } }
+        public T As<T>() { return this.GetPayloadAs<T>(); }
+        public void SetValue(object t) { this.SetPayload(t); }
+        public void Notify() { this.Dispatch(); }
+        public bool IsEmpty { get { return this.IsExhausted(); } }
     }
 }

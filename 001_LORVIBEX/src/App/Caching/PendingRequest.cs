@@ -44,7 +44,7 @@ namespace App.Caching
                 return false;
             }
 			// Elapsed time uses local Now, so clock changes can shift the timeout.
-			if(timeService.Now - StartedAt > ServerObjectSyncer.DefaultTimeout )
+			if(timeService.Now - StartedAt > ServerObjectSyncer.staleCallTimeout )
 			{
 				return true;
 			}

@@ -231,7 +231,7 @@ class PredictiveObjectState
     {
         try
         {
-            ObjectPersister.Save(this.ServerReplica, dataStore);
+            ObjectPersister.Expand(this.ServerReplica, dataStore);
         }
         catch (Exception exception)
         {

@@ -59,7 +59,7 @@ namespace App.Caching
         public static readonly TimeSpan changeCheckDelay = TimeSpan.FromSeconds(3);
         public static readonly TimeSpan staleCallTimeout = TimeSpan.FromSeconds(10);
 
-        public ServerObjectSyncer(SOID id, Type type, ITimeService time, DataStore store, CancellationToken token, bool logging)
+        public ServerObjectSyncer(SOID id, Type type, ITimeService time, DataStore store, CancellationToken token, bool enableLogging)
         {
             SetCurrentObjectId(id);
             objectType = type;
@@ -72,10 +72,10 @@ namespace App.Caching
             cancellationToken = token;
             SetCurrentObject(ServerObject.CreateDefault(type));
             objectInfo = Registry.GetInfo(id);
-            SetObjectId(CurrentObject(), id);
+            ServerObject.SetID(CurrentObject(), id);
             completionSource = new TaskCompletionSource<bool>();
             predictiveState = new PredictiveObjectState(type, store, time, id);
-            if (logging)
+            if (enableLogging)
                 logger = Platform.Instance.logger;
             else
                 logger = new FakeLogger();
@@ -97,7 +97,7 @@ namespace App.Caching
             if (update.UpdateOrder > CurrentObject().UpdateOrder || (update.UpdateOrder == 0 && CurrentObject().UpdateOrder == 0))
             {
                 ObjectCopier.CopyState(update, CurrentObject());
-                SetObjectId(CurrentObject(), update.Id);
+                ServerObject.SetID(CurrentObject(), update.Id);
             }
 
             // Listeners stay paused while stale calls are dropped, prediction is rebased and
@@ -721,19 +721,13 @@ namespace App.Caching
             binding.Remove(callback);
             // Once the binding has no observers left, its watcher callback and empty dictionary
             // entries are removed, so the next registration starts fresh.
-            if (binding.IsReady())
+            if (binding.IsReady)
             {
                 RemoveCallback<TObject>(new Action<TObject>(binding.Assign));
                 fieldBindings[fieldName].Remove(type);
                 if (fieldBindings[fieldName].Count == 0)
                     fieldBindings.Remove(fieldName);
             }
-        }
-
-        public static void SetObjectId(ServerObject serverObject, SOID id)
-        {
-            // The id property is set through reflection by a name held in the string table.
-            typeof(ServerObject).GetProperty(StringTable.GetString222()).SetValue(serverObject, id);
         }
     }
 }

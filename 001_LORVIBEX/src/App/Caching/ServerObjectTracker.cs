@@ -20,20 +20,20 @@ namespace App.Caching
         private readonly ITimeService timeService;
         private readonly DataStore dataStore;
         private readonly CancellationToken cancellationToken;
-        private bool isServerSide;
+        private bool enableLogging;
         Dictionary<SOID, ServerObjectSyncer> states = new Dictionary<SOID, ServerObjectSyncer>();
 
-        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool isServerSide)
+        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool enableLogging)
         {
             this.timeService = timeService;
             this.dataStore = dataStore;
             this.cancellationToken = cancellationToken;
-            this.isServerSide = isServerSide;
+            this.enableLogging = enableLogging;
         }
 
         public void Track(SOID id, Type type)
         {
-            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, isServerSide);
+            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, enableLogging);
             // Dictionary.Add throws if the id is already tracked, so Untrack first before tracking
             // it again.
             states.Add(id, state);
@@ -73,7 +73,7 @@ namespace App.Caching
 
         public ServerObject GetObject(SOID id)
         {
-            return states[id].CurrentObject;
+            return states[id].CurrentObject();
         }
 
         public async Task WaitUntilReady(SOID id, bool flag = false)
@@ -108,7 +108,7 @@ namespace App.Caching
 
         public bool IsReady(SOID id)
         {
-            return states[id].IsCompleted;
+            return states[id].IsCompleted();
         }
 
         public void ApplyUpdate(

@@ -306,7 +306,7 @@ namespace App.Caching
             // StopAsync are the open, version and ready waits failed.
             if (!stopped)
             {
-                if (!monitor.IsWaiting())
+                if (!monitor.IsWaiting)
                 {
                     syncer?.OnReconnecting();
                 }
@@ -710,7 +710,7 @@ namespace App.Caching
                 syncer.OnSyncConfirmed(objectId);
                 return;
             }
-            await SendMessageAsync(UpCommandType.Unsubscribe, new UnsubscribeUpMsg { Id = objectId }, null);
+            await SendMessageAsync(UpCommandType.Unsubscribe_route_key, new UnsubscribeUpMsg { Id = objectId }, null);
         }
 
         public async Task SendUpdateAsync(SOID objectId, byte[] payload)
@@ -1151,7 +1151,7 @@ namespace App.Caching
                 throw new Exception(string.Format(StringTable.GetString98(), objectId));
             }
             serverObject.UpdateOrder = updateOrder;
-            ServerObjectSyncer.SetObjectId(serverObject, objectId);
+            ServerObject.SetID(serverObject, objectId);
             return serverObject;
         }
 

@@ -40,6 +40,10 @@ namespace App.Caching
             return this.m_Text;
         }
 
+        internal string fullString { get { return this.m_Text; } }
+        internal int startCursor { get { return this.m_Start; } }
+        internal int endCursor { get { return this.m_End; } }
+
         /// <summary>
         /// Attaches a string to our struct using the indices provided.
         /// </summary>

@@ -4,6 +4,10 @@ using System.Text;
 using System.Collections.Generic;
 using System.Reflection;
 using App.Text;
+using PathSegment = App.Caching.TextSpan;
+using BindingRequest = App.Caching.Message;
+using BindingSet = App.Caching.EventBus;
+using NodeLink = App.Caching.BusLink;
 
 namespace App.Caching
 {
@@ -407,7 +411,7 @@ namespace App.Caching
                 this.RemoveLink(linkPath, false, false);
             }
             TreeNode targetNode = this.ResolveNode(target, target.CurrentIndex + 1, true, null, null);
-            DottedPath remainder = target.Remainder;
+            DottedPath remainder = target.Remainder();
             NodeLink link = new NodeLink(targetNode, remainder, linkPath);
             List<NodeLink> visitedLinks = new List<NodeLink>();
             BindingRequest targetRequest = this.GetValue(target, true, visitedLinks);
@@ -495,7 +499,7 @@ namespace App.Caching
             owner.RemoveLinkEntry(key);
             // Bindings that were held by the link are moved back onto a plain value at the same
             // key.
-            if (!link.Bindings.IsEmpty)
+            if (!link.Bindings.IsEmpty())
             {
                 BindingRequest restored = owner.GetValue(new DottedPath(key), true);
                 restored.Bindings.Merge(link.Bindings);
@@ -768,6 +772,22 @@ namespace App.Caching
                 children.Remove(key);
             }
         }
+
+        public BindingRequest CreateValue(DottedPath path) { return this.ReadValue(path); }
+        public void Set(DottedPath path, object value, List<string> newTags) { this.SetValue(path, value, newTags); }
+        public void AddListener(DottedPath path, IBindingSource binding, bool notify) { this.AddBinding(path, binding, notify); }
+        public bool HasListener(DottedPath path, object value) { return this.HasValue(path, value); }
+        public void RemoveListener(DottedPath path, object target) { this.Unbind(path, target); }
+        public void Notify(DottedPath path) { this.Reset(path); }
+        public void Delete(DottedPath path) { this.RemoveValue(path); }
+        public void DeleteTree(DottedPath path) { this.PruneAt(path); }
+        public void Clear() { this.Prune(); }
+        public void Link(DottedPath target, DottedPath linkPath) { this.AddLink(target, linkPath); }
+        public void Unlink(DottedPath linkPath, bool notify, bool prune) { this.RemoveLink(linkPath, notify, prune); }
+        public LORVIBEX.Data.NodeInfo[] ListNodes() { return this.DescribeChildren(); }
+        public LORVIBEX.Data.NodeInfo[] ListNodes(DottedPath path) { return this.DescribeChildrenAt(path); }
+        public LORVIBEX.Data.NodeInfo GetInfo(DottedPath path) { return this.DescribeNode(path); }
+        public string[] GetElementIds(DottedPath path) { return this.GetTags(path); }
 
         /// <summary>
         /// Identifies one (node, key) step of a resolved path. Equality compares the node by

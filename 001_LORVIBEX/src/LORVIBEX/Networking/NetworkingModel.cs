@@ -4,6 +4,9 @@ using LORVIBEX.ServerObjects;
 
 namespace LORVIBEX.Networking
 {
+    public interface IUpMsg { }
+    public interface IDownMsg { }
+
     //------------------------UP messages---------------------------//
     /// <summary>
     /// Sets a value for an ISO in the server.
@@ -365,37 +368,5 @@ namespace LORVIBEX.Networking
 
         [MessagePackMember(2, Name = "Path", NilImplication = NilImplication.Null)]
         public string Path;
-    }
-
-    /// <summary>
-    /// Called to prepare MessagePackSerializer to be aware of a list of different types. So that it serializes faster.
-    /// </summary>
-    public class PrepareMessageTypes
-    {
-        /// <summary>
-        /// Prepares each listed type, including the three enums, before its first serialization.
-        /// </summary>
-        public static void Prepare()
-        {
-            MessagePackSerializer.PrepareType<UpdateUpMsg>();
-            MessagePackSerializer.PrepareType<FastUpdateUpMsg>();
-            MessagePackSerializer.PrepareType<ExceptionUpMsg>();
-            MessagePackSerializer.PrepareType<VersionUpMsg>();
-            MessagePackSerializer.PrepareType<AuthUpMsg>();
-            MessagePackSerializer.PrepareType<BindUpMsg>();
-            MessagePackSerializer.PrepareType<UnsubscribeUpMsg>();
-            MessagePackSerializer.PrepareType<UnsubDownMsg>();
-            MessagePackSerializer.PrepareType<SyncDownMsg>();
-            MessagePackSerializer.PrepareType<UpdateDownMsg>();
-            MessagePackSerializer.PrepareType<AliasedUpdateDownMsg>();
-            MessagePackSerializer.PrepareType<FastUpdateDownMsg>();
-            MessagePackSerializer.PrepareType<UpdateWithSyncDownMsg>();
-            MessagePackSerializer.PrepareType<AuthDownMsg>();
-            MessagePackSerializer.PrepareType<VersionDownMsg>();
-            MessagePackSerializer.PrepareType<ExceptionAtServerSideDownMsg>();
-            MessagePackSerializer.PrepareType<AllowedExceptions>();
-            MessagePackSerializer.PrepareType<UpCommandType>();
-            MessagePackSerializer.PrepareType<DownCommandType>();
-        }
     }
 }

@@ -22,7 +22,7 @@ namespace LORVIBEX.ServerObjects
     /// o.Handler(AnyMessageSubclass msg) {...}
     /// o.Handler(SpecificMessageSubclass msg) {...}
     /// </example>
-    public abstract class ServerObject
+    public abstract partial class ServerObject
     {
         /// <summary>
         /// What methods to call to handle messages.
@@ -121,127 +121,6 @@ namespace LORVIBEX.ServerObjects
 
 
         /// <summary>
-        /// Called when an exception is caught inside a message handler.
-        /// </summary>
-        /// <param name="message"></param>
-        /// <param name="exception"></param>
-        protected virtual void OnMessageException(ServerObjectMessage message, Exception exception)
-        {
-            Logger.Exception(exception);
-            Logger.Error(string.Format(StringTable.GetString172(), GetType(), Id, exception.GetType(), message.GetType(), exception.Message, exception.StackTrace));
-        }
-
-        /// <summary>
-        /// Update method called when message is delivered to the object.  Our
-        /// dispatch pattern checks for an object method with this object's
-        /// class, Handler(T) where T is a subclass of ServerMethod.  This
-        /// allows us to override the Dispatch call for other objects with
-        /// specialized dispatch requirements.
-        /// </summary>
-        /// <param name="so"></param>
-        /// <param name="msg"></param>
-        public static SOUpdateResult UpdateBlocking(ServerObject so, ServerObjectMessage msg, IGPFLogger Logger)
-        {
-            // Blocks the calling thread on the async path; exceptions inside handlers are already
-            // caught in UpdateAsync.
-            return UpdateAsync(so, msg, Logger).Result;
-        }
-
-        /// <summary>
-        /// Asynchronous version of <see cref="UpdateBlocking(ServerObject, ServerObjectMessage, IGPFLogger)"/>.
-        /// See that method's documentation.
-        /// Note that all of the handlers that return Task will be waited,
-        /// but any that are void will not be waited.  So if you have
-        /// some setters or getters that are one way calls, no tasks are started.
-        /// </summary>
-        /// <param name="so"></param>
-        /// <param name="msg"></param>
-        /// <returns></returns>
-        public static async Task<SOUpdateResult> UpdateAsync(ServerObject so, ServerObjectMessage msg, IGPFLogger Logger)
-        {
-            // Update references that come with the deserialization, since some
-            // implementations (DataManager) store these
-            so.Logger = Logger;
-
-            // Outcomes from the previous update are dropped before handling, so GetOutcomes
-            // afterwards returns only what this message produced.
-            ClearOutcomes(so);
-
-            // Client messages always start with the full hop budget, so a client cannot choose its
-            // own hop count; server messages carry theirs forward.
-            if (msg.Source.IsClient)
-            {
-                so.RemainingHops = DefaultMaxHops;
-                msg.remainingHops = DefaultMaxHops;
-            }
-            else
-            {
-                so.RemainingHops = msg.remainingHops;
-            }
-
-            bool isSuccess = false;
-
-            try
-            {
-                ServerObjInfo info = Registry.GetInfo(so.GetType());
-                MessageHandlerInfo mhi = info.messageHandlerInfo;
-
-                // The hook flags are set only when a subclass overrides the hook, so the empty
-                // base versions are skipped.
-                if (mhi.HasPreMessage)
-                {
-                    // Call base-class PreMessage
-                    so.PreMessage(msg);
-                }
-                if (mhi.HasPreMessageAsync)
-                {
-                    // Call base-class PreMessage
-                    await so.PreMessageAsync(msg);
-                }
-
-                // Find and call the correct overloaded message handler.
-                // Exceptions are raised inside this call.
-                await so.HandleMessage(msg, info);
-                
-
-                if (mhi.HasPostMessage)
-                {
-                    // Call base-class PostMessage
-                    so.PostMessage(msg);
-                }
-                if (mhi.HasPostMessageAsync)
-                {
-                    // Call base-class PostMessage
-                    await so.PostMessageAsync(msg);
-                }
-
-                // Reached only if the pre hooks, handler and post hooks all finished without
-                // throwing; any exception leaves the result unsuccessful.
-                isSuccess = true;
-
-            }
-            catch (System.Reflection.TargetInvocationException e)
-            {
-                // Reflection wraps handler exceptions, so the inner exception is unwrapped to
-                // report the real error type and stack.
-                var ex = e as Exception;
-                if (ex.InnerException != null)
-                {
-                    ex = ex.InnerException;
-                }
-                // We gotta catch it all to make sure there's no bad output from bad server objects!
-                so.OnMessageException(msg, ex);
-            }
-            catch (Exception e)
-            {
-                // We gotta catch it all to make sure there's no bad output from bad server objects!
-                so.OnMessageException(msg, e);
-            }
-
-            return new SOUpdateResult { Success = isSuccess };
-        }
-
-        /// <summary>
         /// Called exactly once on every ServerObject when it is first created
         /// and before any other methods are called.  Use this in addition to
         /// C-tors to set up server object state.
@@ -257,48 +136,6 @@ namespace LORVIBEX.ServerObjects
         protected void AddOutcome(Outcome outcome)
         {
             outcomes.Add(outcome);
-        }
-
-        /// <summary>
-        /// Sends a message to the server object with the given ID.
-        /// </summary>
-        /// <param name="soid">ID of the target server object.</param>
-        /// <param name="obj">The message to send.</param>
-        /// <param name="delaySeconds">Delay before the message is delivered.</param>
-        protected void Send(SOID soid, ServerObjectMessage obj, float delaySeconds = 0f)
-        {
-            if (!soid.IsValid)
-            {
-                throw new ArgumentException(string.Format(StringTable.GetString173(), GetType().FullName, Id, obj.GetType().FullName, soid));
-            }
-            Send(MessageDest.CreateFromSOID(soid), obj, delaySeconds);
-        }
-
-        /// <summary>
-        /// Sends a message to the given destination.  The message is dropped
-        /// if it has run out of hops.
-        /// </summary>
-        /// <param name="dest">Destination of the message.</param>
-        /// <param name="obj">The message to send.</param>
-        /// <param name="delaySeconds">Delay before the message is delivered.</param>
-        protected void Send(MessageDest dest, ServerObjectMessage obj, float delaySeconds = 0f)
-        {
-            // A zero hop count means the message was never stamped, so it inherits this object's
-            // remaining hops minus one. Example: an object handling a client message has 10, so a
-            // fresh outgoing message gets 9.
-            if (obj.remainingHops == 0)
-            {
-                obj.remainingHops = RemainingHops - 1;
-            }
-            // Negative only when this object was already at 0 hops, so the chain is cut here and
-            // nothing is queued; a message built with a positive count keeps it as given.
-            if (obj.remainingHops < 0)
-            {
-                Logger.Error(string.Format(StringTable.GetString174(), DefaultMaxHops, dest));
-                return;
-            }
-            byte[] bytes = ServerObjectMessage.SerializeToBytes(obj);
-            AddOutcome(new Outcome { target = dest, delaySeconds = delaySeconds, value = bytes });
         }
 
         private async Task HandleMessage(ServerObjectMessage message, ServerObjInfo info)
@@ -350,107 +187,6 @@ namespace LORVIBEX.ServerObjects
         }
 
         /// <summary>
-        /// Finds the message handler of the SO type that takes exactly the given message type.
-        /// </summary>
-        /// <param name="soType">Server object type to inspect.</param>
-        /// <param name="messageType">Message type the handler takes.</param>
-        /// <returns>The handler method, or null if there is none.</returns>
-        public static MethodInfo GetHandler(Type soType, Type messageType)
-        {
-            Type instType = soType;
-            do
-            {
-                MethodInfo[] methodInfos = instType.
-                    GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                foreach (MethodInfo mi in methodInfos)
-                {
-                    if (mi.Name == StringTable.GetString175())
-                    {
-                        ParameterInfo[] pis = mi.GetParameters();
-                        // Matches the exact parameter type only; a handler for a base message type
-                        // is not returned.
-                        if (pis.Length == 1 && pis[0].ParameterType == messageType)
-                        {
-                            return mi;
-                        }
-                    }
-                }
-                instType = instType.BaseType;
-            } while (instType != typeof(ServerObject));
-
-            return null;
-        }
-
-        /// <summary>
-        /// Scans the SO subclass with reflection to find message handlers with
-        /// the correct names and parameter types.
-        /// </summary>
-        /// <param name="soType">Server object type to inspect.</param>
-        /// <param name="logger">Logger for logging issues during inspection.</param>
-        /// <returns>Mapping from handled message types to handler methods.</returns>
-        public static MessageHandlerInfo GetHandlerInfo(Type soType, IGPFLogger logger)
-        {
-            MessageHandlerInfo info = new MessageHandlerInfo();
-            Type instType = soType;
-            do
-            {
-                MethodInfo[] methodInfos = instType.
-                    GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                foreach (MethodInfo mi in methodInfos)
-                {
-                    // This is convoluted, but we need to test
-                    // how the method returns information "return 1;"
-                    // vs "return task;".  So returnType has what we want to return, and returns
-                    // has what is actually returned from the function, a "task" or literally void
-                    var returnType = mi.ReturnType;
-                    bool isTask = returnType != null && typeof(Task).IsAssignableFrom(returnType);
-                    // returns is for detecting void returns
-                    var returns = returnType == typeof(void);
-                    bool isAsyncMethod = IsAsyncMethod(mi);
-
-                    if (mi.Name == StringTable.GetString175())
-                    {
-                        ParameterInfo[] pis = mi.GetParameters();
-                        if (pis.Length == 1)
-                        {
-                            Type paramType = pis[0].ParameterType;
-                            // Only parameters deriving from ServerObjectMessage become handlers;
-                            // other single-parameter methods of that name are ignored.
-                            if (typeof(ServerObjectMessage).IsAssignableFrom(paramType))
-                            {
-                                // The scan starts at the most derived type, so the first handler
-                                // found for a message type wins and base-class handlers with the
-                                // same parameter are ignored.
-                                if (!info.MessageHandlers.ContainsKey(paramType))
-                                {
-                                    info.AddHandler(mi, paramType, isTask, isAsyncMethod);
-                                }
-                                // Handlers returning a value that is not a Task still get
-                                // registered, but the returned value is discarded, hence the
-                                // warning.
-                                if (!isTask && !returns)
-                                {
-                                    logger.Warning(string.Format(StringTable.GetString130(), soType.FullName, mi));
-                                }
-                            }
-                        }
-                    }
-                    else
-                    {
-                        info.HasPreMessage |= HasOverridenHandler(mi, StringTable.GetString176());
-                        info.HasPreMessageAsync |= HasOverridenHandler(mi, StringTable.GetString177());
-
-                        info.HasPostMessage |= HasOverridenHandler(mi, StringTable.GetString178());
-                        info.HasPostMessageAsync |= HasOverridenHandler(mi, StringTable.GetString179());
-                    }
-                }
-                instType = instType.BaseType;
-            } while (instType != typeof(ServerObject));
-
-            return info;
-        }
-
-        /// <summary>
         /// Determines whether message handlers flagged with this attribute can receive
         /// client messages (i.e. from clients).
         /// </summary>
@@ -471,27 +207,6 @@ namespace LORVIBEX.ServerObjects
         {
             return Attribute.GetCustomAttribute(methodInfo, typeof(ClientSessionAttribute)) != null;
         }
-        /// <summary>
-        /// Determines if the given messsageHandler has that defined in this class.
-        /// </summary>
-        /// <param name="method">The method to test.</param>
-        /// <param name="methodName">The method name use as a reflection key.</param>
-        /// <returns>True, if the method is defined in this class.</returns>
-        public static bool HasOverridenHandler(MethodInfo method, string methodName)
-        {
-            if (method.Name == methodName)
-            {
-                ParameterInfo[] pi = method.GetParameters();
-                if (pi.Length == 1 && pi[0].ParameterType == typeof(ServerObjectMessage))
-                {
-                    // Hook flags are true only when a subclass declares the hook, so the empty
-                    // base implementations never count.
-                    return method.DeclaringType != typeof(ServerObject);
-                }
-            }
-            return false;
-        }
-
         /// <summary>
         /// Gets all outcomes that have been added to this SO via LORVIBEX messages.
         /// </summary>
@@ -573,101 +288,6 @@ namespace LORVIBEX.ServerObjects
                 stream.Position = 0;
                 return stream.ToArray();
             }
-        }
-
-        /// <summary>
-        /// Create a default server object from a type.
-        /// </summary>
-        /// <param name="type">Type to create.</param>
-        /// <returns>Instance of the type created through the default constructor.</returns>
-        public static ServerObject CreateDefault(Type type)
-        {
-            try
-            {
-                return Activator.CreateInstance(type) as ServerObject;
-            }
-            catch (TargetInvocationException te)
-            {
-                var e = te as Exception;
-                if (e.InnerException != null)
-                {
-                    e = e.InnerException;
-                }
-                // Reports the constructor's own exception instead of the reflection wrapper.
-                throw new Exception(StringTable.GetString180() + type.Name + StringTable.GetString181() + e.GetType().Name + StringTable.GetString182() + e.Message + StringTable.GetString182() + e.StackTrace);
-            }
-        }
-
-        /// <summary>
-        /// Deserializes a server object from the buffer.  Expects a 4-byte
-        /// version number in the buffer before the serialized SO data.
-        /// </summary>
-        /// <param name="data"></param>
-        /// <param name="info"></param>
-        /// <param name="logger"></param>
-        /// <returns></returns>
-        public static ServerObject Deserialize(byte[] data, ServerObjInfo info, IGPFLogger logger)
-        {
-            var latestType = info.LatestType;
-            // Missing or too-short data yields a fresh latest-version object instead of an error,
-            // so never-saved objects start from defaults.
-            if (data == null || data.Length < 4)
-            {
-                return CreateDefault(latestType);
-            }
-
-            ServerObject value;
-
-            // Read with the platform byte order, matching BitConverter.GetBytes in Serialize; data
-            // written on a machine of the other byte order would not round-trip.
-            int version = BitConverter.ToInt32(data, 0);
-
-            var prefix = info.Prefix;
-
-            // read the version from the object state
-            if (info.HasVersion(version))
-            {
-                var objType = info.GetSoType(version);
-
-                try
-                {
-                    using (Stream stream = new MemoryStream())
-                    {
-                        // Skips the 4-byte version prefix written by Serialize.
-                        stream.Write(data, 4, data.Length - 4);
-                        stream.Position = 0;
-
-                        var ser = MessagePackSerializer.Get(objType, msgPackContext);
-                        value = ser.Unpack(stream) as ServerObject;
-
-                        // should automatically update the version to latest type
-                        if (objType == latestType)
-                        {
-                            // Data already at the latest version needs no migration.
-                            return value;
-                        }
-
-                        // if we need to migrate the type
-                        var migrated = AutoMigrate(value, info);
-                        if (migrated != null)
-                        {
-                            return migrated;
-                        }
-                        logger.Error(string.Format(StringTable.GetString183(), prefix, version, info.LatestVersion, latestType.Name));
-                    }
-                }
-                catch (Exception e)
-                {
-                    logger.Exception(e);
-                }
-            }
-            else
-            {
-                logger.Error(string.Format(StringTable.GetString184(), version, prefix, latestType.Name));
-            }
-
-            // failsafe
-            return CreateDefault(latestType);
         }
 
         /// <summary>

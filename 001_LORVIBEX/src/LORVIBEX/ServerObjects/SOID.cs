@@ -30,6 +30,8 @@ namespace LORVIBEX.ServerObjects
     {
         public IdSuffix() { }
         public IdSuffix(string suffix) : base(suffix) {}
+        // The characters of generated suffixes; the deterministic generator uses the first 52.
+        public const string ALPHABET = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
         public static implicit operator IdSuffix(string s)
         {
             if (s == null) return null;

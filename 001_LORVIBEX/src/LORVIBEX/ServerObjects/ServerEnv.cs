@@ -53,43 +53,4 @@ namespace LORVIBEX.ServerObjects
             foreach (KeyValuePair<string, string> row in variables) vars[row.Key] = row.Value;
         }
     }
-
-    public class RESTRequestMessage : ServerObjectMessage
-    {
-        public Uri Uri;
-        public string Method = "GET";
-        public Dictionary<string, List<string>> Headers;
-        public string Body = "";
-        public string ContentType = StringTable.GetString208();
-    }
-
-    public class RESTResponseMessage : ServerObjectMessage
-    {
-        public Dictionary<string, List<string>> Headers;
-        public System.Net.HttpStatusCode httpStatusCode = System.Net.HttpStatusCode.OK;
-
-        public string Body = "";
-        public string ContentType = StringTable.GetString208();
-    }
-
-    public class RESTException : Exception
-    {
-        public RESTResponseMessage Response;
-
-        /// <summary>
-        /// A void method, not a constructor, so new RESTException never sets Response; it must be
-        /// called separately.
-        /// </summary>
-        public void RestException(RESTResponseMessage res)
-        {
-            Response = res;
-        }
-
-        public RESTException()
-        {
-        }
-        public void RestException()
-        {
-        }
-    }
 }

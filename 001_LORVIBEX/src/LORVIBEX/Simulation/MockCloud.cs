@@ -1216,7 +1216,7 @@ namespace LORVIBEX.Simulation
         {
             TimeService.Current = configs.timeService;
             var savedSo = GetSaveServerObject(id);
-            analytics.log(savedSo.Deserialize(), update.order, update.source, update.value);
+            analytics.Add(savedSo.Deserialize(), update.order, update.source, update.value);
             ProcessUpdateQueue(savedSo, update, clientId, requestId, isSessionUpdate);
         }
         
@@ -1229,7 +1229,7 @@ namespace LORVIBEX.Simulation
             {
                 SaveProgressToDisk();
             }
-            SaveTracesCommand.Save(analytics.getDownloads(), logPath);
+            SaveTracesCommand.Save(analytics.GetDispatcherTraceString(), logPath);
         }
         
         private void SaveProgressToDisk()

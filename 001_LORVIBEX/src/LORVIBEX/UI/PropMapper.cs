@@ -62,6 +62,7 @@ namespace LORVIBEX.UI
         return propmap;
       }
     }
+    public static string DEFAULT_SYMBOL { get { return StringTable.GetString274(); } }
     /// <summary>
     /// The only symbol is the placeholder token that SetId replaces with each id. Editor
     /// autocomplete offers it for paths below this mapper.

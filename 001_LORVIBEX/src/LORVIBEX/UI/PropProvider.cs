@@ -366,7 +366,7 @@ namespace LORVIBEX.UI
       else
         query = replaceWithPropMap(query, Propmap);
 
-      GetDebugReplacedPath(query);
+      query = GetDebugReplacedPath(query);
       return query;
     }
     public static IPropAutoComplete GetIPropAutoComplete(Component component)

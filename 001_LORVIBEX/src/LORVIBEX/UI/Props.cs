@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 
 using App.Text;
-using LORVIBEX.Debugging;
 using LORVIBEX.Unity;
 using UnityEngine;
 
@@ -83,6 +82,14 @@ namespace LORVIBEX.UI
           this.Owner.RemoveListener(Key, ValueHandler);
         if (PairHandler != null)
           this.Owner.RemoveListener(Key, PairHandler);
+      }
+
+      public bool Matches(object other)
+      {
+        // Matched by delegate equality on whichever handler is set, as DSListenerDummyReceiver.Matches.
+        if (ValueHandler != null && ValueHandler.Equals(other))
+          return true;
+        return PairHandler != null && PairHandler.Equals(other);
       }
     }
     /// <summary>

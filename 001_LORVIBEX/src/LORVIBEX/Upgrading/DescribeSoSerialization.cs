@@ -317,9 +317,9 @@ namespace LORVIBEX.Upgrading
             AppDomain domain = AppDomain.CurrentDomain;
             foreach (Assembly assembly in domain.GetAssemblies())
             {
-                // Only types from the loaded libLORVIBEXClient assembly are looked up. If it is not
+                // Only types from the loaded server-objects assembly are looked up. If it is not
                 // loaded, the result is empty and the record has no prefixes.
-                if (assembly.GetName().Name == "libLORVIBEXClient")
+                if (assembly.GetName().Name == Registry.customerLibName)
                 {
                     
                     asm = assembly;
