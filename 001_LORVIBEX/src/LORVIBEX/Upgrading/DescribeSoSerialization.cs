@@ -107,7 +107,7 @@ namespace LORVIBEX.Upgrading
                     // an older class is upgradable if it has an upgrade path; the latest class always is
                     if (soType != info.LatestType)
                     {
-                        List<MethodInfo> methodInfos = ServerObject.GetUpgradePath(soType, info);
+                        List<MethodInfo> methodInfos = ServerObject.GetMigrationPath(soType, info);
                         versionBackend.upgradable = (methodInfos.Count != 0);
                     }
                     else
