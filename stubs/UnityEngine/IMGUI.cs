@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUIUtility, GUIContent,
-// GUIStyle, GUISkin, Event) as the editor tools call it. Drawing calls draw nothing and return their input value
+// GUIStyle, GUISkin, Event, TextEditor) as the editor tools call it. Drawing calls draw nothing and return their input value
 // or the default (a button is never clicked). Event.current is settable by the host (default: a Layout event);
 // GUI.FocusControl / GetNameOfFocusedControl keep the focused control's name.
 using System;
@@ -119,6 +119,14 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => new Rect(0f, 0f, 0f, 0f);
+    }
+
+    /// <summary>The editing state of a text field (nothing is edited here).</summary>
+    public class TextEditor
+    {
+        public string text { get; set; } = "";
+        public void SelectNone() { }
+        public void MoveTextEnd() { }
     }
 
     public static class GUIUtility
