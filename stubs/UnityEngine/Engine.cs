@@ -107,15 +107,22 @@ namespace UnityEngine
             Send(b, "OnDisable");
         }
 
-        /// <summary>The object's activeInHierarchy changed: Awake/OnEnable or OnDisable down the hierarchy.</summary>
+        /// <summary>The object's activeInHierarchy changed: Awake/OnEnable or OnDisable down the hierarchy. As in
+        /// Unity, on activation the engine's own components (Animator) of the whole hierarchy come up before any
+        /// script's Awake runs.</summary>
         internal static void ActiveChanged(GameObject go, bool nowActive)
+        {
+            if (nowActive) Activate(go);
+            Walk(go, nowActive);
+        }
+        static void Walk(GameObject go, bool nowActive)
         {
             foreach (var c in go.m_Components.ToArray())
             {
                 if (!(c is Behaviour b) || !b.IsAlive) continue;
                 if (nowActive)
                 {
-                    if (go.activeInHierarchy) AwakeAndEnable(b);
+                    if (b is MonoBehaviour && go.activeInHierarchy) AwakeAndEnable(b);
                 }
                 else
                 {
@@ -124,7 +131,14 @@ namespace UnityEngine
                 }
             }
             foreach (var child in go.m_Transform.m_Children.ToArray())
-                if (child.m_GameObject.m_Active) ActiveChanged(child.m_GameObject, nowActive);
+                if (child.m_GameObject.m_Active) Walk(child.m_GameObject, nowActive);
+        }
+        static void Activate(GameObject go)
+        {
+            foreach (var c in go.m_Components.ToArray())
+                if (c is Behaviour b && !(b is MonoBehaviour) && b.IsAlive && go.activeInHierarchy) AwakeAndEnable(b);
+            foreach (var child in go.m_Transform.m_Children.ToArray())
+                if (child.m_GameObject.m_Active) Activate(child.m_GameObject);
         }
 
         internal static void QueueDestroy(Object obj, float time)

@@ -43,7 +43,6 @@ namespace UnityEngine
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) : this(text) { this.tooltip = tooltip; }
         public GUIContent(string text, Texture image) : this(text) { this.image = image; }
-        public GUIContent(Texture image) { this.image = image; }
     }
 
     public class GUIStyleState
@@ -73,7 +72,6 @@ namespace UnityEngine
     public class GUISkin : ScriptableObject
     {
         public GUIStyle button { get; set; } = new GUIStyle();
-        public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle textField { get; set; } = new GUIStyle();
         public GUISettings settings { get; } = new GUISettings();
         /// <summary>No custom styles: null, as Unity gives for an unknown name.</summary>
@@ -105,12 +103,9 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
         public static bool Button(Texture image, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => false;
 
         public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
 
         public static string TextField(string text, params GUILayoutOption[] options) => text;

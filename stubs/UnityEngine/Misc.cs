@@ -249,6 +249,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         internal Sprite() { }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class TextAsset : Object
@@ -256,7 +257,6 @@ namespace UnityEngine
         readonly string m_Text;
         public TextAsset(string text) { m_Text = text ?? ""; }
         public string text => m_Text;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(m_Text);
     }
 }
 

@@ -42,8 +42,14 @@ namespace UnityEngine.EventSystems
             get => s_Systems.Count > 0 ? s_Systems[0] : null;
             set
             {
-                s_Systems.Remove(value);
-                s_Systems.Insert(0, value);
+                int index = s_Systems.IndexOf(value);
+                if (index > 0)
+                {
+                    s_Systems.RemoveAt(index);
+                    s_Systems.Insert(0, value);
+                }
+                else if (index < 0)
+                    Debug.LogError("Failed setting EventSystem.current to unknown EventSystem " + value);
             }
         }
 

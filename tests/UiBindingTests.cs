@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using App.Text;
+using LORVIBEX.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace LORVIBEX.Tests
+{
+    // The EventBus batching state and the engine's frame loop are process-wide: these tests run one after another.
+    [Collection("UiBinding")]
+    public class DataStoreApiTests
+    {
+        [Fact]
+        public void ParameterlessAndOldNewListenersFollowSetUntilRemoved()
+        {
+            var ds = new DataStore("ui-listeners");
+            int calls = 0;
+            var pairs = new List<string>();
+            Action onChange = () => calls++;
+            Action<string, string> onPair = (old, now) => pairs.Add(old + ">" + now);
+            ds.Set("hero.name", "Ann");
+            ds.AddListener("hero.name", onChange);
+            ds.AddListener<string>("hero.name", onPair);
+            ds.AddListener<string>("hero.name", s => calls += 100, false);
+            ds.Set("hero.name", "Bob");
+            Assert.True(ds.HasListener("hero.name", onChange));
+            ds.RemoveListener("hero.name", onChange);
+            ds.RemoveListener<string>("hero.name", onPair);
+            ds.Set("hero.name", "Cy");
+            Assert.False(ds.HasListener("hero.name", onChange));
+            Assert.Equal(202, calls);
+            Assert.Equal(new[] { "Ann>Ann", "Ann>Bob" }, pairs);
+        }
+
+        [Fact]
+        public void UnlinkDetachesAliasFromTarget()
+        {
+            var ds = new DataStore("ui-link");
+            var seen = new List<int>();
+            ds.Set("save.hp", 3);
+            ds.Link("save", "cur");
+            ds.AddListener<int>("cur.hp", seen.Add, false);
+            ds.Set("save.hp", 4);
+            ds.Unlink("cur");
+            ds.Set("save.hp", 5);
+            Assert.Equal(0, ds.Get<int>("cur.hp"));
+            Assert.Equal(5, ds.Get<int>("save.hp"));
+            Assert.Equal(new[] { 4, 0 }, seen);
+        }
+
+        [Fact]
+        public void DeleteKeepsSubkeysAndDeleteTreeRemovesThem()
+        {
+            var ds = new DataStore("ui-delete");
+            var seen = new List<int>();
+            ds.Set("bag.gold", 7);
+            ds.Set("bag.gold.coins", 2);
+            ds.AddListener<int>("bag.gold.coins", seen.Add, false);
+            ds.Delete("bag.gold");
+            Assert.Equal(0, ds.Get<int>("bag.gold"));
+            Assert.Equal(2, ds.Get<int>("bag.gold.coins"));
+            ds.DeleteTree("bag.gold");
+            Assert.Equal(0, ds.Get<int>("bag.gold.coins"));
+            Assert.Equal(new[] { 0 }, seen);
+        }
+
+        [Fact]
+        public void ListAndGetInfoDescribeValuesAndLinks()
+        {
+            var ds = new DataStore("ui-list");
+            ds.Set("inv.gold", 5);
+            ds.Set("inv.bag.sword", 1);
+            ds.Link("inv.bag", "eq");
+            Assert.Equal(new[] { "bag", "gold" }, ds.List("inv.").Select(n => n.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "eq", "inv" }, ds.List("").Select(n => n.Name).OrderBy(n => n));
+            var gold = ds.GetInfo("inv.gold");
+            Assert.Equal(("gold", "5", typeof(int), false), (gold.Name, gold.Value, gold.ValueType, gold.IsLink));
+            var eq = ds.GetInfo("eq");
+            Assert.Equal((true, "inv.bag", true), (eq.IsLink, eq.LinkPath, eq.HasChildren));
+            Assert.Null(ds.GetInfo(""));
+        }
+
+        [Fact]
+        public void SetAndExpandRecordsElementIdsAndReplacesThem()
+        {
+            var ds = new DataStore("ui-expand");
+            ds.SetAndExpand("shop", new Dictionary<string, int> { { "sword", 3 }, { "shield", 1 } });
+            Assert.Equal(new[] { "sword", "shield" }, ds.GetElementIds("shop"));
+            ds.SetAndExpand("shop", new Dictionary<string, int> { { "bow", 2 } });
+            Assert.Equal(new[] { "bow" }, ds.GetElementIds("shop"));
+            ds.Set("list", new[] { "a", "b" });
+            Assert.Equal(new[] { "a", "b" }, ds.GetElementIds("list"));
+        }
+
+        [Fact]
+        public void PausedListenersGetOnlyTheLatestValueOnResume()
+        {
+            var ds = new DataStore("ui-pause");
+            var seen = new List<int>();
+            ds.AddListener<int>("timer.t", seen.Add, false);
+            DataStore.PauseListeners();
+            try
+            {
+                ds.Set("timer.t", 1);
+                ds.Set("timer.t", 2);
+                Assert.Empty(seen);
+            }
+            finally
+            {
+                DataStore.ResumeListeners();
+            }
+            Assert.Equal(new[] { 2 }, seen);
+        }
+    }
+
+    [Collection("UiBinding")]
+    public class ViewBindingTests : IDisposable
+    {
+        static DataStore Ds => DataStore.Instance;
+        /// <summary>The scope's root key: resolves to the scope's own path.</summary>
+        static readonly string Root = StringTable.GetString36();
+        readonly List<GameObject> roots = new List<GameObject>();
+
+        /// <summary>An inactive root, as a scene holds its objects before they wake: fields are set first, then
+        /// SetActive(true) runs Awake/OnEnable down the hierarchy.</summary>
+        GameObject Scene(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            roots.Add(go);
+            return go;
+        }
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform);
+            return go;
+        }
+        static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) PlayerLoop.Step(0.05f);
+        }
+        public void Dispose()
+        {
+            foreach (var r in roots) Object.DestroyImmediate(r);
+        }
+
+        [Fact]
+        public void TextShowsScopedValueAndFollowsValueAndReplacement()
+        {
+            Ds.Set("uitext.players.p1", "Ann");
+            Ds.Set("uitext.players.p2", "Bob");
+            Ds.Set("uitext.selected", "p1");
+            Ds.Set("uitext.format", "<{0}>");
+            var root = Scene("panel");
+            Props.SetPropProvider(root, "uitext.players." + StringTable.GetString278() + "0" + StringTable.GetString279());
+            root.GetComponent<PropProvider>().replacements = new DataPath[] { "uitext.selected" };
+            var label = Child(root, "label").AddComponent<Text>();
+            var vb = label.gameObject.AddComponent<ExampleTextVB>();
+            vb.variable = "uitext.format";
+            vb.replacements = new DataPath[] { Root };
+            root.SetActive(true);
+            Assert.Equal("<Ann>", label.text);
+            Ds.Set("uitext.players.p1", "Anna");
+            Assert.Equal("<Anna>", label.text);
+            Ds.Set("uitext.selected", "p2");
+            Assert.Equal("<Bob>", label.text);
+        }
+
+        [Fact]
+        public void InputFieldShowsValueAndTypingWritesBack()
+        {
+            Ds.Set("uiinput.name", "Ann");
+            var root = Scene("form");
+            var field = root.AddComponent<InputField>();
+            root.AddComponent<ExampleTextInputVB>().variable = "uiinput.name";
+            root.SetActive(true);
+            Assert.Equal("Ann", field.text);
+            field.text = "Bea";
+            Assert.Equal("Bea", Ds.Get<string>("uiinput.name"));
+            Ds.Set("uiinput.name", "Cy");
+            Assert.Equal("Cy", field.text);
+        }
+
+        [Fact]
+        public void EndEditFieldWritesOnlyWhenTabLeavesIt()
+        {
+            Ds.Set("uiinput2.name", "Ann");
+            var root = Scene("form2");
+            var events = root.AddComponent<EventSystem>();
+            var field = Child(root, "field").AddComponent<InputField>();
+            var vb = field.gameObject.AddComponent<ExampleTextInputVB>();
+            vb.variable = "uiinput2.name";
+            vb.onlyChangeOnEndEdit = true;
+            root.SetActive(true);
+            EventSystem.current = events;
+            events.SetSelectedGameObject(field.gameObject);
+            field.text = "Bea";
+            Assert.Equal("Ann", Ds.Get<string>("uiinput2.name"));
+            Input.SetKeyDown(KeyCode.Tab);
+            Frames(1);
+            Assert.Equal("Bea", Ds.Get<string>("uiinput2.name"));
+            Assert.NotEqual(field.gameObject, events.currentSelectedGameObject);
+        }
+
+        [Fact]
+        public void ImageShowsSpriteByIdAndBaseSpriteForUnknownId()
+        {
+            var sprites = new[] { NewSprite(), NewSprite() };
+            foreach (var s in sprites) Resources.Register("uiimage/hero", s);
+            var baseSprite = NewSprite();
+            Ds.Set("uiimage.icon", "uiimage/hero.1");
+            var root = Scene("avatar");
+            var image = root.AddComponent<Image>();
+            image.sprite = baseSprite;
+            root.AddComponent<ExampleImageVB>().variable = "uiimage.icon";
+            root.SetActive(true);
+            Assert.Same(sprites[1], image.overrideSprite);
+            Ds.Set("uiimage.icon", "uiimage/hero");
+            Assert.Same(sprites[0], image.overrideSprite);
+            Ds.Set("uiimage.icon", "uiimage/none");
+            Assert.Same(baseSprite, image.overrideSprite);
+        }
+
+        [Fact]
+        public void ImageManagerClampsTheSpriteIndex()
+        {
+            var sprites = new[] { NewSprite(), NewSprite() };
+            foreach (var s in sprites) Resources.Register("uiimage2/hero", s);
+            Assert.Same(sprites[1], ExampleImageManager.GetSprite("uiimage2/hero.9"));
+            Assert.Same(sprites[0], ExampleImageManager.GetSprite("uiimage2/hero.-1"));
+            Assert.Same(sprites[0], ExampleImageManager.GetSprite("uiimage2/hero.x"));
+        }
+
+        static Sprite NewSprite() => Sprite.Create(new Texture2D(1, 1), default, default);
+
+        [Fact]
+        public void ListClonesTheTemplatePerIdAndRemovesClonesOfDroppedIds()
+        {
+            Ds.Set("uilist.items.a", "A");
+            Ds.Set("uilist.items.b", "B");
+            Ds.Set("uilist.items.c", "C");
+            Ds.Set("uilist.items", new[] { "a", "b" });
+            var list = Scene("list");
+            var item = Child(list, "item");
+            item.AddComponent<Text>();
+            item.AddComponent<ExampleTextVB>().variable = Root;
+            var vb = list.AddComponent<ExampleListVB>();
+            vb.variable = "uilist.items";
+            vb.item = item;
+            list.GetComponent<PropMapper>().simple = "uilist.items." + PropMapper.DEFAULT_SYMBOL;
+            list.SetActive(true);
+            Assert.Equal(new[] { "A", "B" }, list.GetComponentsInChildren<Text>().Select(t => t.text));
+            Ds.Set("uilist.items", new[] { "b", "c" });
+            Frames(1);
+            Assert.Equal(new[] { "B", "C" }, list.GetComponentsInChildren<Text>().Select(t => t.text));
+            Assert.Equal(3, list.transform.childCount);
+            Assert.False(item.activeSelf);
+        }
+
+        [Fact]
+        public void SelectChildShowsMatchingChildOrTheDefault()
+        {
+            Ds.Set("uiselect.tab", "shop");
+            var tabs = Scene("tabs");
+            var home = Child(tabs, "Home");
+            var shop = Child(tabs, "Shop");
+            var vb = tabs.AddComponent<ExampleSelectChildVB>();
+            vb.variable = "uiselect.tab";
+            vb.defaultState = "home";
+            tabs.SetActive(true);
+            Assert.Equal((false, true), (home.activeSelf, shop.activeSelf));
+            Ds.Set("uiselect.tab", "nowhere");
+            Assert.Equal((true, false), (home.activeSelf, shop.activeSelf));
+        }
+
+        [Fact]
+        public void SelectChildPlaysOpenAndCloseOnChildAnimators()
+        {
+            Ds.Set("uiselect2.tab", "home");
+            var tabs = Scene("tabs2");
+            var home = Child(tabs, "home");
+            var shop = Child(tabs, "shop").AddComponent<Animator>();
+            shop.runtimeAnimatorController = OpenCloseController();
+            tabs.AddComponent<ExampleSelectChildVB>().variable = "uiselect2.tab";
+            tabs.SetActive(true);
+            Frames(2);
+            Assert.True(shop.GetCurrentAnimatorStateInfo(0).IsName("closed"));
+            Ds.Set("uiselect2.tab", "shop");
+            Frames(10);
+            Assert.False(home.activeSelf);
+            Assert.True(shop.GetBool("open"));
+            var state = shop.GetCurrentAnimatorStateInfo(0);
+            Assert.True(state.IsName("opened") && state.normalizedTime >= 1f);
+            Ds.Set("uiselect2.tab", "home");
+            Frames(10);
+            Assert.True(home.activeSelf);
+            Assert.True(shop.GetCurrentAnimatorStateInfo(0).IsName("closed"));
+        }
+
+        static RuntimeAnimatorController OpenCloseController()
+        {
+            var c = new RuntimeAnimatorController();
+            c.modelParameters.Add(new AnimatorControllerParameter { name = "open" });
+            c.modelStates.Add(new RuntimeAnimatorController.ModelState { name = "closed", length = 0.2f });
+            c.modelStates.Add(new RuntimeAnimatorController.ModelState { name = "opened", length = 0.2f });
+            c.modelTransitions.Add(new RuntimeAnimatorController.ModelTransition { from = "closed", to = "opened", conditions = { new KeyValuePair<string, bool>("open", true) } });
+            c.modelTransitions.Add(new RuntimeAnimatorController.ModelTransition { from = "opened", to = "closed", conditions = { new KeyValuePair<string, bool>("open", false) } });
+            return c;
+        }
+
+        [Fact]
+        public void AnimationSetsTheStateBoolAndAppliesChangesMadeWhileInactive()
+        {
+            Ds.Set("uianim.state", "run");
+            var hero = Scene("hero");
+            var anim = hero.AddComponent<Animator>();
+            var c = new RuntimeAnimatorController();
+            foreach (var p in new[] { "run", "jump" }) c.modelParameters.Add(new AnimatorControllerParameter { name = p });
+            c.modelStates.Add(new RuntimeAnimatorController.ModelState { name = "idle" });
+            anim.runtimeAnimatorController = c;
+            hero.AddComponent<ExampleAnimationVB>().variable = "uianim.state";
+            hero.SetActive(true);
+            Assert.Equal((true, false), (anim.GetBool("run"), anim.GetBool("jump")));
+            Ds.Set("uianim.state", "jump");
+            Assert.Equal((false, true), (anim.GetBool("run"), anim.GetBool("jump")));
+            hero.SetActive(false);
+            Ds.Set("uianim.state", "run");
+            hero.SetActive(true);
+            Assert.Equal((true, false), (anim.GetBool("run"), anim.GetBool("jump")));
+        }
+    }
+}
