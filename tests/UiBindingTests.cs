@@ -170,6 +170,7 @@ namespace LORVIBEX.Tests
             Assert.Equal("<Anna>", label.text);
             Ds.Set("uitext.selected", "p2");
             Assert.Equal("<Bob>", label.text);
+            Assert.Equal("uitext.players.p2", root.GetComponent<PropProvider>().GetPath(Root));
         }
 
         [Fact]

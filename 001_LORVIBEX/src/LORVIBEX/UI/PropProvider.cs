@@ -429,7 +429,7 @@ namespace LORVIBEX.UI
       else
         query = replaceWithPropMap(query, Propmap);
 
-      GetReplacedPath(query);
+      query = GetReplacedPath(query);
       return query;
     }
   }
