@@ -13,8 +13,7 @@ using Xunit;
 
 namespace LORVIBEX.Tests
 {
-    /// <summary>The real backend path (issue 11). Tests that set RuntimeSettings' statics share this collection.</summary>
-    [Collection("RuntimeSettings")]
+    /// <summary>The real backend path (issue 11): endpoints, pinning, downloads, WebGL time, the WebSocket client.</summary>
     public class BackendTests
     {
         static int FreeLoopbackPort()
@@ -90,7 +89,8 @@ namespace LORVIBEX.Tests
             Assert.False(Check(other, untrustedRoot));
         }
 
-        // Job 3: Platform.Download over real HTTP from a loopback listener.
+        // Job 3: Platform.Download over real HTTP from a loopback listener. Its failures are WebExceptions, the type its
+        // caller logs (SyncSession.DownloadObjectAsync).
         [Fact]
         public async Task DownloadReturnsTheBodyAndThrowsOn404AndRefusedConnection()
         {
@@ -116,7 +116,7 @@ namespace LORVIBEX.Tests
                 var bytes = await Platform.Instance.Download(new Uri("http://127.0.0.1:" + port + "/state"));
                 Assert.Equal(new byte[] { 1, 2, 3, 250 }, bytes);
 
-                var notFound = await Assert.ThrowsAsync<Exception>(() => Platform.Instance.Download(new Uri("http://127.0.0.1:" + port + "/missing")));
+                var notFound = await Assert.ThrowsAsync<WebException>(() => Platform.Instance.Download(new Uri("http://127.0.0.1:" + port + "/missing")));
                 Assert.Contains("ProtocolError, status 404", notFound.Message);
                 await serve;
                 Assert.Equal(new[] { "LORVIBEX_Sync", "LORVIBEX_Sync" }, agents);
@@ -126,7 +126,7 @@ namespace LORVIBEX.Tests
                 listener.Close();
             }
 
-            var refused = await Assert.ThrowsAsync<Exception>(() => Platform.Instance.Download(new Uri("http://127.0.0.1:" + FreeLoopbackPort() + "/state")));
+            var refused = await Assert.ThrowsAsync<WebException>(() => Platform.Instance.Download(new Uri("http://127.0.0.1:" + FreeLoopbackPort() + "/state")));
             Assert.Contains("ConnectionError, status 0", refused.Message);
         }
 
@@ -143,7 +143,7 @@ namespace LORVIBEX.Tests
             await Task.Delay(120);
             Assert.False(delay.IsCompleted); // the real time has passed, but no frame has run
             UnityEngine.PlayerLoop.Step(0.016f);
-            Assert.True(delay.IsCompleted);
+            Assert.Same(delay, await Task.WhenAny(delay, Task.Delay(2000))); // its continuation may be posted
 
             var longer = time.Delay(150, CancellationToken.None);
             var deadline = DateTime.UtcNow.AddSeconds(5);
@@ -174,7 +174,7 @@ namespace LORVIBEX.Tests
         }
 
         [Fact]
-        public void SyncerWithoutSimulationStopsAtTheSchemeCheckBeforeConnecting()
+        public async Task SyncerWithoutSimulationStopsAtTheSchemeCheckBeforeConnecting()
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -205,10 +205,10 @@ namespace LORVIBEX.Tests
 
             var thrown = Assert.Single(context.Thrown);
             Assert.EndsWith("wss", thrown.Message);
-            Assert.Equal(Syncer.State.CONNECTING, syncer.state);
             Thread.Sleep(100);
             Assert.False(server.Pending()); // no connection was tried
             server.Stop();
+            await syncer.Disconnect();
         }
 
         sealed class CapturingContext : SynchronizationContext

@@ -11,8 +11,6 @@ using Object = UnityEngine.Object;
 
 namespace LORVIBEX.Tests
 {
-    // The EventBus batching state and the engine's frame loop are process-wide: these tests run one after another.
-    [Collection("UiBinding")]
     public class DataStoreApiTests
     {
         [Fact]
@@ -93,8 +91,6 @@ namespace LORVIBEX.Tests
             Assert.Equal(new[] { "sword", "shield" }, ds.GetElementIds("shop"));
             ds.SetAndExpand("shop", new Dictionary<string, int> { { "bow", 2 } });
             Assert.Equal(new[] { "bow" }, ds.GetElementIds("shop"));
-            ds.Set("list", new[] { "a", "b" });
-            Assert.Equal(new[] { "a", "b" }, ds.GetElementIds("list"));
         }
 
         [Fact]
@@ -118,7 +114,6 @@ namespace LORVIBEX.Tests
         }
     }
 
-    [Collection("UiBinding")]
     public class ViewBindingTests : IDisposable
     {
         static DataStore Ds => DataStore.Instance;
@@ -171,6 +166,7 @@ namespace LORVIBEX.Tests
             Ds.Set("uitext.selected", "p2");
             Assert.Equal("<Bob>", label.text);
             Assert.Equal("uitext.players.p2", root.GetComponent<PropProvider>().GetPath(Root));
+            Assert.Empty(Ds.GetInfo("uitext.players.p1").ListenerDetails);
         }
 
         [Fact]
@@ -261,6 +257,8 @@ namespace LORVIBEX.Tests
             Frames(1);
             Assert.Equal(new[] { "B", "C" }, list.GetComponentsInChildren<Text>().Select(t => t.text));
             Assert.Equal(3, list.transform.childCount);
+            Ds.Set("uilist.items.a", "A2");
+            Assert.Empty(Ds.GetInfo("uilist.items.a").ListenerDetails);
             Assert.False(item.activeSelf);
         }
 

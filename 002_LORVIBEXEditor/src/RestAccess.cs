@@ -53,14 +53,14 @@ namespace LORVIBEXEditor
         /// </summary>
         static private IUriProvider GetCurrentUrlProvider()
         {
-            if (LORVIBEXSettings.userSettings.deployEnv.backendType == DeployEnvSettings.BACKEND_TYPE.NONE_SELECTED)
+            if (LORVIBEXSettings.userSettings.deployEnv.backendType == DeployEnvSettings.BACKEND_TYPE.SIMULATED)
             {
                 throw new ArgumentException("No Backend defined in deployEnv");
             }
 
             if (LORVIBEXSettings.userSettings.deployEnv.backendType == DeployEnvSettings.BACKEND_TYPE.CUSTOM_URL)
             {
-                return new BuiltinUriProvider(new string[] { LORVIBEXSettings.userSettings.deployEnv.CustomURI });
+                return new BuiltinUriProvider(new string[] { LORVIBEXSettings.userSettings.deployEnv.CustomURI }, LORVIBEXSettings.userSettings.deployEnv.SslPinning);
             }
 
             if (LORVIBEXSettings.userSettings.deployEnv.backendType == DeployEnvSettings.BACKEND_TYPE.AWS_FARGATE)
@@ -70,7 +70,7 @@ namespace LORVIBEXEditor
                 // an error, but the found value itself is not used.
                 if (LORVIBEXSettings.userSettings.serverSettings.stackSettings.TryGetValue((string)stackId, out var serverSettings))
                 {
-                    if (AWSIntegrationHelpers.CheckPrerequisite(stackId, out var uri, out var pinning))
+                    if (AutoSettings.TryGetStackServiceUris(stackId, out var uri, out var pinning))
                     {
                         return new BuiltinUriProvider(uri, pinning);
                     }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using LORVIBEX;
 using LORVIBEX.ServerObjects;
 using LORVIBEX.SyncerInternal;
 
@@ -381,7 +382,7 @@ namespace LORVIBEXEditor
 
             // The log name is the file name, so a later write with the same name replaces the
             // earlier file.
-            System.IO.File.WriteAllText(System.IO.Path.Join(LogFilesDir, name), s);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(LogFilesDir, name), s);
         }
 
         private T GetCurrentSO()

@@ -244,32 +244,32 @@ namespace LORVIBEXEditor
 
         protected async Task DisruptConnection(Syncer syncer)
         {
-            await Disrupt(syncer, SimulatedDisruption.ServerDown);
+            await Disrupt(syncer, SimulatedDisruption.IMMEDIATE);
         }
 
         protected async Task DisruptAfterNextMessage(Syncer syncer)
         {
-            await Disrupt(syncer, SimulatedDisruption.DenyUpload);
+            await Disrupt(syncer, SimulatedDisruption.AFTER_MESSAGE);
         }
         
         protected async Task DisruptAfterNextMessage(Syncer syncer, UpCommandType type)
         {
-            await Disrupt(syncer, SimulatedDisruption.DenyUploadByType, type);
+            await Disrupt(syncer, SimulatedDisruption.AFTER_MESSAGE_TYPE, type);
         }
 
         protected async Task DisruptBrieflyAfterNextMessage(Syncer syncer)
         {
-            await Disrupt(syncer, SimulatedDisruption.DenyUploadsBriefly);
+            await Disrupt(syncer, SimulatedDisruption.AFTER_MESSAGE_TEMPORARY);
         }
 
         protected async Task RecoverableErrorNextMessage(Syncer syncer)
         {
-            await Disrupt(syncer, SimulatedDisruption.RecoverableError);
+            await Disrupt(syncer, SimulatedDisruption.RECOVERABLE_MESSAGE);
         }
         
         protected async Task NonRecoverableErrorNextMessage(Syncer syncer)
         {
-            await Disrupt(syncer, SimulatedDisruption.NonRecoverableError);
+            await Disrupt(syncer, SimulatedDisruption.NON_RECOVERABLE_MESSAGE);
         }
 
         protected void RestoreConnection(Syncer syncer)
@@ -277,7 +277,7 @@ namespace LORVIBEXEditor
             // The method is private and found by name through reflection, so renaming
             // RestoreConnectionToServer on Syncer breaks this only at runtime.
             typeof(Syncer)
-                .GetMethod("RestoreConnectionToServer", 
+                .GetMethod("RestoreConnection", 
                     System.Reflection.BindingFlags.NonPublic 
                     | System.Reflection.BindingFlags.Instance)
                 .Invoke(syncer, null);
@@ -301,7 +301,7 @@ namespace LORVIBEXEditor
             // SimulateDisruption is private and looked up by name. Its return value is awaited as
             // a Task.
             await(typeof(Syncer)
-                .GetMethod("SimulateDisruption",
+                .GetMethod("DisruptConnection",
                     System.Reflection.BindingFlags.NonPublic
                     | System.Reflection.BindingFlags.Instance)
                 .Invoke(syncer, new object[] { disruption }) as Task);
@@ -312,7 +312,7 @@ namespace LORVIBEXEditor
             // SimulateDisruptionForType is looked up by name and takes the disruption and the
             // upload command type, in that order.
             await(typeof(Syncer)
-                .GetMethod("SimulateDisruptionForType",
+                .GetMethod("DisruptConnectionAfterCommand",
                     System.Reflection.BindingFlags.NonPublic
                     | System.Reflection.BindingFlags.Instance)
                 .Invoke(syncer, new object[] { disruption, type }) as Task);
@@ -379,7 +379,7 @@ namespace LORVIBEXEditor
                 // Against a real server, the request goes through RestAccess, using the URI
                 // provider from the runtime settings.
                 IUriProvider uriProvider = RuntimeSettings.GetUriProvider();
-                var responseMessage = await LORVIBEX.ServerObjects.RestAccess.Send(req, relativeUri, uriProvider);
+                var responseMessage = await LORVIBEXEditor.RestAccess.Send(req, relativeUri, uriProvider);
                 return responseMessage;
             }
         }

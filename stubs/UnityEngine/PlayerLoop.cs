@@ -10,13 +10,52 @@ using System.Diagnostics;
 
 namespace UnityEngine
 {
+    /// <summary>
+    /// Unity's main-thread context: await continuations and async void exceptions posted to it run at the next
+    /// PlayerLoop.Step; a callback that throws goes to Debug.LogException. The host installs it on the thread that
+    /// steps frames (PlayerLoop.InstallSynchronizationContext), as Unity does before any script runs.
+    /// </summary>
+    public sealed class UnitySynchronizationContext : System.Threading.SynchronizationContext
+    {
+        static readonly Queue<KeyValuePair<System.Threading.SendOrPostCallback, object>> s_Pending = new Queue<KeyValuePair<System.Threading.SendOrPostCallback, object>>();
+
+        public override void Post(System.Threading.SendOrPostCallback d, object state)
+        {
+            lock (s_Pending) s_Pending.Enqueue(new KeyValuePair<System.Threading.SendOrPostCallback, object>(d, state));
+        }
+
+        public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
+
+        internal static void RunPending()
+        {
+            while (true)
+            {
+                KeyValuePair<System.Threading.SendOrPostCallback, object> item;
+                lock (s_Pending)
+                {
+                    if (s_Pending.Count == 0) return;
+                    item = s_Pending.Dequeue();
+                }
+                try { item.Key(item.Value); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+
     public static class PlayerLoop
     {
+        /// <summary>The host's hook: installs Unity's main-thread context on the calling thread.</summary>
+        public static void InstallSynchronizationContext()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new UnitySynchronizationContext());
+        }
+
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
 
         /// <summary>The host's frame: advances Time by deltaTime seconds and runs one frame.</summary>
         public static void Step(float deltaTime)
         {
+            UnitySynchronizationContext.RunPending();
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;

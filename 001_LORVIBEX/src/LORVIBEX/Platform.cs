@@ -101,7 +101,7 @@ namespace LORVIBEX
                 case UnityWebRequest.Result.DataProcessingError:
                     // The format arguments are out of order on purpose: {0} is the result, {1} the
                     // uri, {2} the HTTP status and {3} Unity's error text.
-                    throw new Exception(String.Format("Web request '{1}' returned {0}, status {2}: {3}", req.result, uri, req.responseCode, req.error));
+                    throw new System.Net.WebException(String.Format("Web request '{1}' returned {0}, status {2}: {3}", req.result, uri, req.responseCode, req.error));
             }
 
             return req.downloadHandler.data;

@@ -65,6 +65,37 @@ namespace LORVIBEXEditor.AwsTypes
     {
         public static string CERT_FILE_NAME = "cert.zip";
         public static string LIB_LORVIBEX_SHARED_CORE_DLL = "libLORVIBEX.Shared.Core.dll";
+        public const string UNKNOWN_TEXT = "Unknown";
+        public const string REMOVED_STATE = "REMOVED";
+        // Passed to AwsCliCommand as the output format of the describe-stacks calls, whose JSON is parsed.
+        public const string CLOUD_FORMATION = "json";
+
+        public static class StacksPanel
+        {
+            public const string DESCRIBING_STACKS_DESC = "cloudformation describe-stacks --stack-name ";
+            // Passed unquoted as the --reason of ecs stop-task, so one word each.
+            public const string DEACTIVATED_VIA_CLEAR_STACK_STATE = "ClearStack";
+            public const string DEACTIVATED_VIA_RESTART_STATE = "RestartStack";
+        }
+
+        public static class BucketPanel
+        {
+            public const string COULD_NOT_FIND_SETTINGS_MSG = "Could not find the settings of the stack.";
+            public const string INACTIVE_STACK_MSG = "The stack is not active.";
+        }
+
+        public static class StackStatus
+        {
+            public const string CREATE_COMPLETE = "CREATE_COMPLETE";
+            public const string UPDATE_COMPLETE = "UPDATE_COMPLETE";
+            public const string UPDATE_ROLLBACK_COMPLETE = "UPDATE_ROLLBACK_COMPLETE";
+        }
+
+        public static class BackendOSDefinitions
+        {
+            // The server-object description a deploy uploads (ServerObjectsBuild.soExportName).
+            public const string DEFINITIONS_BASE_FILENAME = "so.json";
+        }
     }
 
     /// <summary>

@@ -424,7 +424,7 @@ namespace LORVIBEXEditor.AwsTypes
 
                 _status.state = DeployState.GETTING_STACK_INFO;
 
-                await LorvibexServerStacksManager.RefreshStack(identifier, false, refreshServers:true,refreshLogGroup:true);
+                await LorvibexServerStacksManager.RefreshStack(identifier, false, refreshSettings:true,refreshCerts:true);
                 if (_status.aborted)
                 {
                     _status.state = DeployState.COMPLETE;
@@ -485,7 +485,7 @@ namespace LORVIBEXEditor.AwsTypes
                 }
 
                 _status.state = DeployState.REFRESHING;
-                await LorvibexServerStacksManager.RefreshStack(identifier, false, refreshServers:false, refreshLogGroup:false);
+                await LorvibexServerStacksManager.RefreshStack(identifier, false, refreshSettings:false, refreshCerts:false);
                 // The stack must be present in the refreshed settings, because the bucket, cluster
                 // and service IDs come from that entry and not from the settings passed in.
                 if(!LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey((string)identifier))
@@ -576,7 +576,7 @@ namespace LORVIBEXEditor.AwsTypes
                 }
 
                 _status.state = DeployState.REFRESHING;
-                await LorvibexServerStacksManager.RefreshStack(identifier, true, refreshServers:true, refreshLogGroup:true);
+                await LorvibexServerStacksManager.RefreshStack(identifier, true, refreshSettings:true, refreshCerts:true);
 
                 GAHelper.sendEvent(_status.account, "deploy", _status.state.ToString(), "", 0);
 
@@ -585,7 +585,7 @@ namespace LORVIBEXEditor.AwsTypes
                 // stack. It is also skipped when AnalyticsURIs returns false.
                 if(cleanStorage || !soChanged)
                 {
-                    if (Settings.ProjectSecrets.AnalyticsURIs(identifier, out var urlBases, out var sslPinning))
+                    if (Settings.AutoSettings.TryGetStackServiceUris(identifier, out var urlBases, out var sslPinning))
                     {
                         LORVIBEX.Settings.BuiltinUriProvider provider = new LORVIBEX.Settings.BuiltinUriProvider(urlBases, sslPinning);
                         LORVIBEXEditor.Settings.LORVIBEXBuildEventParams buildEventParams = new LORVIBEXEditor.Settings.LORVIBEXBuildEventParams

@@ -314,8 +314,8 @@ namespace LORVIBEXEditor.AwsTypes
                 stackSettings.SendExceptionsToClient = EditorGUILayout.BeginToggleGroup(LORVIBEXStrings.SERVER_SEND_EXCEPTIONS_TO_CLIENT, stackSettings.SendExceptionsToClient);
                 EditorGUILayout.EndToggleGroup();
                 List<string> logLevels = new List<string>();
-                logLevels.Add(LogLevel.Info.ToString());
-                logLevels.Add(LogLevel.Debug.ToString());
+                logLevels.Add(LogLevel.NORMAL.ToString());
+                logLevels.Add(LogLevel.DEBUG.ToString());
                 int logLevelChoice = logLevels.IndexOf(stackSettings.ServerLogLevel.ToString());
                 int newLogLevelChoice = EditorGUILayout.Popup(LORVIBEXStrings.DEPLOYMENT_LOG_LEVEL, logLevelChoice, logLevels.ToArray());
                 // Only Info and Debug are offered. Any other stored level gives -1 and is replaced
@@ -413,7 +413,7 @@ namespace LORVIBEXEditor.AwsTypes
 
             switch (LorvibexServerDeployStack.State)
             {
-                case LorvibexServerDeployStack.DeployState.WAITING:
+                case LorvibexServerDeployStack.DeployState.INITIAL:
                 case LorvibexServerDeployStack.DeployState.COMPLETE:
                     {
                         EditorGUILayout.BeginHorizontal(GUILayout.MaxWidth(this.position.width));
@@ -470,7 +470,7 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 EditorGUILayout.LabelField(LORVIBEXStrings.DEPLOYMENT_LOG);
             }
-            string status1 = LorvibexServerDeployStack.GetLog(LogLevel.Debug); // This log stores objects, thus it stores data when logging at debug, so make sure we're viewing debug log
+            string status1 = LorvibexServerDeployStack.GetLog(int.MaxValue); // This log stores objects, thus it stores data when logging at debug, so make sure we're viewing debug log
             EditorGUILayout.TextArea(status1, GUILayout.MinHeight(200));
             EditorGUILayout.EndScrollView();
             EditorGUILayout.EndVertical();
@@ -713,7 +713,7 @@ namespace LORVIBEXEditor.AwsTypes
                 return 0;
             }
 
-            for (int i = memoryChoice + 1; i <= memoryOptions.Length; ++i)
+            for (int i = memoryChoice + 1; i < memoryOptions.Length; ++i)
             {
                 MemoryVsCpu newMemoryOption = memoryOptions[i];
                 int cpuMin = CpuFloatToUnits(newMemoryOption.CpuMin);

@@ -83,7 +83,7 @@ namespace LORVIBEXEditor.AwsTypes
                 // The profile is recorded before the await, so OnGUI does not start a second
                 // verification of the same profile while this one runs.
                 _lastVerifiedProfile = profile;
-                await LorvibexServerProfiles.RefreshProfiles(profile);
+                await LorvibexServerProfiles.RefreshProfiles(new[] { profile });
             }
             finally
             {
@@ -238,7 +238,7 @@ namespace LORVIBEXEditor.AwsTypes
             if (!nextUserSettings.Equals(curUserSettings))
             {
                 LORVIBEXSettings.userSettings = nextUserSettings;
-                LORVIBEXUserSettings.Write(LORVIBEXSettings.userSettings);
+                LORVIBEXUserSettings.WriteUserSettings(LORVIBEXSettings.userSettings);
             }
 
             // Any pending background work makes sure the update loop is attached, so progress

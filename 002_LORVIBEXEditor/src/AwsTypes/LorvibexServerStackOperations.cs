@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using lorvibex;
-using LORVIBEXEditor.Common;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEditor;

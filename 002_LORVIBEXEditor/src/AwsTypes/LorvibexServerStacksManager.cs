@@ -42,6 +42,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// Name of file used to flag to the container to clear specified paths.
         /// </summary>
         public const string ClearFileFlagName = "clear_on_start";
+        public const string ClearFilePrefix = ClearFileFlagName;
 
         /// <summary>
         /// Current state of the manager (busy/ready).
@@ -151,7 +152,7 @@ namespace LORVIBEXEditor.AwsTypes
                 LORVIBEXSettings.userSettings.serverSettings.selectedStack = new StackIdentifier();
             }
 
-            LORVIBEXUserSettings.Save(LORVIBEXSettings.userSettings);
+            LORVIBEXUserSettings.WriteUserSettings(LORVIBEXSettings.userSettings);
         }
 
         /// <summary>
@@ -334,7 +335,7 @@ namespace LORVIBEXEditor.AwsTypes
             }
 
             // The cleared event is raised only when deploy data for the stack can be obtained.
-            if ( AwsTypesMenu.GetDeployData( stackId, out var serverIPs, out var sslPinning ) )
+            if ( AutoSettings.TryGetStackServiceUris( stackId, out var serverIPs, out var sslPinning ) )
             {
                 LORVIBEX.Settings.BuiltinUriProvider backendUrl = new LORVIBEX.Settings.BuiltinUriProvider( serverIPs, sslPinning );
                 var eventParams = new LORVIBEXBuildEventParams
@@ -582,7 +583,7 @@ namespace LORVIBEXEditor.AwsTypes
                     Directory.Delete(stackInfo.StackFolderPath, recursive: true);
                 }
 
-                LORVIBEXUserSettings.Save(LORVIBEXSettings.userSettings);
+                LORVIBEXUserSettings.WriteUserSettings(LORVIBEXSettings.userSettings);
 
                 // After a failed describe the stack is kept in the manager with Removed set, not
                 // dropped. InProgress and IsUnsupported therefore return false for it, and
@@ -670,7 +671,7 @@ namespace LORVIBEXEditor.AwsTypes
 
             // The user settings are saved even when no stack in the description passed the
             // LORVIBEX/Fargate filter.
-            LORVIBEXUserSettings.Save(LORVIBEXSettings.userSettings);
+            LORVIBEXUserSettings.WriteUserSettings(LORVIBEXSettings.userSettings);
         }
 
         // Assigns data to the given LorvibexServerStackSettings from the given stack and IP.

@@ -21,7 +21,7 @@ namespace LORVIBEXEditor.Build
 
             if (GUILayout.Button("Open LORVIBEX Project Settings Window"))
             {
-                SettingsService.OpenProjectSettings("Project/LORVIBEX");
+                SettingsService.OpenProjectSettings("Project/LORVIBEXProjectSettings");
             }
 
             serializedObject.ApplyModifiedProperties();

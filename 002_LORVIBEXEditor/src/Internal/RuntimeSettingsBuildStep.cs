@@ -35,7 +35,7 @@ namespace LORVIBEXEditor.Internal
                 serverURI = AssetDatabase.GUIDToAssetPath(settingsItems[0]);
 
             RuntimeSettings rs = ScriptableObject.CreateInstance<RuntimeSettings>();
-            rs.deployEnv = DeployEnvUtil.GetDeployEnv();
+            rs.deployEnv = LORVIBEXEditor.Settings.AutoSettings.CreateDeployEnv();
             rs.syncerDebugLevel = (int)LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.debugSettings.syncedentities_debug_level;
             // A fresh instance is created on every build, so the deploy environment and debug
             // level always come from current settings.

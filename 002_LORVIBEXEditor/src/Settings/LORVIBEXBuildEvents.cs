@@ -11,6 +11,9 @@ namespace LORVIBEXEditor.Settings
     public static class LORVIBEXBuildEvents
     {
         public static Action<LORVIBEXBuildEventParams> PostStackCleared { get; set; }
+        public const string LocalTemporaryBuildDataTempFolder = "Temp/LORVIBEXBuildData";
+        // The server environment variable that carried the API version before it became a default variable.
+        public const string OLD_API_VERSION_ENV_VAR_NAME = "LORVIBEX_API_VERSION";
     }
 
     public class LORVIBEXBuildEventParams

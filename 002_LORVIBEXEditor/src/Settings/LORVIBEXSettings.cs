@@ -6,7 +6,7 @@ namespace LORVIBEXEditor.Settings
 {
     public class LORVIBEXSettings
     {
-        public const string settingsMenuPath = "Project/Game Plumbing Framework";
+        public const string settingsMenuPath = "Project/LORVIBEXProjectSettings";
         public enum DEBUG_OPTIONS
         {
             OFF = 0,
@@ -42,7 +42,7 @@ namespace LORVIBEXEditor.Settings
             {
                 if (_userSettings == null)
                 {
-                    _userSettings = LORVIBEXUserSettings.GetOrCreateSettings();
+                    _userSettings = LORVIBEXUserSettings.ReadUserSettings();
                 }
                 return _userSettings;
             }

@@ -54,7 +54,7 @@ namespace LORVIBEXEditor.Tools
             {
                 if (GUILayout.Button("Disrupt Syncer"))
                 {
-                    Disrupt(currentSyncer, SimulatedDisruption.FailNextRequestOnly);
+                    Disrupt(currentSyncer, SimulatedDisruption.RECOVERABLE_MESSAGE);
                 }
                 if (GUILayout.Button("Fix Connection"))
                 {
@@ -78,14 +78,14 @@ namespace LORVIBEXEditor.Tools
             // signature changes, GetMethod returns null and this throws. If the result is not a
             // Task, the await is on null and fails.
             await (typeof(Syncer)
-                .GetMethod("CauseSimulatedConnectionFailure", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetMethod("DisruptConnection", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(syncer, new object[] { disruptionType }) as Task);
         }
 
         protected void RestoreConnection(Syncer syncer)
         {
             // Same reflection by name; the reset is synchronous and takes no arguments.
-            typeof(Syncer).GetMethod("ResetSimulatedDisruption", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(syncer, null);
+            typeof(Syncer).GetMethod("RestoreConnection", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(syncer, null);
         }
     }
 }

@@ -234,7 +234,7 @@ namespace LORVIBEXEditor.UI
             var isGonnaUsePropmap = false;
             // In complex mode the query must match a mapping id exactly or continue past it with a
             // dot to pick that mapping.
-            if (pathType == PropProvider.Complexity.Complex)
+            if (pathType == PropProvider.Complexity.MULTI_VALUE)
             {
                 foreach (var map in propmap)
                 {
@@ -388,7 +388,7 @@ namespace LORVIBEXEditor.UI
 
             // Mapping ids are offered while the query is not yet inside a mapping; with one node
             // they carry the full "props." prefix.
-            if (!isGonnaUsePropmap && pathType == PropProvider.Complexity.Complex)
+            if (!isGonnaUsePropmap && pathType == PropProvider.Complexity.MULTI_VALUE)
             {
                 foreach (var map in propmap)
                 {

@@ -29,7 +29,7 @@ public class DataStoreAutocomplete
 
     static DataStoreAutocomplete()
     {
-        AutoComplete.DatabaseInitialized += OnDatabaseInitialized;
+        AutoComplete.OnLoadPropMapProvider += OnDatabaseInitialized;
     }
 
     private static void OnDatabaseInitialized()

@@ -265,7 +265,7 @@ namespace LORVIBEX.ServerObjects
             var messageTypeHooks = GetHookInfoPerType(messageType);
             foreach (var messageTypeHook in messageTypeHooks)
             {
-                // Hooks that are not server-secret are refused for syncable objects or
+                // Server-secret hooks are refused for syncable objects or
                 // client-session handlers, so secret-only logic never runs where clients could see
                 // it.
                 var info = GetInfo(so.Id);
@@ -275,7 +275,7 @@ namespace LORVIBEX.ServerObjects
                     var handler = info.messageHandlerInfo.MessageHandlers[message.GetType()];
                     setContext = handler.ClientSession;
                 }
-                if (messageTypeHook.Security != HookSecurity.SERVER_SECRET && (info.isSyncable || setContext))
+                if (messageTypeHook.Security == HookSecurity.SERVER_SECRET && (info.isSyncable || setContext))
                 {
                     var subclassMessageTypeName = (messageTypeHook.MessageType == message.GetType()) ? message.GetType().Name : (message.GetType().Name + " (extends " + messageTypeHook.MessageType.Name + ")");
                     var messageHandlerName = messageTypeHook.HookMethod.DeclaringType.Name + "." + messageTypeHook.HookMethod.Name;

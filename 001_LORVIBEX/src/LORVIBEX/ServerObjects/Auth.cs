@@ -395,7 +395,7 @@ namespace LORVIBEX.ServerObjects
 
             // If the provided id only have the right to access instances with the same id, and both parts
             // have not been given, it will always be true here.
-            if (soAuthType == SOAuth.OWN)
+            if (soAuthType == SOAuth.UNIQUE)
             {
                 // The id suffix must equal the user id. For example, suffix "42" requires UniqueId
                 // "42".

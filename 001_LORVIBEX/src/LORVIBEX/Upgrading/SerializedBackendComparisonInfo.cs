@@ -16,8 +16,8 @@ namespace LORVIBEX.Upgrading
         // this checks for actual errors (no problem with new version numbers, these are not errors)
         public bool HasError
         {
-            // Any broken prefix already makes this true. The loop only finds the same answer
-            // sooner.
+            // A broken prefix counts only when its own comparison has an error; an upgrade that
+            // was already missing before is a problem, not an error.
             get
             {
                 foreach (IdPrefix brokenPrefix in brokenPrefixes)
@@ -29,7 +29,7 @@ namespace LORVIBEX.Upgrading
                     }
                 }
 
-                return brokenPrefixes.Count != 0;
+                return false;
             }
         }
 

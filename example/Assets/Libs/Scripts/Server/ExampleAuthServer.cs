@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using LORVIBEX.ServerObjects;
+
+// The game's auth server: one symmetric key; the token's "sub" is the user's id.
+public class ExampleAuthServer : IAuthServer
+{
+    public string Id => "example";
+    public bool Default => true;
+    public AuthContext Context { set { } }
+    public Task Refresh() { return Task.CompletedTask; }
+    public ICollection<string> GetKeyIds() { return new List<string> { "key1" }; }
+    public object GetKey(string keyId) { return System.Text.Encoding.UTF8.GetBytes("example-secret-key-of-32-bytes!!"); }
+    public ICollection<string> GetAudiences() { return new List<string> { "example" }; }
+    public string GetUniqueId(string token) { return Registry.GetField<string>(token, "sub") ?? string.Empty; }
+    public List<string> GetGroups(string token) { return new List<string>(); }
+}
