@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Security;
 using System.Security.Authentication;
 using System.Threading.Tasks;
+using LORVIBEX.Exceptions;
 using LORVIBEX.ServerObjects;
 using LORVIBEX.Simulation;
 using LORVIBEX.SyncerInternal;
@@ -40,6 +41,7 @@ namespace LORVIBEX.Tests
         static (MockCloud, Syncer, DataStore) Open(string name)
         {
             RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true };
+            RuntimeSettings.SyncerDebugLevel = 0;
             var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = Time, versions = new ServerObjectsVersion(), newAccount = true });
             var store = new DataStore(name);
             return (cloud, Syncer.CreateTestSyncer(store, Time, cloud, new ServerObjectsVersion(), false), store);
@@ -90,9 +92,13 @@ namespace LORVIBEX.Tests
             Assert.False(Auth.HasAccess(alice, new SOID<Profile>("bob"), null).success);
         }
 
+        // The client's shown value of a field (the object's data store node names are joined with hidden strings).
         static object Shown(DataStore store, string field)
         {
-            return store.Get<object>(store.List("").First(n => n.Name.EndsWith(field)).Name);
+            foreach (var top in store.List(""))
+                foreach (var node in store.List(top.Name + "."))
+                    if (node.HasData && node.Name.EndsWith(field)) return store.Get<object>(top.Name + "." + node.Name);
+            return null;
         }
 
         // Job 2: the client applies a predictable hook before the server answers; a prediction the server's answer
@@ -103,9 +109,11 @@ namespace LORVIBEX.Tests
             var (cloud, syncer, store) = Open("hooks");
             var id = new SOID<Counter>("c1");
             var counter = await syncer.Sync(id);
+            Assert.Equal(0, Shown(store, "count"));
             syncer.Send(id, new Increment { amount = 1 });
-            Assert.Equal(2, Shown(store, "count"));
-            Assert.Equal(0, counter.count);
+            var shown = Shown(store, "count");
+            Assert.Equal(0, counter.count); // the server had not answered when the client showed 2
+            Assert.Equal(2, shown);
             syncer.Send(id, new Stamp());
             var predicted = (DateTime)Shown(store, "stamped");
             await Task.Delay(1000);

@@ -123,11 +123,17 @@ namespace LORVIBEXHost
             return 0;
         }
 
-        /// <summary>The value of a field of a synced object as the client shows it (its data store).</summary>
+        /// <summary>
+        /// The value of a field of a synced object as the client shows it: the data store node (under a top node)
+        /// whose name ends with the field's name. The object's node names are joined with hidden strings
+        /// (ObjectPersister), so they are looked up by listing rather than built.
+        /// </summary>
         static object Shown(DataStore store, string field)
         {
-            var node = store.List("").FirstOrDefault(n => n.Name.EndsWith(field));
-            return node == null ? null : store.Get<object>(node.Name);
+            foreach (var top in store.List(""))
+                foreach (var node in store.List(top.Name + "."))
+                    if (node.HasData && node.Name.EndsWith(field)) return store.Get<object>(top.Name + "." + node.Name);
+            return null;
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System;
+
 namespace LORVIBEXHost
 {
     public static class MenuStart
@@ -12,8 +14,10 @@ namespace LORVIBEXHost
             UnityHost.OpenProject();
             UnityHost.RunInitializeOnLoad();
             UnityHost.Frame();
-            UnityHost.InvokeMenuItem(string.Join(" ", args));
+            string path = string.Join(" ", args);
+            UnityHost.InvokeMenuItem(path);
             UnityHost.Frame();
+            Console.WriteLine($"{path}: done, {UnityHost.ErrorCount} error(s) logged");
             return UnityHost.ErrorCount == 0 ? 0 : 1;
         }
     }

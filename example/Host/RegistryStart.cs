@@ -15,10 +15,15 @@ namespace LORVIBEXHost
         {
             Registry.Initialize();
             var info = System.Reflection.Assembly.Load(Registry.customerLibName).GetType(Registry.generatedCodeNamespace + "." + Registry.pregeneratedMapsClassName);
+            var prefixes = new List<string>();
             foreach (var name in (List<string>)info.GetField("serverObjectTypes").GetValue(null))
             {
                 var so = Registry.GetInfo(info.Assembly.GetType(name));
-                Console.WriteLine($"{name}: prefix {so.Prefix}, versions [{string.Join(", ", so.versions)}], latest {so.LatestType.Name}");
+                if (prefixes.Contains(so.Prefix.ToString())) continue;
+                prefixes.Add(so.Prefix.ToString());
+                var versions = new List<string>();
+                foreach (var v in so.versions) versions.Add(v + "=" + so.GetSoType(v).Name);
+                Console.WriteLine($"{so.Prefix}: versions {string.Join(", ", versions)}; latest {so.LatestType.Name}");
             }
             var order = (List<string>)info.GetField(Registry.ORDERED_MESSAGE_TYPES_NAME).GetValue(null);
             for (int i = 0; i < order.Count; i++)

@@ -26,7 +26,8 @@ namespace LORVIBEXHost
 
         /// <summary>
         /// Opens the project as the editor does: the current directory is the project, Application.dataPath its
-        /// Assets folder (batch mode, edit mode), and the LORVIBEX package is in Assets/LORVIBEX.
+        /// Assets folder (batch mode, edit mode), the LORVIBEX package is in Assets/LORVIBEX, the user's tool paths
+        /// are set, and the assets are imported (the project settings in Assets/Resources/LORVIBEXSettings.asset).
         /// </summary>
         public static void OpenProject()
         {
@@ -37,6 +38,7 @@ namespace LORVIBEXHost
             Application.isPlaying = false;
             InstallPackage();
             SetToolPaths();
+            AssetDatabase.Refresh();
             errors = new ErrorWriter(Console.Error);
             Console.SetError(TextWriter.Synchronized(errors));
         }

@@ -3,8 +3,8 @@
 // one a file's .meta names, else one derived from the path. ScriptableObjects are stored as JSON (their type and
 // serialized fields); a TextAsset is the file's text; other objects created here live in memory and are written as
 // a stub file. Assets created or loaded under a "Resources" folder are registered with UnityEngine.Resources
-// (Refresh loads them all). Import and
-// Refresh call the AssetPostprocessors' OnPostprocessAllAssets with the assets created or imported since the last call.
+// (Refresh loads them all). Import and Refresh call the AssetPostprocessors' OnPostprocessAllAssets with the assets
+// created or imported since the last call.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -64,6 +64,11 @@ namespace LORVIBEX
         public static bool RecordTraces { get; set; } = false;
 
         /// <summary>
+        /// Base address of the REST gateway; the simulated one (MockCloud.SendRestAsync) takes any absolute address.
+        /// </summary>
+        public static string RestUri { get; set; } = "http://localhost/";
+
+        /// <summary>
         /// The SyncerDebugLevel.
         /// </summary>
         public int syncerDebugLevel;

@@ -1137,6 +1137,14 @@ namespace LORVIBEX
 		{
 			return syncer.processor.TryGetMockCloud(out mockCloud);
 		}
+
+		/// <summary>
+		/// The data-path token the editor's autocomplete offers to link to the server session (002 UI/AutoCompleteGUI.cs).
+		/// </summary>
+		public static class HttpClient
+		{
+			public const string ACTIVE_OBJECT = "ActiveObject";
+		}
 	}
 
 	// The parts of a server object's default data-store path, "Sync.<TypeName>{}"

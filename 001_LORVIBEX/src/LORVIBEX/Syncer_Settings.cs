@@ -69,5 +69,11 @@ namespace LORVIBEX
         /// Use the client-only version of the LORVIBEX library.
         /// </summary>
         public bool ClientOnly = false;
+
+        // Edited on the editor's settings page (002 Settings/SettingsProvider.cs); the runtime does not read them yet.
+        public bool loginEnabled;
+        public bool cppiEnabled;
+        public bool traceFileName;
+        public bool dontDestroyOnLoad;
     }
 }

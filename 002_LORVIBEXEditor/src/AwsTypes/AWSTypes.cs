@@ -72,7 +72,7 @@ namespace LORVIBEXEditor.AwsTypes
 
         public static class StacksPanel
         {
-            public const string DESCRIBING_STACKS_DESC = "cloudformation describe-stacks --stack-name ";
+            public const string DESCRIBING_STACKS_DESC = "cloudformation describe-stacks";
             // Passed unquoted as the --reason of ecs stop-task, so one word each.
             public const string DEACTIVATED_VIA_CLEAR_STACK_STATE = "ClearStack";
             public const string DEACTIVATED_VIA_RESTART_STATE = "RestartStack";

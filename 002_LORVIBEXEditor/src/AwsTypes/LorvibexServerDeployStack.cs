@@ -696,13 +696,13 @@ namespace LORVIBEXEditor.AwsTypes
         {
             string stackName = stackSettings.identifier.name;
             string region = stackSettings.identifier.region;
-            return new AwsCliCommand("cloudformation deploy --stack-name " + stackName + " --template-file " + templateFile + " --capabilities CAPABILITY_NAMED_IAM", LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.aws.profile, region, EDITOR_DEPLOY);
+            return new AwsCliCommand("cloudformation deploy --stack-name " + stackName + " --template-file " + templateFile + " --capabilities CAPABILITY_NAMED_IAM --tags " + Constant.LORVIBEX_TAG + "=" + Constant.LORVIBEX_TAG_VALUE + " " + LORVIBEXAwsComponent.FARGATE_TAG + "=" + LORVIBEXAwsComponent.FARGATE_TAG_VALUE_ENABLED, LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.aws.profile, region);
         }
 
         private static async Task GetAwsAccount()
         {
             string command = "sts get-caller-identity";
-            var awsCli = new AwsCliCommand(command, LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.aws.profile, null, EDITOR_DEPLOY);
+            var awsCli = new AwsCliCommand(command, LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.aws.profile, null);
             _status.addToLog(awsCli.ToString());
             _status.addCommand(awsCli);
             awsCli.onOutputLine += LogToStatusMessage;

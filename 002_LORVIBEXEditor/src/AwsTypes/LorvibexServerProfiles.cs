@@ -83,7 +83,7 @@ namespace LORVIBEXEditor.AwsTypes
             // than holding old entries.
             _localProfiles.Clear();
 
-            AwsCliCommand command = new AwsCliCommand( "aws configure list-profiles", null, null );
+            AwsCliCommand command = new AwsCliCommand( "configure list-profiles", null, null );
             await command.RunWait();
             if( ! command.Success )
             {
@@ -129,7 +129,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns>A task that completes after one profile has been refreshed.</returns>
         async private static Task RefreshOneProfile(string profile)
         {
-            var account = new AwsCliCommand( "aws sts get-caller-identity", profile, null);
+            var account = new AwsCliCommand( "sts get-caller-identity", profile, null);
             await account.RunWait();
             if (!account.Success)
             {
@@ -158,7 +158,7 @@ namespace LORVIBEXEditor.AwsTypes
             // yields no action names.
             var actions = string.Join(" ", _requiredActions);
             var simulation = new AwsCliCommand(
-                "aws iam simulate-principal-policy --policy-source-arn " + principalArn + " --action-names " + actions,
+                "iam simulate-principal-policy --policy-source-arn " + principalArn + " --action-names " + actions,
                 profile,
                 null);
             await simulation.RunWait();

@@ -46,7 +46,7 @@ namespace LORVIBEXEditor.AwsTypes
         // aws s3 cp <folder>\ s3://<bucket> --recursive --profile <profile> --region <region>
         public static async Task<bool> CopyFolderToBucket(string folder, string bucket, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws s3 cp \"{folder}\" s3://{bucket}/ --recursive";
+            var cliCommand = $"s3 cp \"{folder}\" s3://{bucket}/ --recursive";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
         /// <summary>
@@ -59,7 +59,7 @@ namespace LORVIBEXEditor.AwsTypes
         // aws s3 rm s3://<bucket> --recursive --profile <profile> --region <region>
         public static async Task<bool> ClearBucket(string bucket, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws s3 rm s3://{bucket} --recursive";
+            var cliCommand = $"s3 rm s3://{bucket} --recursive";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
 
@@ -82,7 +82,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         private static async Task<bool> DestroyStack(StackIdentifier stack, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"cdk destroy --force {stack.name}";
+            var cliCommand = $"cloudformation delete-stack --stack-name {stack.name}";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, stack.region), onOutputLine);
         }
 
@@ -163,7 +163,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<bool> SetDesiredCount(string cluster, string service, int count, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws ecs update-service --cluster {cluster} --service {service} --desired-count {count}";
+            var cliCommand = $"ecs update-service --cluster {cluster} --service {service} --desired-count {count}";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
             
         }
@@ -178,7 +178,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<bool> StopTask(string cluster, string task, string reason, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws ecs stop-task --cluster {cluster} --task {task} --reason {reason}";
+            var cliCommand = $"ecs stop-task --cluster {cluster} --task {task} --reason \"{reason}\"";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);      
         }
         /// <summary>
@@ -190,7 +190,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<List<string>> ListTasks(string cluster, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws ecs list-tasks --cluster {cluster}";
+            var cliCommand = $"ecs list-tasks --cluster {cluster}";
             var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
             var success = await RunAwsCliCommand(awsOp, onOutputLine);
             if (!success)
@@ -275,7 +275,7 @@ namespace LORVIBEXEditor.AwsTypes
                 }
                 // All task ARNs go into one describe-tasks call, joined by spaces, so the command
                 // line grows with the number of tasks in the cluster.
-                var cliCommand = $"aws ecs describe-tasks --cluster {cluster} --tasks {string.Join(" ",tasks)}";
+                var cliCommand = $"ecs describe-tasks --cluster {cluster} --tasks {string.Join(" ",tasks)}";
                 var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);   
                 var success = await RunAwsCliCommand(awsOp, onOutputLine);
                 // A failed describe is retried after the 5 second delay instead of ending the
@@ -345,7 +345,7 @@ namespace LORVIBEXEditor.AwsTypes
                     continue;
                 }
 
-                var cliCommand = $"aws ecs describe-tasks --cluster {cluster} --tasks {string.Join(" ",tasks)}";
+                var cliCommand = $"ecs describe-tasks --cluster {cluster} --tasks {string.Join(" ",tasks)}";
                 var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
                 var success = await RunAwsCliCommand(awsOp, onOutputLine);
                 if (!success)
@@ -417,7 +417,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         private static async Task<string> GetPublicIpFromNetworkInterface(string networkInterfaceId, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws ec2 describe-network-interfaces --network-interface-ids {networkInterfaceId}";
+            var cliCommand = $"ec2 describe-network-interfaces --network-interface-ids {networkInterfaceId}";
             var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
             await RunAwsCliCommand(awsOp, onOutputLine);
             if (!awsOp.Success)
@@ -453,7 +453,7 @@ namespace LORVIBEXEditor.AwsTypes
         public static async Task<string> GetS3ObjectContents(string bucket, string key, string region, Action<string> onOutputLine = null)
         {
             var s3Path = $"s3://{bucket}/{key}";
-            var cliCommand = $"aws s3 cp {s3Path} -";
+            var cliCommand = $"s3 cp {s3Path} -";
             
             var awsOperation = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
             await RunAwsCliCommand(awsOperation, onOutputLine);
@@ -473,7 +473,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<List<HostedZonesInfo>> GetDomains()
         {
-            var cliCommand = "aws route53 list-hosted-zones";
+            var cliCommand = "route53 list-hosted-zones";
             // A null region leaves the region to the profile or CLI defaults. Route53 is a global
             // service.
             var awsOperation = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, null);
@@ -506,7 +506,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<List<CertificateSummaryListInfo>> GetCerts(string domainName, string region)
         {
-            var cliCommand = "aws acm list-certificates";
+            var cliCommand = "acm list-certificates";
             var awsOperation = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
             await RunAwsCliCommand(awsOperation);
             var allCerts = new List<CertificateSummaryListInfo>();
@@ -554,7 +554,7 @@ namespace LORVIBEXEditor.AwsTypes
             // the copy fails.
             var outputLines = new List<string>();
 
-            var cliCommand = $"aws s3 cp s3://{sourceBucket}/{filename} {destinationPath}";
+            var cliCommand = $"s3 cp s3://{sourceBucket}/{filename} {destinationPath}";
             var success = await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), (l) =>
             {
                 outputLines.Add(l);
@@ -580,7 +580,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<bool> CopyFileToBucket(string localfilePath, string destBucket, string destinationPath, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws s3 cp {localfilePath} s3://{destBucket}/{destinationPath}";
+            var cliCommand = $"s3 cp {localfilePath} s3://{destBucket}/{destinationPath}";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
 
@@ -595,7 +595,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         private static async Task<bool> CopyBucketToBucket(string sourceBucket, string destBucket, string destinationPath, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"aws s3 cp s3://{sourceBucket} s3://{destBucket}/{destinationPath} --recursive";
+            var cliCommand = $"s3 cp s3://{sourceBucket} s3://{destBucket}/{destinationPath} --recursive";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
 
@@ -605,7 +605,7 @@ namespace LORVIBEXEditor.AwsTypes
             // seconds.
             for (int i=0; i<12; i++)
             {
-                var cliCommand =$"aws s3 ls s3://{bucket}/{fn}";
+                var cliCommand =$"s3 ls s3://{bucket}/{fn}";
                 var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
                 // Success is taken from the ls exit status alone. A key that is only a prefix of
                 // another key also counts.

@@ -547,7 +547,7 @@ namespace LORVIBEXEditor.AwsTypes
                 RefreshingStacks.Add(stackInfo);
             }
             
-            string stackDescription = Constants.StacksPanel.DESCRIBING_STACKS_DESC + stackInfo.name;
+            string stackDescription = Constants.StacksPanel.DESCRIBING_STACKS_DESC + " --stack-name " + stackInfo.name;
             var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, stackInfo.region, Constants.CLOUD_FORMATION);
             await command.RunWait();
             if (!command.Success)

@@ -840,7 +840,7 @@ namespace App.Caching
             // When sign-in cannot start now (already running, socket not open), the caller still
             // waits on authSource and is served by the current attempt or the retry after
             // reconnect; only a missing client fails at once.
-            if ((authInProgress || socket.State != WebSocketState.Open || authClient == null) && CurrentAuth != Syncer.AuthState.AUTHENTICATED)
+            if ((authInProgress || socket.State != WebSocketState.Open || !versionSource.Task.IsCompleted || authClient == null) && CurrentAuth != Syncer.AuthState.AUTHENTICATED)
             {
                 if (authClient == null)
                 {

@@ -11,10 +11,17 @@ namespace LORVIBEXEditor.Build
     /// </summary>
     public static class MessageContextExtensions
     {
+        static List<Type> ordered;
+
         /// <summary>
-        /// Set by SoProcessor.PrepareBuild: the built-in messages, then the server objects' messages.
+        /// The built-in messages, then the server objects' messages (as SoProcessor.PrepareBuild set them for the
+        /// build in progress, else as they are now).
         /// </summary>
-        public static List<Type> orderedMessageTypeList = new List<Type>();
+        public static List<Type> orderedMessageTypeList
+        {
+            get => ordered ?? SoProcessor.GetOrderedMessageTypes();
+            set => ordered = value;
+        }
 
         /// <summary>
         /// The runtime's own messages (RESTRequestMessage, RESTResponseMessage), by full name.

@@ -25,13 +25,22 @@ namespace LORVIBEXEditor.Build
         public static void LockCallbacks()
         {
             lockedTypes = GetRegisteredServerObjectTypes();
+            lockedMessageTypes = GetOrderedMessageTypes();
+        }
+
+        /// <summary>
+        /// The message order: the built-in messages, then those of the server-objects assembly, each part by full
+        /// name.
+        /// </summary>
+        public static List<Type> GetOrderedMessageTypes()
+        {
             var messages = MessageContextExtensions.builtInMessageType;
             var customerAssembly = GetCustomerAssembly();
             if (customerAssembly != null)
             {
                 messages.AddRange(MessageContextExtensions.MessageTypes(customerAssembly));
             }
-            lockedMessageTypes = messages;
+            return messages;
         }
 
         /// <summary>
@@ -43,7 +52,7 @@ namespace LORVIBEXEditor.Build
             try
             {
                 soBuildInfo.types = lockedTypes ?? GetRegisteredServerObjectTypes();
-                MessageContextExtensions.orderedMessageTypeList = lockedMessageTypes ?? MessageContextExtensions.builtInMessageType;
+                MessageContextExtensions.orderedMessageTypeList = lockedMessageTypes ?? GetOrderedMessageTypes();
 
                 string listFile = Path.Combine(ServerObjectsBuild.ExportedSettingsFolder, ServerObjectsBuild.FileName);
                 Directory.CreateDirectory(ServerObjectsBuild.ExportedSettingsFolder);

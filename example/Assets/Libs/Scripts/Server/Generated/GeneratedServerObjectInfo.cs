@@ -10,9 +10,17 @@ namespace LORVIBEX.Generated
     {
         public static List<string> serverObjectTypes = new List<string>
         {
+            "Bag",
+            "Bank",
+            "BankConfig",
+            "Counter",
+            "House",
             "Leaderboard",
+            "Lounge",
+            "Mistakes",
             "Player",
             "PlayerV1",
+            "Profile",
         };
     }
 }

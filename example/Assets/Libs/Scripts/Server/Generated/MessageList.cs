@@ -13,8 +13,19 @@ namespace LORVIBEX.Generated
             "LORVIBEX.ServerObjects.RESTRequestMessage",
             "LORVIBEX.ServerObjects.RESTResponseMessage",
             "AddPoints",
+            "BankDeposit",
+            "Deposit",
+            "Increment",
+            "Pack",
+            "Peek",
+            "Roll",
             "ScoreReport",
             "SetName",
+            "Stamp",
+            "Tear",
+            "Touch",
+            "Visit",
+            "Weigh",
         };
     }
 }

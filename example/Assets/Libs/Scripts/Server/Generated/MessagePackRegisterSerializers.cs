@@ -10,18 +10,37 @@ namespace LORVIBEX.Generated
     {
         public static void RegisterServerObjectSerializers(global::MsgPack.Serialization.SerializationContext context)
         {
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Bag), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Bank), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::BankConfig), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Counter), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::House), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Leaderboard), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Lounge), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Mistakes), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Player), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::PlayerV1), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Profile), context);
         }
 
         public static void RegisterSoMessageSerializers(global::MsgPack.Serialization.SerializationContext context)
         {
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::AddPoints), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::BankDeposit), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Deposit), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Increment), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::LORVIBEX.ServerObjects.RESTRequestMessage), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::LORVIBEX.ServerObjects.RESTResponseMessage), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Pack), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Peek), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Roll), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::ScoreReport), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::SetName), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Stamp), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Tear), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Touch), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Visit), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Weigh), context);
         }
     }
 }
