@@ -30,6 +30,7 @@ namespace LORVIBEX.Tests
         const string Region = "eu-west-3";
         readonly string project = Path.Combine(Path.GetTempPath(), "lorvibex-aws-" + Guid.NewGuid().ToString("N"));
         readonly string previousDirectory = Directory.GetCurrentDirectory();
+        readonly string previousDataPath = Application.dataPath;
 
         public AwsTests()
         {
@@ -48,12 +49,15 @@ namespace LORVIBEX.Tests
             ToolPaths.SetAwsPath(OnPath("aws"));
             ToolPaths.SetDotnetPath(OnPath("dotnet"));
             LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
+            LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
             LORVIBEXSettings.userSettings.aws.regions = new List<string> { Region };
         }
 
         public void Dispose()
         {
             Directory.SetCurrentDirectory(previousDirectory);
+            Application.dataPath = previousDataPath;
+            LORVIBEXSettings.userSettings = null; // read again from disk when next wanted
             try { Directory.Delete(project, true); } catch (IOException) { }
         }
 

@@ -202,14 +202,23 @@ namespace LORVIBEX.Tests
             });
         }
 
-        // Job 6: a stored older PLAYER is migrated to the latest version when the cloud loads it.
+        // Job 6: one object's outcome reaches another in the cloud; a stored older PLAYER is migrated to the latest
+        // version when the cloud loads it.
         [Fact]
-        public void StoredOlderVersionIsMigratedToTheLatest()
+        public void OutcomesReachOtherObjectsAndStoredOlderVersionsMigrate()
         {
             Play(async () =>
             {
                 var cloud = NewCloud();
-                var syncer = NewSyncer(cloud, "sim-migrate");
+                var syncer = NewSyncer(cloud, "sim-cloud");
+                var from = await syncer.Sync(new SOID<Bag>("from"));
+                var to = await syncer.Sync(new SOID<Bag>("to"));
+                await syncer.SendWait(from, new Pack { item = "key" });
+                await syncer.SendWait(from, new Hand { item = "key", toBag = "to" });
+                await syncer.WaitFor(to, "items", FieldIs.WithCount(1), TimeSpan.FromSeconds(5));
+                Assert.Empty(from.items);
+                Assert.Equal("key", to.items.Single());
+
                 var id = new SOID<Player>("bob");
                 var stored = new PlayerV1 { name = "Bob" };
                 ServerObject.SetID(stored, id);

@@ -2,7 +2,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using App.Text;
+using LORVIBEX.ServerObjects;
+using LORVIBEX.Simulation;
 using LORVIBEX.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -333,6 +337,53 @@ namespace LORVIBEX.Tests
             Ds.Set("uianim.state", "run");
             hero.SetActive(true);
             Assert.Equal((true, false), (anim.GetBool("run"), anim.GetBool("jump")));
+        }
+    }
+}
+
+namespace LORVIBEX.Tests
+{
+    public class ServerObjectInStoreTests
+    {
+        // A synced server object stands in the store at its default path (Syncer.GetDefaultPathAttribute) and is
+        // written there again on each change, with its member names as the path's element ids. Its fields' own keys join
+        // that path and the field name with StringTable.GetString0() (ObjectPersister.cs:104), which no dotted key (and
+        // so no view-binding) reaches while that string is an opaque token.
+        [Fact]
+        public void SyncedObjectStandsAtItsDefaultPathAndFollowsChanges()
+        {
+            var versions = new ServerObjectsVersion { Library = "build 1", Storage = "server" };
+            RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true, Versions = versions };
+            RuntimeSettings.SyncerDebugLevel = 0;
+            RuntimeSettings.RecordTraces = false;
+            var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = new RealTimeService(), versions = versions, newAccount = true });
+            var store = new DataStore("ui-server-object");
+            var previous = SynchronizationContext.Current;
+            PlayerLoop.InstallSynchronizationContext();
+            try
+            {
+                var session = Session(store, cloud, versions);
+                for (var end = DateTime.UtcNow.AddSeconds(60); !session.IsCompleted && DateTime.UtcNow < end; Thread.Sleep(1))
+                    PlayerLoop.Step(1f / 60);
+                session.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        static async Task Session(DataStore store, MockCloud cloud, ServerObjectsVersion versions)
+        {
+            var syncer = Syncer.CreateTestSyncer(store, new RealTimeService(), cloud, versions, false);
+            var id = new SOID<Player>("carol");
+            var path = Syncer.GetDefaultPathAttribute(typeof(Player)).GetPath(id.ToString());
+            var carol = await syncer.Sync(id);
+            Assert.Equal(0, store.Get<Player>(path).points);
+            await syncer.SendWait(carol, new AddPoints { amount = 5 });
+            Assert.Equal(5, store.Get<Player>(path).points);
+            Assert.Subset(new HashSet<string>(store.GetElementIds(path)), new HashSet<string> { "name", "points" });
+            await syncer.Disconnect();
         }
     }
 }

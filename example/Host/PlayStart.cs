@@ -93,7 +93,7 @@ namespace LORVIBEXHost
             await syncer.SendWait(alice, new SetName { name = "Alice" });
             await syncer.SendWait(alice, new AddPoints { amount = 5 });
             Console.WriteLine($"after SetName and AddPoints: name '{alice.name}', points {alice.points}; object listener {changes} calls, field listener [{string.Join(", ", fieldChanges)}]");
-            Console.WriteLine($"alias 'me' = {store.Get<object>("me")}; field alias 'my_points' = {store.Get<object>("my_points")}");
+            Console.WriteLine($"alias 'me' = {store.Get<object>("me")}; field alias 'my_points' = {store.Get<object>("my_points")} (a hidden string joins an object's path and its field names, App/Caching/ObjectPersister.cs:104)");
             syncer.RemoveListener(aliceId, onChange);
             syncer.RemoveFieldListener(alice, "points", onPoints);
             await syncer.SendWait(alice, new AddPoints { amount = 1 });
@@ -111,10 +111,10 @@ namespace LORVIBEXHost
             var reply = await syncer.SendSessionMessage(weighed, new Weigh { grams = 300 });
             Console.WriteLine($"SendSessionMessage<Weigh> to unsynced {weighed}: reply {reply.GetType().Name} grams {reply.grams}; the handler ran: weighings {(await syncer.Sync(weighed)).weighings}");
             bag = await syncer.Sync(bagId);
-            Console.WriteLine("SendWait(Tear), a handler that throws: " + await Outcome(syncer.SendWait(bag, new Tear())) + $"; items {bag.items.Count}");
+            Console.WriteLine("SendWait(Tear), a handler that throws: " + await Outcome(syncer.SendWait(bag, new Tear())) + $"; items {bag.items.Count} (the cloud logs the exception, keeps the state and acknowledges the message)");
             Console.WriteLine("SendSessionMessage<ScoreReport> (no client handler): " + await Outcome(syncer.SendSessionMessage(bagId, new ScoreReport())));
             var refused = syncer.SendWait(bag, new ScoreReport());
-            Console.WriteLine("SendWait(ScoreReport) (not from clients): " + await Outcome(refused, 3000));
+            Console.WriteLine("SendWait(ScoreReport) (not from clients): " + await Outcome(refused, 3000) + " (the cloud's refusal names its source by a hidden string, LORVIBEX/Simulation/MockCloud.cs:612, so the Syncer does not take it as the answer to its call)");
             await syncer.UnSyncWait(bagId);
 
             Console.WriteLine("== 4 WaitFor");
@@ -155,8 +155,12 @@ namespace LORVIBEXHost
             Console.WriteLine($"RestoreConnection: SendWait " + await Outcome(sent, 15000) + $"; {syncer.state} (states {string.Join(", ", states)}), points {alice.points}");
 
             Console.WriteLine("== 6 server objects in the cloud");
-            var board = await syncer.Sync<Leaderboard>(Leaderboard.Main);
-            Console.WriteLine($"Leaderboard (the Player's ScoreReports and ExampleStartup's): best '{board.bestPlayer}' {board.bestPoints}, order {board.UpdateOrder}");
+            Console.WriteLine("Startup: ExampleStartup ran when the cloud started (its log line is above '== 1 connect')");
+            var from = await syncer.Sync(new SOID<Bag>("from"));
+            var to = await syncer.Sync(new SOID<Bag>("to"));
+            await syncer.SendWait(from, new Pack { item = "key" });
+            await syncer.SendWait(from, new Hand { item = "key", toBag = "to" });
+            Console.WriteLine("bag 'from' hands its key to bag 'to' (an outcome sent from one object to another): " + await Outcome(syncer.WaitFor(to, "items", FieldIs.WithCount(1)), 5000) + $"; from [{string.Join(", ", from.items)}], to [{string.Join(", ", to.items)}]");
             var bobId = new SOID<Player>("bob");
             var stored = new PlayerV1 { name = "Bob of version 1" };
             ServerObject.SetID(stored, bobId);
@@ -171,7 +175,7 @@ namespace LORVIBEXHost
             }
             catch (Exception e)
             {
-                Console.WriteLine($"a cloud with saveProgress, Cleanup: {e.GetType().Name}: {e.Message} (its file name is a hidden string)");
+                Console.WriteLine($"a cloud with saveProgress, Cleanup: {e.GetType().Name}: {e.Message} (MockCloud.getLoginFilePath builds the file name from hidden strings, LORVIBEX/Simulation/MockCloud.cs:379, so no cloud can save or reload its objects)");
             }
 
             Console.WriteLine("== 7 traces");

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUIUtility, GUIContent,
 // GUIStyle, GUISkin, Event, TextEditor) as the editor tools call it. Drawing calls draw nothing and return their input value
-// or the default (a button is never clicked). Event.current is settable by the host (default: a Layout event);
+// or the default (a button is clicked only when the host names it in GUILayout.Clicks). Event.current is settable by the host (default: a Layout event);
 // GUI.FocusControl / GetNameOfFocusedControl keep the focused control's name.
 using System;
 
@@ -100,10 +100,15 @@ namespace UnityEngine
         public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption();
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption();
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
+        /// <summary>The buttons the user clicks, by their text: the next Button drawn with such a text answers true,
+        /// once (a host adds the text before the GUI call).</summary>
+        public static readonly System.Collections.Generic.List<string> Clicks = new System.Collections.Generic.List<string>();
+        static bool Clicked(string text) { lock (Clicks) return text != null && Clicks.Remove(text); }
+
+        public static bool Button(string text, params GUILayoutOption[] options) => Clicked(text);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Clicked(content?.text);
         public static bool Button(Texture image, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Clicked(content?.text);
 
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }

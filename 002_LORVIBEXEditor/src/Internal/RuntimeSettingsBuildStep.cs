@@ -29,7 +29,7 @@ namespace LORVIBEXEditor.Internal
         {
             // Falls back to this path when no RuntimeSettings asset exists; otherwise the first
             // match found is replaced.
-            string serverURI = "Resources/RuntimeSettings.asset";
+            string serverURI = "Assets/Resources/RuntimeSettings.asset";
             var settingsItems = AssetDatabase.FindAssets("RuntimeSettings t:RuntimeSettings");
             if (settingsItems != null && settingsItems.Length > 0)
                 serverURI = AssetDatabase.GUIDToAssetPath(settingsItems[0]);

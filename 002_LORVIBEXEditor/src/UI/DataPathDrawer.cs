@@ -25,7 +25,7 @@ public class DataPathDrawer : PropertyDrawer
 
         autoCompleteRect.x += EditorGUIUtility.labelWidth;
         autoCompleteRect.width -= EditorGUIUtility.labelWidth;
-        AutoCompleteGUI.AutoCompleteField(autoCompleteRect, property.FindPropertyRelative("path"));
+        AutoCompleteGUI.AutoCompleteField(autoCompleteRect, property.FindPropertyRelative("pathString"));
 
 
         EditorGUI.EndProperty();

@@ -32,7 +32,7 @@ public class PropMapDrawer : PropertyDrawer
         var labelRect = new Rect(nameRect.x + nameRect.width, position.y, 15, position.height);
         var propRect = new Rect(labelRect.x+labelRect.width, position.y, position.width - (labelRect.x + labelRect.width - position.x), position.height);
 
-        EditorGUI.PropertyField(nameRect, property.FindPropertyRelative("propertyName"), GUIContent.none);
+        EditorGUI.PropertyField(nameRect, property.FindPropertyRelative("id"), GUIContent.none);
 
         EditorGUI.LabelField(labelRect, "->");
 
@@ -43,7 +43,7 @@ public class PropMapDrawer : PropertyDrawer
             always = propAutoComplete.Symbols;
         }
 
-        AutoCompleteGUI.AutoCompleteField(propRect, property.FindPropertyRelative("property"), always, EditorApplication.isPlaying);
+        AutoCompleteGUI.AutoCompleteField(propRect, property.FindPropertyRelative("target"), always, EditorApplication.isPlaying);
 
         EditorGUI.indentLevel = oldIndentLevel;
 

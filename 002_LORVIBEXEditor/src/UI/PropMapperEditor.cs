@@ -16,9 +16,9 @@ public class PropMapperEditor : Editor
 
     void OnEnable() {
 
-        complexity = serializedObject.FindProperty("propMapping");
-        simple = serializedObject.FindProperty("simplePropMapping");
-        propmap = serializedObject.FindProperty("propMap");
+        complexity = serializedObject.FindProperty("complexity");
+        simple = serializedObject.FindProperty("simple");
+        propmap = serializedObject.FindProperty("propmap");
 
     }
     /// <summary>

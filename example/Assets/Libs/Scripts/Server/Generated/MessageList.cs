@@ -15,6 +15,7 @@ namespace LORVIBEX.Generated
             "AddPoints",
             "BankDeposit",
             "Deposit",
+            "Hand",
             "Increment",
             "Pack",
             "Peek",

@@ -28,6 +28,7 @@ namespace LORVIBEX.Generated
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::AddPoints), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::BankDeposit), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Deposit), context);
+            global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Hand), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::Increment), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::LORVIBEX.ServerObjects.RESTRequestMessage), context);
             global::MsgPack.Serialization.MessagePackSerializer.Get(typeof(global::LORVIBEX.ServerObjects.RESTResponseMessage), context);
