@@ -9,12 +9,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using LORVIBEXEditor;
 using LORVIBEXEditor.AwsTypes;
 using LORVIBEXEditor.Settings;
 using Newtonsoft.Json.Linq;
+using UnityEditor;
 using UnityEngine;
 using Xunit;
 
@@ -45,7 +47,7 @@ namespace LORVIBEX.Tests
             File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
             Directory.SetCurrentDirectory(project);
             Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
-            UnityEditor.AssetDatabase.Refresh();
+            AssetDatabase.Refresh();
             ToolPaths.SetAwsPath(OnPath("aws"));
             ToolPaths.SetDotnetPath(OnPath("dotnet"));
             LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
@@ -144,13 +146,12 @@ namespace LORVIBEX.Tests
             Assert.Equal(new[] { cert }, LorvibexServerDomains.Certs.Select(c => c.CertificateArn));
             Assert.Equal(Region, LorvibexServerDomains.LastCertRegionScan);
         }
-        // Job 3: the stack manager finds a LORVIBEX stack in the user's regions, refreshes it alone, deactivates it (the
-        // stack is deleted and then shows as removed) and removes it from the settings. The window asks
-        // EditorUtility.DisplayDialog before a deactivation or a clear. The description's buckets, cluster and service are
-        // read through hidden output keys (LorvibexServerStackDescriptions.cs:20-25), so this stack reads as unsupported
-        // and its clear (which needs them) is not run here.
+        // Job 3: the Stack Manager window (LORVIBEX/Stack Manager) finds a LORVIBEX stack in the user's regions, refreshes
+        // it, deactivates it once EditorUtility.DisplayDialog is answered yes (the stack is deleted and shows as removed)
+        // and removes it from the settings. The description's buckets, cluster and service are read through hidden output
+        // keys (LorvibexServerStackDescriptions.cs:20-25): the stack reads as unsupported, so the window offers no Clear.
         [Fact]
-        public async Task StackManagerRefreshesDeactivatesAndRemovesAStack()
+        public async Task StackManagerWindowRefreshesDeactivatesOnConfirmationAndRemovesAStack()
         {
             var id = new StackIdentifier(NewName("lvx-"), Region);
             File.WriteAllText("stack.json", "{\"AWSTemplateFormatVersion\":\"2010-09-09\",\"Resources\":{\"Storage\":{\"Type\":\"AWS::S3::Bucket\"}}}");
@@ -158,19 +159,34 @@ namespace LORVIBEX.Tests
                       Constant.LORVIBEX_TAG + ",Value=" + Constant.LORVIBEX_TAG_VALUE + " Key=" + LORVIBEXAwsComponent.FARGATE_TAG + ",Value=" +
                       LORVIBEXAwsComponent.FARGATE_TAG_VALUE_ENABLED);
             await Aws("cloudformation create-stack --stack-name " + NewName("other-") + " --template-body file://stack.json");
+            LorvibexServerSettingsWindow.ShowWindow();
+            var window = EditorWindow.GetWindow(typeof(LorvibexServerSettingsWindow));
+            void Click(params string[] buttons)
+            {
+                GUILayout.Clicks.AddRange(buttons);
+                typeof(LorvibexServerSettingsWindow).GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, null);
+                Assert.Empty(GUILayout.Clicks);
+            }
 
-            LorvibexServerStacksManager.RefreshStacksInAllRegions();
+            Click(gk.hl.ca()); // Refresh (all regions)
             await Until(() => LorvibexServerStacksManager.RefreshingRegions.Count == 0);
             Assert.Contains(id, LorvibexServerStacksManager.Stacks);
             Assert.DoesNotContain(LorvibexServerStacksManager.Stacks, s => s.name.StartsWith("other-"));
             Assert.Equal("CREATE_COMPLETE", LorvibexServerStacksManager.GetStackState(id));
             Assert.True(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
 
-            await LorvibexServerStacksManager.RefreshStack(id);
+            Click(gk.hl.BB(), gk.hl.BB()); // Refresh: the profiles' button has the same text and comes first; then the stack's
+            await Until(() => LorvibexServerStacksManager.RefreshingStacks.Count == 0);
+            Assert.Equal("CREATE_COMPLETE", LorvibexServerStacksManager.GetStackState(id));
+
+            EditorUtility.DisplayDialogAnswer = false;
+            Click(gk.hl.cF()); // Deactivate, cancelled
+            await Task.Delay(500);
             Assert.Empty(LorvibexServerStacksManager.RefreshingStacks);
             Assert.Equal("CREATE_COMPLETE", LorvibexServerStacksManager.GetStackState(id));
 
-            LorvibexServerStacksManager.Deactivate(id);
+            EditorUtility.DisplayDialogAnswer = true;
+            Click(gk.hl.cF()); // Deactivate, confirmed
             await Until(() => LorvibexServerStacksManager.GetStackState(id) == Constants.REMOVED_STATE && LorvibexServerStacksManager.RefreshingStacks.Count == 0);
             Assert.False(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
             var describe = new AwsCliCommand("cloudformation describe-stacks --stack-name " + id.name, null, Region);
@@ -178,11 +194,13 @@ namespace LORVIBEX.Tests
             Assert.Contains("does not exist", describe.Error);
 
             LORVIBEXSettings.userSettings.serverSettings.selectedStack = id;
-            LorvibexServerStacksManager.RemoveStack(id);
+            Click(gk.hl.cB(), gk.hl.cB()); // Remove: the region's button has the same text and comes first; then the stack's
             Assert.DoesNotContain(id, LorvibexServerStacksManager.Stacks);
             Assert.False(LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(id));
             Assert.True(LORVIBEXSettings.userSettings.serverSettings.selectedStack.Empty);
+            window.Close();
         }
+
         // Job 4: a deploy builds the server objects, writes the configuration files and the filled template, and runs
         // `cloudformation deploy`: the stack is created and found as a LORVIBEX stack. It then stops where it needs the
         // stack's management bucket, whose output key is hidden (LorvibexServerStackDescriptions.cs:22, gk.hl.BR()).

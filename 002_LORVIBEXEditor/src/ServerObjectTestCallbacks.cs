@@ -4,6 +4,8 @@ using Newtonsoft.Json;
 using UnityEngine.TestRunner;
 using LORVIBEX;
 
+[assembly: TestRunCallback(typeof(LORVIBEXEditor.ServerObjectTestCallbacks))]
+
 namespace LORVIBEXEditor
 {
     /// <summary>

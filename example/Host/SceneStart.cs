@@ -1,11 +1,15 @@
 // The `scene` start: builds a small UI scene in code, as a game's scene would hold it (objects and their serialized
 // fields first, then the root is activated and Unity wakes everything), binds it to data-store keys, steps frames,
 // changes the values (and types into the input field) and prints what each component shows before and after.
+// One panel lists a server object (PLAYER "carol") that a Syncer keeps in the store, synced in the simulated cloud.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using App.Text;
 using LORVIBEX;
+using LORVIBEX.ServerObjects;
 using LORVIBEX.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -25,7 +29,8 @@ namespace LORVIBEXHost
         static Text playerLabel, hpLabel;
         static InputField nameInput;
         static Image avatar;
-        static GameObject items, tabs;
+        static GameObject items, tabs, card;
+        static string carolPath;
         static Animator hero;
 
         /// <summary>
@@ -56,6 +61,16 @@ namespace LORVIBEXHost
             Store.Set("game.tab", "shop");
             Store.Set("game.heroState", "run");
 
+            // The game's Syncer against the simulated cloud; it keeps carol at her default path in DataStore.Instance.
+            PlayerLoop.InstallSynchronizationContext();
+            RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true, Versions = new ServerObjectsVersion { Library = "scene", Storage = "server" } };
+            RuntimeSettings.SyncerDebugLevel = 0;
+            RuntimeSettings.RecordTraces = false;
+            var syncer = Syncer.CreateSyncer();
+            var carolId = new SOID<Player>("carol");
+            carolPath = Syncer.GetDefaultPathAttribute(typeof(Player)).GetPath(carolId.ToString());
+            var carol = Wait(syncer.Sync(carolId));
+
             var canvas = BuildScene();
             canvas.SetActive(true);
             var events = canvas.GetComponent<EventSystem>();
@@ -72,9 +87,13 @@ namespace LORVIBEXHost
             Store.Set("game.avatar", "Avatars/knight.1");
             Store.Set("game.tab", "inbox");
             Store.Set("game.heroState", "jump");
+            Wait(syncer.SendWait(carol, new SetName { name = "Carol" }));
             Step(10);
-            Print("after (selected p2, typed \"by\" + Tab, inventory shield+bow, avatar .1, tab \"inbox\", hero jump)");
+            Print("after (selected p2, typed \"by\" + Tab, inventory shield+bow, avatar .1, tab \"inbox\", hero jump, carol SetName \"Carol\")");
             Console.WriteLine("store: game.players.p2 = \"" + Store.Get<string>("game.players.p2") + "\"");
+            var stored = Store.Get<Player>(carolPath);
+            Console.WriteLine("store: " + carolPath + " = " + stored.GetType().Name + " name \"" + stored.name + "\" points " + stored.points);
+            Wait(syncer.Disconnect());
             return 0;
         }
 
@@ -130,6 +149,16 @@ namespace LORVIBEXHost
             hero = heroGO.AddComponent<Animator>();
             hero.runtimeAnimatorController = HeroController();
             heroGO.AddComponent<ExampleAnimationVB>().variable = "game.heroState";
+
+            // The server object's members, one clone per element id at its default path.
+            card = Child(canvas, "PlayerCard");
+            var field = Child(card, "Field");
+            field.AddComponent<Text>();
+            field.AddComponent<ExampleTextVB>().variable = Root;
+            var fields = card.AddComponent<ExampleListVB>();
+            fields.variable = carolPath;
+            fields.item = field;
+            card.GetComponent<PropMapper>().simple = carolPath + "." + PropMapper.DEFAULT_SYMBOL;
             return canvas;
         }
 
@@ -163,6 +192,23 @@ namespace LORVIBEXHost
             return c;
         }
 
+        /// <summary>Steps frames until the task ends, as Unity's main thread runs the game's async code.</summary>
+        static T Wait<T>(Task<T> task)
+        {
+            Wait((Task)task);
+            return task.Result;
+        }
+
+        static void Wait(Task task)
+        {
+            while (!task.IsCompleted)
+            {
+                PlayerLoop.Step(1f / 60f);
+                Thread.Sleep(1);
+            }
+            task.GetAwaiter().GetResult();
+        }
+
         static void Step(int frames)
         {
             for (int i = 0; i < frames; i++)
@@ -189,6 +235,9 @@ namespace LORVIBEXHost
             }
             Row("Tabs", "ExampleSelectChildVB", string.Join(", ", children));
             Row("Hero", "ExampleAnimationVB", "run=" + hero.GetBool("run") + " jump=" + hero.GetBool("jump") + " state=" + StateName(hero, "idle", "running", "jumping"));
+            var ids = Store.GetElementIds(carolPath);
+            var texts = card.GetComponentsInChildren<Text>().Select(t => Quote(t.text));
+            Row("PlayerCard", "ExampleListVB", "ids " + string.Join(", ", ids) + " -> " + (card.transform.childCount - 1) + " clones: " + string.Join(", ", texts));
         }
 
         static string StateName(Animator anim, params string[] names)

@@ -298,6 +298,74 @@ namespace LORVIBEXHost
             return 0;
         }
 
+        /// <summary>
+        /// `inspect [PREFIX]`: a scene with a PropProvider, a PropMapper under it and an ExampleTextVB under that, selected
+        /// in the inspector in turn: the inspectors (PropProviderEditor, PropMapperEditor) and the drawers (DataPathDrawer,
+        /// PropMapDrawer) find their serialized properties and draw; the autocomplete's hint store (filled by the editor's
+        /// load-time hint loaders) offers the suggestions for PREFIX typed in the text's data path field, and the user
+        /// clicks the first one.
+        /// </summary>
+        [Start("inspect")]
+        public static int Inspect(string[] args)
+        {
+            UnityHost.OpenProject();
+            GC.KeepAlive(typeof(Player)); // the game's assemblies are loaded in the editor
+            UnityHost.RunInitializeOnLoad();
+            string prefix = args.Length > 0 ? args[0] : "Sync.";
+            // Built in edit mode: nothing in it wakes up (the objects are inactive until play).
+            var root = new GameObject("panel");
+            root.SetActive(false);
+            var provider = root.AddComponent<PropProvider>();
+            var row = new GameObject("row");
+            row.transform.SetParent(root.transform);
+            var mapper = row.AddComponent<PropMapper>();
+            mapper.simple = ""; // Unity's serializer never leaves a serialized string null
+            mapper.propmap = new[] { new PropProvider.PropMap { id = "score", target = "Sync.Player" } };
+            var label = new GameObject("label");
+            label.transform.SetParent(row.transform);
+            var text = label.AddComponent<ExampleTextVB>();
+
+            foreach (var target in new UnityEngine.Object[] { provider, mapper })
+            {
+                var inspector = UnityEditor.Editor.CreateEditor(target);
+                var found = inspector.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Where(f => f.FieldType == typeof(SerializedProperty))
+                    .Select(f => f.Name + (f.GetValue(inspector) is SerializedProperty p ? " = " + p.propertyPath : " not found"));
+                Console.WriteLine($"{inspector.GetType().Name}: {string.Join(", ", found)}");
+                try
+                {
+                    inspector.OnInspectorGUI();
+                    Console.WriteLine($"{inspector.GetType().Name}: drawn");
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"{inspector.GetType().Name}: {e.GetType().Name} while drawing\n{e}");
+                }
+            }
+
+            Call(EditorCode.GetType("LORVIBEXEditor.UI.AutoComplete"), null, "ReloadHints");
+            var options = LORVIBEXEditor.UI.AutoComplete.GetOptions(prefix, null, text, out _);
+            Console.WriteLine($"suggestions for '{prefix}': {string.Join(", ", options.Select(o => o.Path))}");
+
+            // The user clicks into the text's data path field, types the prefix, then clicks the first suggestion.
+            var so = new SerializedObject(text);
+            text.variable = prefix;
+            var property = so.FindProperty(nameof(ExampleTextVB.variable));
+            var drawer = new LORVIBEXEditor.UI.DataPathDrawer();
+            var position = new Rect(0, 400, 400, EditorGUIUtility.singleLineHeight);
+            Event.current = new Event { type = EventType.Layout };
+            drawer.OnGUI(position, property, new GUIContent(property.displayName));
+            var contexts = (System.Collections.IDictionary)Get(typeof(LORVIBEXEditor.UI.AutoCompleteGUI), null, "Contexts");
+            var context = contexts.Values.Cast<LORVIBEXEditor.UI.AutoCompleteGUI.Context>().Single(c => c.Tag.StartsWith(property.propertyPath));
+            GUI.FocusControl(context.Tag);
+            float itemHeight = EditorGUIUtility.singleLineHeight + EditorGUIUtility.standardVerticalSpacing;
+            Event.current = new Event { type = EventType.MouseDown, mousePosition = new Vector2(EditorGUIUtility.labelWidth + 10, position.y - options.Count * itemHeight + itemHeight / 2) };
+            drawer.OnGUI(position, property, new GUIContent(property.displayName));
+            Event.current = new Event { type = EventType.Layout };
+            Console.WriteLine($"DataPathDrawer: after clicking the first suggestion the text's data path is '{text.variable}'");
+            return 0;
+        }
+
         /// <summary>Opens a Unity project that is not the example (no package import, no tool paths).</summary>
         static void OpenPlainProject()
         {

@@ -1,0 +1,328 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using LORVIBEX.ServerObjects;
+using LORVIBEX.Simulation;
+using LORVIBEX.UI;
+using LORVIBEXEditor.AwsTypes;
+using LORVIBEXEditor.Settings;
+using UnityEditor;
+using UnityEngine;
+using Xunit;
+
+namespace LORVIBEX.Tests
+{
+    /// <summary>
+    /// The editor tools (issue 9), each started where Unity starts it: a menu item, a play-mode change, a build step,
+    /// an inspector or drawer. Each test opens a fresh copy of the example's project (its settings and server objects)
+    /// and has the editor's [InitializeOnLoad] code loaded, as Unity does on opening it.
+    /// </summary>
+    public class EditorToolsTests : IDisposable
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        static readonly Assembly EditorCode = typeof(LORVIBEXSettings).Assembly;
+        readonly string project = Path.Combine(Path.GetTempPath(), "lorvibex-tools-" + Guid.NewGuid().ToString("N"));
+        readonly string previousDirectory = Directory.GetCurrentDirectory();
+        readonly string previousDataPath = Application.dataPath;
+        readonly string previousUserFolder = LORVIBEXUserSettings.userSettingsFolderPath;
+
+        public EditorToolsTests()
+        {
+            foreach (var folder in new[] { "Libs", "Resources" })
+                CopyTree(Path.Combine(RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
+            Directory.SetCurrentDirectory(project);
+            Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
+            AssetDatabase.Refresh();
+            LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
+            LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
+            LORVIBEXSettings.userSettings.debugSettings.saveProgress = false;
+            GC.KeepAlive(typeof(Player)); // the game's assemblies are loaded in the editor
+            foreach (var type in EditorCode.GetTypes().Where(t => t.GetCustomAttribute<InitializeOnLoadAttribute>() != null))
+                RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+        }
+
+        public void Dispose()
+        {
+            EditorApplication.ExitPlaymode();
+            Directory.SetCurrentDirectory(previousDirectory);
+            Application.dataPath = previousDataPath;
+            LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;
+            LORVIBEXSettings.userSettings = null;
+            AssetDatabase.Refresh();
+            try { Directory.Delete(project, true); } catch (IOException) { }
+        }
+
+        static string RepoRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "LORVIBEX.sln"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        static void CopyTree(string from, string to)
+        {
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+        }
+
+        /// <summary>A click on the menu item with that path.</summary>
+        static void Menu(string path)
+        {
+            EditorCode.GetTypes().SelectMany(t => t.GetMethods(Any))
+                .Single(m => m.GetCustomAttributes<MenuItemAttribute>().Any(a => a.menuItem == path && !a.validate))
+                .Invoke(null, null);
+        }
+
+        static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Any).Invoke(target, args);
+        static Type EditorType(string name) => EditorCode.GetType(name, true);
+        static DeployEnv CreateDeployEnv() => (DeployEnv)EditorType("LORVIBEXEditor.Settings.AutoSettings").GetMethod("CreateDeployEnv").Invoke(null, null);
+
+        /// <summary>Runs the session on Unity's main-thread context, stepping frames until it ends.</summary>
+        static void Play(Func<Task> session)
+        {
+            var previous = SynchronizationContext.Current;
+            PlayerLoop.InstallSynchronizationContext();
+            try
+            {
+                var task = session();
+                var end = DateTime.UtcNow.AddSeconds(60);
+                while (!task.IsCompleted && DateTime.UtcNow < end)
+                {
+                    PlayerLoop.Step(1f / 60);
+                    Thread.Sleep(1);
+                }
+                Assert.True(task.IsCompleted, "the session did not end within 60 s");
+                task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        // Job 2: pressing Play hands the debug settings to the player's PlayerPrefs and, after the reload into play
+        // mode, the chosen backend to RuntimeSettings; leaving play mode stops the simulated clouds.
+        [Fact]
+        public void PlayModeHandsTheSettingsToThePlayerAndStopsTheClouds()
+        {
+            var user = LORVIBEXSettings.userSettings;
+            user.debugSettings.accountName = "tester";
+            user.deployEnv.backendType = DeployEnvSettings.BACKEND_TYPE.LOCAL_SERVER;
+            user.localServerSettings.Count = 2;
+            user.localServerSettings.BaseLorvibexPort = 7000;
+
+            EditorApplication.EnterPlaymode();
+            EditorType("LORVIBEXEditor.Settings.AutoSettings").GetMethod("UpdateRuntimeSettings").Invoke(null, null);
+            Assert.Equal("tester", LORVIBEXPlayerSettings.accountName);
+            Assert.False(LORVIBEXPlayerSettings.saveProgress);
+            Assert.False(RuntimeSettings.DeployEnv.IsSimulated);
+            Assert.Equal(new[] { "http://localhost:7000", "http://localhost:7001" }, RuntimeSettings.DeployEnv.URIs);
+
+            var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = new RealTimeService(), versions = RuntimeSettings.DeployEnv.Versions });
+            var clouds = (HashSet<MockCloud>)typeof(MockCloud).GetField("allMockClouds", Any).GetValue(null);
+            Assert.Contains(cloud, clouds);
+            EditorApplication.ExitPlaymode();
+            Assert.DoesNotContain(cloud, clouds);
+        }
+
+        // Job 2: a simulated backend in play mode takes the play-mode determinism switch; a stack reached without DNS
+        // pins its certificate's key and allows the untrusted chain.
+        [Fact]
+        public void SimulatedAndStackBackendsGiveTheirDeployEnvironments()
+        {
+            var user = LORVIBEXSettings.userSettings;
+            EditorApplication.EnterPlaymode();
+            var env = CreateDeployEnv();
+            Assert.True(env.IsSimulated);
+            Assert.Null(env.URIs);
+            Assert.Equal(LORVIBEXProjectSettings.Instance.VerifyDeterminismInPlayMode, env.VerifyDeterminismInSimulation);
+
+            var stack = new StackIdentifier("game", "eu-west-3");
+            user.deployEnv.backendType = DeployEnvSettings.BACKEND_TYPE.AWS_FARGATE;
+            user.serverSettings.selectedStack = stack;
+            user.serverSettings.stackSettings[stack] = new LorvibexServerStackSettings { identifier = stack, UseDNS = false, PublicIp = "stack.example.test" };
+            var cert = SelfSignedCertificate();
+            Directory.CreateDirectory(stack.StackFolderPath);
+            File.WriteAllBytes(Path.Combine(stack.StackFolderPath, Constants.CERT_FILE_NAME), cert.RawData);
+            env = CreateDeployEnv();
+            Assert.False(env.IsSimulated);
+            Assert.Equal(new[] { user.serverSettings.stackSettings[stack].GetUri() }, env.URIs);
+            Assert.Equal(new[] { cert.GetPublicKeyString() }, env.SslPinning.PublicKeysHex);
+            Assert.True(env.SslPinning.AllowUntrusted);
+        }
+
+        static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSignedCertificate()
+        {
+            using (var rsa = System.Security.Cryptography.RSA.Create())
+            {
+                // Mono (the tests' runtime) throws PlatformNotSupported from CertificateRequest; its own builder is used.
+                dynamic b = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true), (byte)3);
+                b.SerialNumber = new byte[] { 1, 2, 3, 4 };
+                b.IssuerName = b.SubjectName = "CN=tools-test";
+                b.NotBefore = DateTime.UtcNow.AddDays(-1);
+                b.NotAfter = DateTime.UtcNow.AddDays(1);
+                b.SubjectPublicKey = rsa;
+                b.Hash = "SHA256";
+                return new System.Security.Cryptography.X509Certificates.X509Certificate2((byte[])b.Sign(rsa));
+            }
+        }
+
+        // Job 2: the build step writes the runtime settings asset where the player loads it (Resources/RuntimeSettings).
+        [Fact]
+        public void TheBuildStepWritesTheAssetThePlayerLoads()
+        {
+            LORVIBEXSettings.userSettings.deployEnv.backendType = DeployEnvSettings.BACKEND_TYPE.CUSTOM_URL;
+            LORVIBEXSettings.userSettings.deployEnv.CustomURI = "https://game.example.test/";
+            var step = (UnityEditor.Build.IPreprocessBuildWithReport)Activator.CreateInstance(EditorType("LORVIBEXEditor.Internal.RuntimeSettingsBuildStep"), true);
+            step.OnPreprocessBuild(new UnityEditor.Build.Reporting.BuildReport());
+
+            Assert.True(File.Exists(Path.Combine(project, "Assets", "Resources", "RuntimeSettings.asset")));
+            var loaded = Resources.Load<RuntimeSettings>(RuntimeSettings.fileName);
+            Assert.Equal(new[] { "https://game.example.test/" }, loaded.deployEnv.URIs);
+        }
+
+        // Job 3: the Connection window lists the running syncers; "Disrupt Syncer" makes the picked syncer's next request
+        // fail (it reconnects and resends), "Fix Connection" restores it.
+        [Fact]
+        public void ConnectionWindowDisruptsAndFixesThePickedSyncer()
+        {
+            Play(async () =>
+            {
+                RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true, Versions = new ServerObjectsVersion { Library = "tools", Storage = "server" } };
+                RuntimeSettings.SyncerDebugLevel = 0;
+                var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = new RealTimeService(), versions = RuntimeSettings.DeployEnv.Versions, newAccount = true });
+                var syncer = Syncer.CreateTestSyncer(new DataStore("tools-connection"), new RealTimeService(), cloud, RuntimeSettings.DeployEnv.Versions, false);
+                await syncer.WaitForVersion();
+                var player = await syncer.Sync(new SOID<Player>("connection"));
+                var states = new List<Syncer.State>();
+                syncer.OnStateChanged += states.Add;
+
+                Menu("LORVIBEX/Connection Window");
+                var window = EditorWindow.focusedWindow;
+                Assert.Contains("tools-connection", Syncer.GetAvailableSyncers());
+                GUILayout.Clicks.Add("tools-connection");
+                Call(window, "OnGUI");
+                GUILayout.Clicks.Add("Disrupt Syncer");
+                Call(window, "OnGUI");
+                await Task.Delay(100);
+                await syncer.SendWait(player, new AddPoints { amount = 1 });
+                Assert.Contains(Syncer.State.RECONNECTING, states);
+
+                GUILayout.Clicks.Add("Fix Connection");
+                Call(window, "OnGUI");
+                window.Close();
+                await syncer.SendWait(player, new AddPoints { amount = 1 });
+                Assert.Equal(2, player.points);
+                Assert.Equal(Syncer.State.CONNECTED, syncer.state);
+                await syncer.Disconnect();
+                cloud.Cleanup();
+            });
+        }
+
+        // Job 4: the inspectors and drawers find their serialized properties; the hint store the editor's loaders fill
+        // offers the synced objects' paths; a click on a suggestion in a data path field writes it into the component.
+        [Fact]
+        public void InspectorsFindTheirPropertiesAndAutocompleteFillsTheField()
+        {
+            var root = new GameObject("panel");
+            root.SetActive(false); // edit mode: nothing wakes up
+            root.AddComponent<PropProvider>();
+            var mapper = root.AddComponent<PropMapper>();
+            mapper.simple = "";
+            mapper.propmap = new[] { new PropProvider.PropMap { id = "score", target = "" } };
+            var text = root.AddComponent<ExampleTextVB>();
+            try
+            {
+                var mapperEditor = UnityEditor.Editor.CreateEditor(mapper);
+                foreach (var field in new[] { "complexity", "simple", "propmap" })
+                    Assert.NotNull(mapperEditor.GetType().GetField(field, Any).GetValue(mapperEditor));
+                mapperEditor.OnInspectorGUI();
+
+/*PROPMAP*/
+
+                LORVIBEXEditor.UI.AutoComplete.ReloadHints();
+                var options = LORVIBEXEditor.UI.AutoComplete.GetOptions("Sync.", null, text, out _).Select(o => o.Path).ToList();
+                Assert.Contains("Player{}/PLAYER", options);
+
+                text.variable = "Sync.";
+                var property = new SerializedObject(text).FindProperty("variable");
+                var drawer = new LORVIBEXEditor.UI.DataPathDrawer();
+                var position = new Rect(0, 400, 400, EditorGUIUtility.singleLineHeight);
+                Event.current = new Event { type = EventType.Layout };
+                drawer.OnGUI(position, property, GUIContent.none);
+                var contexts = (System.Collections.IDictionary)typeof(LORVIBEXEditor.UI.AutoCompleteGUI).GetField("Contexts", Any).GetValue(null);
+                GUI.FocusControl(contexts.Values.Cast<LORVIBEXEditor.UI.AutoCompleteGUI.Context>().Single(c => c.Tag.StartsWith("variable.pathString")).Tag);
+                float item = EditorGUIUtility.singleLineHeight + EditorGUIUtility.standardVerticalSpacing;
+                var player = options.IndexOf("Player{}/PLAYER");
+                Event.current = new Event { type = EventType.MouseDown, mousePosition = new Vector2(EditorGUIUtility.labelWidth + 10, position.y - options.Count * item + (player + 0.5f) * item) };
+                drawer.OnGUI(position, property, GUIContent.none);
+                Assert.Equal("Sync.Player{}/PLAYER", text.variable.pathString);
+            }
+            finally
+            {
+                Event.current = new Event { type = EventType.Layout };
+                GUI.FocusControl(null);
+                UnityEngine.Object.DestroyImmediate(root);
+            }
+        }
+
+        // Job 6: "SelectChildVB Transition" creates a controller whose bool parameter switches between two states with
+        // a clip each (the names are hidden strings; their tokens stand in).
+        [Fact]
+        public void SelectChildTransitionBuildsTheController()
+        {
+            Menu("Assets/Create/Game Plumbing Framework/SelectChildVB Transition");
+            EditorApplication.update?.Invoke(); // the next editor frame sets the imported controller up
+            var controller = AssetDatabase.GetAllAssetPaths().Select(AssetDatabase.LoadAssetAtPath<UnityEditor.Animations.AnimatorController>).Single(c => c != null);
+            var parameter = controller.parameters.Single();
+            Assert.Equal(AnimatorControllerParameterType.Bool, parameter.type);
+            Assert.Equal(2, controller.modelStates.Count);
+            Assert.Equal(new[] { false, true }, controller.modelTransitions.Select(t => t.conditions.Single(c => c.Key == parameter.name).Value));
+            Assert.Equal(controller.modelStates.Select(s => s.name), controller.modelTransitions.Select(t => t.from));
+            Assert.Equal(2, Directory.GetFiles(project, "*", SearchOption.AllDirectories).Count(f => File.ReadAllText(f).Contains("\"UnityEngine.AnimationClip\"")));
+        }
+
+        // Job 7: "Trace Diagram Tool" opens the tool's page in the browser.
+        [Fact]
+        public void TraceDiagramOpensItsPage()
+        {
+            int before = Application.openedURLs.Count;
+            Menu("LORVIBEX/Trace Diagram Tool");
+            Assert.StartsWith("https://", Application.openedURLs.Skip(before).Single());
+        }
+
+        // Job 7: scripts are mapped by name between two projects; the saved map of the first, read back, rewrites the
+        // script references of the second's YAML assets; references to unknown scripts stay.
+        [Fact]
+        public void TransferScriptsRewritesReferencesBetweenProjects()
+        {
+            const string fromGuid = "0123456789abcdef0123456789abcdef", toGuid = "fedcba9876543210fedcba9876543210", other = "00000000000000000000000000000001";
+            File.WriteAllText(Path.Combine(project, "Assets", "Mover.cs"), "public class Mover : UnityEngine.MonoBehaviour {}\n");
+            File.WriteAllText(Path.Combine(project, "Assets", "Mover.cs.meta"), "fileFormatVersion: 2\nguid: " + fromGuid + "\n");
+            AssetDatabase.Refresh();
+            var map = Path.Combine(project, "from.xml");
+            TransferScripts.SaveTransferInfoFile(map, TransferScripts.GatherAssetTransferInfo());
+
+            var second = Path.Combine(project, "second");
+            Directory.CreateDirectory(Path.Combine(second, "Assets", "Game"));
+            File.Copy(Path.Combine(project, "Assets", "Mover.cs"), Path.Combine(second, "Assets", "Game", "Mover.cs"));
+            File.WriteAllText(Path.Combine(second, "Assets", "Game", "Mover.cs.meta"), "fileFormatVersion: 2\nguid: " + toGuid + "\n");
+            var prefab = Path.Combine(second, "Assets", "Game", "Hero.prefab");
+            File.WriteAllText(prefab, $"  m_Script: {{fileID: 11500000, guid: {fromGuid}, type: 3}}\n  m_Other: {{fileID: 5, guid: {other}, type: 2}}\n");
+            Application.dataPath = Path.Combine(second, "Assets");
+            AssetDatabase.Refresh();
+            TransferScripts.ConvertFile(prefab, TransferScripts.ReadTransferInfoFile(map), TransferScripts.GatherAssetTransferInfo());
+
+            Assert.Equal(new[] { $"  m_Script: {{fileID: 11500000, guid: {toGuid}, type: 3}}", $"  m_Other: {{fileID: 5, guid: {other}, type: 2}}" }, File.ReadAllLines(prefab));
+        }
+    }
+}
