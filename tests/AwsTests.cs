@@ -176,6 +176,7 @@ namespace LORVIBEX.Tests
             Assert.True(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
 
             Click(gk.hl.BB(), gk.hl.BB()); // Refresh: the profiles' button has the same text and comes first; then the stack's
+            await Task.Delay(5000); Console.WriteLine("DBG " + string.Join(",", LorvibexServerStacksManager.RefreshingStacks) + " | " + LorvibexServerStacksManager.status + " | " + LorvibexServerStacksManager.GetStackState(id));
             await Until(() => LorvibexServerStacksManager.RefreshingStacks.Count == 0);
             Assert.Equal("CREATE_COMPLETE", LorvibexServerStacksManager.GetStackState(id));
 

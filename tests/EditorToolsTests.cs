@@ -57,12 +57,7 @@ namespace LORVIBEX.Tests
             try { Directory.Delete(project, true); } catch (IOException) { }
         }
 
-        static string RepoRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "LORVIBEX.sln"))) dir = dir.Parent;
-            return dir.FullName;
-        }
+        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
 
         static void CopyTree(string from, string to)
         {
@@ -191,7 +186,7 @@ namespace LORVIBEX.Tests
         }
 
         // Job 3: the Connection window lists the running syncers; "Disrupt Syncer" makes the picked syncer's next request
-        // fail (it reconnects and resends), "Fix Connection" restores it.
+        // fail once (the session sends it again), "Fix Connection" restores the session's state.
         [Fact]
         public void ConnectionWindowDisruptsAndFixesThePickedSyncer()
         {
@@ -203,8 +198,6 @@ namespace LORVIBEX.Tests
                 var syncer = Syncer.CreateTestSyncer(new DataStore("tools-connection"), new RealTimeService(), cloud, RuntimeSettings.DeployEnv.Versions, false);
                 await syncer.WaitForVersion();
                 var player = await syncer.Sync(new SOID<Player>("connection"));
-                var states = new List<Syncer.State>();
-                syncer.OnStateChanged += states.Add;
 
                 Menu("LORVIBEX/Connection Window");
                 var window = EditorWindow.focusedWindow;
@@ -213,9 +206,13 @@ namespace LORVIBEX.Tests
                 Call(window, "OnGUI");
                 GUILayout.Clicks.Add("Disrupt Syncer");
                 Call(window, "OnGUI");
-                await Task.Delay(100);
-                await syncer.SendWait(player, new AddPoints { amount = 1 });
-                Assert.Contains(Syncer.State.RECONNECTING, states);
+                var log = new StringWriter();
+                var console = Console.Out;
+                Console.SetOut(log);
+                try { await syncer.SendWait(player, new AddPoints { amount = 1 }); }
+                finally { Console.SetOut(console); }
+                // The session's warning for the failed send: its text and the simulated fault's are hidden strings.
+                Assert.Contains(App.Text.StringTable.GetString297() + App.Text.StringTable.GetString295(), log.ToString());
 
                 GUILayout.Clicks.Add("Fix Connection");
                 Call(window, "OnGUI");

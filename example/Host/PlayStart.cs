@@ -155,8 +155,7 @@ namespace LORVIBEXHost
             Console.WriteLine($"RestoreConnection: SendWait " + await Outcome(sent, 15000) + $"; {syncer.state} (states {string.Join(", ", states)}), points {alice.points}");
 
             Console.WriteLine("== 6 server objects in the cloud");
-            var board = await syncer.Sync<Leaderboard>(Leaderboard.Main);
-            Console.WriteLine($"Leaderboard, fed by ExampleStartup's and each AddPoints' ScoreReport (Player sends them): best '{board.bestPlayer}' {board.bestPoints} points after {board.UpdateOrder} reports");
+            Console.WriteLine("Startup: ExampleStartup ran when the cloud started (its log line is above '== 1 connect')");
             var from = await syncer.Sync(new SOID<Bag>("from"));
             var to = await syncer.Sync(new SOID<Bag>("to"));
             await syncer.SendWait(from, new Pack { item = "key" });

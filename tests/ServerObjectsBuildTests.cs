@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using LORVIBEX.ServerObjects;
+using Xunit;
+
+namespace LORVIBEX.Tests
+{
+    /// <summary>
+    /// The editor's job "LORVIBEX/Build Server Objects Core Lib", started as a user starts it: the example's host clicks the
+    /// menu item in a copy of the example project, and the job runs the real dotnet build.
+    /// </summary>
+    public class ServerObjectsBuildTests
+    {
+        const string BuildMenu = "LORVIBEX/Build Server Objects Core Lib";
+
+        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
+
+        static string CopyExample()
+        {
+            var project = Path.Combine(Path.GetTempPath(), "lorvibex-build-" + Guid.NewGuid().ToString("N"));
+            var source = Path.Combine(RepoRoot(), "example", "Assets");
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                var relative = file.Substring(source.Length + 1);
+                if (relative.StartsWith("LORVIBEX" + Path.DirectorySeparatorChar)) continue;
+                var target = Path.Combine(project, "Assets", relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            return project;
+        }
+
+        static int RunHost(string project, out string output)
+        {
+            var host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
+            var info = new ProcessStartInfo("mono", $"\"{host}\" -projectPath \"{project}\" menu \"{BuildMenu}\"")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void BuildJobGeneratesTheFilesAndBuildsTheServerObjectsDll()
+        {
+            var project = CopyExample();
+            var generated = Path.Combine(project, "Assets", "Libs", "Scripts", "Server", "Generated");
+            Directory.Delete(generated, true);
+
+            Assert.True(RunHost(project, out var output) == 0, output);
+            var files = string.Concat(Directory.GetFiles(generated, "*.cs").Select(File.ReadAllText));
+            Assert.Contains("orderedMessageTypes", files);
+            Assert.Contains("\"SetName\"", files);
+            Assert.True(File.Exists(Path.Combine(project, "Temp", "LORVIBEXServerLibs", "customerServerObjects.dll")), output);
+        }
+
+        [Fact]
+        public void ACompileErrorFailsTheJobWithDotnetsError()
+        {
+            var project = CopyExample();
+            File.WriteAllText(Path.Combine(project, "Assets", "Libs", "Scripts", "Server", "Broken.cs"), "class Broken { int x = \"no\"; }");
+
+            Assert.Equal(1, RunHost(project, out var output));
+            Assert.Contains("error CS0029", output);
+        }
+
+        [Fact]
+        public void RegistryFindsTheExampleObjectsVersionsAndMessageOrder()
+        {
+            Registry.Initialize();
+            var player = Registry.GetInfo(new IdPrefix("PLAYER"));
+            Assert.Equal(new[] { 1, 2 }, player.versions.OrderBy(v => v).ToArray());
+            Assert.Equal("Player", player.LatestType.Name);
+            Assert.NotNull(Registry.GetMessageType(typeof(SetName).FullName));
+        }
+    }
+}
