@@ -244,7 +244,10 @@ namespace LORVIBEX.Tests
                     Assert.NotNull(mapperEditor.GetType().GetField(field, Any).GetValue(mapperEditor));
                 mapperEditor.OnInspectorGUI();
 
-/*PROPMAP*/
+                var element = new SerializedObject(mapper).FindProperty("propmap").GetArrayElementAtIndex(0);
+                GUI.FocusControl(null);
+                new LORVIBEXEditor.UI.PropMapDrawer().OnGUI(new Rect(0, 0, 400, 18), element, GUIContent.none);
+                Assert.Equal("", mapper.propmap[0].target);
 
                 LORVIBEXEditor.UI.AutoComplete.ReloadHints();
                 var options = LORVIBEXEditor.UI.AutoComplete.GetOptions("Sync.", null, text, out _).Select(o => o.Path).ToList();

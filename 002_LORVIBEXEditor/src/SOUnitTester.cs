@@ -103,7 +103,7 @@ namespace LORVIBEXEditor
             }
             string messageSourceString = messageSource.ToString();
             // The client syncer endpoint is shown as "Client" in logs.
-            if ( messageSourceString == "SyncerOther" )
+            if ( messageSourceString == LORVIBEX.Networking.NetworkConstants.SYNCER_OTHER )
             {
                 messageSourceString = "Client";
             }
@@ -298,7 +298,7 @@ namespace LORVIBEXEditor
             } ) ) as JToken;
 
             string source = message.Source.ToString();
-            if ( source == "SyncerOther" )
+            if ( source == LORVIBEX.Networking.NetworkConstants.SYNCER_OTHER )
             {
                 source = "Client";
                 // The Source property is removed for client messages, and the readable source is
@@ -318,7 +318,7 @@ namespace LORVIBEXEditor
             {
                 transformedList.Add( new SentMessageSerialized()
                 {
-                    MessageType = sentMsg.GetType().FullName,
+                    MessageType = sentMsg.Message.GetType().FullName,
                     MessageContents = sentMsg.Message,
                     Target = sentMsg.Target.ToString(),
                     Delay = sentMsg.Delay,
@@ -334,7 +334,7 @@ namespace LORVIBEXEditor
                 {
                     // The nested Message property is stripped from each sent message; an empty
                     // list has no entries to edit.
-                    transformedMessage["MessageContents"]["Message"].Parent.Remove();
+                    transformedMessage["MessageContents"]["Message"]?.Parent.Remove();
                 }
             }
 

@@ -332,6 +332,10 @@ namespace LORVIBEXHost
                     .Where(f => f.FieldType == typeof(SerializedProperty))
                     .Select(f => f.Name + (f.GetValue(inspector) is SerializedProperty p ? " = " + p.propertyPath : " not found"));
                 Console.WriteLine($"{inspector.GetType().Name}: {string.Join(", ", found)}");
+                if (inspector is LORVIBEXEditor.UI.PropProviderEditor)
+                {
+                    Console.WriteLine("  (its property names are hidden strings: lorvibex.pvt.master_raw.gk.hl.ed/eI/ee/ei, PropProviderEditor.cs:16-19)");
+                }
                 try
                 {
                     inspector.OnInspectorGUI();
@@ -339,9 +343,13 @@ namespace LORVIBEXHost
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine($"{inspector.GetType().Name}: {e.GetType().Name} while drawing\n{e}");
+                    Console.WriteLine($"{inspector.GetType().Name}: {e.GetType().Name} while drawing");
                 }
             }
+
+            var element = new SerializedObject(mapper).FindProperty(nameof(PropMapper.propmap)).GetArrayElementAtIndex(0);
+            new LORVIBEXEditor.UI.PropMapDrawer().OnGUI(new Rect(0, 0, 400, EditorGUIUtility.singleLineHeight), element, GUIContent.none);
+            Console.WriteLine($"PropMapDrawer: drew {element.propertyPath} (id '{element.FindPropertyRelative("id").stringValue}' -> target '{element.FindPropertyRelative("target").stringValue}')");
 
             Call(EditorCode.GetType("LORVIBEXEditor.UI.AutoComplete"), null, "ReloadHints");
             var options = LORVIBEXEditor.UI.AutoComplete.GetOptions(prefix, null, text, out _);

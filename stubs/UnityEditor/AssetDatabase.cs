@@ -399,10 +399,14 @@ namespace UnityEditor
             AssetDatabase.RunPostprocessors();
         }
 
-        /// <summary>Writes the template under TargetFolder, #SCRIPTNAME# replaced with the file's name, and imports it.</summary>
+        /// <summary>The file name the user types when a new script is named (null: the default name is kept).</summary>
+        public static string NewFileName { get; set; }
+
+        /// <summary>Writes the template under TargetFolder with the name the user gives it (NewFileName, else the default),
+        /// #SCRIPTNAME# replaced with the file's name, and imports it.</summary>
         public static void CreateScriptAssetFromTemplateFile(string templatePath, string defaultNewFileName)
         {
-            var path = UniquePath(TargetFolder + "/" + defaultNewFileName);
+            var path = UniquePath(TargetFolder + "/" + (NewFileName ?? defaultNewFileName));
             var scriptName = Path.GetFileNameWithoutExtension(path).Replace(" ", "");
             File.WriteAllText(Path.Combine(AssetDatabase.ProjectPath, path), File.ReadAllText(templatePath).Replace("#SCRIPTNAME#", scriptName));
             AssetDatabase.ImportAsset(path);

@@ -1,6 +1,7 @@
 // Stand-in for the Unity editor: the editor's immediate-mode GUI (EditorGUILayout, EditorGUI, EditorGUIUtility,
 // EditorStyles). Nothing is drawn: each call returns its input value (a field returns the value passed in, a
-// foldout or toggle its state, a popup its selected index) or the default (a button is never clicked).
+// foldout or toggle its state, a popup its selected index) or the default (a button is never clicked), unless the
+// host scripts what the user leaves in a field (EditorGUILayout.UserInput).
 using System;
 using UnityEngine;
 
@@ -71,13 +72,19 @@ namespace UnityEditor
 
     public static class EditorGUILayout
     {
+        /// <summary>What the user leaves in a field: called by the value fields with (label, or null for an unlabelled
+        /// field; the value passed in) and answering the field's new value. Null: every field keeps its value.</summary>
+        public static Func<string, object, object> UserInput { get; set; }
+
+        static T Input<T>(string label, T value) => UserInput == null ? value : (T)UserInput(label, value);
+
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static bool BeginToggleGroup(string label, bool toggle) => toggle;
+        public static bool BeginToggleGroup(string label, bool toggle) => Input(label, toggle);
         public static void EndToggleGroup() { }
 
         public static void LabelField(string label, params GUILayoutOption[] options) { }
@@ -85,16 +92,16 @@ namespace UnityEditor
         public static void LabelField(GUIContent label, params GUILayoutOption[] options) { }
         public static void HelpBox(string message, MessageType type) { }
 
-        public static string TextField(string label, string text, params GUILayoutOption[] options) => text;
+        public static string TextField(string label, string text, params GUILayoutOption[] options) => Input(label, text);
         public static string TextArea(string text, params GUILayoutOption[] options) => text;
-        public static int IntField(string label, int value, params GUILayoutOption[] options) => value;
-        public static bool Toggle(string label, bool value, params GUILayoutOption[] options) => value;
+        public static int IntField(string label, int value, params GUILayoutOption[] options) => Input(label, value);
+        public static bool Toggle(string label, bool value, params GUILayoutOption[] options) => Input(label, value);
         public static bool ToggleLeft(GUIContent label, bool value, params GUILayoutOption[] options) => value;
         public static bool Foldout(bool foldout, string content) => foldout;
         public static bool Foldout(bool foldout, string content, GUIStyle style) => foldout;
 
-        public static Enum EnumPopup(Enum selected, params GUILayoutOption[] options) => selected;
-        public static Enum EnumPopup(string label, Enum selected, params GUILayoutOption[] options) => selected;
+        public static Enum EnumPopup(Enum selected, params GUILayoutOption[] options) => Input(null, selected);
+        public static Enum EnumPopup(string label, Enum selected, params GUILayoutOption[] options) => Input(label, selected);
         public static int Popup(int selectedIndex, string[] displayedOptions, params GUILayoutOption[] options) => selectedIndex;
         public static int Popup(string label, int selectedIndex, string[] displayedOptions, params GUILayoutOption[] options) => selectedIndex;
         public static int Popup(GUIContent label, int selectedIndex, GUIContent[] displayedOptions, params GUILayoutOption[] options) => selectedIndex;

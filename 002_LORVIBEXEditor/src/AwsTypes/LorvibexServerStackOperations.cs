@@ -83,7 +83,7 @@ namespace LORVIBEXEditor.AwsTypes
         private static async Task<bool> DestroyStack(StackIdentifier stack, Action<string> onOutputLine = null)
         {
             var cliCommand = $"cloudformation delete-stack --stack-name {stack.name}";
-            var dbg = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, stack.region); var r = await RunAwsCliCommand(dbg, onOutputLine); Console.WriteLine("DBGDEL " + dbg + " => " + dbg.ExitCode + " " + dbg.Error); return r;
+            return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, stack.region), onOutputLine);
         }
 
         /// <summary>

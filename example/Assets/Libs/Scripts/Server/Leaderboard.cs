@@ -1,8 +1,7 @@
 using LORVIBEX.ServerObjects;
 
-// One board (syncable, so clients see it); players send it their scores, and it answers REST requests with the best one.
+// One board; players send it their scores, and it answers REST requests with the best one.
 [Register("BOARD")]
-[Syncable]
 public class Leaderboard : ServerObject
 {
     public static readonly SOID Main = new SOID("BOARD", "main");
