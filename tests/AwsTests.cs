@@ -153,12 +153,14 @@ namespace LORVIBEX.Tests
         [Fact]
         public async Task StackManagerWindowRefreshesDeactivatesOnConfirmationAndRemovesAStack()
         {
-            var id = new StackIdentifier(NewName("lvx-"), Region);
+            const string region = "ap-northeast-3"; // a region of its own: the window lists every LORVIBEX stack of the user's regions
+            LORVIBEXSettings.userSettings.aws.regions = new List<string> { region };
+            var id = new StackIdentifier(NewName("lvx-"), region);
             File.WriteAllText("stack.json", "{\"AWSTemplateFormatVersion\":\"2010-09-09\",\"Resources\":{\"Storage\":{\"Type\":\"AWS::S3::Bucket\"}}}");
             await Aws("cloudformation create-stack --stack-name " + id.name + " --template-body file://stack.json --tags Key=" +
                       Constant.LORVIBEX_TAG + ",Value=" + Constant.LORVIBEX_TAG_VALUE + " Key=" + LORVIBEXAwsComponent.FARGATE_TAG + ",Value=" +
-                      LORVIBEXAwsComponent.FARGATE_TAG_VALUE_ENABLED);
-            await Aws("cloudformation create-stack --stack-name " + NewName("other-") + " --template-body file://stack.json");
+                      LORVIBEXAwsComponent.FARGATE_TAG_VALUE_ENABLED, region);
+            await Aws("cloudformation create-stack --stack-name " + NewName("other-") + " --template-body file://stack.json", region);
             LorvibexServerSettingsWindow.ShowWindow();
             var window = EditorWindow.GetWindow(typeof(LorvibexServerSettingsWindow));
             void Click(params string[] buttons)
@@ -176,7 +178,6 @@ namespace LORVIBEX.Tests
             Assert.True(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
 
             Click(gk.hl.BB(), gk.hl.BB()); // Refresh: the profiles' button has the same text and comes first; then the stack's
-            await Task.Delay(5000); Console.WriteLine("DBG " + string.Join(",", LorvibexServerStacksManager.RefreshingStacks) + " | " + LorvibexServerStacksManager.status + " | " + LorvibexServerStacksManager.GetStackState(id));
             await Until(() => LorvibexServerStacksManager.RefreshingStacks.Count == 0);
             Assert.Equal("CREATE_COMPLETE", LorvibexServerStacksManager.GetStackState(id));
 
@@ -189,8 +190,9 @@ namespace LORVIBEX.Tests
             EditorUtility.DisplayDialogAnswer = true;
             Click(gk.hl.cF()); // Deactivate, confirmed
             await Until(() => LorvibexServerStacksManager.GetStackState(id) == Constants.REMOVED_STATE && LorvibexServerStacksManager.RefreshingStacks.Count == 0);
+            Console.WriteLine("DBG " + string.Join(",", LORVIBEXSettings.userSettings.serverSettings.stackSettings.Select(kv => kv.Key + "=" + kv.Value.Active + "/" + kv.Value.Removed + "/" + kv.Value.StackState)));
             Assert.False(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
-            var describe = new AwsCliCommand("cloudformation describe-stacks --stack-name " + id.name, null, Region);
+            var describe = new AwsCliCommand("cloudformation describe-stacks --stack-name " + id.name, null, region);
             await describe.RunWait();
             Assert.Contains("does not exist", describe.Error);
 

@@ -104,6 +104,48 @@ namespace LORVIBEX.Tests
             }
         }
 
+        // Job 1: the menu item and both inspectors' buttons open the settings page; what the user types there is kept
+        // where the code keeps it: tool paths in EditorPrefs, user settings in their files, the rest in the project asset.
+        [Fact]
+        public void SettingsPageKeepsTheUsersEdits()
+        {
+            var page = (SettingsProvider)EditorType("LORVIBEXEditor.Settings.LORVIBEXSettingsProvider").GetMethod("CreateSimpleUISettingsProvider").Invoke(null, null);
+            Menu("LORVIBEX/Project Settings");
+            Assert.Equal(page.settingsPath, SettingsService.OpenedSettingsPath);
+            foreach (var inspected in new[] { Tuple.Create((UnityEngine.Object)LORVIBEXSettings.projectSettings, "Open LORVIBEX Project Settings"),
+                                              Tuple.Create((UnityEngine.Object)ScriptableObject.CreateInstance<RuntimeSettings>(), "Open LORVIBEX Project Settings Window") })
+            {
+                SettingsService.OpenProjectSettings(null);
+                GUILayout.Clicks.Add(inspected.Item2);
+                UnityEditor.Editor.CreateEditor(inspected.Item1).OnInspectorGUI();
+                Assert.Equal(page.settingsPath, SettingsService.OpenedSettingsPath);
+            }
+
+            var typed = new Dictionary<string, object> { ["BACKEND_TYPE"] = DeployEnvSettings.BACKEND_TYPE.LOCAL_SERVER, ["Number of Nodes"] = 2, ["Account Name"] = "tester", ["Login"] = true, ["AWS CLI path"] = "/opt/aws/bin/aws" };
+            var awsPath = ToolPaths.GetSavedAwsPath();
+            try
+            {
+                page.OnActivate("", null);
+                EditorGUILayout.UserInput = (label, value) => typed.TryGetValue(label ?? value.GetType().Name, out var v) ? v : value;
+                page.OnGUI("");
+                EditorGUILayout.UserInput = null;
+
+                Assert.Equal("/opt/aws/bin/aws", EditorPrefs.GetString("LORVIBEX_TOOL_PATH_AWS"));
+                Assert.Equal("/opt/aws/bin/aws", ToolPaths.GetAwsPath());
+                Assert.True(LORVIBEXSettings.projectSettings.loginEnabled);
+                LORVIBEXSettings.userSettings = null; // read again from the files
+                Assert.Equal(DeployEnvSettings.BACKEND_TYPE.LOCAL_SERVER, LORVIBEXSettings.userSettings.deployEnv.backendType);
+                Assert.Equal(2, LORVIBEXSettings.userSettings.localServerSettings.Count);
+                Assert.Equal("tester", LORVIBEXSettings.userSettings.debugSettings.accountName);
+            }
+            finally
+            {
+                EditorGUILayout.UserInput = null;
+                LORVIBEXSettings.projectSettings.loginEnabled = false;
+                ToolPaths.SetAwsPath(awsPath);
+            }
+        }
+
         // Job 2: pressing Play hands the debug settings to the player's PlayerPrefs and, after the reload into play
         // mode, the chosen backend to RuntimeSettings; leaving play mode stops the simulated clouds.
         [Fact]
@@ -273,6 +315,37 @@ namespace LORVIBEX.Tests
                 GUI.FocusControl(null);
                 UnityEngine.Object.DestroyImmediate(root);
             }
+        }
+
+        // Job 5: the two "Create" menu items write their templates under the names the user gives; the scripts compile
+        // against the runtime, the editor code and NUnit, as Unity compiles a project's scripts.
+        [Fact]
+        public void ScriptTemplatesCompile()
+        {
+            Directory.CreateDirectory(Path.Combine(project, "Assets", "Game"));
+            ProjectWindowUtil.TargetFolder = "Assets/Game";
+            try
+            {
+                ProjectWindowUtil.NewFileName = "Shop.cs";
+                Menu("Assets/Create/Game Plumbing Framework/ServerObject");
+                ProjectWindowUtil.NewFileName = "ShopTest.cs";
+                Menu("Assets/Create/Game Plumbing Framework/ServerObject Test");
+            }
+            finally
+            {
+                ProjectWindowUtil.NewFileName = null;
+                ProjectWindowUtil.TargetFolder = "Assets";
+            }
+            var scripts = new[] { "Shop.cs", "ShopTest.cs" }.Select(f => Path.Combine(project, "Assets", "Game", f)).ToArray();
+            Assert.Contains("public class Shop : ServerObject", File.ReadAllText(scripts[0]));
+
+            var parameters = new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = Path.Combine(project, "Scripts.dll") };
+            foreach (var type in new[] { typeof(object), typeof(Syncer), typeof(LORVIBEXSettings), typeof(UnityEngine.Object), typeof(UnityEditor.Editor), typeof(NUnit.Framework.Assert) })
+                parameters.ReferencedAssemblies.Add(type.Assembly.Location);
+            foreach (var facade in new[] { "netstandard.dll", "System.Runtime.dll" })
+                parameters.ReferencedAssemblies.Add(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", facade));
+            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromFile(parameters, scripts);
+            Assert.Empty(result.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString()));
         }
 
         // Job 6: "SelectChildVB Transition" creates a controller whose bool parameter switches between two states with

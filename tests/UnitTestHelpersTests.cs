@@ -30,7 +30,10 @@ namespace LORVIBEX.Tests
         readonly string previousDirectory = Directory.GetCurrentDirectory();
         readonly string previousDataPath = Application.dataPath;
         readonly string previousUserFolder = LORVIBEXUserSettings.userSettingsFolderPath;
-        readonly DeployEnv previousEnv = RuntimeSettings.DeployEnv;
+        // RuntimeSettings.DeployEnv reads the settings asset until it is set once: its two fields are put back as found.
+        static readonly FieldInfo[] EnvFields = new[] { "overrideDeployEnv", "_deployEnv" }
+            .Select(f => typeof(RuntimeSettings).GetField(f, BindingFlags.NonPublic | BindingFlags.Static)).ToArray();
+        readonly object[] previousEnv = EnvFields.Select(f => f.GetValue(null)).ToArray();
 
         public UnitTestHelpersTests()
         {
@@ -54,7 +57,7 @@ namespace LORVIBEX.Tests
 
         public void Dispose()
         {
-            RuntimeSettings.DeployEnv = previousEnv;
+            for (int i = 0; i < EnvFields.Length; i++) EnvFields[i].SetValue(null, previousEnv[i]);
             Directory.SetCurrentDirectory(previousDirectory);
             Application.dataPath = previousDataPath;
             LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;
@@ -247,17 +250,16 @@ namespace LORVIBEX.Tests
             Assert.True(WaitsForRun.Frames > 1, WaitsForRun.Frames + " frames");
         }
 
-        // UnitTestTimeService: Delay yields first and then moves the clock by the span; Wait moves it at once.
+        // UnitTestTimeService: Delay moves the clock by the span (a cancelled token does not stop it); Wait moves it at once.
         [Fact]
         public async Task UnitTestTimeServiceMovesOnlyWhenAsked()
         {
             var start = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Local);
             var time = new UnitTestTimeService(start);
-            var delay = time.Delay(500);
-            await delay;
+            await time.Delay(500);
             Assert.Equal(start.AddMilliseconds(500), time.Now);
             time.Wait(TimeSpan.FromMinutes(1));
-            await time.Delay(TimeSpan.FromSeconds(2), new CancellationTokenSource(0).Token);
+            await time.Delay(TimeSpan.FromSeconds(2), new CancellationToken(true));
             Assert.Equal(start.AddMilliseconds(500).AddMinutes(1).AddSeconds(2), time.Now);
             Assert.Equal(time.Now.ToUniversalTime(), time.UtcNow);
         }
