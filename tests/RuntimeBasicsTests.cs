@@ -26,6 +26,50 @@ namespace LORVIBEX.Tests
         }
     }
 
+    public class SoidTests
+    {
+        [Fact]
+        public void FormatAndParseWithAndWithoutSuffix()
+        {
+            var id = new SOID("PLAYER", "p1");
+            var back = SOID.Parse(id.ToString());
+            Assert.Equal(id, back);
+            Assert.Equal("PLAYER", back.Prefix.affix);
+            Assert.Equal("p1", back.Suffix.affix);
+
+            var bare = SOID.Parse("PLAYER");
+            Assert.Equal("PLAYER", bare.Prefix.affix);
+            Assert.Equal(new SOID("PLAYER", null), bare);
+            Assert.Equal(bare, SOID.Parse(bare.ToString()));
+        }
+
+        [Fact]
+        public void GenericSoidTakesThePrefixOfItsType()
+        {
+            var typed = new SOID<Player>("p1");
+            Assert.Equal(new SOID("PLAYER", "p1"), (SOID)typed);
+            Assert.Equal("p1", SOID<Player>.Parse(typed.ToString()).Suffix.affix);
+        }
+    }
+
+    public class ServerObjectStateTests
+    {
+        [Fact]
+        public void StateRoundTripsAndAnOlderVersionIsMigrated()
+        {
+            Registry.Initialize();
+            var info = Registry.GetInfo(typeof(Player));
+            var logger = new LORVIBEX.Unity.UnityLogger();
+
+            var back = (Player)ServerObject.Deserialize(ServerObject.Serialize(new Player { name = "ann", points = 3 }, info), info, logger);
+            Assert.Equal("ann", back.name);
+            Assert.Equal(3, back.points);
+
+            var migrated = ServerObject.Deserialize(ServerObject.Serialize(new PlayerV1 { name = "old" }, info), info, logger);
+            Assert.Equal("old", Assert.IsType<Player>(migrated).name);
+        }
+    }
+
     public class NetworkCommandTests
     {
         [Fact]

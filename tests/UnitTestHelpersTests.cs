@@ -30,10 +30,6 @@ namespace LORVIBEX.Tests
         readonly string previousDirectory = Directory.GetCurrentDirectory();
         readonly string previousDataPath = Application.dataPath;
         readonly string previousUserFolder = LORVIBEXUserSettings.userSettingsFolderPath;
-        // RuntimeSettings.DeployEnv reads the settings asset until it is set once: its two fields are put back as found.
-        static readonly FieldInfo[] EnvFields = new[] { "overrideDeployEnv", "_deployEnv" }
-            .Select(f => typeof(RuntimeSettings).GetField(f, BindingFlags.NonPublic | BindingFlags.Static)).ToArray();
-        readonly object[] previousEnv = EnvFields.Select(f => f.GetValue(null)).ToArray();
 
         public UnitTestHelpersTests()
         {
@@ -52,12 +48,13 @@ namespace LORVIBEX.Tests
             AssetDatabase.Refresh();
             LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
             LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
+            // the runtime settings the editor hands a play-mode session with the simulated backend
             RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true };
+            RuntimeSettings.SyncerDebugLevel = 0;
         }
 
         public void Dispose()
         {
-            for (int i = 0; i < EnvFields.Length; i++) EnvFields[i].SetValue(null, previousEnv[i]);
             Directory.SetCurrentDirectory(previousDirectory);
             Application.dataPath = previousDataPath;
             LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;

@@ -52,7 +52,7 @@ namespace LORVIBEXEditor
                 }
                 // Otherwise it gets every message sent and those sent to dest, so a wrong type or
                 // wrong target can be told apart.
-                SentMessage<ServerObjectMessage>[] messages = GetSentMessages<ServerObjectMessage>();
+                SentMessage<ServerObjectMessage>[] messages = GetSentMessages<ServerObjectMessage>().Where(m => m.Message is T).ToArray();
                 SentMessage<ServerObjectMessage>[] messagesToTarget = GetSentMessagesTo(dest);
                 throw new SentMessagesException(typeof(T), dest, messages, messagesToTarget, _sentMessages.ToArray());
             }
