@@ -53,6 +53,8 @@ namespace LORVIBEX.Tests
             LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
             LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
             LORVIBEXSettings.userSettings.aws.regions = new List<string> { Region };
+            foreach (var stack in LorvibexServerStacksManager.Stacks) // the manager keeps what other tests found
+                LorvibexServerStacksManager.RemoveStack(stack);
         }
 
         public void Dispose()
@@ -149,13 +151,15 @@ namespace LORVIBEX.Tests
         // Job 3: the Stack Manager window (LORVIBEX/Stack Manager) finds a LORVIBEX stack in the user's regions, refreshes
         // it, deactivates it once EditorUtility.DisplayDialog is answered yes (the stack is deleted and shows as removed)
         // and removes it from the settings. The description's buckets, cluster and service are read through hidden output
-        // keys (LorvibexServerStackDescriptions.cs:20-25): the stack reads as unsupported, so the window offers no Clear.
+        // keys (LorvibexServerStackDescriptions.cs:20-24): the stack reads as unsupported, so the window offers no Clear.
         [Fact]
         public async Task StackManagerWindowRefreshesDeactivatesOnConfirmationAndRemovesAStack()
         {
             const string region = "ap-northeast-3"; // a region of its own: the window lists every LORVIBEX stack of the user's regions
             LORVIBEXSettings.userSettings.aws.regions = new List<string> { region };
             var id = new StackIdentifier(NewName("lvx-"), region);
+            foreach (var left in (await Aws("cloudformation describe-stacks", region))["Stacks"]) // from an earlier run on the same moto_server
+                await Aws("cloudformation delete-stack --stack-name " + left["StackName"], region);
             File.WriteAllText("stack.json", "{\"AWSTemplateFormatVersion\":\"2010-09-09\",\"Resources\":{\"Storage\":{\"Type\":\"AWS::S3::Bucket\"}}}");
             await Aws("cloudformation create-stack --stack-name " + id.name + " --template-body file://stack.json --tags Key=" +
                       Constant.LORVIBEX_TAG + ",Value=" + Constant.LORVIBEX_TAG_VALUE + " Key=" + LORVIBEXAwsComponent.FARGATE_TAG + ",Value=" +
@@ -190,14 +194,14 @@ namespace LORVIBEX.Tests
             EditorUtility.DisplayDialogAnswer = true;
             Click(gk.hl.cF()); // Deactivate, confirmed
             await Until(() => LorvibexServerStacksManager.GetStackState(id) == Constants.REMOVED_STATE && LorvibexServerStacksManager.RefreshingStacks.Count == 0);
-            Console.WriteLine("DBG " + string.Join(",", LORVIBEXSettings.userSettings.serverSettings.stackSettings.Select(kv => kv.Key + "=" + kv.Value.Active + "/" + kv.Value.Removed + "/" + kv.Value.StackState)));
             Assert.False(LORVIBEXSettings.userSettings.serverSettings.stackSettings[id].Active);
             var describe = new AwsCliCommand("cloudformation describe-stacks --stack-name " + id.name, null, region);
             await describe.RunWait();
             Assert.Contains("does not exist", describe.Error);
 
             LORVIBEXSettings.userSettings.serverSettings.selectedStack = id;
-            Click(gk.hl.cB(), gk.hl.cB()); // Remove: the region's button has the same text and comes first; then the stack's
+            LORVIBEXSettings.userSettings.aws.regions = null; // the region's row (gone now) has a Remove button of the same text
+            Click(gk.hl.cB()); // Remove
             Assert.DoesNotContain(id, LorvibexServerStacksManager.Stacks);
             Assert.False(LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(id));
             Assert.True(LORVIBEXSettings.userSettings.serverSettings.selectedStack.Empty);
@@ -206,7 +210,7 @@ namespace LORVIBEX.Tests
 
         // Job 4: a deploy builds the server objects, writes the configuration files and the filled template, and runs
         // `cloudformation deploy`: the stack is created and found as a LORVIBEX stack. It then stops where it needs the
-        // stack's management bucket, whose output key is hidden (LorvibexServerStackDescriptions.cs:22, gk.hl.BR()).
+        // stack's management bucket, whose output key is hidden (LorvibexServerStackDescriptions.cs:21, gk.hl.BR()).
         // Deploying again over stored objects that the new build would break is refused unless forced.
         [Fact]
         public async Task DeployCreatesTheStackAndTheStorageCompareBlocksABreakingDeploy()

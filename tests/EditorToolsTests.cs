@@ -48,7 +48,7 @@ namespace LORVIBEX.Tests
 
         public void Dispose()
         {
-            EditorApplication.ExitPlaymode();
+            GUILayout.Clicks.Clear();
             Directory.SetCurrentDirectory(previousDirectory);
             Application.dataPath = previousDataPath;
             LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;
@@ -157,18 +157,29 @@ namespace LORVIBEX.Tests
             user.localServerSettings.Count = 2;
             user.localServerSettings.BaseLorvibexPort = 7000;
 
-            EditorApplication.EnterPlaymode();
-            EditorType("LORVIBEXEditor.Settings.AutoSettings").GetMethod("UpdateRuntimeSettings").Invoke(null, null);
-            Assert.Equal("tester", LORVIBEXPlayerSettings.accountName);
-            Assert.False(LORVIBEXPlayerSettings.saveProgress);
-            Assert.False(RuntimeSettings.DeployEnv.IsSimulated);
-            Assert.Equal(new[] { "http://localhost:7000", "http://localhost:7001" }, RuntimeSettings.DeployEnv.URIs);
-
-            var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = new RealTimeService(), versions = RuntimeSettings.DeployEnv.Versions });
+            // Play mode starts on a fresh domain: clouds other tests left running are set aside meanwhile.
             var clouds = (HashSet<MockCloud>)typeof(MockCloud).GetField("allMockClouds", Any).GetValue(null);
-            Assert.Contains(cloud, clouds);
-            EditorApplication.ExitPlaymode();
-            Assert.DoesNotContain(cloud, clouds);
+            var others = clouds.ToList();
+            clouds.Clear();
+            try
+            {
+                EditorApplication.EnterPlaymode();
+                EditorType("LORVIBEXEditor.Settings.AutoSettings").GetMethod("UpdateRuntimeSettings").Invoke(null, null);
+                Assert.Equal("tester", LORVIBEXPlayerSettings.accountName);
+                Assert.False(LORVIBEXPlayerSettings.saveProgress);
+                Assert.False(RuntimeSettings.DeployEnv.IsSimulated);
+                Assert.Equal(new[] { "http://localhost:7000", "http://localhost:7001" }, RuntimeSettings.DeployEnv.URIs);
+
+                var cloud = new MockCloud(new MockCloud.MockCloudConfigs { timeService = new RealTimeService(), versions = RuntimeSettings.DeployEnv.Versions });
+                Assert.Contains(cloud, clouds);
+                EditorApplication.ExitPlaymode();
+                Assert.Empty(clouds);
+            }
+            finally
+            {
+                EditorApplication.ExitPlaymode();
+                clouds.UnionWith(others);
+            }
         }
 
         // Job 2: a simulated backend in play mode takes the play-mode determinism switch; a stack reached without DNS
@@ -177,8 +188,9 @@ namespace LORVIBEX.Tests
         public void SimulatedAndStackBackendsGiveTheirDeployEnvironments()
         {
             var user = LORVIBEXSettings.userSettings;
-            EditorApplication.EnterPlaymode();
+            EditorApplication.isPlayingOrWillChangePlaymode = true; // on the way into play mode
             var env = CreateDeployEnv();
+            EditorApplication.isPlayingOrWillChangePlaymode = false;
             Assert.True(env.IsSimulated);
             Assert.Null(env.URIs);
             Assert.Equal(LORVIBEXProjectSettings.Instance.VerifyDeterminismInPlayMode, env.VerifyDeterminismInSimulation);

@@ -111,7 +111,9 @@ namespace LORVIBEX.Tests
                 Assert.Equal(first + TimeSpan.FromHours(1) + TimeSpan.FromSeconds(2), tester.so.stamped);
 
                 Assert.Contains("\"count\":4", File.ReadAllText(Path.Combine(logs, "1 has state")));
-                Assert.Contains("\"amount\":4", File.ReadAllText(Path.Combine(logs, "0 message after hooks")));
+                var hooked = File.ReadAllText(Path.Combine(logs, "0 message after hooks"));
+                Assert.Contains("\"amount\":4", hooked);
+                Assert.Contains("\"Message\":\"Client\"", hooked);
                 Assert.Contains("\"MessageType\":\"BankDeposit\"", File.ReadAllText(Path.Combine(logs, "2 log sent messages")));
             }
             finally

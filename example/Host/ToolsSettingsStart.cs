@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using LORVIBEX;
 using LORVIBEXEditor.Settings;
 using UnityEditor;
@@ -31,6 +32,14 @@ namespace LORVIBEXHost
         {
             UnityHost.OpenProject();
             UnityHost.RunInitializeOnLoad();
+            return EditSettings(args);
+        }
+
+        // A method of its own: Mono runs the static initializers of the classes a method uses when it compiles it, and
+        // the user-settings folder must be computed after the project is open.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static int EditSettings(string[] args)
+        {
             if (args.Length == 0)
             {
                 args = new[] { "BACKEND_TYPE=LOCAL_SERVER", "Number of Nodes=2", "Account Name=tester", "Login=true", "AWS CLI path=/opt/aws/bin/aws" };

@@ -141,8 +141,8 @@ namespace LORVIBEXHost
 
         /// <summary>
         /// `connection`: in play mode against the simulated cloud, a game script creates a syncer; the user opens
-        /// "LORVIBEX/Connection Window", picks the syncer it lists, clicks "Disrupt Syncer" (the next request fails),
-        /// sends a message, and clicks "Fix Connection".
+        /// "LORVIBEX/Connection Window", picks the syncer it lists, clicks "Disrupt Syncer" (the next request fails
+        /// once; the session sends it again), sends a message, and clicks "Fix Connection".
         /// </summary>
         [Start("connection")]
         public static int Connection(string[] args)
@@ -154,8 +154,6 @@ namespace LORVIBEXHost
             Call(EditorCode.GetType("LORVIBEXEditor.Settings.AutoSettings"), null, "UpdateRuntimeSettings");
             PlayerLoop.InstallSynchronizationContext();
             var syncer = Syncer.CreateSyncer();
-            var states = new List<Syncer.State>();
-            syncer.OnStateChanged += s => states.Add(s);
             Step(syncer.WaitForVersion());
             Console.WriteLine($"syncer {syncer.state}");
 
@@ -170,15 +168,11 @@ namespace LORVIBEXHost
             var player = Step(syncer.Sync(new SOID<Player>("connection")));
             GUILayout.Clicks.Add("Disrupt Syncer");
             Call(window.GetType(), window, "OnGUI");
-            StepFrames(10);
-            var sent = syncer.SendWait(player, new AddPoints { amount = 1 });
-            var outcome = Outcome(sent, 15000);
-            Console.WriteLine($"Disrupt Syncer, then SendWait: {outcome}; states {string.Join(", ", states)}; now {syncer.state}");
-            states.Clear();
+            Console.WriteLine("Disrupt Syncer; SendWait(AddPoints 1) (the session's warning for the failed send follows; its text is hidden strings):");
+            Console.WriteLine($"SendWait: {Outcome(syncer.SendWait(player, new AddPoints { amount = 1 }), 15000)}, points {player.points}, {syncer.state}");
             GUILayout.Clicks.Add("Fix Connection");
             Call(window.GetType(), window, "OnGUI");
-            StepUntil(() => syncer.state == Syncer.State.CONNECTED, 15000);
-            Console.WriteLine($"Fix Connection: {syncer.state} (states {string.Join(", ", states)}); SendWait {Outcome(syncer.SendWait(player, new AddPoints { amount = 1 }), 15000)}, points {player.points}");
+            Console.WriteLine($"Fix Connection; SendWait(AddPoints 1): {Outcome(syncer.SendWait(player, new AddPoints { amount = 1 }), 15000)}, points {player.points}, {syncer.state}");
             Step(syncer.Disconnect());
             EditorApplication.ExitPlaymode();
             return 0;
@@ -276,7 +270,8 @@ namespace LORVIBEXHost
         public static int Transfer(string[] args)
         {
             var maps = new List<TransferScripts.ProjectTransferInfo>();
-            foreach (var project in new[] { args[0], args[1] })
+            args = args.Select(Path.GetFullPath).ToArray();
+            foreach (var project in args)
             {
                 UnityHost.ProjectPath = project;
                 OpenPlainProject();
