@@ -23,7 +23,7 @@ namespace LORVIBEXEditor.Build
 
         static AutoPostProcess()
         {
-
+            editor_serverObjectsFolder = LORVIBEXSettings.projectSettings.serverObjectsFolder;
         }
 
         static void OnPostprocessAllAssets(string[] importedAssets, string[] deletedAssets, string[] movedAssets, string[] movedFromAssetPaths)
