@@ -81,28 +81,7 @@ namespace LORVIBEX.Tests
         static Type EditorType(string name) => EditorCode.GetType(name, true);
         static DeployEnv CreateDeployEnv() => (DeployEnv)EditorType("LORVIBEXEditor.Settings.AutoSettings").GetMethod("CreateDeployEnv").Invoke(null, null);
 
-        /// <summary>Runs the session on Unity's main-thread context, stepping frames until it ends.</summary>
-        static void Play(Func<Task> session)
-        {
-            var previous = SynchronizationContext.Current;
-            PlayerLoop.InstallSynchronizationContext();
-            try
-            {
-                var task = session();
-                var end = DateTime.UtcNow.AddSeconds(60);
-                while (!task.IsCompleted && DateTime.UtcNow < end)
-                {
-                    PlayerLoop.Step(1f / 60);
-                    Thread.Sleep(1);
-                }
-                Assert.True(task.IsCompleted, "the session did not end within 60 s");
-                task.GetAwaiter().GetResult();
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
+        static void Play(Func<Task> session) => SimulationTests.Play(session);
 
         // Job 1: the menu item and both inspectors' buttons open the settings page; what the user types there is kept
         // where the code keeps it: tool paths in EditorPrefs, user settings in their files, the rest in the project asset.

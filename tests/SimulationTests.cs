@@ -20,7 +20,8 @@ namespace LORVIBEX.Tests
         static readonly ServerObjectsVersion Versions = new ServerObjectsVersion { Library = "build 1", Storage = "server" };
         static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-        static void Play(Func<Task> session)
+        /// <summary>Runs the session on Unity's main-thread context, stepping frames until it ends.</summary>
+        internal static void Play(Func<Task> session)
         {
             var previous = SynchronizationContext.Current;
             PlayerLoop.InstallSynchronizationContext();
