@@ -269,7 +269,7 @@ namespace LORVIBEXEditor
             catch (WebException webException)
             {
                 // WebException are also raised on 4XX, 5XX codes. Those codes are valid LORVIBEX responses.
-                resp = (HttpWebResponse)webException.Response ?? throw webException;
+                resp = (HttpWebResponse)webException.Response;
             }
 
             result.httpStatusCode = resp.StatusCode;

@@ -50,7 +50,7 @@ namespace LORVIBEXEditor
                 {
                     throw new SentMessagesException(typeof(T), dest);
                 }
-                // Otherwise it gets every message sent and those sent to dest, so a wrong type or
+                // Otherwise it gets the messages of type T and those sent to dest, so a wrong type or
                 // wrong target can be told apart.
                 SentMessage<ServerObjectMessage>[] messages = GetSentMessages<ServerObjectMessage>().Where(m => m.Message is T).ToArray();
                 SentMessage<ServerObjectMessage>[] messagesToTarget = GetSentMessagesTo(dest);

@@ -275,7 +275,7 @@ namespace LORVIBEXEditor
         protected void RestoreConnection(Syncer syncer)
         {
             // The method is private and found by name through reflection, so renaming
-            // RestoreConnectionToServer on Syncer breaks this only at runtime.
+            // RestoreConnection on Syncer breaks this only at runtime.
             typeof(Syncer)
                 .GetMethod("RestoreConnection", 
                     System.Reflection.BindingFlags.NonPublic 
@@ -298,7 +298,7 @@ namespace LORVIBEXEditor
 
         private async Task Disrupt(Syncer syncer, SimulatedDisruption disruption)
         {
-            // SimulateDisruption is private and looked up by name. Its return value is awaited as
+            // DisruptConnection is private and looked up by name. Its return value is awaited as
             // a Task.
             await(typeof(Syncer)
                 .GetMethod("DisruptConnection",
@@ -309,7 +309,7 @@ namespace LORVIBEXEditor
         
         private async Task Disrupt(Syncer syncer, SimulatedDisruption disruption, UpCommandType type)
         {
-            // SimulateDisruptionForType is looked up by name and takes the disruption and the
+            // DisruptConnectionAfterCommand is looked up by name and takes the disruption and the
             // upload command type, in that order.
             await(typeof(Syncer)
                 .GetMethod("DisruptConnectionAfterCommand",

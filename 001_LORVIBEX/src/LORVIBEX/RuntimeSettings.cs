@@ -21,7 +21,6 @@ namespace LORVIBEX
             {
                 if (instance == null)
                 {
-                    // This path must match fileName.
                     instance = Resources.Load<RuntimeSettings>(fileName);
                 }
                 return instance;

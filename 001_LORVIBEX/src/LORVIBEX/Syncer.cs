@@ -211,8 +211,8 @@ namespace LORVIBEX
 
 		    // Reconnect logging is turned off for a simulated backend; the flag is passed as
 		    // enableLogging to the tracker.
-		    bool enableLogging = !configs.SimulateBackend;
-            return new Syncer(configs.DataStore, cloudControl, time, enableLogging);
+		    bool allowReconnect = !configs.SimulateBackend;
+            return new Syncer(configs.DataStore, cloudControl, time, allowReconnect);
         }
 
 	    /// <summary>

@@ -60,7 +60,7 @@ namespace LORVIBEXEditor.AwsTypes
         private static string FilePath(StackIdentifier id) => Path.Combine(id.StackFolderPath, Constants.BackendOSDefinitions.DEFINITIONS_BASE_FILENAME);
 
         /// <summary>
-        /// An empty description when none is stored or it does not read.
+        /// An empty description when none is stored.
         /// </summary>
         public static SoSerializationInfo Load(StackIdentifier id)
         {
@@ -69,14 +69,7 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 return new SoSerializationInfo();
             }
-            try
-            {
-                return JsonConvert.DeserializeObject<SoSerializationInfo>(File.ReadAllText(file)) ?? new SoSerializationInfo();
-            }
-            catch (JsonException)
-            {
-                return new SoSerializationInfo();
-            }
+            return JsonConvert.DeserializeObject<SoSerializationInfo>(File.ReadAllText(file));
         }
 
         public static void Save(StackIdentifier id, string json)

@@ -318,8 +318,8 @@ namespace LORVIBEXEditor.AwsTypes
                 logLevels.Add(LogLevel.DEBUG.ToString());
                 int logLevelChoice = logLevels.IndexOf(stackSettings.ServerLogLevel.ToString());
                 int newLogLevelChoice = EditorGUILayout.Popup(LORVIBEXStrings.DEPLOYMENT_LOG_LEVEL, logLevelChoice, logLevels.ToArray());
-                // Only Info and Debug are offered. Any other stored level gives -1 and is replaced
-                // with Info.
+                // Only NORMAL and DEBUG are offered. Any other stored level gives -1 and is replaced
+                // with NORMAL.
                 if (newLogLevelChoice < 0)
                 {
                     newLogLevelChoice = 0;

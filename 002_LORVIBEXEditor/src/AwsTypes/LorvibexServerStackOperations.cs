@@ -178,7 +178,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task<bool> StopTask(string cluster, string task, string reason, string region, Action<string> onOutputLine = null)
         {
-            var cliCommand = $"ecs stop-task --cluster {cluster} --task {task} --reason \"{reason}\"";
+            var cliCommand = $"ecs stop-task --cluster {cluster} --task {task} --reason {reason}";
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);      
         }
         /// <summary>

@@ -6,7 +6,7 @@ namespace LORVIBEXEditor.Settings
 {
     public class LORVIBEXSettings
     {
-        public const string settingsMenuPath = "Project/LORVIBEXProjectSettings";
+        public const string settingsMenuPath = "Project/Game Plumbing Framework";
         public enum DEBUG_OPTIONS
         {
             OFF = 0,

@@ -27,7 +27,6 @@ namespace LORVIBEXEditor.Tools
         private volatile bool killed;
 
         public bool Success { get; private set; }
-        public int ExitCode { get; private set; } = -1;
 
         public string Output
         {
@@ -106,8 +105,7 @@ namespace LORVIBEXEditor.Tools
             lock (myLock)
             {
                 process = null;
-                ExitCode = p.ExitCode;
-                Success = ExitCode == 0 && !killed;
+                Success = p.ExitCode == 0 && !killed;
             }
             p.Dispose();
         }

@@ -59,7 +59,7 @@ namespace App.Caching
         public static readonly TimeSpan changeCheckDelay = TimeSpan.FromSeconds(3);
         public static readonly TimeSpan staleCallTimeout = TimeSpan.FromSeconds(10);
 
-        public ServerObjectSyncer(SOID id, Type type, ITimeService time, DataStore store, CancellationToken token, bool enableLogging)
+        public ServerObjectSyncer(SOID id, Type type, ITimeService time, DataStore store, CancellationToken token, bool logging)
         {
             SetCurrentObjectId(id);
             objectType = type;
@@ -75,7 +75,7 @@ namespace App.Caching
             ServerObject.SetID(CurrentObject(), id);
             completionSource = new TaskCompletionSource<bool>();
             predictiveState = new PredictiveObjectState(type, store, time, id);
-            if (enableLogging)
+            if (logging)
                 logger = Platform.Instance.logger;
             else
                 logger = new FakeLogger();

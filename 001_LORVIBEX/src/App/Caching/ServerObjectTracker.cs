@@ -20,20 +20,20 @@ namespace App.Caching
         private readonly ITimeService timeService;
         private readonly DataStore dataStore;
         private readonly CancellationToken cancellationToken;
-        private bool enableLogging;
+        private bool isServerSide;
         Dictionary<SOID, ServerObjectSyncer> states = new Dictionary<SOID, ServerObjectSyncer>();
 
-        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool enableLogging)
+        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool isServerSide)
         {
             this.timeService = timeService;
             this.dataStore = dataStore;
             this.cancellationToken = cancellationToken;
-            this.enableLogging = enableLogging;
+            this.isServerSide = isServerSide;
         }
 
         public void Track(SOID id, Type type)
         {
-            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, enableLogging);
+            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, isServerSide);
             // Dictionary.Add throws if the id is already tracked, so Untrack first before tracking
             // it again.
             states.Add(id, state);
