@@ -40,9 +40,9 @@ namespace LORVIBEX.Tests
                 "AWS_ENDPOINT_URL is unset: the AWS tests need moto_server (.ci/run starts it)");
             // The example's project (its server objects and settings) with the package as its import puts it in Assets/LORVIBEX.
             foreach (var folder in new[] { "Libs", "Resources" })
-                CopyTree(Path.Combine(RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
+                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
             var package = Path.Combine(project, "Assets", "LORVIBEX");
-            CopyTree(Path.Combine(RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
+            TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
             File.Copy(typeof(LORVIBEX.ServerObjects.Registry).Assembly.Location, Path.Combine(package, "libLORVIBEXSharedCore.bytes"));
             File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
             Directory.SetCurrentDirectory(project);
@@ -65,21 +65,9 @@ namespace LORVIBEX.Tests
             try { Directory.Delete(project, true); } catch (IOException) { }
         }
 
-        /// <summary>The repository, found from this source file's path as compiled.</summary>
-        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
 
         static string OnPath(string tool) => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
             .Select(dir => Path.Combine(dir, tool)).First(File.Exists);
-
-        static void CopyTree(string from, string to)
-        {
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(to, file.Substring(from.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
-        }
 
         static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 

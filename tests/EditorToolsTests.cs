@@ -34,7 +34,7 @@ namespace LORVIBEX.Tests
         public EditorToolsTests()
         {
             foreach (var folder in new[] { "Libs", "Resources" })
-                CopyTree(Path.Combine(RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
+                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
             Directory.SetCurrentDirectory(project);
             Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
             AssetDatabase.Refresh();
@@ -55,18 +55,6 @@ namespace LORVIBEX.Tests
             LORVIBEXSettings.userSettings = null;
             AssetDatabase.Refresh();
             try { Directory.Delete(project, true); } catch (IOException) { }
-        }
-
-        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
-
-        static void CopyTree(string from, string to)
-        {
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(to, file.Substring(from.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
         }
 
         /// <summary>A click on the menu item with that path.</summary>

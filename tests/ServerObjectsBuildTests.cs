@@ -16,12 +16,10 @@ namespace LORVIBEX.Tests
     {
         const string BuildMenu = "LORVIBEX/Build Server Objects Core Lib";
 
-        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
-
         static string CopyExample()
         {
             var project = Path.Combine(Path.GetTempPath(), "lorvibex-build-" + Guid.NewGuid().ToString("N"));
-            var source = Path.Combine(RepoRoot(), "example", "Assets");
+            var source = Path.Combine(TestFiles.RepoRoot(), "example", "Assets");
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 var relative = file.Substring(source.Length + 1);

@@ -35,13 +35,7 @@ namespace LORVIBEX.Tests
         {
             foreach (var folder in new[] { "Libs", "Resources" })
             {
-                var from = Path.Combine(RepoRoot(), "example", "Assets", folder);
-                foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-                {
-                    var target = Path.Combine(project, "Assets", folder, file.Substring(from.Length + 1));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target, true);
-                }
+                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
             }
             Directory.SetCurrentDirectory(project);
             Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
@@ -62,8 +56,6 @@ namespace LORVIBEX.Tests
             AssetDatabase.Refresh();
             try { Directory.Delete(project, true); } catch (IOException) { }
         }
-
-        static string RepoRoot([CallerFilePath] string thisFile = "") => Path.GetDirectoryName(Path.GetDirectoryName(thisFile));
 
         /// <summary>Runs the test classes as Unity's runner does, on this thread with Unity's main-thread context.</summary>
         static ITestResult[] RunAsUnity(params Type[] classes)
