@@ -15,7 +15,7 @@ using Xunit;
 
 namespace LORVIBEX.Tests
 {
-    /// <summary>Issue 6: sign-in and access rules, message hooks, the serialization compare, on the example's objects.</summary>
+    /// <summary>Sign-in and access rules, message hooks, the serialization compare, on the example's objects.</summary>
     public class AuthHooksTests
     {
         /// <summary>The game's sign-in: a token signed for one user with the example auth server's key.</summary>

@@ -23,7 +23,7 @@ using Xunit;
 namespace LORVIBEX.Tests
 {
     /// <summary>
-    /// The AWS jobs (issue 10) through the editor code and the real aws CLI, against the moto_server that .ci/run starts
+    /// The AWS jobs through the editor code and the real aws CLI, against the moto_server that .ci/run starts
     /// (AWS_ENDPOINT_URL and dummy credentials in the environment). Each test works in a fresh Unity project folder
     /// with the package's build resources in Assets/LORVIBEX, as the package import puts them.
     /// </summary>

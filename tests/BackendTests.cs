@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LORVIBEX.Tests
 {
-    /// <summary>The real backend path (issue 11): endpoints, pinning, downloads, WebGL time, the WebSocket client.</summary>
+    /// <summary>The real backend path: endpoints, pinning, downloads, WebGL time, the WebSocket client.</summary>
     public class BackendTests
     {
         static int FreeLoopbackPort()

@@ -11,7 +11,7 @@ using Xunit;
 namespace LORVIBEX.Tests
 {
     /// <summary>
-    /// The editor's user settings (issue 3): written one JSON file per public field under the user-settings folder and
+    /// The editor's user settings: written one JSON file per public field under the user-settings folder and
     /// read back, the settings page's way (LORVIBEXUserSettings.WriteUserSettings, then LORVIBEXSettings.userSettings,
     /// which reads them when unset); and handed to the player through PlayerPrefs on entering play mode.
     /// </summary>

@@ -18,7 +18,7 @@ using Xunit;
 namespace LORVIBEX.Tests
 {
     /// <summary>
-    /// The editor tools (issue 9), each started where Unity starts it: a menu item, a play-mode change, a build step,
+    /// The editor tools, each started where Unity starts it: a menu item, a play-mode change, a build step,
     /// an inspector or drawer. Each test opens a fresh copy of the example's project (its settings and server objects)
     /// and has the editor's [InitializeOnLoad] code loaded, as Unity does on opening it.
     /// </summary>

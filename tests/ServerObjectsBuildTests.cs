@@ -10,7 +10,8 @@ namespace LORVIBEX.Tests
 {
     /// <summary>
     /// The editor's job "LORVIBEX/Build Server Objects Core Lib", started as a user starts it: the example's host clicks the
-    /// menu item in a copy of the example project, and the job runs the real dotnet build.
+    /// menu item in a copy of the example project, and the job runs the real dotnet build. The host's `buildstep` start
+    /// in such a copy shows what a player build leaves for the player.
     /// </summary>
     public class ServerObjectsBuildTests
     {
@@ -31,10 +32,10 @@ namespace LORVIBEX.Tests
             return project;
         }
 
-        static int RunHost(string project, out string output)
+        static int RunHost(string project, out string output, string start = "menu \"" + BuildMenu + "\"")
         {
             var host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Host.exe");
-            var info = new ProcessStartInfo("mono", $"\"{host}\" -projectPath \"{project}\" menu \"{BuildMenu}\"")
+            var info = new ProcessStartInfo("mono", $"\"{host}\" -projectPath \"{project}\" {start}")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             };
@@ -69,6 +70,15 @@ namespace LORVIBEX.Tests
 
             Assert.Equal(1, RunHost(project, out var output));
             Assert.Contains("error CS0029", output);
+        }
+
+        [Fact]
+        public void TheBuildStepStartPrintsTheSettingsAssetOfThisBuild()
+        {
+            var project = CopyExample();
+            Assert.True(RunHost(project, out var output, "buildstep custom wss://game.example.com/") == 0, output);
+            Assert.True(RunHost(project, out output, "buildstep local 2 8282") == 0, output);
+            Assert.Contains("URIs [http://localhost:8282, http://localhost:8283]", output);
         }
 
         [Fact]

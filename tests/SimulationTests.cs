@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LORVIBEX.Tests
 {
-    /// <summary>Issue 5: a simulated session (Syncer, MockCloud, MockWebSocket) against the example's server objects,
+    /// <summary>A simulated session (Syncer, MockCloud, MockWebSocket) against the example's server objects,
     /// run as in play mode: on Unity's main-thread context, with frames stepped until the session's task ends.</summary>
     public class SimulationTests
     {

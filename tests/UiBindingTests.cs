@@ -1,4 +1,4 @@
-// UI binding (issue 7): the DataStore API, and the example view-bindings in scenes built as a game's scene holds them.
+// UI binding: the DataStore API, and the example view-bindings in scenes built as a game's scene holds them.
 using System;
 using System.Collections.Generic;
 using System.Linq;

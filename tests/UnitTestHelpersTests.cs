@@ -20,7 +20,7 @@ using Xunit;
 namespace LORVIBEX.Tests
 {
     /// <summary>
-    /// Issue 8: the editor's helpers with which a game developer tests server objects, on the example's objects. The
+    /// The editor's helpers with which a game developer tests server objects, on the example's objects. The
     /// Unity-test bases run as Host's `test` start runs them (TestStart.Run: Unity's runner), in a fresh copy of the
     /// example's project in play mode with the simulated backend.
     /// </summary>

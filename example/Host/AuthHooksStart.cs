@@ -40,7 +40,7 @@ namespace LORVIBEXHost
     }
 
     /// <summary>
-    /// Issue 6's starts: `auth`, `hooks`, `rest`, `serialcompare`, each against the example's server objects in the
+    /// The starts `auth`, `hooks`, `rest`, `serialcompare`, each against the example's server objects in the
     /// simulated cloud (MockCloud).
     /// </summary>
     public static class AuthHooksStart

@@ -9,7 +9,7 @@ using LORVIBEXEditor.Settings;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 10's start: the AWS jobs of the editor, run with the aws CLI on PATH against the endpoint and credentials
+    /// The `aws` start: the AWS jobs of the editor, run with the aws CLI on PATH against the endpoint and credentials
     /// of the environment (AWS_ENDPOINT_URL etc.; moto_server on this machine), printing their results.
     /// </summary>
     public static class AwsStart

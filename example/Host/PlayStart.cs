@@ -17,7 +17,7 @@ using UnityEngine;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 5's start: a play-mode session against the simulated cloud (MockCloud), as the editor and the game's
+    /// The `play` start: a play-mode session against the simulated cloud (MockCloud), as the editor and the game's
     /// own script start it.
     /// </summary>
     public static class PlayStart
@@ -47,7 +47,6 @@ namespace LORVIBEXHost
                 .GetMethod("UpdateRuntimeSettings", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
             Console.WriteLine($"settings: simulated {RuntimeSettings.DeployEnv.IsSimulated}, versions library {RuntimeSettings.DeployEnv.Versions.Library} storage {RuntimeSettings.DeployEnv.Versions.Storage}, debug level {RuntimeSettings.SyncerDebugLevel}, traces {RuntimeSettings.RecordTraces}");
 
-            PlayerLoop.InstallSynchronizationContext();
             var session = Session();
             while (!session.IsCompleted)
             {

@@ -34,11 +34,13 @@ namespace LORVIBEXHost
         static Animator hero;
 
         /// <summary>
-        /// `scene`: builds the scene, steps frames, changes the values and prints what each component shows.
+        /// `scene`: opens the project, builds the scene, steps frames, changes the values and prints what each
+        /// component shows.
         /// </summary>
         [Start("scene")]
         public static int Run(string[] args)
         {
+            UnityHost.OpenProject();
             Application.isPlaying = true;
             foreach (var i in new[] { 0, 1 })
             {
@@ -62,7 +64,6 @@ namespace LORVIBEXHost
             Store.Set("game.heroState", "run");
 
             // The game's Syncer against the simulated cloud; it keeps carol at her default path in DataStore.Instance.
-            PlayerLoop.InstallSynchronizationContext();
             RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true, Versions = new ServerObjectsVersion { Library = "scene", Storage = "server" } };
             RuntimeSettings.SyncerDebugLevel = 0;
             RuntimeSettings.RecordTraces = false;

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 11's start: play mode against a real game server (simulation off), as a game would run it.
+    /// The `play-server` start: play mode against a real game server (simulation off), as a game would run it.
     /// </summary>
     public static class ServerPlayStart
     {
@@ -34,7 +34,6 @@ namespace LORVIBEXHost
             Console.WriteLine($"settings: simulated {env.IsSimulated}, URIs {string.Join(", ", env.URIs)}, pinned keys {env.SslPinning.PublicKeysHex.Count}");
             Console.WriteLine($"endpoint chosen: {RuntimeSettings.GetUriProvider().GetConnectionInfo().Result.Uri}");
 
-            PlayerLoop.InstallSynchronizationContext();
             var syncer = Syncer.CreateSyncer();
             var end = DateTime.UtcNow.AddSeconds(args.Length > 1 ? double.Parse(args[1]) : 3);
             while (DateTime.UtcNow < end)

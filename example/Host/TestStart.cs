@@ -18,7 +18,7 @@ using UnityEngine.TestTools;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 8's start: the project's tests run as Unity's test runner runs play-mode tests in the editor.
+    /// The `test` start: the project's tests run as Unity's test runner runs play-mode tests in the editor.
     /// </summary>
     public static class TestStart
     {
@@ -47,7 +47,6 @@ namespace LORVIBEXHost
             EditorApplication.EnterPlaymode();
             typeof(LORVIBEXEditor.Settings.LORVIBEXSettings).Assembly.GetType("LORVIBEXEditor.Settings.AutoSettings")
                 .GetMethod("UpdateRuntimeSettings", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
-            PlayerLoop.InstallSynchronizationContext();
             ITestResult result;
             try
             {

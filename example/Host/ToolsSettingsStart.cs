@@ -13,7 +13,7 @@ using UnityEngine;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 9's starts for the settings page and the script templates.
+    /// The starts for the settings page and the script templates.
     /// </summary>
     public static class ToolsSettingsStart
     {

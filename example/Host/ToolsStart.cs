@@ -18,7 +18,7 @@ using UnityEngine;
 namespace LORVIBEXHost
 {
     /// <summary>
-    /// Issue 9's starts: the editor tools, each started where Unity starts it (a menu item, a play-mode change, a build
+    /// The starts of the editor tools, each started where Unity starts it (a menu item, a play-mode change, a build
     /// step, an inspector or drawer), printing its result.
     /// </summary>
     public static class ToolsStart
@@ -38,7 +38,7 @@ namespace LORVIBEXHost
         {
             var user = LORVIBEXSettings.userSettings;
             // Leaving play mode stops the simulated cloud, which saves its objects when "Save progress" is on; the
-            // file it saves to is a hidden string (issue 5), so the user's box is unticked here.
+            // file it saves to is a hidden string, so the user's box is unticked here.
             user.debugSettings.saveProgress = false;
             string kind = args.Length > 0 ? args[0] : "simulated";
             switch (kind)
@@ -135,7 +135,7 @@ namespace LORVIBEXHost
                 Console.WriteLine($"the player finds no Resources/{RuntimeSettings.fileName}");
                 return 1;
             }
-            PrintDeployEnv($"the player loads Resources/{RuntimeSettings.fileName}", RuntimeSettings.DeployEnv, RuntimeSettings.SyncerDebugLevel);
+            PrintDeployEnv($"the player loads Resources/{RuntimeSettings.fileName}", loaded.deployEnv, loaded.syncerDebugLevel);
             return UnityHost.ErrorCount == 0 ? 0 : 1;
         }
 
@@ -152,7 +152,6 @@ namespace LORVIBEXHost
             PickBackend(new[] { "simulated" });
             EditorApplication.EnterPlaymode();
             Call(EditorCode.GetType("LORVIBEXEditor.Settings.AutoSettings"), null, "UpdateRuntimeSettings");
-            PlayerLoop.InstallSynchronizationContext();
             var syncer = Syncer.CreateSyncer();
             Step(syncer.WaitForVersion());
             Console.WriteLine($"syncer {syncer.state}");

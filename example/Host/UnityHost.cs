@@ -27,7 +27,9 @@ namespace LORVIBEXHost
         /// <summary>
         /// Opens the project as the editor does: the current directory is the project, Application.dataPath its
         /// Assets folder (batch mode, edit mode), the LORVIBEX package is in Assets/LORVIBEX, the user's tool paths
-        /// are set, and the assets are imported (the project settings in Assets/Resources/LORVIBEXSettings.asset).
+        /// are set, and the assets are imported (the project settings in Assets/Resources/LORVIBEXSettings.asset). Unity's
+        /// main-thread context is installed on this thread: the continuations of the editor's and the game's async code run
+        /// one at a time in the frames the host steps (Frame, PumpUntil, PlayerLoop.Step).
         /// </summary>
         public static void OpenProject()
         {
@@ -36,6 +38,7 @@ namespace LORVIBEXHost
             Application.dataPath = Path.Combine(ProjectPath, "Assets").Replace('\\', '/');
             Application.isBatchMode = true;
             Application.isPlaying = false;
+            PlayerLoop.InstallSynchronizationContext();
             InstallPackage();
             SetToolPaths();
             AssetDatabase.Refresh();
@@ -119,7 +122,8 @@ namespace LORVIBEXHost
         }
 
         /// <summary>
-        /// Invokes the [MenuItem] with that path (as a click on it does) and waits for the Task it returns, if any.
+        /// Invokes the [MenuItem] with that path (as a click on it does); a Task it returns is stepped (editor frames)
+        /// until it is done.
         /// </summary>
         public static void InvokeMenuItem(string path)
         {
@@ -140,14 +144,20 @@ namespace LORVIBEXHost
                 Debug.LogException(e.InnerException);
                 return;
             }
-            (result as Task)?.GetAwaiter().GetResult();
+            if (result is Task task)
+            {
+                PumpUntil(() => task.IsCompleted, Timeout.Infinite);
+                task.GetAwaiter().GetResult();
+            }
         }
 
         /// <summary>
-        /// One editor frame: the delayCall queue (if the editor has one), then EditorApplication.update.
+        /// One editor frame: the continuations posted to the main-thread context, the delayCall queue (if the editor has
+        /// one), then EditorApplication.update.
         /// </summary>
         public static void Frame()
         {
+            UnitySynchronizationContext.RunPending();
             var delayCall = typeof(EditorApplication).GetField("delayCall", BindingFlags.Public | BindingFlags.Static);
             var calls = delayCall?.GetValue(null) as Delegate;
             if (calls != null)
@@ -159,14 +169,14 @@ namespace LORVIBEXHost
         }
 
         /// <summary>
-        /// Steps editor frames until done() holds (true) or the time is up (false).
+        /// Steps editor frames until done() holds (true) or the time (Timeout.Infinite: none) is up (false).
         /// </summary>
         public static bool PumpUntil(Func<bool> done, int timeoutMs)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!done())
             {
-                if (DateTime.UtcNow > end)
+                if (timeoutMs != Timeout.Infinite && DateTime.UtcNow > end)
                 {
                     return false;
                 }

@@ -297,6 +297,8 @@ namespace UnityEditor
                 throw new DirectoryNotFoundException("CreateAsset: the folder of " + path + " does not exist");
             lock (s_Lock)
             {
+                // An asset that stands at the path is deleted first, as Unity does: its object is destroyed.
+                if (s_Loaded.TryGetValue(path, out var replaced) && replaced.asset != asset) Object.DestroyImmediate(replaced.asset);
                 asset.name = Path.GetFileNameWithoutExtension(path);
                 Write(asset, full);
                 Remember(path, asset);

@@ -12,8 +12,9 @@ namespace UnityEngine
 {
     /// <summary>
     /// Unity's main-thread context: await continuations and async void exceptions posted to it run at the next
-    /// PlayerLoop.Step; a callback that throws goes to Debug.LogException. The host installs it on the thread that
-    /// steps frames (PlayerLoop.InstallSynchronizationContext), as Unity does before any script runs.
+    /// PlayerLoop.Step (or the host's editor frame, RunPending); a callback that throws goes to Debug.LogException. The
+    /// host installs it on the thread that steps frames (PlayerLoop.InstallSynchronizationContext), as Unity does before
+    /// any script runs.
     /// </summary>
     public sealed class UnitySynchronizationContext : System.Threading.SynchronizationContext
     {
@@ -26,7 +27,8 @@ namespace UnityEngine
 
         public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
 
-        internal static void RunPending()
+        /// <summary>The host's hook: runs the callbacks posted so far (and those they post), as a frame does.</summary>
+        public static void RunPending()
         {
             while (true)
             {

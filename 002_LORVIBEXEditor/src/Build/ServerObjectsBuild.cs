@@ -223,7 +223,7 @@ namespace LORVIBEXEditor.Build
             // Generation and the dotnet build run on a dedicated thread; the awaiting caller
             // resumes once onComplete is set.
             new Thread(BuildSO).Start(currentSoBuildInfo);
-            bool success = await soBuildInfo.onComplete.Task;
+            bool success = await soBuildInfo.onComplete.Task.ConfigureAwait(false);
             // Only clears the field if no newer build has replaced it while this one was awaited.
             if (currentSoBuildInfo == soBuildInfo)
             {
