@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Net.Security;
@@ -30,40 +28,26 @@ namespace LORVIBEX.Tests
     public class AwsTests : IDisposable
     {
         const string Region = "eu-west-3";
-        readonly string project = Path.Combine(Path.GetTempPath(), "lorvibex-aws-" + Guid.NewGuid().ToString("N"));
-        readonly string previousDirectory = Directory.GetCurrentDirectory();
-        readonly string previousDataPath = Application.dataPath;
+        readonly ExampleProject example = new ExampleProject("aws");
+        string project => example.Folder;
 
         public AwsTests()
         {
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL")),
                 "AWS_ENDPOINT_URL is unset: the AWS tests need moto_server (.ci/run starts it)");
-            // The example's project (its server objects and settings) with the package as its import puts it in Assets/LORVIBEX.
-            foreach (var folder in new[] { "Libs", "Resources" })
-                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
+            // The example's project with the package as its import puts it in Assets/LORVIBEX.
             var package = Path.Combine(project, "Assets", "LORVIBEX");
             TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
             File.Copy(typeof(LORVIBEX.ServerObjects.Registry).Assembly.Location, Path.Combine(package, "libLORVIBEXSharedCore.bytes"));
             File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
-            Directory.SetCurrentDirectory(project);
-            Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
-            AssetDatabase.Refresh();
             ToolPaths.SetAwsPath(OnPath("aws"));
             ToolPaths.SetDotnetPath(OnPath("dotnet"));
-            LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
-            LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
             LORVIBEXSettings.userSettings.aws.regions = new List<string> { Region };
             foreach (var stack in LorvibexServerStacksManager.Stacks) // the manager keeps what other tests found
                 LorvibexServerStacksManager.RemoveStack(stack);
         }
 
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(previousDirectory);
-            Application.dataPath = previousDataPath;
-            LORVIBEXSettings.userSettings = null; // read again from disk when next wanted
-            try { Directory.Delete(project, true); } catch (IOException) { }
-        }
+        public void Dispose() => example.Dispose();
 
 
         static string OnPath(string tool) => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
@@ -249,26 +233,6 @@ namespace LORVIBEX.Tests
             return port;
         }
 
-        /// <summary>A self-signed certificate with its key (Mono's own builder: the tests run on Mono).</summary>
-        static X509Certificate2 SelfSigned()
-        {
-            const string monoSecurity = ", Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
-            var rsa = new RSACryptoServiceProvider(2048);
-            dynamic b = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder" + monoSecurity, true), (byte)3);
-            b.SerialNumber = Guid.NewGuid().ToByteArray();
-            b.IssuerName = b.SubjectName = "CN=127.0.0.1";
-            b.NotBefore = DateTime.UtcNow.AddDays(-1);
-            b.NotAfter = DateTime.UtcNow.AddDays(1);
-            b.SubjectPublicKey = rsa;
-            b.Hash = "SHA256";
-            byte[] der = b.Sign(rsa);
-            dynamic p12 = Activator.CreateInstance(Type.GetType("Mono.Security.X509.PKCS12" + monoSecurity, true));
-            p12.Password = "pw";
-            p12.AddCertificate((dynamic)Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509Certificate" + monoSecurity, true), der));
-            p12.AddPkcs8ShroudedKeyBag(rsa);
-            return new X509Certificate2((byte[])p12.GetBytes(), "pw");
-        }
-
         /// <summary>Answers one HTTPS request with 200 "ok" (or drops the connection when the client refuses it).</summary>
         static async Task ServeOneHttps(TcpListener listener, X509Certificate2 cert)
         {
@@ -330,7 +294,7 @@ namespace LORVIBEX.Tests
             // An unreachable backend: no response, so the call fails.
             await Assert.ThrowsAnyAsync<Exception>(() => RestAccess.SendToCurrentBackend(request, "scores"));
 
-            var cert = SelfSigned();
+            var cert = TestFiles.SelfSignedCertificate("CN=127.0.0.1");
             var tls = new TcpListener(IPAddress.Loopback, 0);
             tls.Start();
             var stack = new StackIdentifier(NewName("lvx-"), Region);
@@ -347,7 +311,7 @@ namespace LORVIBEX.Tests
                 Assert.Equal("ok", (await RestAccess.SendToCurrentBackend(get)).Body);
                 await served;
 
-                File.WriteAllBytes(Path.Combine(stack.StackFolderPath, Constants.CERT_FILE_NAME), SelfSigned().RawData);
+                File.WriteAllBytes(Path.Combine(stack.StackFolderPath, Constants.CERT_FILE_NAME), TestFiles.SelfSignedCertificate("CN=127.0.0.1").RawData);
                 served = ServeOneHttps(tls, cert);
                 // A certificate that is not pinned: the handshake is refused, so the call fails.
                 await Assert.ThrowsAnyAsync<Exception>(() => RestAccess.SendToCurrentBackend(get));

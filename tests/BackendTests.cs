@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using LORVIBEX.Networking;
@@ -51,19 +49,7 @@ namespace LORVIBEX.Tests
         [Fact]
         public void PinnedCertificatePolicyAcceptsOnlyPinnedCertificates()
         {
-            X509Certificate2 cert;
-            using (var rsa = RSA.Create())
-            {
-                // Mono (the tests' runtime) throws PlatformNotSupported from CertificateRequest; its own builder is used.
-                dynamic b = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true), (byte)3);
-                b.SerialNumber = new byte[] { 1, 2, 3, 4 };
-                b.IssuerName = b.SubjectName = "CN=backend-test";
-                b.NotBefore = DateTime.UtcNow.AddDays(-1);
-                b.NotAfter = DateTime.UtcNow.AddDays(1);
-                b.SubjectPublicKey = rsa;
-                b.Hash = "SHA256";
-                cert = new X509Certificate2((byte[])b.Sign(rsa));
-            }
+            var cert = TestFiles.SelfSignedCertificate("CN=backend-test");
             const int untrustedRoot = unchecked((int)0x800B0109); // CERT_E_UNTRUSTEDROOT, what a self-signed chain reports
             bool Check(LorvibexSslPinning p, int problem) => new LorvibexPinnedCertificatePolicy(p).CheckValidationResult(null, cert, null, problem);
 

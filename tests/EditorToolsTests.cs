@@ -26,20 +26,11 @@ namespace LORVIBEX.Tests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         static readonly Assembly EditorCode = typeof(LORVIBEXSettings).Assembly;
-        readonly string project = Path.Combine(Path.GetTempPath(), "lorvibex-tools-" + Guid.NewGuid().ToString("N"));
-        readonly string previousDirectory = Directory.GetCurrentDirectory();
-        readonly string previousDataPath = Application.dataPath;
-        readonly string previousUserFolder = LORVIBEXUserSettings.userSettingsFolderPath;
+        readonly ExampleProject example = new ExampleProject("tools");
+        string project => example.Folder;
 
         public EditorToolsTests()
         {
-            foreach (var folder in new[] { "Libs", "Resources" })
-                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
-            Directory.SetCurrentDirectory(project);
-            Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
-            AssetDatabase.Refresh();
-            LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
-            LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
             LORVIBEXSettings.userSettings.debugSettings.saveProgress = false;
             GC.KeepAlive(typeof(Player)); // the game's assemblies are loaded in the editor
             foreach (var type in EditorCode.GetTypes().Where(t => t.GetCustomAttribute<InitializeOnLoadAttribute>() != null))
@@ -49,12 +40,7 @@ namespace LORVIBEX.Tests
         public void Dispose()
         {
             GUILayout.Clicks.Clear();
-            Directory.SetCurrentDirectory(previousDirectory);
-            Application.dataPath = previousDataPath;
-            LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;
-            LORVIBEXSettings.userSettings = null;
-            AssetDatabase.Refresh();
-            try { Directory.Delete(project, true); } catch (IOException) { }
+            example.Dispose();
         }
 
         /// <summary>A click on the menu item with that path.</summary>
@@ -166,7 +152,7 @@ namespace LORVIBEX.Tests
             user.deployEnv.backendType = DeployEnvSettings.BACKEND_TYPE.AWS_FARGATE;
             user.serverSettings.selectedStack = stack;
             user.serverSettings.stackSettings[stack] = new LorvibexServerStackSettings { identifier = stack, UseDNS = false, PublicIp = "stack.example.test" };
-            var cert = SelfSignedCertificate();
+            var cert = TestFiles.SelfSignedCertificate("CN=tools-test");
             Directory.CreateDirectory(stack.StackFolderPath);
             File.WriteAllBytes(Path.Combine(stack.StackFolderPath, Constants.CERT_FILE_NAME), cert.RawData);
             env = CreateDeployEnv();
@@ -174,22 +160,6 @@ namespace LORVIBEX.Tests
             Assert.Equal(new[] { user.serverSettings.stackSettings[stack].GetUri() }, env.URIs);
             Assert.Equal(new[] { cert.GetPublicKeyString() }, env.SslPinning.PublicKeysHex);
             Assert.True(env.SslPinning.AllowUntrusted);
-        }
-
-        static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSignedCertificate()
-        {
-            using (var rsa = System.Security.Cryptography.RSA.Create())
-            {
-                // Mono (the tests' runtime) throws PlatformNotSupported from CertificateRequest; its own builder is used.
-                dynamic b = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509CertificateBuilder, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true), (byte)3);
-                b.SerialNumber = new byte[] { 1, 2, 3, 4 };
-                b.IssuerName = b.SubjectName = "CN=tools-test";
-                b.NotBefore = DateTime.UtcNow.AddDays(-1);
-                b.NotAfter = DateTime.UtcNow.AddDays(1);
-                b.SubjectPublicKey = rsa;
-                b.Hash = "SHA256";
-                return new System.Security.Cryptography.X509Certificates.X509Certificate2((byte[])b.Sign(rsa));
-            }
         }
 
         // Job 2: the build step writes the runtime settings asset where the player loads it (Resources/RuntimeSettings).

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using LORVIBEX.ServerObjects;
 using Xunit;
 
@@ -21,14 +20,8 @@ namespace LORVIBEX.Tests
         {
             var project = Path.Combine(Path.GetTempPath(), "lorvibex-build-" + Guid.NewGuid().ToString("N"));
             var source = Path.Combine(TestFiles.RepoRoot(), "example", "Assets");
-            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                var relative = file.Substring(source.Length + 1);
-                if (relative.StartsWith("LORVIBEX" + Path.DirectorySeparatorChar)) continue;
-                var target = Path.Combine(project, "Assets", relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            foreach (var folder in Directory.GetDirectories(source).Where(d => Path.GetFileName(d) != "LORVIBEX"))
+                TestFiles.CopyTree(folder, Path.Combine(project, "Assets", Path.GetFileName(folder)));
             return project;
         }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using LORVIBEX.Networking;
@@ -26,36 +25,17 @@ namespace LORVIBEX.Tests
     /// </summary>
     public class UnitTestHelpersTests : IDisposable
     {
-        readonly string project = Path.Combine(Path.GetTempPath(), "lorvibex-unittest-" + Guid.NewGuid().ToString("N"));
-        readonly string previousDirectory = Directory.GetCurrentDirectory();
-        readonly string previousDataPath = Application.dataPath;
-        readonly string previousUserFolder = LORVIBEXUserSettings.userSettingsFolderPath;
+        readonly ExampleProject example = new ExampleProject("unittest");
+        string project => example.Folder;
 
         public UnitTestHelpersTests()
         {
-            foreach (var folder in new[] { "Libs", "Resources" })
-            {
-                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "example", "Assets", folder), Path.Combine(project, "Assets", folder));
-            }
-            Directory.SetCurrentDirectory(project);
-            Application.dataPath = Path.Combine(project, "Assets").Replace('\\', '/');
-            AssetDatabase.Refresh();
-            LORVIBEXUserSettings.userSettingsFolderPath = Path.Combine(project, "UserSettings");
-            LORVIBEXSettings.userSettings = new LORVIBEXUserSettings();
             // the runtime settings the editor hands a play-mode session with the simulated backend
             RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true };
             RuntimeSettings.SyncerDebugLevel = 0;
         }
 
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(previousDirectory);
-            Application.dataPath = previousDataPath;
-            LORVIBEXUserSettings.userSettingsFolderPath = previousUserFolder;
-            LORVIBEXSettings.userSettings = null;
-            AssetDatabase.Refresh();
-            try { Directory.Delete(project, true); } catch (IOException) { }
-        }
+        public void Dispose() => example.Dispose();
 
         /// <summary>Runs the test classes as Unity's runner does, on this thread with Unity's main-thread context.</summary>
         static ITestResult[] RunAsUnity(params Type[] classes)
