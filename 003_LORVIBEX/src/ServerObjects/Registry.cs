@@ -458,6 +458,10 @@ namespace LORVIBEX.ServerObjects
                     isMessageClassFound = true;
                     var fieldInfo = customerAssembly.GetField(fieldName);
                     var orderedMessages = fieldInfo.GetValue(null) as List<Type>;
+                    foreach (var type in orderedMessages)
+                    {
+                        messageTypeDict[type.FullName] = type;
+                    }
                     ServerObjectMessage.SetOrderedMessageTypes(orderedMessages);
                     break;
                 }
