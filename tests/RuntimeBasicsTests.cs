@@ -70,6 +70,22 @@ namespace LORVIBEX.Tests
         }
     }
 
+    public class MessageBytesTests
+    {
+        // Bytes written under a registry of more than 127 message types carry a two-byte header; converting them to a
+        // type of the current registry gives the one-byte header and the same body.
+        [Fact]
+        public void ConvertToTypeReplacesAHeaderOfAnotherSize()
+        {
+            Registry.Initialize();
+            var bytes = ServerObjectMessage.SerializeToBytes(new AddPoints { amount = 7 });
+            var twoByteHeader = new byte[bytes.Length + 1];
+            twoByteHeader[0] = 0x80;
+            System.Array.Copy(bytes, 0, twoByteHeader, 1, bytes.Length);
+            Assert.Equal(bytes, ServerObjectMessage.ConvertToType(twoByteHeader, typeof(AddPoints)));
+        }
+    }
+
     public class NetworkCommandTests
     {
         [Fact]

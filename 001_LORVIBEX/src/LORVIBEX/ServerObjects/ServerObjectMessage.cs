@@ -323,7 +323,7 @@ namespace LORVIBEX.ServerObjects
                 default:
                     throw new NotImplementedException();
             }
-            if (indx > orderedMessageTypes.Count || indx < 0)
+            if (indx >= orderedMessageTypes.Count || indx < 0)
             {
                 throw new ArgumentException(String.Format("Illegal Message Index {0} (max={1})", indx, orderedMessageTypes.Count));
             }
@@ -376,7 +376,8 @@ namespace LORVIBEX.ServerObjects
         {
             var headerBytes = GetTypeHeader(t);
             var oldHeaderLength = GetHeaderLength(data[0]);
-            var increaseInSize = (int)headerLength - (int)oldHeaderLength;
+            var oldHeaderSize = oldHeaderLength == HeaderKind.OneByte ? 1 : oldHeaderLength == HeaderKind.TwoBytes ? 2 : 4;
+            var increaseInSize = headerBytes.Length - oldHeaderSize;
             var newData = new byte[data.Length + increaseInSize];
             if (headerLength == oldHeaderLength) // no need to copy
             {
@@ -384,7 +385,7 @@ namespace LORVIBEX.ServerObjects
             }
             else
             {
-                Array.Copy(data, 0, newData, headerBytes.Length, data.Length);
+                Array.Copy(data, oldHeaderSize, newData, headerBytes.Length, data.Length - oldHeaderSize);
             }
             for (int i = 0; i < headerBytes.Length; i++)
             {
