@@ -212,7 +212,7 @@ namespace LORVIBEX.Upgrading
                 // access. Get-only properties are skipped.
                 if (property.CanWrite)
                 {
-                    MethodInfo setMethod = property.GetSetMethod();
+                    MethodInfo setMethod = property.GetSetMethod(true);
                     // getters and setters can have different access
                     bool isPrivate = (setMethod != null && setMethod.IsPrivate);
                     
