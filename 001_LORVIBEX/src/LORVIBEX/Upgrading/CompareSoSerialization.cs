@@ -157,7 +157,7 @@ namespace LORVIBEX.Upgrading
 
         /// <summary>
         /// Compares one version's top-level class. Upgradability is copied over, and
-        /// previouslyUpgradable keeps its default of true when there is no previous version.
+        /// previouslyUpgradable keeps its default of false when there is no previous version.
         /// </summary>
         private static SerializedVersionComparison CheckForSoBreaks(IdPrefix prefix, int version,
             ServerObjectVersionInfo prev, ServerObjectVersionInfo curr, SerializedInfoComparison parent)

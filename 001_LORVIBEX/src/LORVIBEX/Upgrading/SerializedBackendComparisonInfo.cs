@@ -49,7 +49,7 @@ namespace LORVIBEX.Upgrading
                 // it's a new file
                 if (HasProblem)
                 {
-                    return $"SerializationComparisonResult for {registry.Count} prefixes. Compared existing prefixes and found issues. Broken Prefixes: {brokenPrefixes}";
+                    return $"SerializationComparisonResult for {registry.Count} prefixes. Compared existing prefixes and found issues. Broken Prefixes: {string.Join(", ", brokenPrefixes)}";
                 }
                 else
                 {
@@ -246,10 +246,10 @@ namespace LORVIBEX.Upgrading
         public List<SerializedClassComparison> incompatibleClasses = new List<SerializedClassComparison>();
         public bool currentlyUpgradable;
         /// <summary>
-        /// Defaults to true so that a new version without upgrades reads as a new issue rather than
+        /// Defaults to false so that a new version without upgrades reads as a new issue rather than
         /// a regression.
         /// </summary>
-        public bool previouslyUpgradable = true;
+        public bool previouslyUpgradable = false;
 
         public SerializedVersionComparison(SerializedInfoComparison parent)
         {
