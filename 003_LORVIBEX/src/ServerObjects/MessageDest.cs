@@ -142,7 +142,7 @@ namespace LORVIBEX.ServerObjects
         {
             get
             {
-                return !IsRest && !IsClient;
+                return !IsRest && !IsClient && destination != STARTUPDEST;
             }
         }
         public static bool operator ==(MessageDest lhs, BaseSOID rhs)
