@@ -8,12 +8,12 @@ namespace LORVIBEX.ServerObjects
     public class RESTException : Exception
     {
         public RESTResponseMessage Response;
-        public void RestException(RESTResponseMessage res)
+        public RESTException(RESTResponseMessage res)
         {
             this.Response = res;
         }
 
-        public void RestException()
+        public RESTException()
         {
 
         }
