@@ -100,8 +100,8 @@ public abstract partial class ServerObject {
     protected void Send(MessageDest dest, ServerObjectMessage obj, float delaySeconds = 0) {
         // Zero marks a message whose hop count is not set yet; it inherits one less than this
         // object's remaining hops. With DefaultMaxHops 10, a message sent while handling a client
-        // message carries 9.
-        if (obj.remainingHops == 0) {
+        // message carries 9. A forwarded message still carries this object's count and is lowered too.
+        if (obj.remainingHops == 0 || obj.remainingHops >= this.RemainingHops) {
             obj.remainingHops = this.RemainingHops - 1;
         }
 
