@@ -157,7 +157,7 @@ namespace LORVIBEX.ServerObjects
         /// of the state machine (without awaits / yields)
         /// </summary>
         /// <param name="msgType">the type of the message</param>
-        /// <returns>true if it cannot be done in one window</returns>
+        /// <returns>true if it can be done in one window, so that it can be replayed to verify it</returns>
         public bool NeedsVerification(Type msgType)
         {
             // True only for a known handler with no async step anywhere; an unknown message type
