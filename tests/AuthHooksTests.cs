@@ -123,6 +123,28 @@ namespace LORVIBEX.Tests
             cloud.Cleanup();
         }
 
+        // With RecordTraces on, the cloud's trace names the startup message's source as STARTUP, not as an object.
+        [Fact]
+        public async Task TraceNamesTheStartupSource()
+        {
+            RuntimeSettings.RecordTraces = true;
+            try
+            {
+                var (cloud, syncer, _) = Open("trace-startup");
+                await syncer.Sync(new SOID<Counter>("t1"));
+                var before = Directory.Exists("Temp/Traces") ? Directory.GetFiles("Temp/Traces") : new string[0];
+                cloud.Cleanup();
+                var written = Directory.GetFiles("Temp/Traces").Except(before).Single();
+                var lines = File.ReadAllLines(written);
+                File.Delete(written);
+                Assert.Contains(lines, l => l.EndsWith(" ScoreReport") && l.Split(' ')[2] == "STARTUP");
+            }
+            finally
+            {
+                RuntimeSettings.RecordTraces = false;
+            }
+        }
+
         // Hooks shared with the client run on syncable objects; server-secret hooks are refused there.
         [Fact]
         public async Task SecretHooksAreRefusedOnSyncableObjects()
@@ -203,6 +225,14 @@ namespace LORVIBEX.Tests
             var stillMissing = CompareSoSerialization.Compare(earlier, current);
             Assert.True(stillMissing.HasProblem);
             Assert.False(stillMissing.HasError);
+
+            earlier = Describe();
+            current = Describe();
+            earlier.registry[player].versions.Remove(1);
+            current.registry[player].versions[1].upgradable = false;
+            var newWithoutUpgrade = CompareSoSerialization.Compare(earlier, current);
+            Assert.True(newWithoutUpgrade.HasProblem);
+            Assert.False(newWithoutUpgrade.HasError);
         }
     }
 }
