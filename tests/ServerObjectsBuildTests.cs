@@ -2,7 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using LORVIBEX.ServerObjects;
+using LORVIBEXEditor.Build;
+using LORVIBEXEditor.Settings;
+using UnityEditor;
 using Xunit;
 
 namespace LORVIBEX.Tests
@@ -63,6 +67,61 @@ namespace LORVIBEX.Tests
 
             Assert.Equal(1, RunHost(project, out var output));
             Assert.Contains("error CS0029", output);
+        }
+
+        // A build started while another's dotnet runs cancels that one, which then ends there: nothing counts as built
+        // until the newer build completes.
+        [Fact]
+        public async Task ABuildStartedDuringAnotherIsTheOneThatCompletes()
+        {
+            using (var example = new ExampleProject("build"))
+            {
+                var package = Path.Combine(example.Folder, "Assets", "LORVIBEX");
+                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
+                File.Copy(typeof(Registry).Assembly.Location, Path.Combine(package, "libLORVIBEXSharedCore.bytes"));
+                File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
+                AssetDatabase.Refresh();
+                ToolPaths.SetDotnetPath((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(d => Path.Combine(d, "dotnet")).First(File.Exists));
+                typeof(ServerObjectsBuild).GetProperty("Complete").SetValue(null, new TaskCompletionSource<bool>()); // a fresh editor session
+                var started = new System.Collections.Generic.List<ServerObjectsBuild.SOBuildInfo>();
+                ServerObjectsBuild.SOBuildStep onStart = info => { lock (started) started.Add(info); };
+                ServerObjectsBuild.preSOBuild += onStart;
+                try
+                {
+                    var first = ServerObjectsBuild.Build(false);
+                    Task<bool> second = null;
+                    for (var end = DateTime.UtcNow.AddSeconds(60); second == null; await Task.Delay(50))
+                    {
+                        Assert.True(DateTime.UtcNow < end, "the first build's dotnet did not start");
+                        ServerObjectsBuild.SOBuildInfo info;
+                        lock (started) info = started.FirstOrDefault();
+                        // Held while the second starts, so the first build goes on only once the second is under way.
+                        if (info != null) lock (info.myLock) if (info.process != null) second = ServerObjectsBuild.Build(false);
+                    }
+                    Assert.Same(first, await Task.WhenAny(first, Task.Delay(30000)));
+                    Assert.False(ServerObjectsBuild.Complete.Task.IsCompleted);
+                    Assert.Same(second, await Task.WhenAny(second, Task.Delay(120000)));
+                    Assert.True(second.Result);
+                    Assert.True(ServerObjectsBuild.Complete.Task.IsCompleted);
+                }
+                finally
+                {
+                    ServerObjectsBuild.preSOBuild -= onStart;
+                }
+            }
+        }
+
+        // dotnet's last lines can reach the job after its exit is seen: the job still reads them and finds the error.
+        [Fact]
+        public void AnErrorPrintedAsDotnetExitsFailsTheBuild()
+        {
+            var info = new ServerObjectsBuild.SOBuildInfo();
+            var process = new Process { StartInfo = new ProcessStartInfo("sh", "-c \"(sleep 1; echo 'Broken.cs(1,24): error CS0029: no') &\"")
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            } };
+            ServerObjectsBuild.StartProcess(info, process, "Building server obj lib");
+            Assert.True(info.failed, info.consoleMessage.ToString());
         }
 
         [Fact]

@@ -186,11 +186,12 @@ namespace LORVIBEXEditor.Build
             if (overrideLibLORVIBEXSharedCorePath == null)
             {
                 string[] findResults = AssetDatabase.FindAssets("libLORVIBEXSharedCore t:TextAsset");
-                // Only logs an error and goes on; with zero results the indexing of findResults[0]
-                // throws.
+                // Several results log an error and the first is used; none ends the build as failed.
                 if (findResults.Length != 1)
                 {
                     Debug.LogError("There should be one unique TextAsset named libLORVIBEXSharedCore in the project");
+                    if (findResults.Length == 0)
+                        return false;
                 }
                 absoluteLibAssetPath = Path.GetFullPath(AssetDatabase.GUIDToAssetPath(findResults[0]));
             }
@@ -204,6 +205,8 @@ namespace LORVIBEXEditor.Build
             {
                 Debug.LogError("There should be a unique csproj -- Unable to find \"LORVIBEXServerObjects.csproj\":\t" +
                                findResultsCsProj.Length);
+                if (findResultsCsProj.Length == 0)
+                    return false;
             }
             string relativeProjAssetPath = AssetDatabase.GUIDToAssetPath(findResultsCsProj[0]);
 
@@ -388,9 +391,7 @@ namespace LORVIBEXEditor.Build
             {
                 customerLibVersion = ServerObjectBuildUtil.GetCustomerLibVersion(soBuildInfo.sourceFolder);
             }
-            // Passes currentSoBuildInfo, which by now may refer to a newer build if this one was
-            // replaced.
-            GeneratePredefinitionsThroughModelWriter(currentSoBuildInfo);
+            GeneratePredefinitionsThroughModelWriter(soBuildInfo);
 
             if (soBuildInfo.skipDotNetBuild)
                 return;
@@ -400,13 +401,14 @@ namespace LORVIBEXEditor.Build
             string processName = $"Building server obj lib for {deployEnv}";
 
             StartProcess(soBuildInfo, process, processName);
+            process?.Dispose();
 
-            if (currentSoBuildInfo.End)
+            if (soBuildInfo.End)
             {
                 return;
             }
 
-            lock (currentSoBuildInfo.myLock)
+            lock (soBuildInfo.myLock)
             {
                 Directory.CreateDirectory(outputDirectory);
 
@@ -428,7 +430,7 @@ namespace LORVIBEXEditor.Build
                 if (EditorLORVIBEXSettings.projectSettings.showServerLibCompilationMessages)
                 {
                     Debug.Log(
-                        $"{deployEnv} message for {outDestinationPath}:\n{currentSoBuildInfo.consoleMessage}");
+                        $"{deployEnv} message for {outDestinationPath}:\n{soBuildInfo.consoleMessage}");
                 }
                 if (copyOutputDirectory != null && !string.IsNullOrWhiteSpace(copyOutputDirectory))
                 {
@@ -449,7 +451,7 @@ namespace LORVIBEXEditor.Build
                 };
                 JsonConvert.SerializeObject(version);
                 cachedServerObjectsVersion = version;
-                CurrentSoSerialization = currentSoBuildInfo.soSerializationInfo;
+                CurrentSoSerialization = soBuildInfo.soSerializationInfo;
                 // Complete is one-shot: later builds update the cached version and serialization
                 // info but cannot set it again.
                 if (!Complete.Task.IsCompleted)
@@ -523,6 +525,7 @@ namespace LORVIBEXEditor.Build
 
         public static void StartProcess(SOBuildInfo soBuildInfo, Process process, string taskName)
         {
+            Thread consoleOut, errorOut;
             lock (soBuildInfo.myLock)
             {
                 // Rechecked under the lock so an Abort arriving after GetProcess does not start
@@ -546,7 +549,7 @@ namespace LORVIBEXEditor.Build
                 };
                 // Stdout and stderr are drained on separate threads so a full pipe buffer cannot
                 // stall dotnet before WaitForExit returns.
-                var consoleOut = new Thread(o => ReadStreamToStringBuilder(o));
+                consoleOut = new Thread(o => ReadStreamToStringBuilder(o));
                 consoleOut.Start(consoleReaderInfo);
 
                 var errorReaderInfo = new ProcessStreamReaderInfo()
@@ -554,11 +557,14 @@ namespace LORVIBEXEditor.Build
                     reader = process.StandardError,
                     output = soBuildInfo.errorMessage
                 };
-                var errorOut = new Thread(ReadStreamToStringBuilder);
+                errorOut = new Thread(ReadStreamToStringBuilder);
                 errorOut.Start(errorReaderInfo);
             }
 
             process.WaitForExit();
+            // The readers end once dotnet's output is drained, so the builders are complete.
+            consoleOut.Join();
+            errorOut.Join();
 
             string consoleMessage;
             string errorMessage;
