@@ -99,6 +99,16 @@ namespace LORVIBEX.Tests
             }
         }
 
+        // Job 1: a project without its settings asset gets one where the player loads it (Resources/LORVIBEXSettings).
+        [Fact]
+        public void WithoutASettingsAssetOneIsCreatedWhereThePlayerLoadsIt()
+        {
+            File.Delete(Path.Combine(project, "Assets", "Resources", "LORVIBEXSettings.asset"));
+            AssetDatabase.Refresh();
+            var created = (LORVIBEXProjectSettings)typeof(LORVIBEXSettings).GetMethod("GetOrCreateSettings", Any).Invoke(null, null);
+            Assert.Equal("Assets/Resources/" + LORVIBEXProjectSettings.fileName + ".asset", AssetDatabase.GetAssetPath(created));
+        }
+
         // Job 2: pressing Play hands the debug settings to the player's PlayerPrefs and, after the reload into play
         // mode, the chosen backend to RuntimeSettings; leaving play mode stops the simulated clouds.
         [Fact]
@@ -127,6 +137,11 @@ namespace LORVIBEX.Tests
                 Assert.Contains(cloud, clouds);
                 EditorApplication.ExitPlaymode();
                 Assert.Empty(clouds);
+
+                // Play mode entered again without a domain reload takes the backend as it is now.
+                user.localServerSettings.BaseLorvibexPort = 7100;
+                EditorApplication.EnterPlaymode();
+                Assert.Equal(new[] { "http://localhost:7100", "http://localhost:7101" }, RuntimeSettings.DeployEnv.URIs);
             }
             finally
             {

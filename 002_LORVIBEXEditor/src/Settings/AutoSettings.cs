@@ -34,13 +34,15 @@ namespace LORVIBEXEditor.Settings
 
         private static void OnPlayModeStateChanged(UnityEditor.PlayModeStateChange e)
         {
-            // Only the edit-to-play transition refreshes prefs and hints; exiting play mode leaves
-            // the saved values untouched.
+            // Only the edit-to-play transition refreshes prefs, runtime settings and hints; exiting
+            // play mode leaves the saved values untouched. The runtime settings are also computed
+            // here for play mode entered without a domain reload, where the constructor does not run.
             if (e == PlayModeStateChange.ExitingEditMode)
             {
                 UpdatePlayerPrefs();
                 // autocomplete hint update
                 LORVIBEXEditor.UI.AutoComplete.ReloadHints();
+                UpdateRuntimeSettings();
             }
         }
 

@@ -60,7 +60,7 @@ namespace LORVIBEXEditor.Settings
         internal static LORVIBEX.LORVIBEXProjectSettings GetOrCreateSettings()
         {
             LORVIBEX.LORVIBEXProjectSettings settings = null;
-            string settingsFile = "";
+            string settingsFile = "Assets/Resources/" + LORVIBEX.LORVIBEXProjectSettings.fileName + ".asset";
             var guids = AssetDatabase.FindAssets("t:LORVIBEXProjectSettings");
             if ((guids != null) && (guids.Length != 0))
             {
@@ -105,8 +105,8 @@ namespace LORVIBEXEditor.Settings
                 settings = ScriptableObject.CreateInstance<LORVIBEX.LORVIBEXProjectSettings>();
                 try
                 {
-                    // When no asset was found, settingsFile is still "", so the directory name is
-                    // also empty. Failures here are logged and swallowed, and the settings
+                    // When no asset was found, settingsFile is still the Resources path the runtime
+                    // loads it from. Failures here are logged and swallowed, and the settings
                     // returned exist only in memory.
                     var settingsDir = Path.GetDirectoryName(settingsFile);
                     if (!Directory.Exists(settingsDir))
