@@ -566,9 +566,9 @@ namespace LORVIBEXEditor.UI
 
 
             int mousedOverOption = GetMouseOverOption(position, options.Count);
-            // Repaints only when the hovered row changes outside a Repaint event, so a repaint
-            // does not trigger itself again.
-            context.requestRepaint = mousedOverOption != context.highlightedOption && currentEvent.type != UnityEngine.EventType.Repaint;
+            // Also repaints when the hovered row changes outside a Repaint event, so a repaint
+            // does not trigger itself again; a request already made by a key press is kept.
+            context.requestRepaint |= mousedOverOption != context.highlightedOption && currentEvent.type != UnityEngine.EventType.Repaint;
             if (position.width >= 0)
             {
                 context.highlightedOption = mousedOverOption;

@@ -234,7 +234,7 @@ public class DataStoreAutocomplete
 
         if (isDictCol)
         {
-            Add(type, path, datastore, depth + 1, recursiveCollection, maxDepth);
+            Add(type, path, datastore, depth, recursiveCollection, maxDepth);
             return;
         }
 

@@ -35,9 +35,16 @@ public class SyncerAutocomplete
         {
             foreach (var asm in asms)
             {
-                // One assembly failing to load its types ends the whole scan. Types still to be
-                // scanned, including those in later assemblies, are skipped.
-                var types = asm.GetTypes();
+                // An assembly that fails to load some types still has the ones that loaded scanned.
+                Type[] types;
+                try
+                {
+                    types = asm.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types;
+                }
                 foreach (var t in types)
                 {
                     if (typeof(ServerObject).IsAssignableFrom(t) && t != typeof(ServerObject))

@@ -122,7 +122,7 @@ namespace LORVIBEXEditor.UI.Autocomplete {
                             DataStoreAutocomplete.Add(soAliasField.type, value, datastoreData, false, -1);
                         } else {
                             // Collection aliases get an extra suffix appended to the path.
-                            var extra = soAliasField.type == typeof(System.Collections.ICollection) ? lorvibex.pvt.master_raw.gk.hl.eB() : string.Empty;
+                            var extra = typeof(System.Collections.ICollection).IsAssignableFrom(soAliasField.type) ? lorvibex.pvt.master_raw.gk.hl.eB() : string.Empty;
                             SyncerAutocomplete.Alias(soAliasField.type, value + extra, datastoreData);
                         }
                     } else if (linkField != null) {
