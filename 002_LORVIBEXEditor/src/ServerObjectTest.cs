@@ -114,9 +114,9 @@ namespace LORVIBEXEditor
                 yield return null;
             }
 
+            fakeTimerService?.Stop();
             // check results, propagate an exception here so we get an error
             executionTask.GetAwaiter().GetResult();
-            fakeTimerService?.Stop();
         }
 
         private async Task InitAndRun()
