@@ -90,7 +90,7 @@ namespace LORVIBEX.Simulation
 
         public static MockCloud CreateDefault(ITimeService timeService, ServerObjectsVersion newVersions, bool verifyDeterminism)
         {
-            if (defaultInstance != null)
+            if (defaultInstance != null && !defaultInstance.bDown)
             {
                 return defaultInstance;
             }
@@ -969,6 +969,8 @@ namespace LORVIBEX.Simulation
                     catch (Exception e)
                     {
                         Platform.Instance.logger.Exception(e);
+                        if (head.update.source.IsRest)
+                            restResponseSource.TrySetResult(new RESTResponseMessage { httpStatusCode = System.Net.HttpStatusCode.InternalServerError });
                     }
                     savedSo.updateQueue.Dequeue();
 
@@ -1296,7 +1298,7 @@ namespace LORVIBEX.Simulation
                     Platform.Instance.logger.Warning(StringTable.GetString207());
                     return;
                 }
-                restResponseSource.SetResult(rest);
+                restResponseSource?.TrySetResult(rest);
                 return;
             }
             ulong selfOrder = savedServerObjects.ContainsKey(soid) ? savedServerObjects[soid].updateOrder + 1 : 1;
