@@ -294,12 +294,15 @@ namespace App.Caching
 
         async public Task WaitMilliseconds(int milliseconds, CancellationToken ct)
         {
-            var linkedCt = CancellationTokenSource.CreateLinkedTokenSource(ct, cancelToken).Token;
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, cancelToken);
+            var linkedCt = linked.Token;
             // The due time is absolute, in virtual milliseconds since the clock started. For
             // example, a 300 ms wait made at elapsedMs 1000 is due at 1300.
             WaitEntry ev = new WaitEntry(elapsedMs + milliseconds, linkedCt);
             events.Add(ev);            
             waitingEvents = waitingEvents + 1;
+            // A cancelled wait that is not yet released leaves the list and ends cancelled.
+            linkedCt.Register(() => { if (events.Remove(ev)) { waitingEvents = waitingEvents - 1; ev.GetCompletion().TrySetCanceled(); } });
 
             await ev.GetCompletion().Task;
 
