@@ -42,6 +42,8 @@ namespace LORVIBEX.Networking
                 if (rev.Count > ushort.MaxValue - 1)
                     throw new Exception(String.Format(StringTable.GetString106(), rev.Count + 1));
 
+                while (rev.ContainsKey(lastValue))    // skips a value that Add took meanwhile
+                    lastValue++;
                 rev[lastValue] = soid;
                 aliases[soid] = lastValue;               // authorize next value to be used in the future
                 // In the default unchecked context, lastValue++ wraps from 65535 to 0, and the
