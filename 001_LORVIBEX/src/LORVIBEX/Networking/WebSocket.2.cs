@@ -192,12 +192,12 @@ namespace LORVIBEX.Networking
         }
 		
         /// <summary>
-        /// Does nothing unless the socket is open. Messages still queued are logged with their
-        /// count and dropped, not sent.
+        /// Does nothing unless the socket is open or the server has started the close. Messages
+        /// still queued are logged with their count and dropped, not sent.
         /// </summary>
         public async Task Close()
         {
-            if (State == WebSocketState.Open)
+            if (State == WebSocketState.Open || m_Socket.State == System.Net.WebSockets.WebSocketState.CloseReceived)
             {
 				if(m_ReceiveBuffer.Count > 0){
 					Platform.Instance.logger.Warning(string.Format(StringTable.GetString367(), m_ReceiveBuffer.Count));
@@ -236,7 +236,11 @@ namespace LORVIBEX.Networking
 					lock (m_BufferLock)
                 	{
                     	buffer.Add(bytes);                    
+                    	isSending = m_IsSending;
 					}
+					// The sender may have finished and drained before the message was queued.
+					if (!isSending)
+						await Send(buffer, messageType);
                 }
                 else
                 {
