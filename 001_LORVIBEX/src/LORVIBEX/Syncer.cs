@@ -925,15 +925,14 @@ namespace LORVIBEX
 		{
 			// The alias links to the object's data store path, e.g. the default
 			// "<DataRootName><separator><TypeName><IDSuffixName>" path filled in with the id text.
+			// It is also given to the history store so traces name the object by it.
 			mDataStore.Link(GetDataStorePath(soID),alias);
+			mrHistoryStore.SetSimLivingObjectIdsStringForTrace(soID, alias);
 		}
 
 		public void Alias(SOID soID, string field, string alias)
 		{
-			// The field alias is also given to the history store so traces can refer to it by that
-			// name; the whole-object alias above is not.
 			mDataStore.Link(GetDataStorePath(soID)+"/"+field,alias);
-			mrHistoryStore.SetSimLivingObjectIdsStringForTrace(soID, alias);
 		}
 
 		public void Alias(LORVIBEX.ServerObjects.ServerObject so, string alias)

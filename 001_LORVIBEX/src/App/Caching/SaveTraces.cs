@@ -71,7 +71,7 @@ namespace App.Caching
             {
                 var entry = Entries[i];
                 string receiver = MessageDestToString(entry.Target);
-                string sender = GetObjectIdStringForTracing(entry.Sender);
+                string sender = entry.Sender != null ? GetObjectIdStringForTracing(entry.Sender) : "None";
                 string msg;
                 if (entry.Message == null || entry.Message.Length == 0)
                 {
@@ -84,12 +84,11 @@ namespace App.Caching
                     msg = ServerObjectMessage.DeserializeFromBytes(entry.Message).ToString();
                 }
                 var timeDMY = entry.Timestamp.ToString("dd-MM-yyyy HH:mm:ss.fffffff");
-                // Drops the last 6 characters of the 7-digit fraction and adds "fff". For example,
-                // ".1234567" becomes ".1fff".
-                var time = timeDMY.Substring(0, timeDMY.Length - 6) + "fff";
-                // The format uses only arguments 0 to 5, so the Handler argument does not appear
-                // in the line.
-                line = String.Format("{0}: {1} {2} {3} \"{4}\" {5}",i, 
+                // Drops the last 4 digits of the 7-digit fraction, keeping milliseconds. For
+                // example, ".1234567" becomes ".123".
+                var time = timeDMY.Substring(0, timeDMY.Length - 4);
+                // The columns follow the header line.
+                line = String.Format("{0}: {1} {5} {2} {3} \"{4}\" {6}",i, 
                     sender, receiver, entry.TraceId, time, msg, entry.Handler);
                 text.AppendLine(line);
             }
@@ -107,10 +106,9 @@ namespace App.Caching
             if (!Platform.Instance.isEditor || !Platform.Instance.RecordTraces)
                 return;
 
-            // sender.Id is read before the null check on Handler, so a null sender throws here.
             Entries.Add(new TraceEntry()
             {
-                Sender = sender.Id,
+                Sender = sender?.Id,
                 TraceId = m_traceCounter,
                 Message = serializedMessage,
                 Target = target,
