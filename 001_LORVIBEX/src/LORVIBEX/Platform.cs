@@ -83,7 +83,7 @@ namespace LORVIBEX
         public async Task<byte[]> Download(Uri uri)
         {
             // DownloadHandlerBuffer keeps the whole response body in memory until it is returned.
-            var req = new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerBuffer(), null);
+            using var req = new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
             req.SetRequestHeader("User-Agent", "LORVIBEX_Sync");
 
