@@ -75,9 +75,9 @@ namespace LORVIBEX.Simulation
         {
             if (State != WebSocketState.Open)
             {
-                // Reports the error but does not return, so the message still reaches MockCloud
-                // even when the socket is not Open.
+                // Reports the error and drops the message, as the socket is not Open.
                 SendError("Failed to send websocket message because the websocket is not properly initialized, Please make sure you re-create the LORVIBEXClient to initialize internal structures.");
+                return;
             }
             mockCloud.ReceiveBytes(this, message);
             await Task.Yield();
@@ -119,8 +119,7 @@ namespace LORVIBEX.Simulation
         public void CloseUnexpectedly(WebSocketCloseCode closeCode)
         {
             State = WebSocketState.Closed;
-            // Always reports Abnormal; the closeCode argument is not used.
-            OnClose(WebSocketCloseCode.Abnormal);
+            OnClose(closeCode);
         }
     }
 }
