@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using LORVIBEX.Networking;
+using LORVIBEX.ServerObjects;
 using LORVIBEX.Settings;
 using LORVIBEX.Simulation;
 using Xunit;
@@ -159,6 +160,19 @@ namespace LORVIBEX.Tests
             Assert.Equal(scheme.Message, schemeWithPolicy.Message);
         }
 
+        // The connection's alias table: an alias the server assigned (Add) is not handed out again by Upsert.
+        [Fact]
+        public void UpsertDoesNotReuseAnAliasThatAddTook()
+        {
+            var aliases = new SOIDAliases();
+            var assigned = new SOID("BAG", "assigned");
+            aliases.Add(assigned, 0);
+            var next = new SOID("BAG", "next");
+            Assert.NotEqual(0, aliases.Upsert(next));
+            Assert.Same(assigned, aliases.GetSOID(0));
+            Assert.Same(next, aliases.GetSOID(aliases.GetAlias(next)));
+        }
+
         [Fact]
         public async Task SyncerWithoutSimulationStopsAtTheSchemeCheckBeforeConnecting()
         {
@@ -206,6 +220,56 @@ namespace LORVIBEX.Tests
                 try { d(state); }
                 catch (Exception e) { lock (Thrown) Thrown.Add(e); }
             }
+        }
+    }
+
+    /// <summary>The simulated backend's own parts: the default cloud of a play session and simulated time.</summary>
+    public class SimulatedBackendTests
+    {
+        static readonly ServerObjectsVersion Versions = new ServerObjectsVersion { Library = "build 1", Storage = "server" };
+
+        // Leaving play mode stops the default cloud; the next play session gets a running one, which answers a send.
+        [Fact]
+        public void NextPlaySessionGetsARunningDefaultCloud()
+        {
+            SimulationTests.Play(async () =>
+            {
+                RuntimeSettings.DeployEnv = new DeployEnv { IsSimulated = true, Versions = Versions };
+                RuntimeSettings.SyncerDebugLevel = 0;
+                // A cloud that saves progress throws in Cleanup, once stopped, as its file name is a hidden string
+                // (MockCloud.cs:379); StopAll is called again for the clouds after it.
+                UnityEngine.PlayerPrefs.SetInt("LORVIBEX:saveProgress", 0);
+                var first = Syncer.CreateSyncer();
+                await first.WaitForVersion();
+                await first.Disconnect();
+                for (int i = 0; i < 10; i++)
+                {
+                    try { MockCloud.StopAll(); break; }
+                    catch (ArgumentException) { }
+                }
+
+                var syncer = Syncer.CreateSyncer();
+                var bag = await syncer.Sync(new SOID<Bag>("second-session"));
+                var sent = syncer.SendWait(bag, new Pack { item = "key" });
+                Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(5000)));
+                Assert.Equal(new[] { "key" }, bag.items);
+                await syncer.Disconnect();
+                MockCloud.StopAll();
+                UnityEngine.PlayerPrefs.SetInt("LORVIBEX:saveProgress", 1);
+            });
+        }
+
+        // A simulated delay ends, cancelled, when its token is cancelled.
+        [Fact]
+        public async Task SimulatedDelayEndsWhenItsTokenIsCancelled()
+        {
+            var time = new SimTimeService();
+            var cancel = new CancellationTokenSource();
+            var delay = time.Delay(60000, cancel.Token);
+            cancel.Cancel();
+            Assert.Same(delay, await Task.WhenAny(delay, Task.Delay(5000)));
+            Assert.True(delay.IsCanceled);
+            time.Stop();
         }
     }
 }
