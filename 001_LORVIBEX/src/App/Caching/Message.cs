@@ -100,7 +100,6 @@ namespace App.Caching
             // exception. The bus logs it per listener, and the outer dispatch continues.
             if (this.m_IsDispatching == true)
             {
-                this.m_IsDispatching = false;
                 throw new System.StackOverflowException(StringTable.GetString226());
             }
             // With no listeners and no links, nothing is published.
