@@ -120,9 +120,15 @@ namespace App.Caching
                     throw new StackOverflowException(StringTable.GetString227());
                 }
                 link.IsResolving = true;
-                TreeNode target = link.Node.ResolveNode(link.Path, link.Path.SegmentCount, create, visitedLinks, null);
-                link.IsResolving = false;
-                return target;
+                try
+                {
+                    TreeNode target = link.Node.ResolveNode(link.Path, link.Path.SegmentCount, create, visitedLinks, null);
+                    return target;
+                }
+                finally
+                {
+                    link.IsResolving = false;
+                }
             }
             if (children.ContainsKey(segment))
             {
@@ -168,9 +174,15 @@ namespace App.Caching
                 {
                     visitedLinks.Add(link);
                 }
-                BindingRequest linked = link.Node.GetValue(link.Path, create, visitedLinks);
-                link.IsResolving = false;
-                return linked;
+                try
+                {
+                    BindingRequest linked = link.Node.GetValue(link.Path, create, visitedLinks);
+                    return linked;
+                }
+                finally
+                {
+                    link.IsResolving = false;
+                }
             }
             if (values.ContainsKey(segment))
             {
