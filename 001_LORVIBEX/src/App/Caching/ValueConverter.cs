@@ -30,8 +30,8 @@ namespace App.Caching
 
         public static T ConvertTo<T>(object value)
         {
-            // CreateEmpty never returns null, so this cast only fails when the result cannot be
-            // cast to T.
+            // CreateEmpty returns null only for a nullable value type, so this cast only fails when
+            // the result cannot be cast to T.
             return (T) ConvertValue(value, typeof(T));
         }
 
@@ -162,7 +162,7 @@ namespace App.Caching
             if (type.IsInterface)
             {
                 var interfaces = type.GetInterfaces();
-                var isEnumerable = false;
+                var isEnumerable = type == typeof(IEnumerable);
                 for (var i = 0; i < interfaces.Length; i++)
                     if (interfaces[i] == typeof(IEnumerable))
                     {
@@ -195,7 +195,7 @@ namespace App.Caching
                 throw new ArgumentException(StringTable.GetString232() + type.ToString());
             }
 
-            if (instance == null)
+            if (instance == null && Nullable.GetUnderlyingType(type) == null)
                 throw new ArgumentException(StringTable.GetString230() + type.ToString() + StringTable.GetString231());
 
             return instance;
