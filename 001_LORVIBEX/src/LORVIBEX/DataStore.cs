@@ -285,10 +285,15 @@ namespace LORVIBEX
             // Notifications stay paused for the whole subtree delete, so listeners are not called
             // once per removed node in the middle of it.
             DataStoreNotifications.PauseNotifications();
-            var path = CreateKeyPath(key);
-            _internalDs.DeleteTree(path);
-            // If DeleteTree throws, this resume is skipped and notifications stay paused.
-            DataStoreNotifications.ResumeNotifications();
+            try
+            {
+                var path = CreateKeyPath(key);
+                _internalDs.DeleteTree(path);
+            }
+            finally
+            {
+                DataStoreNotifications.ResumeNotifications();
+            }
         }
 
         /// <summary>
@@ -367,10 +372,14 @@ namespace LORVIBEX
             // Pausing covers every write the expansion makes, so listeners see one finished tree
             // instead of partial states.
             DataStoreNotifications.PauseNotifications();
-
-            DataStore.ExpandInDataStore(root, value, this, recursiveCollection: recursiveCollection,maxDepth: maxDepth);
-
-            DataStoreNotifications.ResumeNotifications();
+            try
+            {
+                DataStore.ExpandInDataStore(root, value, this, recursiveCollection: recursiveCollection,maxDepth: maxDepth);
+            }
+            finally
+            {
+                DataStoreNotifications.ResumeNotifications();
+            }
         }
 
         /// <summary>
