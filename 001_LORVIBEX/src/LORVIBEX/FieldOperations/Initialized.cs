@@ -18,7 +18,7 @@ namespace LORVIBEX.FieldOperations
                 // Empty strings count as uninitialized, the same as null.
                 return !string.IsNullOrEmpty((string)value);
             }
-            else if (type.IsClass)
+            else if (!type.IsValueType || value == null)
             {
                 return value != null;
             }

@@ -30,7 +30,7 @@ namespace LORVIBEX.FieldOperations
 
         public override string ToString()
         {
-            return "!= " + _value.ToString();
+            return "!= " + (_value == null ? "null" : _value.ToString());
         }
     }
 }
