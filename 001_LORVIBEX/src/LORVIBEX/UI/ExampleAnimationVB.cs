@@ -64,11 +64,11 @@ namespace LORVIBEX.UI
 
         private void OnEnable()
         {
-            // next is never cleared, but ChangeAnimation skips the call when it already equals
-            // prevState.
+            // next is cleared once applied, so a state set later while active is not reverted.
             if (next != null)
             {
                 ChangeAnimation(next);
+                next = null;
             }
         }
     }
