@@ -48,7 +48,7 @@ namespace LORVIBEX.UI
       public bool Matches(object other)
       {
         // Matched by delegate equality, which means the same target and method.
-        return Callback == (Action)other;
+        return Callback == (other as Action);
       }
     }
     private partial class GenericListener<T> : IListenerBinding
