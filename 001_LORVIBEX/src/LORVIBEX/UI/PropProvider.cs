@@ -353,8 +353,8 @@ namespace LORVIBEX.UI
       int i = 0;
       foreach (string replaceMe in Symbols)
       {
-        // Relies on Symbols and prevReplacements having the same length and order.
-        query = query.Replace(replaceMe, StringTable.GetString280() + (string)this.prevReplacements[i] + StringTable.GetString279());
+        // Reads the same array as Symbols: prevReplacements while playing, replacements in the editor.
+        query = query.Replace(replaceMe, StringTable.GetString280() + (string)(Application.isPlaying ? this.prevReplacements : this.replacements)[i] + StringTable.GetString279());
         i++; //parallel arrays
       }
       return query;
