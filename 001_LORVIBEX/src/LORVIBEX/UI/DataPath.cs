@@ -44,7 +44,7 @@ namespace LORVIBEX.UI
 
         public override int GetHashCode()
         {
-            return pathString.GetHashCode();
+            return pathString == null ? 0 : pathString.GetHashCode();
         }
 
         #pragma warning disable
