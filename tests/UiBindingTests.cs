@@ -41,6 +41,26 @@ namespace LORVIBEX.Tests
         }
 
         [Fact]
+        public void ListenersThatSetTheirOwnKeyAgainAreRefusedOnceEach()
+        {
+            var ds = new DataStore("ui-redispatch");
+            int calls = 0;
+            ds.AddListener("loop.n", () => { if (++calls < 20) ds.Set("loop.n", calls); }, false);
+            ds.AddListener("loop.n", () => { if (++calls < 20) ds.Set("loop.n", calls); }, false);
+            ds.Set("loop.n", 0);
+            Assert.Equal(2, calls);
+        }
+
+        [Fact]
+        public void NullableReadOfMissingOrUnconvertibleValueIsNull()
+        {
+            var ds = new DataStore("ui-nullable");
+            ds.Set("opt.text", "many");
+            Assert.Null(ds.Get<int?>("opt.level"));
+            Assert.Null(ds.Get<int?>("opt.text"));
+        }
+
+        [Fact]
         public void UnlinkDetachesAliasFromTarget()
         {
             var ds = new DataStore("ui-link");
@@ -54,6 +74,19 @@ namespace LORVIBEX.Tests
             Assert.Equal(0, ds.Get<int>("cur.hp"));
             Assert.Equal(5, ds.Get<int>("save.hp"));
             Assert.Equal(new[] { 4, 0 }, seen);
+        }
+
+        [Fact]
+        public void LinkCycleFailsOnlyWhileItStands()
+        {
+            var ds = new DataStore("ui-cycle");
+            ds.Link("cyc.y", "cyc.x");
+            ds.Link("cyc.x.loop.v", "cyc.y.loop");
+            Assert.Throws<StackOverflowException>(() => ds.Get<int>("cyc.x.loop"));
+            Assert.Throws<StackOverflowException>(() => ds.Get<int>("cyc.x.loop.w"));
+            ds.Unlink("cyc.x");
+            ds.Set("cyc.x.loop.v", 5);
+            Assert.Equal(5, ds.Get<int>("cyc.y.loop"));
         }
 
         [Fact]
@@ -96,6 +129,17 @@ namespace LORVIBEX.Tests
             Assert.Equal(new[] { "sword", "shield" }, ds.GetElementIds("shop"));
             ds.SetAndExpand("shop", new Dictionary<string, int> { { "bow", 2 } });
             Assert.Equal(new[] { "bow" }, ds.GetElementIds("shop"));
+        }
+
+        [Fact]
+        public void FailedSetAndExpandLeavesListenersRunning()
+        {
+            var ds = new DataStore("ui-expand-null");
+            var seen = new List<int>();
+            ds.AddListener<int>("shop.gold", seen.Add, false);
+            Assert.Throws<NullReferenceException>(() => ds.SetAndExpand("shop", null));
+            ds.Set("shop.gold", 3);
+            Assert.Equal(new[] { 3 }, seen);
         }
 
         [Fact]
@@ -172,6 +216,31 @@ namespace LORVIBEX.Tests
             Assert.Equal("<Bob>", label.text);
             Assert.Equal("uitext.players.p2", root.GetComponent<PropProvider>().GetPath(Root));
             Assert.Empty(Ds.GetInfo("uitext.players.p1").ListenerDetails);
+        }
+
+        [Fact]
+        public void DebugPathInTheEditorNamesTheReplacementPaths()
+        {
+            // Not activated, so Awake has not run, as in the editor outside play mode.
+            var provider = Scene("debugpanel").AddComponent<PropProvider>();
+            provider.replacements = new DataPath[] { "uidebug.selected" };
+            var debugPath = provider.GetFullDebugPath("uidebug.players." + StringTable.GetString278() + "0" + StringTable.GetString279());
+            Assert.Contains("uidebug.selected", debugPath);
+        }
+
+        [Fact]
+        public void RemovingATypedListenerKeepsTheOtherListenerOnItsKey()
+        {
+            var props = new Props("uiprops");
+            var seen = new List<string>();
+            Action<int> onHp = hp => seen.Add("hp" + hp);
+            props.AddListener("uiprops.hp", () => seen.Add("any"), false);
+            props.AddListener<int>("uiprops.hp", onHp, false);
+            props.RemoveListener<int>("uiprops.hp", onHp);
+            Ds.Set("uiprops.hp", 2);
+            props.RemoveAll();
+            Ds.Set("uiprops.hp", 3);
+            Assert.Equal(new[] { "any" }, seen);
         }
 
         [Fact]
@@ -337,6 +406,10 @@ namespace LORVIBEX.Tests
             Ds.Set("uianim.state", "run");
             hero.SetActive(true);
             Assert.Equal((true, false), (anim.GetBool("run"), anim.GetBool("jump")));
+            Ds.Set("uianim.state", "jump");
+            hero.SetActive(false);
+            hero.SetActive(true);
+            Assert.False(anim.GetBool("run"));
         }
     }
 }
@@ -371,6 +444,15 @@ namespace LORVIBEX.Tests
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
+        }
+
+        [Fact]
+        public void InitializedTakesNullableAndInterfaceFields()
+        {
+            var initialized = FieldIs.Initialized();
+            Assert.False(initialized.Satisfied(null, typeof(int?)));
+            Assert.True(initialized.Satisfied(0, typeof(int?)));
+            Assert.False(initialized.Satisfied(null, typeof(IList<string>)));
         }
 
         static async Task Session(DataStore store, MockCloud cloud, ServerObjectsVersion versions)
