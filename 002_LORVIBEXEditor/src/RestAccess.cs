@@ -63,6 +63,11 @@ namespace LORVIBEXEditor
                 return new BuiltinUriProvider(new string[] { LORVIBEXSettings.userSettings.deployEnv.CustomURI }, LORVIBEXSettings.userSettings.deployEnv.SslPinning);
             }
 
+            if (LORVIBEXSettings.userSettings.deployEnv.IsCustomURL && AutoSettings.TryGetServiceUris(out var localUris, out _))
+            {
+                return new BuiltinUriProvider(localUris, LORVIBEXSettings.userSettings.deployEnv.SslPinning);
+            }
+
             if (LORVIBEXSettings.userSettings.deployEnv.backendType == DeployEnvSettings.BACKEND_TYPE.AWS_FARGATE)
             {
                 var stackId = LORVIBEXSettings.userSettings.serverSettings.selectedStack;
@@ -85,13 +90,13 @@ namespace LORVIBEXEditor
         }
 
         /// <summary>
-        /// Maps a socket scheme to its HTTP equivalent: "ws" becomes "http" and every other scheme,
-        /// "wss" included, becomes "https". Host, port and path are kept.
+        /// Maps a socket scheme to its HTTP equivalent: "ws" becomes "http", "http" stays, and every
+        /// other scheme, "wss" included, becomes "https". Host, port and path are kept.
         /// </summary>
         static private Uri ConvertToHttp(Uri uri)
         {
             var uriBuilder = new UriBuilder(uri);
-            if (uri.Scheme == "ws")
+            if (uri.Scheme == "ws" || uri.Scheme == "http")
             {
                 uriBuilder.Scheme = "http";
             }
@@ -269,6 +274,11 @@ namespace LORVIBEXEditor
             catch (WebException webException)
             {
                 // WebException are also raised on 4XX, 5XX codes. Those codes are valid LORVIBEX responses.
+                // Without a response (connection refused, timeout, certificate refused) the error itself is thrown.
+                if (webException.Response == null)
+                {
+                    throw;
+                }
                 resp = (HttpWebResponse)webException.Response;
             }
 
