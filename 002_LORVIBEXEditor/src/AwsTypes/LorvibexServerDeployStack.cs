@@ -301,7 +301,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns></returns>
         public static async Task DeployInternal(LorvibexServerStackSettings stackSettings, bool force, bool buildServerOnly, bool skipDotNetBuild, string exportPath = null)
         {
-
+            LorvibexServerDeployStack.Status status = null;
             try {
                 Predeploy?.Invoke(stackSettings);
 
@@ -312,13 +312,12 @@ namespace LORVIBEXEditor.AwsTypes
 
                 // The new Status becomes the global _status only after the settings check passes.
                 // A rejected deploy leaves the previous status and its log visible.
-                LorvibexServerDeployStack.Status status = new Status { settings = stackSettings };
+                status = new Status { settings = stackSettings };
                 status.state = DeployState.COMPILING;
                 _status = status;
 
                 // If the build fails, the exception is caught below and CompleteDeploy never runs.
-                // In that case status.task is never completed, and Deploying stays true for this
-                // status.
+                // In that case the finally block below completes status.task, so Deploying ends.
                 bool built = await ServerObjectsBuild.Build(skipDotNetBuild);
                 if (!built)
                 {
@@ -351,6 +350,7 @@ namespace LORVIBEXEditor.AwsTypes
                 if (_status != null) {
                     _status.state = DeployState.COMPLETE;
                 }
+                status?.task.TrySetResult(true);
             }
 
 
@@ -666,9 +666,8 @@ namespace LORVIBEXEditor.AwsTypes
                 template = template.Replace("{{SECRETS}}", "-");
                 template = template.Replace("{{HAS_SECRETS}}", "false");
             }
-            // Only quotes are escaped here, with no backslash doubling first, so a backslash
-            // inside the auth configs reaches the template unchanged.
-            string authServerConfigsStr = Newtonsoft.Json.JsonConvert.SerializeObject(stackSettings.AuthServerConfigs).Replace("\"", "\\\"");
+            // Backslashes are doubled before quotes are escaped, as for SO_ENV below.
+            string authServerConfigsStr = Newtonsoft.Json.JsonConvert.SerializeObject(stackSettings.AuthServerConfigs).Replace("\\", "\\\\").Replace("\"", "\\\"");
             template = template.Replace("{{AUTH_SERVER_CONFIGS}}", authServerConfigsStr);
             string serObjectsStr = Newtonsoft.Json.JsonConvert.SerializeObject(ServerObjectsBuild.LoadVersions(Path.Combine(Application.dataPath, LORVIBEXProjectSettings.Instance.serverObjectsFolder))).Replace("\"", "\\\"");
             template = template.Replace("{{SERVER_OBJECTS}}", serObjectsStr);
