@@ -435,9 +435,8 @@ namespace LORVIBEXEditor.AwsTypes
                 return null;
             }
 
-            // Assumes at least one interface with an Association. A task with no public IP makes
-            // this throw instead of returning null.
-            return output.NetworkInterfaces[0].Association.PublicIp;
+            // A task with no interface or no public IP (no Association) gives null.
+            return output.NetworkInterfaces?.Count > 0 ? output.NetworkInterfaces[0].Association?.PublicIp : null;
         }
 
 
@@ -627,11 +626,15 @@ namespace LORVIBEXEditor.AwsTypes
             var basePath = (string.IsNullOrEmpty(backupPrefix))? $"Backups/{stack.identifier.name}/{stack.identifier.region}/{DateTime.Now}" : backupPrefix;
 
             var uploadCfTemplate = false;
-            // A missing template file leaves uploadCfTemplate false. The bucket copies still run,
-            // but the method throws afterwards.
+            // A missing template file leaves uploadCfTemplate false, and the method throws before
+            // the bucket copies run.
             if (File.Exists(templateFilePath))
             {
                 uploadCfTemplate = await CopyFileToBucket(templateFilePath, backupBucket, $"{basePath}/{templateFileName}", stack.identifier.region, onOutputLine);
+            }
+            if (!uploadCfTemplate)
+            {
+                throw new Exception($"Failed to upload CDK Client Configuration file to bucket {backupBucket}, the stack will not be backed up due to the failure");
             }
             
             var tasks = new List<System.Threading.Tasks.Task<bool>>();
@@ -640,12 +643,6 @@ namespace LORVIBEXEditor.AwsTypes
             tasks.Add(CopyBucketToBucket(stack.StorageS3Bucket, backupBucket, $"{basePath}/storage",stack.identifier.region, onOutputLine));
             tasks.Add(CopyBucketToBucket(stack.ManagementS3Bucket, backupBucket, $"{basePath}/management",stack.identifier.region, onOutputLine));
             await System.Threading.Tasks.Task.WhenAll(tasks);
-            // The checks run only after both copies finish, so a failed template upload still
-            // leaves partial backup objects in the backup bucket.
-            if (!uploadCfTemplate)
-            {
-                throw new Exception($"Failed to upload CDK Client Configuration file to bucket {backupBucket}, the stack will not be backed up due to the failure");
-            }
             if (!tasks[0].Result)
             {
                 throw new Exception($"Failed to upload storage bucket {stack.StorageS3Bucket} to {backupBucket}");
