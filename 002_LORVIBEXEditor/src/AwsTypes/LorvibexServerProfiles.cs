@@ -192,7 +192,8 @@ namespace LORVIBEXEditor.AwsTypes
                 return;
             }
 
-            // Other failures are only logged and leave no missing entry for the profile.
+            // Other failures are logged, and the profile is marked as not checked.
+            _profileMissingPermissions[profile] = new List<string> { "Unable to run IAM policy simulation" };
             Debug.LogWarning( $"Error occurred while validating role accesses for profile {profile}: {simulation.Error}");
 
         }
