@@ -92,7 +92,7 @@ namespace LORVIBEXEditor.AwsTypes
 
         public override string ToString()
         {
-            return name + " (" + region;
+            return name + " (" + region + ")";
         }
 
         /// <summary>

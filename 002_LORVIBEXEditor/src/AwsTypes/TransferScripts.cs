@@ -161,7 +161,8 @@ namespace LORVIBEXEditor.AwsTypes
                             Debug.Log($"Found asset from replacement file: {guid}={fileID} -> {replacementGuid}={replacementLocalId}");
 
                             // Now replace these values with the destination transfer information.
-                            modifiedLine = modifiedLine.Replace(guid, replacementGuid).Replace(fileID, replacementLocalId.ToString());
+                            // Only this reference is rewritten, so the same digits elsewhere in the line stay.
+                            modifiedLine = modifiedLine.Replace(match.Value, match.Value.Replace("guid: " + guid, "guid: " + replacementGuid).Replace("fileID: " + fileID + ",", "fileID: " + replacementLocalId + ","));
                         }
                     }
                 }
