@@ -77,7 +77,7 @@ namespace LORVIBEX.Tests
 
         // Job 1: the caller identity of each profile is read; a profile the CLI cannot use is reported as lacking access.
         // (Listing the local profiles runs `configure list-profiles`, which only the aws CLI v2 has; the v1 here fails it.
-        // moto has no iam simulate-principal-policy: the simulation's failure is only logged.)
+        // moto fails iam simulate-principal-policy: the profile shows that its actions could not be checked.)
         [Fact]
         public async Task ProfileCheckReadsTheAccountAndReportsAProfileWithoutAccess()
         {
@@ -98,7 +98,7 @@ namespace LORVIBEX.Tests
             Assert.Equal(new[] { "lorvibex-dev", "lorvibex-missing" }, LorvibexServerProfiles.VerifiedProfiles);
             Assert.Equal("123456789012", LorvibexServerProfiles.ProfileAccountIds["lorvibex-dev"]);
             Assert.False(LorvibexServerProfiles.ProfileAccountIds.ContainsKey("lorvibex-missing"));
-            Assert.False(LorvibexServerProfiles.ProfileMissingPermissions.ContainsKey("lorvibex-dev"));
+            Assert.Equal(new[] { "Unable to run IAM policy simulation" }, LorvibexServerProfiles.ProfileMissingPermissions["lorvibex-dev"]);
             Assert.Equal(new[] { "Required account access" }, LorvibexServerProfiles.ProfileMissingPermissions["lorvibex-missing"]);
         }
 
@@ -208,6 +208,18 @@ namespace LORVIBEX.Tests
             Assert.Equal("UPDATE_COMPLETE", LorvibexServerStacksManager.GetStackState(settings.identifier));
         }
 
+        // Job 4: a deploy whose server-objects build fails ends: the deploy no longer shows as running.
+        [Fact]
+        public async Task DeployWhoseBuildFailsEnds()
+        {
+            ToolPaths.SetDotnetPath("/bin/false");
+            var settings = new LorvibexServerStackSettings { identifier = new StackIdentifier(NewName("lvx-"), Region) };
+
+            await Assert.ThrowsAnyAsync<Exception>(() => LorvibexServerDeployStack.Deploy(settings));
+            Assert.False(LorvibexServerDeployStack.Deploying);
+            Assert.Equal(LorvibexServerDeployStack.DeployState.COMPLETE, LorvibexServerDeployStack.State);
+        }
+
         // Job 4: the export writes the deploy command, the filled template (one task) and the Dockerfile into a folder.
         [Fact]
         public async Task ExportWritesTheDeployCommandTemplateAndDockerfile()
@@ -291,8 +303,8 @@ namespace LORVIBEX.Tests
             Assert.Equal("{\"rank\":3}", response.Body);
             Assert.Equal("application/json", response.ContentType);
 
-            // An unreachable backend: no response, so the call fails.
-            await Assert.ThrowsAnyAsync<Exception>(() => RestAccess.SendToCurrentBackend(request, "scores"));
+            // An unreachable backend: no response, so the call fails with the connection's error.
+            await Assert.ThrowsAsync<WebException>(() => RestAccess.SendToCurrentBackend(new RESTRequest { Headers = request.Headers }, "scores"));
 
             var cert = TestFiles.SelfSignedCertificate("CN=127.0.0.1");
             var tls = new TcpListener(IPAddress.Loopback, 0);
@@ -320,6 +332,63 @@ namespace LORVIBEX.Tests
             finally
             {
                 tls.Stop();
+            }
+        }
+
+        // Job 5: a local server backend is reached at its localhost address, as the player reaches it.
+        [Fact]
+        public async Task RestAccessCallsALocalServerBackend()
+        {
+            int port = FreePort();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://*:" + port + "/");
+            http.Start();
+            var serve = Task.Run(async () =>
+            {
+                var ctx = await http.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes(ctx.Request.Url.AbsolutePath);
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            });
+            LORVIBEXSettings.userSettings.deployEnv.backendType = LORVIBEX.DeployEnvSettings.BACKEND_TYPE.LOCAL_SERVER;
+            LORVIBEXSettings.userSettings.localServerSettings.Count = 1;
+            LORVIBEXSettings.userSettings.localServerSettings.BaseLorvibexPort = port;
+            try
+            {
+                var response = await RestAccess.SendToCurrentBackend(new RESTRequest { Headers = new Dictionary<string, List<string>>() }, "status");
+                Assert.Equal("/status", response.Body);
+            }
+            finally
+            {
+                http.Close();
+            }
+        }
+
+        // Job 3: the public address of a running task whose network interface has none is null.
+        [Fact]
+        public async Task PublicIpOfATaskWithoutOneIsNull()
+        {
+            string name = NewName("lvx-");
+            string vpc = (string)(await Aws("ec2 create-vpc --cidr-block 10.0.0.0/16"))["Vpc"]["VpcId"];
+            await Aws("ec2 modify-vpc-attribute --vpc-id " + vpc + " --enable-dns-hostnames");
+            string subnet = (string)(await Aws("ec2 create-subnet --vpc-id " + vpc + " --cidr-block 10.0.1.0/24"))["Subnet"]["SubnetId"];
+            string group = (string)(await Aws("ec2 create-security-group --group-name " + name + " --description game --vpc-id " + vpc))["GroupId"];
+            await Aws("ecs create-cluster --cluster-name " + name);
+            await Aws("ecs register-task-definition --family " + name + " --network-mode awsvpc --requires-compatibilities FARGATE --cpu 256 --memory 512 --container-definitions name=game,image=game,memory=512");
+            // moto moves a task on from RUNNING at each describe unless told to keep it there
+            var moto = new WebClient { BaseAddress = Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL") };
+            moto.UploadString("/moto-api/state-manager/set-transition", "{\"model_name\":\"ecs::task\",\"transition\":{\"progression\":\"manual\",\"times\":1000}}");
+            try
+            {
+                await Aws("ecs run-task --cluster " + name + " --task-definition " + name + " --launch-type FARGATE --network-configuration awsvpcConfiguration={subnets=[" + subnet + "],securityGroups=[" + group + "]}");
+                var running = await LorvibexServerStackOperations.WaitForRunningTask(name, Region, TimeSpan.FromSeconds(30));
+                Assert.Contains(running.attachments[0].details, d => d.name == "networkInterfaceId");
+
+                Assert.Null(await LorvibexServerStackOperations.GetPublicIp(name, Region));
+            }
+            finally
+            {
+                moto.UploadString("/moto-api/state-manager/unset-transition", "{\"model_name\":\"ecs::task\"}");
             }
         }
     }
