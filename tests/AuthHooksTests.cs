@@ -137,7 +137,7 @@ namespace LORVIBEX.Tests
                 var written = Directory.GetFiles("Temp/Traces").Except(before).Single();
                 var lines = File.ReadAllLines(written);
                 File.Delete(written);
-                Assert.Contains(lines, l => l.EndsWith(" ScoreReport") && l.Split(' ')[2] == "STARTUP");
+                Assert.Contains(lines, l => l.Split(' ')[2] == "ScoreReport" && l.Split(' ')[3] == "STARTUP");
             }
             finally
             {
