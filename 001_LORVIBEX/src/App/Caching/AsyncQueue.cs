@@ -6,15 +6,16 @@ using System.Threading.Tasks;
 namespace App.Caching
 {
 	/// <summary>
-	/// Thread-safe FIFO where WaitForItemAsync completes once at least one item is present.
+	/// Thread-safe FIFO where WaitForItemAsync completes once at least one item is present or the
+	/// token is cancelled.
 	/// </summary>
 	class AsyncQueue<T>
 	{
 		private object monitor = new object();
 		private LinkedList<T> entities = new LinkedList<T>();
 		/// <summary>
-		/// Pending while empty; completed by the Enqueue that makes the queue non-empty, and
-		/// replaced when Dequeue empties it.
+		/// Pending while empty; completed by the Enqueue that makes the queue non-empty or by
+		/// cancelling the token, and replaced when Dequeue empties it.
 		/// </summary>
 		private TaskCompletionSource<bool> tsc = new TaskCompletionSource<bool>();
 		private CancellationToken cancellationToken;
@@ -37,7 +38,8 @@ namespace App.Caching
 				tscLocal = tsc;
 			}
 			if (tscLocal != null)
-				await tscLocal.Task;
+				using (cancellationToken.Register(() => tscLocal.TrySetResult(false)))
+					await tscLocal.Task;
 		}
 
 		public void Enqueue(T t)
@@ -54,7 +56,7 @@ namespace App.Caching
 			}
 			// Completed outside the lock so continuations do not run while the monitor is held.
 			if (tscLocal != null)
-				tscLocal.SetResult(true);
+				tscLocal.TrySetResult(true);
 		}
 
 		public T Dequeue()
