@@ -103,19 +103,26 @@ namespace App.Caching
             // Listeners stay paused while stale calls are dropped, prediction is rebased and
             // queued updates are replayed, so no listener sees a half-applied state.
             DataStore.PauseListeners();
-            DropStaleCalls();
-            predictiveState.Reset(update);
-            ApplyPendingUpdates();
-            PrunePendingUpdates();
-            // Before the first update completes the syncer, subscribers are not notified; the
-            // first snapshot only resolves completionSource.
-            if (completionSource.Task.IsCompleted)
-                NotifyCallbacks();
-            DataStore.ResumeListeners();
-            // The result is set after listeners resume, so code awaiting the first snapshot
-            // resumes against a fully applied object.
-            if (!completionSource.Task.IsCompleted)
-                completionSource.SetResult(true);
+            try
+            {
+                DropStaleCalls();
+                predictiveState.Reset(update);
+                ApplyPendingUpdates();
+                PrunePendingUpdates();
+                // Before the first update completes the syncer, subscribers are not notified; the
+                // first snapshot only resolves completionSource.
+                if (completionSource.Task.IsCompleted)
+                    NotifyCallbacks();
+            }
+            finally
+            {
+                // Listeners resume and the first snapshot resolves even when a buffered update
+                // throws. The result is set after listeners resume, so code awaiting the first
+                // snapshot resumes against the applied object.
+                DataStore.ResumeListeners();
+                if (!completionSource.Task.IsCompleted)
+                    completionSource.SetResult(true);
+            }
         }
 
         public void NotifyCallbacks()
@@ -209,7 +216,7 @@ namespace App.Caching
                     else
                         break;
                 if (blocking != null)
-                    await blocking.ResponseSource.Task;
+                    await Task.WhenAny(blocking.ResponseSource.Task);
             }
             else
                 call.Sequence = CurrentObject().UpdateOrder + 1;
@@ -315,6 +322,7 @@ namespace App.Caching
                 {
                     if (objectInfo.messageHandlerInfo.GetFullSyncRequired(message.GetType()))
                     {
+                        Syncer.SoEnv = Syncer.Env.TASK;
                         throw new Exception(StringTable.GetString215() + CurrentObject().GetType().FullName + StringTable.GetString60() + message.GetType().FullName);
                     }
 
@@ -425,10 +433,11 @@ namespace App.Caching
                     value = TargetProperty.GetValue(Owner.CurrentObject());
                 else
                     value = TargetField.GetValue(Owner.CurrentObject());
-                // Once the result is set, a later callback that still meets the condition would
-                // call SetResult again and throw; the waiter removes its callback after the await.
+                // A later callback that still meets the condition, or one after the wait was
+                // cancelled, finds the result already set; the waiter removes its callback after
+                // the await.
                 if (Condition.Satisfied(value, ValueType))
-                    Completion.SetResult(true);
+                    Completion.TrySetResult(true);
             }
         }
 
@@ -454,13 +463,18 @@ namespace App.Caching
                 object value = waiter.TargetProperty.GetValue(CurrentObject());
                 if (!waiter.Condition.Satisfied(value, waiter.ValueType))
                 {
-                    // Despite the token argument, this constructor overload takes it as state.
-                    // Cancellation is never wired to it, so the wait ends only when the condition
-                    // is met.
+                    // The wait ends when the condition is met or the token is cancelled.
                     waiter.Completion = new TaskCompletionSource<bool>(token);
                     AddCallback<ServerObject>(waiter.Evaluate, false);
-                    await waiter.Completion.Task;
-                    RemoveCallback<ServerObject>(waiter.Evaluate);
+                    try
+                    {
+                        using (token.Register(() => waiter.Completion.TrySetCanceled()))
+                            await waiter.Completion.Task;
+                    }
+                    finally
+                    {
+                        RemoveCallback<ServerObject>(waiter.Evaluate);
+                    }
                 }
             }
             else
@@ -471,8 +485,15 @@ namespace App.Caching
                 {
                     waiter.Completion = new TaskCompletionSource<bool>(token);
                     AddCallback<ServerObject>(waiter.Evaluate, false);
-                    await waiter.Completion.Task;
-                    RemoveCallback<ServerObject>(waiter.Evaluate);
+                    try
+                    {
+                        using (token.Register(() => waiter.Completion.TrySetCanceled()))
+                            await waiter.Completion.Task;
+                    }
+                    finally
+                    {
+                        RemoveCallback<ServerObject>(waiter.Evaluate);
+                    }
                 }
             }
         }
@@ -566,7 +587,7 @@ namespace App.Caching
                 // resolves with null rather than failing.
                 predictiveState.Discard(CurrentObject(), stale.Count);
                 foreach (var call in stale)
-                    call.ResponseSource.SetResult(null);
+                    call.ResponseSource.TrySetResult(null);
             }
         }
 
