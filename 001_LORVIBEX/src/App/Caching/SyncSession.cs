@@ -303,7 +303,7 @@ namespace App.Caching
             }
             ResetConnectionState();
             // Unless stopped, every close leads straight into a new connection attempt; only after
-            // StopAsync are the open, version and ready waits failed.
+            // StopAsync are the open, version, ready and session request waits failed.
             if (!stopped)
             {
                 if (!monitor.IsWaiting)
@@ -325,6 +325,10 @@ namespace App.Caching
             if (!readySource.Task.IsCompleted)
             {
                 readySource.SetException(new TaskCanceledException(reason));
+            }
+            foreach (PendingSessionRequest request in queuedRequests)
+            {
+                request.ResponseSource.TrySetException(new TaskCanceledException(reason));
             }
             syncer.OnClosed();
         }
@@ -503,10 +507,10 @@ namespace App.Caching
                         Platform.Instance.logger.Warning(string.Format(StringTable.GetString305(), msg.RequestId));
                         break;
                     }
+                    PendingSessionRequest request = pendingRequests[msg.RequestId];
+                    pendingRequests.Remove(msg.RequestId);
                     try
                     {
-                        PendingSessionRequest request = pendingRequests[msg.RequestId];
-                        pendingRequests.Remove(msg.RequestId);
                         ServerObjectMessage response = ServerObjectMessage.DeserializeFromBytes(msg.Value);
                         if (debugLevel > 1)
                         {
@@ -517,6 +521,7 @@ namespace App.Caching
                     catch (Exception ex)
                     {
                         Platform.Instance.logger.Exception(ex);
+                        request.ResponseSource.TrySetException(ex);
                     }
                     break;
                 }
@@ -733,7 +738,7 @@ namespace App.Caching
             pendingRequests.Add(requestId, request);
             await SendMessageAsync(UpCommandType.Session_Update, message, objectId);
             // Completes from a Session_Update or Session_Error reply; if the socket closes first,
-            // the request is resent under a new id and this wait continues.
+            // the request is resent under a new id and this wait continues, and StopAsync fails it.
             return await request.ResponseSource.Task;
         }
 
@@ -853,7 +858,16 @@ namespace App.Caching
                 int attempt = connectionAttempt;
                 TaskCompletionSource<bool> source = authSource;
                 authInProgress = true;
-                string token = await authClient.GetAuthToken();
+                string token;
+                try
+                {
+                    token = await authClient.GetAuthToken();
+                }
+                catch
+                {
+                    authInProgress = false;
+                    throw;
+                }
                 // The token fetch may outlast the connection; the token is sent only if the same
                 // attempt is live and the wait was not canceled by a close.
                 if (!source.Task.IsCompleted && attempt == connectionAttempt)
@@ -958,6 +972,12 @@ namespace App.Caching
                     {
                         canSend = false;
                     }
+                }
+                // A session request that a close moved to the queue is sent by SendQueuedRequests
+                // under a new id, so this send is dropped.
+                if (canSend && message is SessionUpdateUpMsg request && !pendingRequests.ContainsKey(request.RequestId))
+                {
+                    return;
                 }
                 if (canSend)
                 {
@@ -1099,9 +1119,10 @@ namespace App.Caching
 
         private async Task DownloadObjectAsync(string uriText, SOID objectId, ulong updateOrder)
         {
-            Uri uri = new Uri(uriText);
+            Uri uri = null;
             try
             {
+                uri = new Uri(uriText);
                 byte[] data = await Platform.Instance.Download(uri);
                 TimeSpan elapsed = timeService.Now.Subtract(connectStartTime);
                 if (debugLevel > 1)
@@ -1114,6 +1135,10 @@ namespace App.Caching
             catch (WebException ex)
             {
                 Platform.Instance.logger.Error(string.Format(StringTable.GetString288(), objectId, ex, uri));
+            }
+            catch (Exception ex)
+            {
+                Platform.Instance.logger.Exception(ex);
             }
         }
 
