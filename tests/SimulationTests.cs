@@ -164,6 +164,11 @@ namespace LORVIBEX.Tests
                 syncer.Send(alice, new AddPoints { amount = 1 });
                 await syncer.WaitFor(alice, "points", FieldIs.EqualToItemIn(4, 5));
                 await Assert.ThrowsAsync<TimeoutException>(() => syncer.WaitFor(alice, "points", FieldIs.Equal(99), TimeSpan.FromMilliseconds(300)));
+                var cancel = new CancellationTokenSource();
+                var cancelled = syncer.WaitFor(alice, "points", FieldIs.Equal(99), cancel.Token);
+                cancel.Cancel();
+                Assert.Same(cancelled, await Task.WhenAny(cancelled, Task.Delay(5000)));
+                Assert.True(cancelled.IsCanceled);
                 await syncer.Disconnect();
             });
         }
@@ -199,6 +204,78 @@ namespace LORVIBEX.Tests
                 await syncer.WaitFor(alice, "points", FieldIs.Equal(3));
 
                 Assert.Equal("PAUSED CONNECTING CONNECTED RECONNECTING CONNECTED RECONNECTING CONNECTED", string.Join(" ", states));
+                await syncer.Disconnect();
+            });
+        }
+
+        // A session message sent while the connection is down is run once in the cloud after the reconnect.
+        [Fact]
+        public void SessionMessageSentWhileReconnectingRunsOnce()
+        {
+            Play(async () =>
+            {
+                var syncer = NewSyncer(NewCloud(), "sim-session-reconnect");
+                await syncer.WaitForVersion();
+                var bagId = new SOID<Bag>("weighed-once");
+                await (Task)typeof(Syncer).GetMethod("DisruptConnection", Private).Invoke(syncer, new object[] { SimulatedDisruption.IMMEDIATE });
+                var reply = syncer.SendSessionMessage(bagId, new Weigh { grams = 300 });
+                await Task.Delay(1500);
+                typeof(Syncer).GetMethod("RestoreConnection", Private).Invoke(syncer, null);
+                Assert.Same(reply, await Task.WhenAny(reply, Task.Delay(10000)));
+                Assert.Equal(300, (await reply).grams);
+                Assert.Equal(1, (await syncer.Sync(bagId)).weighings);
+                await syncer.Disconnect();
+            });
+        }
+
+        // Disconnect ends a session message that is still waiting for its reply.
+        [Fact]
+        public void DisconnectEndsAWaitingSessionMessage()
+        {
+            Play(async () =>
+            {
+                var syncer = NewSyncer(NewCloud(), "sim-session-stop");
+                await syncer.WaitForVersion();
+                var reply = syncer.SendSessionMessage(new SOID<Bag>("weighed-late"), new Weigh { grams = 1 });
+                await syncer.Disconnect();
+                Assert.Same(reply, await Task.WhenAny(reply, Task.Delay(5000)));
+                Assert.True(reply.IsFaulted || reply.IsCanceled);
+            });
+        }
+
+        /// <summary>The game's sign-in whose first token fetch fails (the identity provider is unreachable).</summary>
+        class FirstFetchFailsClient : IAuthClient
+        {
+            int fetches;
+            public Task<string> GetAuthToken()
+            {
+                if (fetches++ == 0)
+                    return Task.FromException<string>(new System.Net.WebException("identity provider unreachable"));
+                var payload = new Dictionary<string, object> { { "sub", "alice" }, { "aud", "example" }, { "groups", new List<string>() },
+                    { "exp", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() } };
+                return Task.FromResult(Jose.JWT.Encode(payload, (byte[])new ExampleAuthServer().GetKey("key1"), Jose.JwsAlgorithm.HS256,
+                    new Dictionary<string, object> { { "kid", "key1" } }));
+            }
+            public void OnError(string error) { }
+            public string GetUniqueId() { return "alice"; }
+            public List<string> GetGroups() { return new List<string>(); }
+            public event Action signOut;
+        }
+
+        // A sign-in whose token fetch failed can be tried again and succeeds.
+        [Fact]
+        public void SignInAfterAFailedTokenFetch()
+        {
+            Play(async () =>
+            {
+                var syncer = NewSyncer(NewCloud(), "sim-auth-retry");
+                await syncer.WaitForVersion();
+                syncer.SetAuth(new FirstFetchFailsClient());
+                await Assert.ThrowsAsync<System.Net.WebException>(() => syncer.RequestAuth());
+                var again = syncer.RequestAuth();
+                Assert.Same(again, await Task.WhenAny(again, Task.Delay(5000)));
+                await again;
+                Assert.Equal(Syncer.AuthState.AUTHENTICATED, syncer.authState);
                 await syncer.Disconnect();
             });
         }
@@ -256,6 +333,96 @@ namespace LORVIBEX.Tests
                     RuntimeSettings.RecordTraces = false;
                 }
             });
+        }
+    }
+
+    /// <summary>The sync core below the Syncer (the queue, one object's syncer, the session), driven directly.</summary>
+    public class SyncCoreTests
+    {
+        static readonly BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        static object New(Type type, params object[] args) { return Activator.CreateInstance(type, Members, null, args, null); }
+        static object New(string type, params object[] args) { return New(typeof(Syncer).Assembly.GetType(type, true), args); }
+        static object Call(object target, string method, params object[] args) { return target.GetType().GetMethod(method, Members).Invoke(target, args); }
+
+        /// <summary>Real time that the test can move ahead.</summary>
+        class MovedClock : RealTimeService, ITimeService
+        {
+            public TimeSpan Ahead;
+            DateTime ITimeService.Now { get { return Now + Ahead; } }
+        }
+
+        static object NewObjectSyncer(ITimeService time, CancellationToken token)
+        {
+            RuntimeSettings.SyncerDebugLevel = 0;
+            return New("App.Caching.ServerObjectSyncer", (SOID)new SOID<Player>("alice"), typeof(Player), time, new DataStore("core-" + Guid.NewGuid()), token, false);
+        }
+
+        static object NewSession()
+        {
+            RuntimeSettings.SyncerDebugLevel = 0;
+            return New("App.Caching.SyncSession", new RealTimeService(), new ServerObjectsVersion(), null, false, null);
+        }
+
+        // A queue built with a token: cancelling the token ends a wait on the empty queue.
+        [Fact]
+        public void QueueWaitEndsWhenItsTokenIsCancelled()
+        {
+            var cancel = new CancellationTokenSource();
+            var queue = New(typeof(Syncer).Assembly.GetType("App.Caching.AsyncQueue`1", true).MakeGenericType(typeof(int)), cancel.Token);
+            var wait = (Task)Call(queue, "WaitForItemAsync");
+            cancel.Cancel();
+            Assert.True(wait.Wait(5000));
+        }
+
+        // A new send behind a flagged call that was cancelled still gets its response timer.
+        [Fact]
+        public void SendBehindACancelledFlaggedCallIsQueued()
+        {
+            var syncer = NewObjectSyncer(new RealTimeService(), new CancellationToken(true));
+            Call(syncer, "EnqueueMessage", new AddPoints { amount = 1 });
+            Call(syncer, "RotateQueueAfter", Task.CompletedTask);
+            Call(syncer, "ResetQueuedCalls");
+            var second = (Task)Call(syncer, "EnqueueMessage", new AddPoints { amount = 2 });
+            Assert.True(second.Wait(5000));
+        }
+
+        // A cancelled call that has waited past the stale timeout is dropped when the next state arrives.
+        [Fact]
+        public void CancelledCallIsDroppedAsStale()
+        {
+            var clock = new MovedClock();
+            var syncer = NewObjectSyncer(clock, new CancellationToken(true));
+            Call(syncer, "EnqueueMessage", new AddPoints { amount = 1 });
+            Call(syncer, "RotateQueueAfter", Task.CompletedTask);
+            Call(syncer, "RequeueAll");
+            clock.Ahead = TimeSpan.FromSeconds(11);
+            var state = new Player { points = 1 };
+            state.UpdateOrder = 1;
+            ServerObject.SetID(state, new SOID<Player>("alice"));
+            Call(syncer, "ApplyUpdate", state);
+            Assert.Equal(1ul, ((ServerObject)Call(syncer, "CurrentObject")).UpdateOrder);
+        }
+
+        // A bind reply whose download path is not a URI is logged, not thrown into the message handler.
+        [Fact]
+        public void BindDownloadWithABadPathIsLogged()
+        {
+            var download = (Task)Call(NewSession(), "DownloadObjectAsync", "no uri", (SOID)new SOID<Player>("alice"), 1UL);
+            Assert.True(download.Wait(5000));
+        }
+
+        // A session reply whose payload cannot be read fails the waiting request.
+        [Fact]
+        public void UnreadableSessionReplyFailsTheRequest()
+        {
+            var session = NewSession();
+            Call(session, "SendSessionRequestAsync", (SOID)new SOID<Bag>("weighed"), new byte[0]);
+            var request = ((System.Collections.IDictionary)session.GetType().GetField("pendingRequests", Members).GetValue(session))[(ushort)0];
+            var response = request.GetType().GetField("ResponseSource").GetValue(request);
+            var answer = new DownCommand { Type = DownCommandType.Session_Update, Msg = new SessionUpdateDownMsg { RequestId = 0, Value = new byte[] { 0xc1 } } };
+            Call(session, "OnMessageReceived", answer.ToBytes());
+            Assert.True(((Task)response.GetType().GetProperty("Task").GetValue(response)).IsFaulted);
         }
     }
 }
