@@ -37,7 +37,7 @@ namespace LORVIBEX.Tests
                 "AWS_ENDPOINT_URL is unset: the AWS tests need moto_server (.ci/run starts it)");
             // The example's project with the package as its import puts it in Assets/LORVIBEX.
             var package = Path.Combine(project, "Assets", "LORVIBEX");
-            TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
+            TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "editor", "BuildResources"), package);
             File.Copy(typeof(LORVIBEX.ServerObjects.Registry).Assembly.Location, Path.Combine(package, "libLORVIBEXSharedCore.bytes"));
             File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
             ToolPaths.SetAwsPath(OnPath("aws"));

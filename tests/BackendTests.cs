@@ -146,7 +146,7 @@ namespace LORVIBEX.Tests
         }
 
         // Job 5: the WebSocket client and SyncSession's connect path with the simulation off. Both stop at the
-        // accepted-scheme check, whose two schemes are hidden strings (WebSocket.2.cs:49, SyncSession.cs:126).
+        // accepted-scheme check, whose two schemes are hidden strings (Networking/WebSocket.cs:49, SyncSession.cs:126).
         [Fact]
         public void WebSocketChecksTheUriBeforeItsScheme()
         {

@@ -77,7 +77,7 @@ namespace LORVIBEX.Tests
             using (var example = new ExampleProject("build"))
             {
                 var package = Path.Combine(example.Folder, "Assets", "LORVIBEX");
-                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "002_LORVIBEXEditor", "BuildResources"), package);
+                TestFiles.CopyTree(Path.Combine(TestFiles.RepoRoot(), "editor", "BuildResources"), package);
                 File.Copy(typeof(Registry).Assembly.Location, Path.Combine(package, "libLORVIBEXSharedCore.bytes"));
                 File.Copy(typeof(MsgPack.Serialization.SerializationContext).Assembly.Location, Path.Combine(package, "MsgPack.dll"));
                 AssetDatabase.Refresh();

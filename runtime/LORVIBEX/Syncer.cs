@@ -1138,7 +1138,7 @@ namespace LORVIBEX
 		}
 
 		/// <summary>
-		/// The data-path token the editor's autocomplete offers to link to the server session (002 UI/AutoCompleteGUI.cs).
+		/// The data-path token the editor's autocomplete offers to link to the server session (editor LORVIBEXEditor/UI/AutoCompleteGUI.cs).
 		/// </summary>
 		public static class HttpClient
 		{
