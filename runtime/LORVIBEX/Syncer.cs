@@ -70,7 +70,7 @@ namespace LORVIBEX
 		private DataStore mDataStore;
 
 		// Tracks the server objects synced by this syncer instance.
-		private ServerObjectTracker mrCommsChannel;
+		private ServerObjectTracker mrTracker;
 
 		// The debug level for the syncer. This value is read into the DataStore and re-read when the DataStore is re-initialised.
 		private int mnSyncerDebugLevel;
@@ -147,7 +147,7 @@ namespace LORVIBEX
 			// This sets a process-wide time service, so the most recently constructed syncer
 			// decides the time service used by all server object code.
 			LORVIBEX.ServerObjects.TimeService.Current = timeService;
-			mrCommsChannel = new ServerObjectTracker(timeService, datastore, mShutdownTokenSource.Token, enableLogging);
+			mrTracker = new ServerObjectTracker(timeService, datastore, mShutdownTokenSource.Token, enableLogging);
 
 			// Registration happens before the processor is started so the syncer can be found by
 			// name as soon as connection callbacks begin.
@@ -356,14 +356,14 @@ namespace LORVIBEX
             }
 
             // if not already syncing...
-            if (!mrCommsChannel.IsTracked(soID))
+            if (!mrTracker.IsTracked(soID))
 			{
 				if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Log(mDataStore.Name + " unsynced: " + soID);
-				mrCommsChannel.Track(soID, info.LatestType);
+				mrTracker.Track(soID, info.LatestType);
 
 				// The ready wait is started before the subscription is sent so the initial state
 				// cannot arrive and be missed between subscribing and waiting.
-				var initialDatabaseRequestTask = mrCommsChannel.WaitUntilReady(soID,false);
+				var initialDatabaseRequestTask = mrTracker.WaitUntilReady(soID,false);
 
 				var message = this.processor.SubscribeAsync(soID);
 				await message;
@@ -374,16 +374,16 @@ namespace LORVIBEX
 			}
 			else
 			{
-				if (!mrCommsChannel.IsReady(soID))
+				if (!mrTracker.IsReady(soID))
 				{
 					if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Log(mDataStore.Name + " syncing: " + soID);
-					await mrCommsChannel.WaitUntilReady(soID, false);
+					await mrTracker.WaitUntilReady(soID, false);
 				}
 			}
 
 			if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Log(mDataStore.Name + " got serverobject for: " + soID);
 			// The "as" cast yields null instead of throwing if the stored object is not a T.
-			return mrCommsChannel.GetObject(soID) as T;
+			return mrTracker.GetObject(soID) as T;
 		}
 
 		/// <summary>
@@ -393,7 +393,7 @@ namespace LORVIBEX
 		/// <param name="soID">The id of the server object to un-sync.</param>
 		public async Task UnSyncWait(LORVIBEX.ServerObjects.SOID soID)
 		{
-			if (mrCommsChannel.IsTracked(soID))
+			if (mrTracker.IsTracked(soID))
 			{
 				// Only the first caller for an id sends the unsubscribe and untracks; concurrent
 				// callers share the same completion source and just wait for the confirmation.
@@ -417,7 +417,7 @@ namespace LORVIBEX
 
 				if (isFirstRequest)
 				{
-					mrCommsChannel.Untrack(soID);
+					mrTracker.Untrack(soID);
 				}
 			}
 		}
@@ -517,7 +517,7 @@ namespace LORVIBEX
             if (soID == null)
                 throw new ArgumentException("Cannot process a request to send a message to a null SOID");
 
-            if (!mrCommsChannel.IsTracked(soID))
+            if (!mrTracker.IsTracked(soID))
                 throw new ArgumentException("Server Object" + soID + " is not Sync'd and Initialized");
 
             // The message is serialized once; the bytes go to the cloud and a deserialized copy is
@@ -527,10 +527,10 @@ namespace LORVIBEX
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
             //register this state change (ready for when new state will come from cloud side)
-            var setter = await this.mrCommsChannel.SendMessageAsync(soID, returnMessage);
+            var setter = await this.mrTracker.SendMessageAsync(soID, returnMessage);
 
             var awaitedTask = this.processor.SendUpdateAsync(soID, message_as_bytes);
-            this.mrCommsChannel.AttachTask(soID, awaitedTask);
+            this.mrTracker.AttachTask(soID, awaitedTask);
             // The send itself is always awaited; shouldWait only decides whether to also wait for
             // the processed result.
             await awaitedTask;
@@ -572,7 +572,7 @@ namespace LORVIBEX
             // While the object is tracked, the message is resent until a non-null result comes
             // back; if the object stops being tracked the loop ends and the request goes to the
             // cloud as a session request instead.
-            while (this.mrCommsChannel.IsTracked(soID))
+            while (this.mrTracker.IsTracked(soID))
             {
                 var sendMessageResult = await this.SendSessionMessage(soID, message, true);
                 if (sendMessageResult != null)
@@ -610,13 +610,13 @@ namespace LORVIBEX
 		internal void OnReconnecting()
 		{
 			state = State.RECONNECTING;
-			mrCommsChannel.ProcessAll();
+			mrTracker.ProcessAll();
 		}
 
 		internal void OnReconnected()
 		{
 			state = State.CONNECTED;
-			mrCommsChannel.FlushAll();
+			mrTracker.FlushAll();
 		}
 
 		internal void SetAuthState(AuthState state)
@@ -679,9 +679,9 @@ namespace LORVIBEX
 
 		internal void ApplyLocalUpdate(ServerObject so)
 		{
-			if (this.mrCommsChannel.IsTracked(so.Id))
+			if (this.mrTracker.IsTracked(so.Id))
 			{
-				this.mrCommsChannel.UpdateObject(so);
+				this.mrTracker.UpdateObject(so);
 				return;
 			}
 			if (this.mnSyncerDebugLevel > 0)
@@ -699,7 +699,7 @@ namespace LORVIBEX
 				this.IsWaitingOnUnSync[soID].SetResult (true);
 				this.IsWaitingOnUnSync.Remove (soID);
 			}else{
-				this.mrCommsChannel.Untrack(soID);
+				this.mrTracker.Untrack(soID);
 			}
 
 		}
@@ -723,12 +723,12 @@ namespace LORVIBEX
                 return; //skip client concerns of client server stuffs, its not syncable...
 			}
 
-			if (!this.mrCommsChannel.IsTracked(soID))
+			if (!this.mrTracker.IsTracked(soID))
 			{
 				if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Warning(this.mDataStore.Name + " received un-requested update for " + soID + " source: " + update.Source);
 				return;
 			}
-            var current_so = mrCommsChannel.GetObject(soID);
+            var current_so = mrTracker.GetObject(soID);
             ServerObjectMessage sync_message = null;
             if (update.SerializedMessage != null)
             {
@@ -743,7 +743,7 @@ namespace LORVIBEX
             bool isSelf = NetworkConstants.IsSelf(update.Source);
             // The update is applied to the tracked object before history is recorded, so a failure
             // while tracing cannot stop the state change.
-            mrCommsChannel.ApplyUpdate(soID, sync_message, update.Order, update.success, update.message, new_so, isSelf);
+            mrTracker.ApplyUpdate(soID, sync_message, update.Order, update.success, update.message, new_so, isSelf);
 
             // History tracing stops for good after four failures, since mnHistoryMaxExceptions is
             // never reset.
@@ -765,8 +765,8 @@ namespace LORVIBEX
 
         internal void HandleFieldUpdate(SOID soID, string field)
         {
-			if(mrCommsChannel.IsTracked(soID)){
-				mrCommsChannel.UntrackWithReason(soID, field);
+			if(mrTracker.IsTracked(soID)){
+				mrTracker.UntrackWithReason(soID, field);
 				return;
 			}
 			if(this.mnSyncerDebugLevel > 0){
@@ -776,7 +776,7 @@ namespace LORVIBEX
 
         internal ulong GetSyncRevision(SOID soID)
         {
-            return mrCommsChannel.GetOrder(soID);
+            return mrTracker.GetOrder(soID);
         }
 
         /// <summary>
@@ -868,12 +868,12 @@ namespace LORVIBEX
             // cancellation.
             if (timeout.TotalSeconds == 0)
             {
-                await mrCommsChannel.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+                await mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
                 return;
             }
 
             CancellationTokenSource source = new CancellationTokenSource();
-            var commswait = mrCommsChannel.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+            var commswait = mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
             // The delay shares the caller's token, so a cancelled caller ends the delay as
             // canceled and no timeout error is raised.
             var delay = TimeService.Delay(timeout, cancellationToken);
@@ -974,30 +974,28 @@ namespace LORVIBEX
         /// </summary>
         public void AddListener(SOID soID, Action listener, bool initialize=true)
         {
-            this.mrCommsChannel.AddCallback(soID, listener, initialize);
+            this.mrTracker.AddCallback(soID, listener, initialize);
         }
         public bool HasListener(SOID soID, Action listener)
         {
-           // HasListener calls the tracker's TryAdd method, so the boolean it returns comes from
-           // that method.
-           return this.mrCommsChannel.TryAddCallback(soID, listener);
+           return this.mrTracker.HasCallback(soID, listener);
         }
         public void RemoveListener(SOID soID, Action<LORVIBEX.ServerObjects.ServerObject> listener)
         {
-            this.mrCommsChannel.ClearCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener);
+            this.mrTracker.ClearCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener);
         }
 
         public void AddListener(SOID soID, Action<LORVIBEX.ServerObjects.ServerObject> listener, bool initialize = true)
         {
-            this.mrCommsChannel.AddCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener, initialize);
+            this.mrTracker.AddCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener, initialize);
         }
         public bool HasListener(SOID soID, Action<LORVIBEX.ServerObjects.ServerObject> listener)
         {
-            return this.mrCommsChannel.TryAddCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener);
+            return this.mrTracker.HasCallback<LORVIBEX.ServerObjects.ServerObject>(soID, listener);
         }
         public void RemoveListener(SOID soID, Action listener)
         {
-            this.mrCommsChannel.ClearCallback(soID, listener);
+            this.mrTracker.ClearCallback(soID, listener);
         }
 
         /// <summary>
@@ -1005,15 +1003,15 @@ namespace LORVIBEX
         /// </summary>
         public void AddListener<TServerObjectType>(SOID<TServerObjectType> soID, Action<TServerObjectType> listener, bool initialize=true) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.AddCallback<TServerObjectType>(soID, listener, initialize);
+            this.mrTracker.AddCallback<TServerObjectType>(soID, listener, initialize);
         }
         public bool HasListener<TServerObjectType>(SOID<TServerObjectType> soID, Action<TServerObjectType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            return this.mrCommsChannel.TryAddCallback<TServerObjectType>(soID, listener);
+            return this.mrTracker.HasCallback<TServerObjectType>(soID, listener);
         }
         public void RemoveListener<TServerObjectType>(SOID<TServerObjectType> soID, Action<TServerObjectType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.ClearCallback<TServerObjectType>(soID, listener);
+            this.mrTracker.ClearCallback<TServerObjectType>(soID, listener);
         }
 
         /// <summary>
@@ -1021,15 +1019,15 @@ namespace LORVIBEX
         /// </summary>
         public void AddListener<TServerObjectType, TFieldType>(SOID soID, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener, bool initialize=true) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.AddFieldCallback<TServerObjectType, TFieldType>(soID, field, listener, initialize);
+            this.mrTracker.AddFieldCallback<TServerObjectType, TFieldType>(soID, field, listener, initialize);
         }
         public bool HasListener<TServerObjectType, TFieldType>(SOID soID, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            return this.mrCommsChannel.TryAddFieldCallback<TServerObjectType, TFieldType>(soID, field, listener);
+            return this.mrTracker.HasFieldCallback<TServerObjectType, TFieldType>(soID, field, listener);
         }
         public void RemoveListener<TServerObjectType, TFieldType>(SOID soID, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.ClearFieldCallback<TServerObjectType, TFieldType>(soID, field, listener);
+            this.mrTracker.ClearFieldCallback<TServerObjectType, TFieldType>(soID, field, listener);
         }
 
         /// <summary>
@@ -1038,46 +1036,46 @@ namespace LORVIBEX
         /// </summary>
         public void AddListener<TServerObjectType>(TServerObjectType so, Action listener, bool initialize=true) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.AddCallback(so.Id,listener, initialize);
+            this.mrTracker.AddCallback(so.Id,listener, initialize);
         }
         public bool HasListener<TServerObjectType>(TServerObjectType so, Action listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-           return this.mrCommsChannel.TryAddCallback(so.Id, listener);
+           return this.mrTracker.HasCallback(so.Id, listener);
         }
         public void RemoveListener<TServerObjectType>(TServerObjectType so, Action listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.ClearCallback(so.Id, listener);
+            this.mrTracker.ClearCallback(so.Id, listener);
         }
         public void AddListener<TServerObjectType>(TServerObjectType so, Action<TServerObjectType> listener, bool initialize=true) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.AddCallback<TServerObjectType>(so.Id, listener, initialize);
+            this.mrTracker.AddCallback<TServerObjectType>(so.Id, listener, initialize);
         }
         public bool HasListener<TServerObjectType>(TServerObjectType so, Action<TServerObjectType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-             return this.mrCommsChannel.TryAddCallback<TServerObjectType>(so.Id, listener);
+             return this.mrTracker.HasCallback<TServerObjectType>(so.Id, listener);
         }
         public void RemoveListener<TServerObjectType>(TServerObjectType so, Action<TServerObjectType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.ClearCallback<TServerObjectType>(so.Id, listener);
+            this.mrTracker.ClearCallback<TServerObjectType>(so.Id, listener);
         }
 
         public void AddFieldListener<TServerObjectType, TFieldType>(TServerObjectType so, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener, bool initialize=true) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.AddFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener, initialize);
+            this.mrTracker.AddFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener, initialize);
         }
         public bool HasFieldListener<TServerObjectType, TFieldType>(TServerObjectType so, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-             return this.mrCommsChannel.TryAddFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener);
+             return this.mrTracker.HasFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener);
         }
         public void RemoveFieldListener<TServerObjectType, TFieldType>(TServerObjectType so, string field, Action<TServerObjectType, string, TFieldType, TFieldType> listener) where TServerObjectType : LORVIBEX.ServerObjects.ServerObject
         {
-            this.mrCommsChannel.ClearFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener);
+            this.mrTracker.ClearFieldCallback<TServerObjectType, TFieldType>(so.Id, field, listener);
         }
         #endregion
 
         public override string ToString()
 		{
-			return "== SYNCER ==\n" + mrCommsChannel;
+			return "== SYNCER ==\n" + mrTracker;
 		}
 
 		/// <summary>

@@ -150,10 +150,7 @@ namespace App.Caching
             states[id].AddCallback(cb, syncWithUpdate);
         }
 
-        /// <summary>
-        /// This only reports whether the callback is already registered and never adds it.
-        /// </summary>
-        public bool TryAddCallback(SOID id, Action cb)
+        public bool HasCallback(SOID id, Action cb)
         {
             return states[id].HasCallback(cb);
         }
@@ -168,7 +165,7 @@ namespace App.Caching
             states[id].AddCallback<T>(cb, syncWithUpdate);
         }
 
-        public bool TryAddCallback<T>(SOID id, Action<T> cb) where T : ServerObject
+        public bool HasCallback<T>(SOID id, Action<T> cb) where T : ServerObject
         {
             return states[id].HasCallback<T>(cb);
         }
@@ -183,7 +180,7 @@ namespace App.Caching
             states[id].AddNamedCallback<T, TField>(fieldName, cb, syncWithUpdate);
         }
 
-        public bool TryAddFieldCallback<T, TField>(SOID id, string fieldName, Action<T, string, TField, TField> cb) where T : ServerObject
+        public bool HasFieldCallback<T, TField>(SOID id, string fieldName, Action<T, string, TField, TField> cb) where T : ServerObject
         {
             return states[id].HasNamedCallback<T, TField>(fieldName, cb);
         }
