@@ -79,7 +79,7 @@ namespace LORVIBEX
 		private ServerObjectTracer mrHistoryStore;
 
 		// The number of exceptions raised while storing history. Tracing stops once a few have occurred.
-		private int mnHistoryMaxExceptions;
+		private int mnHistoryExceptionCount;
 
 		// Cloud side of the syncer. This knows how to authenticate and execute SoRequest messages.
 		private SyncSession processor;
@@ -92,9 +92,9 @@ namespace LORVIBEX
 		private VersionState mVersionState;
 
 		// Name used when saving the traces of this syncer.
-		private string mLoadStart;
+		private string mTraceFileName;
 
-		private Dictionary<SOID, TaskCompletionSource<bool>> IsWaitingOnUnSync = new Dictionary<SOID, TaskCompletionSource<bool>>();
+		private Dictionary<SOID, TaskCompletionSource<bool>> pendingUnSyncs = new Dictionary<SOID, TaskCompletionSource<bool>>();
 
 		public class DataStoreVariables
 		{
@@ -117,7 +117,7 @@ namespace LORVIBEX
 
 			//if nothing provided we form a reasonable default name
 			if (pathAttribute == null)
-				pathAttribute = new DataStorePathAttribute(SOData.DataRootName + Constants.DatastorePathSeparater + type.Name + Constants.IDSuffixName);
+				pathAttribute = new DataStorePathAttribute(SOData.DataRootName + Constants.DatastorePathSeparator + type.Name + Constants.IDSuffixName);
 
 			return pathAttribute;
 		}
@@ -155,7 +155,7 @@ namespace LORVIBEX
 			// Trace name is the data store name plus local wall-clock milliseconds since 1970
 			// taken as if UTC, e.g. "main__SYNCER_1700000000000.5"; the fractional part is kept,
 			// so two syncers on one store get distinct names only if created at different times.
-			this.mLoadStart = datastore.Name+"__SYNCER_"+(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds.ToString());
+			this.mTraceFileName = datastore.Name+"__SYNCER_"+(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds.ToString());
 			this.mrHistoryStore = new ServerObjectTracer(timeService);
 
 			// The sync handler must be set before Start, otherwise callbacks raised by the
@@ -398,13 +398,13 @@ namespace LORVIBEX
 				// Only the first caller for an id sends the unsubscribe and untracks; concurrent
 				// callers share the same completion source and just wait for the confirmation.
 				bool isFirstRequest = false;
-				if (!this.IsWaitingOnUnSync.ContainsKey(soID))
+				if (!this.pendingUnSyncs.ContainsKey(soID))
 				{
-					this.IsWaitingOnUnSync.Add(soID, new TaskCompletionSource<bool>());
+					this.pendingUnSyncs.Add(soID, new TaskCompletionSource<bool>());
 					isFirstRequest = true;
 				}
 
-				TaskCompletionSource<bool> setter = this.IsWaitingOnUnSync[soID];
+				TaskCompletionSource<bool> setter = this.pendingUnSyncs[soID];
 
 				if (isFirstRequest)
 				{
@@ -673,8 +673,8 @@ namespace LORVIBEX
 		{
 			state = State.CLOSED;
 
-			// Traces are saved under mLoadStart each time the connection closes.
-			SaveTracesCommand.Save(mrHistoryStore.GetDispatcherTraceString(), this.mLoadStart);
+			// Traces are saved under mTraceFileName each time the connection closes.
+			SaveTracesCommand.Save(mrHistoryStore.GetDispatcherTraceString(), this.mTraceFileName);
 		}
 
 		internal void ApplyLocalUpdate(ServerObject so)
@@ -695,9 +695,9 @@ namespace LORVIBEX
 			
 			// A pending UnSyncWait is completed and then does the untrack itself; without a waiter
 			// the object is untracked here directly.
-			if(this.IsWaitingOnUnSync.ContainsKey(soID)){
-				this.IsWaitingOnUnSync[soID].SetResult (true);
-				this.IsWaitingOnUnSync.Remove (soID);
+			if(this.pendingUnSyncs.ContainsKey(soID)){
+				this.pendingUnSyncs[soID].SetResult (true);
+				this.pendingUnSyncs.Remove (soID);
 			}else{
 				this.mrTracker.Untrack(soID);
 			}
@@ -745,9 +745,9 @@ namespace LORVIBEX
             // while tracing cannot stop the state change.
             mrTracker.ApplyUpdate(soID, sync_message, update.Order, update.success, update.message, new_so, isSelf);
 
-            // History tracing stops for good after four failures, since mnHistoryMaxExceptions is
+            // History tracing stops for good after four failures, since mnHistoryExceptionCount is
             // never reset.
-            if (mnHistoryMaxExceptions < 4)
+            if (mnHistoryExceptionCount < 4)
             {
                 // catch crashes here, since there is a catch-all further up the pipeline
                 try
@@ -758,7 +758,7 @@ namespace LORVIBEX
                 catch (Exception e)
                 {
                     Platform.Instance.logger.Warning("Error Occurred trying to read history, in terms of debug tracing the history will be flawed: " + e);
-                    mnHistoryMaxExceptions++;
+                    mnHistoryExceptionCount++;
                 }
             }
         }
@@ -1153,7 +1153,7 @@ namespace LORVIBEX
 
 	internal static class Constants
 	{
-		public const string DatastorePathSeparater = ".";
+		public const string DatastorePathSeparator = ".";
 		public const string IDSuffixName = "{}";
 	}
 }
