@@ -175,13 +175,13 @@ namespace LORVIBEX
 		{
 			// Only a weak reference is stored, so the registry never keeps a syncer alive; a later
 			// syncer with the same data store name replaces the earlier entry.
-			WeakReference<Syncer> m_local = new WeakReference<Syncer>(this);
+			WeakReference<Syncer> weakRef = new WeakReference<Syncer>(this);
 			if (s_registry.ContainsKey(name))
 			{
-				s_registry[name] = m_local;
+				s_registry[name] = weakRef;
 				return;
 			}
-			s_registry.Add(name, m_local);
+			s_registry.Add(name, weakRef);
 		}
 
 		/// <summary>
@@ -207,12 +207,11 @@ namespace LORVIBEX
 	        }
 
 	        var versions = RuntimeSettings.DeployEnv.Versions;
-            SyncSession cloudControl = new SyncSession(time, versions, configs.UriProvider, configs.SimulateBackend, null);
+            SyncSession session = new SyncSession(time, versions, configs.UriProvider, configs.SimulateBackend, null);
 
-		    // Reconnect logging is turned off for a simulated backend; the flag is passed as
-		    // enableLogging to the tracker.
-		    bool allowReconnect = !configs.SimulateBackend;
-            return new Syncer(configs.DataStore, cloudControl, time, allowReconnect);
+		    // No logging for a simulated backend.
+		    bool enableLogging = !configs.SimulateBackend;
+            return new Syncer(configs.DataStore, session, time, enableLogging);
         }
 
 	    /// <summary>
@@ -223,8 +222,8 @@ namespace LORVIBEX
 		public static Syncer CreateTestSyncer(DataStore datastore, ITimeService timeService, MockCloud mockCloud, ServerObjectsVersion versions, bool enableLogging)
 		{
 			IUriProvider uriProvider = RuntimeSettings.GetUriProvider();
-			SyncSession cloudControl = new SyncSession(timeService, versions, uriProvider, RuntimeSettings.DeployEnv.IsSimulated, mockCloud);
-			return new Syncer(datastore, cloudControl, timeService, enableLogging);
+			SyncSession session = new SyncSession(timeService, versions, uriProvider, RuntimeSettings.DeployEnv.IsSimulated, mockCloud);
+			return new Syncer(datastore, session, timeService, enableLogging);
 		}
 
 		public event Action<State> OnStateChanged;
@@ -522,14 +521,14 @@ namespace LORVIBEX
 
             // The message is serialized once; the bytes go to the cloud and a deserialized copy is
             // registered locally, so later changes to the caller's message object affect neither.
-            var message_as_bytes = ServerObjectMessage.SerializeToBytes(message);
-            var returnMessage = ServerObjectMessage.DeserializeFromBytes(message_as_bytes);//clone the message locally
+            var messageBytes = ServerObjectMessage.SerializeToBytes(message);
+            var returnMessage = ServerObjectMessage.DeserializeFromBytes(messageBytes);//clone the message locally
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
             //register this state change (ready for when new state will come from cloud side)
             var setter = await this.mrTracker.SendMessageAsync(soID, returnMessage);
 
-            var awaitedTask = this.processor.SendUpdateAsync(soID, message_as_bytes);
+            var awaitedTask = this.processor.SendUpdateAsync(soID, messageBytes);
             this.mrTracker.AttachTask(soID, awaitedTask);
             // The send itself is always awaited; shouldWait only decides whether to also wait for
             // the processed result.
@@ -582,13 +581,13 @@ namespace LORVIBEX
             }
 
             //not synced locally so.. ask cloud to traverse down the stack for us.
-            var message_as_bytes = ServerObjectMessage.SerializeToBytes(message);
+            var messageBytes = ServerObjectMessage.SerializeToBytes(message);
 
             // This local copy is built but not passed on; only the serialized bytes are sent.
-            var returnMessage = ServerObjectMessage.DeserializeFromBytes(message_as_bytes);
+            var returnMessage = ServerObjectMessage.DeserializeFromBytes(messageBytes);
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
-            var task_result = await this.processor.SendSessionRequestAsync(soID, message_as_bytes);
+            var task_result = await this.processor.SendSessionRequestAsync(soID, messageBytes);
             return task_result as T;
         }
 
@@ -728,22 +727,22 @@ namespace LORVIBEX
 				if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Warning(this.mDataStore.Name + " received un-requested update for " + soID + " source: " + update.Source);
 				return;
 			}
-            var current_so = mrTracker.GetObject(soID);
-            ServerObjectMessage sync_message = null;
+            var currentSo = mrTracker.GetObject(soID);
+            ServerObjectMessage syncMessage = null;
             if (update.SerializedMessage != null)
             {
                 MessageDest source = MessageDest.CreateFromString(update.Source);
-                sync_message = ServerObjectMessage.DeserializeFromBytes(update.SerializedMessage, source);
+                syncMessage = ServerObjectMessage.DeserializeFromBytes(update.SerializedMessage, source);
             }
 
-            ServerObject new_so = null;
+            ServerObject newSo = null;
             if (update.SerializedState != null)
-                new_so = ServerObject.Deserialize(update.SerializedState, info, Platform.Instance.logger);
+                newSo = ServerObject.Deserialize(update.SerializedState, info, Platform.Instance.logger);
 
             bool isSelf = NetworkConstants.IsSelf(update.Source);
             // The update is applied to the tracked object before history is recorded, so a failure
             // while tracing cannot stop the state change.
-            mrTracker.ApplyUpdate(soID, sync_message, update.Order, update.success, update.message, new_so, isSelf);
+            mrTracker.ApplyUpdate(soID, syncMessage, update.Order, update.success, update.message, newSo, isSelf);
 
             // History tracing stops for good after four failures, since mnHistoryExceptionCount is
             // never reset.
@@ -753,7 +752,7 @@ namespace LORVIBEX
                 try
                 {
                     MessageDest source = MessageDest.CreateFromString(update.Source);
-                    mrHistoryStore.Add(current_so, update.Order, source, update.SerializedMessage);
+                    mrHistoryStore.Add(currentSo, update.Order, source, update.SerializedMessage);
                 }
                 catch (Exception e)
                 {
@@ -1088,21 +1087,21 @@ namespace LORVIBEX
 			// removing from the dictionary while enumerating its keys would throw.
 			List<string> purge = new List<string>();
 			List<string> result = new List<string>();
-			foreach (var m_key in s_registry.Keys)
+			foreach (var syncerName in s_registry.Keys)
 			{
 				Syncer target;
-				if (s_registry[m_key].TryGetTarget(out target))
+				if (s_registry[syncerName].TryGetTarget(out target))
 				{
-					result.Add(m_key);
+					result.Add(syncerName);
 				}
 				else
 				{
-					purge.Add(m_key);
+					purge.Add(syncerName);
 				}
 			}
-			foreach (string m_key in purge)
+			foreach (string syncerName in purge)
 			{
-				s_registry.Remove(m_key);
+				s_registry.Remove(syncerName);
 			}
 			return result;
 		}
