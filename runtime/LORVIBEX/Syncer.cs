@@ -130,8 +130,7 @@ namespace LORVIBEX
 		private static string GetDataStorePath(Type type, SOID soID)
 		{
 			DataStorePathAttribute pathAttribute = GetDefaultPathAttribute(type);
-			string id = soID.ToString();
-			return pathAttribute.GetPath(id);
+			return pathAttribute.GetPath(soID.ToString());
 		}
 
 		public const string RootDataPath = "server_objects";
@@ -364,12 +363,10 @@ namespace LORVIBEX
 				// cannot arrive and be missed between subscribing and waiting.
 				var initialDatabaseRequestTask = mrTracker.WaitUntilReady(soID,false);
 
-				var message = this.processor.SubscribeAsync(soID);
-				await message;
+				await this.processor.SubscribeAsync(soID);
 
 				if (this.mnSyncerDebugLevel > 1) Platform.Instance.logger.Log(mDataStore.Name + " got result from sync request for: " + soID);
 				await initialDatabaseRequestTask;
-				initialDatabaseRequestTask = null;
 			}
 			else
 			{
@@ -587,8 +584,7 @@ namespace LORVIBEX
             var returnMessage = ServerObjectMessage.DeserializeFromBytes(messageBytes);
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
-            var task_result = await this.processor.SendSessionRequestAsync(soID, messageBytes);
-            return task_result as T;
+            return await this.processor.SendSessionRequestAsync(soID, messageBytes) as T;
         }
 
         public async Task<T> SendSessionMessage<T>(LORVIBEX.ServerObjects.ServerObject so, T message) where T : LORVIBEX.ServerObjects.ServerObjectMessage
@@ -871,7 +867,6 @@ namespace LORVIBEX
                 return;
             }
 
-            CancellationTokenSource source = new CancellationTokenSource();
             var commswait = mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
             // The delay shares the caller's token, so a cancelled caller ends the delay as
             // canceled and no timeout error is raised.
@@ -884,9 +879,6 @@ namespace LORVIBEX
             }
             else
             {
-                // This source is not linked to any of the waits, so cancelling it does not stop
-                // the pending field operation.
-                source.Cancel();
                 if (!delay.IsCanceled)
                 {
                     Type type = so.GetType();
