@@ -77,12 +77,11 @@ namespace LORVIBEX
         /// </summary>
         public static List<string> GetAvailableDataStores()
         {
-            // Collects live names, which become the return value.
-            var toRemove = new List<string>();
+            var liveNames = new List<string>();
 
             // Collects names whose weak reference no longer has a target; they are removed after
             // the loop because the dictionary cannot change while its keys are enumerated.
-            var list = new List<string>();
+            var deadNames = new List<string>();
             foreach (var key in Datastores.Keys)
             {
                 //Try to get the reference, if the datastore is no longer alive
@@ -90,20 +89,20 @@ namespace LORVIBEX
                 DataStore ds;
                 if (!Datastores[key].TryGetTarget(out ds))
                 {
-                    list.Add(key);
+                    deadNames.Add(key);
                 }
                 else
                 {
-                    toRemove.Add(key);
+                    liveNames.Add(key);
                 }
             }
 
-            foreach (var key in list)
+            foreach (var key in deadNames)
             {
                 Datastores.Remove(key);
             }
 
-            return toRemove;
+            return liveNames;
         }
 
         /// <summary>
@@ -314,9 +313,9 @@ namespace LORVIBEX
         public void Link(string source, string alias)
         {
             var srcPath = CreateKeyPath(source);
-            var defaultPath = CreateKeyPath(alias);
+            var aliasPath = CreateKeyPath(alias);
 
-            _internalDs.Link(srcPath, defaultPath);
+            _internalDs.Link(srcPath, aliasPath);
         }
 
         /// <summary>
@@ -408,7 +407,7 @@ namespace LORVIBEX
         /// </summary>
         internal void Set(string key, object value, List<string> childrenToExclude)
         {
-            var val = (object)value;
+            var val = value;
             if(val is Delegate)
             {
                 val = new DelegateInvoker(val as Delegate);
