@@ -20,7 +20,7 @@ namespace LORVIBEX
         /// Created lazily on first access to Instance, with no locking, so first access is expected
         /// from one thread.
         /// </summary>
-        private static Platform S = null;
+        private static Platform instance = null;
 
         public IGPFLogger logger = new UnityLogger();
         private Platform()
@@ -39,12 +39,12 @@ namespace LORVIBEX
         {
             get
             {
-                if (S == null)
+                if (instance == null)
                 {
-                    S = new Platform();
+                    instance = new Platform();
                 }
 
-                return S;
+                return instance;
             }
         }
 
