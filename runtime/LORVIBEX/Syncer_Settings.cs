@@ -38,8 +38,8 @@ namespace LORVIBEX
                 // looked up again on every access.
                 if (instance == null)
                 {
-                    // This path must match fileName, and the asset must sit in a Resources folder.
-                    instance = Resources.Load<LORVIBEXProjectSettings>("LORVIBEXSettings");
+                    // The asset must sit in a Resources folder.
+                    instance = Resources.Load<LORVIBEXProjectSettings>(fileName);
                 }
                 return instance;
             }
