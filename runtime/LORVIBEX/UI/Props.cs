@@ -143,11 +143,11 @@ namespace LORVIBEX.UI
     {
       // Each binding is added again to the new Props with its original unresolved key. The old
       // Props still holds its own bindings until RemoveAll runs.
-      foreach (var bookKeepers in other.listenerMap.Values)
+      foreach (var bindings in other.listenerMap.Values)
       {
-        foreach (var bookKeeper in bookKeepers)
+        foreach (var binding in bindings)
         {
-          bookKeeper.Attach(this);
+          binding.Attach(this);
         }
       }
     }
@@ -253,14 +253,14 @@ namespace LORVIBEX.UI
       addListenerToMap(key, new GenericListener<T>(listener));
     }
 
-    private void addListenerToMap(string key, IListenerBinding updateListener)
+    private void addListenerToMap(string key, IListenerBinding binding)
     {
-      updateListener.Key = key;
-      updateListener.Owner = this;
+      binding.Key = key;
+      binding.Owner = this;
 
       if (!listenerMap.ContainsKey(key))
         listenerMap.Add(key, new List<IListenerBinding>());
-      listenerMap[key].Add(updateListener);
+      listenerMap[key].Add(binding);
     }
 
     //Return data value.
@@ -281,7 +281,7 @@ namespace LORVIBEX.UI
     public void RemoveListener(string key, Action onChange)
     {
       DataStore.Instance.RemoveListener(Key(key), onChange);
-      removeListenerToMap(key, onChange);
+      removeListenerFromMap(key, onChange);
     }
 
     /// <summary>	Removes the listener. 	 </summary>
@@ -291,7 +291,7 @@ namespace LORVIBEX.UI
     public void RemoveListener<T>(string key, Action<T> listener)
     {
       DataStore.Instance.RemoveListener(Key(key), listener);
-      removeListenerToMap(key, listener);
+      removeListenerFromMap(key, listener);
     }
 
     /// <summary> Removes the listener. instance a 
@@ -302,7 +302,7 @@ namespace LORVIBEX.UI
     public void RemoveListener<T>(string key, Action<T, T> listener)
     {
       DataStore.Instance.RemoveListener(Key(key), listener);
-      removeListenerToMap(key, listener);
+      removeListenerFromMap(key, listener);
     }
 
     /// <summary>	Returns all ids in a dictionary or array. For example if "Event.Groups" contains groups of 
@@ -324,28 +324,28 @@ namespace LORVIBEX.UI
     public void RemoveAll()
     {
       // Copies the bindings first, because Detach takes them out of listenerMap during the loop.
-      var bookKeepers = new List<IListenerBinding>();
+      var bindings = new List<IListenerBinding>();
       foreach (var l in listenerMap.Values)
       {
-        bookKeepers.AddRange(l);
+        bindings.AddRange(l);
       }
-      foreach (var bookKeeper in bookKeepers)
-        bookKeeper.Detach();
+      foreach (var binding in bindings)
+        binding.Detach();
     }
-    private void removeListenerToMap(string key, object other)
+    private void removeListenerFromMap(string key, object other)
     {
-      IListenerBinding matchedBK = null;
+      IListenerBinding matchedBinding = null;
       // listenerMap[key] throws if nothing was ever added under this key.
-      foreach (var bookKeeper in listenerMap[key])
+      foreach (var binding in listenerMap[key])
       {
-        if (bookKeeper.Matches(other))
+        if (binding.Matches(other))
         {
-          matchedBK = bookKeeper;
+          matchedBinding = binding;
           break;
         }
       }
-      // When nothing matches, matchedBK is null and the list is left unchanged.
-      listenerMap[key].Remove(matchedBK);
+      // When nothing matches, matchedBinding is null and the list is left unchanged.
+      listenerMap[key].Remove(matchedBinding);
       // Empty lists are dropped so that TransferFrom and RemoveAll only see live bindings.
       if (listenerMap[key].Count == 0)
         listenerMap.Remove(key);
@@ -441,10 +441,10 @@ namespace LORVIBEX.UI
       // references that compare equal to null.
       if (targetObject is Component component && component != null)
       {
-        var nearestCompoment = Props.GetNearestComponent<PropProvider>(component);
+        var nearestProvider = Props.GetNearestComponent<PropProvider>(component);
         // Each provider builds a new Props on every call.
-        if (nearestCompoment != null)
-          return nearestCompoment.GetProps();
+        if (nearestProvider != null)
+          return nearestProvider.GetProps();
       }
       return new Props(StringTable.GetString38());
     }
