@@ -24,10 +24,10 @@ namespace LORVIBEX.UI
         /// </summary>
         private Dictionary<Transform, ChildTransitionState> transitions = new Dictionary<Transform, ChildTransitionState>();
         private HashSet<string> available = new HashSet<string>();
-        private Queue<ChildTransitionState> nextTransition = new Queue<ChildTransitionState>();
+        private Queue<ChildTransitionState> transitionQueue = new Queue<ChildTransitionState>();
         
         // These values are used internally and are precalculated to reduce redundant work
-        private const string openTransitionName = "open";
+        private const string openParameterName = "open";
         private const string openStateName = "opened";
         private const string closedStateName = "closed";
         private int openParameterId;
@@ -54,7 +54,7 @@ namespace LORVIBEX.UI
         private void Awake()
         {
             Props.Inject(this);
-            openParameterId = Animator.StringToHash(openTransitionName);
+            openParameterId = Animator.StringToHash(openParameterName);
             openStateNameHash = Animator.StringToHash(openStateName);
             closedStateNameHash = Animator.StringToHash(closedStateName);
             // Children are scanned once here; the name set is what decides whether a state has a
@@ -202,13 +202,13 @@ namespace LORVIBEX.UI
             if (anim != null)
             {
                 // The queue lets transitions run one at a time when overlapTransitions is false.
-                nextTransition.Enqueue(transition);
+                transitionQueue.Enqueue(transition);
 
                 while (transition.isQueued)
                 {
                     // Make sure that the overlapTransitions can either queue when needed,
                     // or be ignored
-                    if (!overlapTransitions && nextTransition.Peek() != transition)
+                    if (!overlapTransitions && transitionQueue.Peek() != transition)
                     {
                         yield return new WaitForEndOfFrame();
                         continue;
@@ -216,20 +216,17 @@ namespace LORVIBEX.UI
 
                     // A child counts as closed when it is inactive or has finished playing the
                     // "closed" state.
-                    var isObjectDisabled = !childGO.activeSelf || (anim.isInitialized && IsInState(anim, closedStateNameHash));
+                    var isClosed = !childGO.activeSelf || (anim.isInitialized && IsInState(anim, closedStateNameHash));
                     var isOpen = IsInState(anim, openStateNameHash);
                     var isAnimTransitioning = childGO.activeSelf && anim.IsInTransition(0);
                     // Use animator bool here instead of checking the state name because of how mecanim works
                     // with multple layers
                     var isOpenAskedFromAnim = anim.isInitialized && anim.GetBool(openParameterId);
-                    // Set this to 1f since IsInTransition is not updated until after this entire animation is played
-                    var isAnimDone = false;
+                    var isMidAnimation = false;
                     if (anim.isInitialized)
                     {
                         var normalizedTime = anim.GetCurrentAnimatorStateInfo(0).normalizedTime;
-                        // Despite its name, this is true while the current state is partway
-                        // through, with normalized time between 0 and 1.
-                        isAnimDone = normalizedTime < 1f && normalizedTime > 0f;
+                        isMidAnimation = normalizedTime < 1f && normalizedTime > 0f;
                     }
 
                     if (transition.IsOpening)
@@ -242,7 +239,7 @@ namespace LORVIBEX.UI
                         }
 
                         // Check to see if destination is already reached or transitioning
-                        if (!isAnimDone)
+                        if (!isMidAnimation)
                         {
                             // Opening ends only once the "opened" state has played to its end.
                             if (isOpen)
@@ -256,7 +253,7 @@ namespace LORVIBEX.UI
                                 anim.SetBool(openParameterId, true);
                             }
                         }
-                        else if (isAnimDone && !letAllAnimationsComplete && !isOpenAskedFromAnim)
+                        else if (isMidAnimation && !letAllAnimationsComplete && !isOpenAskedFromAnim)
                         {
                             // if we're mid-transition and the request changed, we need to update
                             anim.SetBool(openParameterId, true);
@@ -270,9 +267,9 @@ namespace LORVIBEX.UI
                             break;
                         }
 
-                        if (!isAnimDone)
+                        if (!isMidAnimation)
                         {
-                            if (isObjectDisabled)
+                            if (isClosed)
                             {
                                 transition.IsClosing = false;
                                 // Deactivation happens only after the close animation has
@@ -289,7 +286,7 @@ namespace LORVIBEX.UI
                                 anim.SetBool(openParameterId, false);
                             }
                         }
-                        else if (isAnimDone && !letAllAnimationsComplete)
+                        else if (isMidAnimation && !letAllAnimationsComplete)
                         {
                             // if we're mid-transition and the request changed, we need to update
                             if (isOpenAskedFromAnim)
@@ -304,7 +301,7 @@ namespace LORVIBEX.UI
 
                 // Releasing the queue and the flag here lets the next transition, or a new request
                 // for this child, proceed.
-                nextTransition.Dequeue();
+                transitionQueue.Dequeue();
                 transition.isQueued = false;
             }
             else
@@ -371,7 +368,7 @@ namespace LORVIBEX.UI
         {
             // Pending entries are dropped because Initialize snaps every child straight to its
             // final state.
-            nextTransition.Clear();
+            transitionQueue.Clear();
             foreach (Transform child in transform)
             {
                 InitializeChild(child);
