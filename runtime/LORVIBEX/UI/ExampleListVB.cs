@@ -50,10 +50,10 @@ namespace LORVIBEX.UI
             }
             
             // Re add all item wrappers
-            var ids2 = FilterIds(ids);
+            var filteredIds = FilterIds(ids);
             if (GetComponent<PropMapper>() != null)
             {
-                GetComponent<PropMapper>().Map(ids2, item);
+                GetComponent<PropMapper>().Map(filteredIds, item);
             }
             else
             {

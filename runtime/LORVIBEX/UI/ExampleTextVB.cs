@@ -41,15 +41,15 @@ namespace LORVIBEX.UI
             var text = props.Get<string>(variable);
             if (replacements != null && replacements.Length != 0)
             {
-                var enumerable = new object[replacements.Length];
+                var replacementValues = new object[replacements.Length];
                 for (var i = 0; i < replacements.Length; i++)
                 {
-                    enumerable[i] = props.Get<string>(replacements[i]);
+                    replacementValues[i] = props.Get<string>(replacements[i]);
                 }
                 // With "{0}/{1}" and replacements "3" and "5", the text becomes "3/5";
                 // string.Format throws if the text uses a placeholder index past the last
                 // replacement.
-                text = string.Format(text, enumerable);
+                text = string.Format(text, replacementValues);
             }
             GetComponent<Text>().text = text;
         }

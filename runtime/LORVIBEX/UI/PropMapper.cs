@@ -90,27 +90,27 @@ namespace LORVIBEX.UI
     {
       // Returns one instance per id, in the order the ids are enumerated. Empty ids give an empty
       // list, and duplicate ids give duplicate instances with the same name.
-      var returnValue = new List<GameObject>();
+      var instances = new List<GameObject>();
       if (parent == null)
         parent = this.transform;
 
       foreach (string id in ids)
       {
-        var g = GameObject.Instantiate(prefab, parent);
-        string key = g.name;
+        var instance = GameObject.Instantiate(prefab, parent);
+        string key = instance.name;
         // When the instantiated name ends with the table suffix, the suffix is cut off so the id
         // decoration is added to the bare prefab name.
         if (key.EndsWith(StringTable.GetString275()))
           key = key.Substring(0, key.Length - StringTable.GetString275().Length);
         key += (StringTable.GetString276() + id + StringTable.GetString277());
-        g.name = key;
+        instance.name = key;
         // The provider path is set before SetActive, so components that wake up on activation
         // already find their scoped Props.
-        this.SetId(id, g);
-        g.SetActive(true);
-        returnValue.Add(g);
+        this.SetId(id, instance);
+        instance.SetActive(true);
+        instances.Add(instance);
       }
-      return returnValue;
+      return instances;
     }
 
     /// <summary>	Remaps the object provided to the ids provided.	 </summary>

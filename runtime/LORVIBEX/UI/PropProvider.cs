@@ -164,8 +164,8 @@ namespace LORVIBEX.UI
         for (int i = 0; i < prevReplacements.Length; i++)
         {
           var key = StringTable.GetString278() + i.ToString() + StringTable.GetString279();
-          var path = props.Get<string>(prevReplacements[i]);
-          replacementValues.Add(key, path);
+          var value = props.Get<string>(prevReplacements[i]);
+          replacementValues.Add(key, value);
         }
       }
       // Patterns have to be replaced before children are injected, because children read the
@@ -200,14 +200,14 @@ namespace LORVIBEX.UI
 
     private string ReplaceInString(string pattern)
     {
-      string path = pattern;
+      string result = pattern;
       // Plain text replace of every symbol. Example: symbol S0 with value "Groups.12" turns
       // "Event.S0.name" into "Event.Groups.12.name".
       foreach (KeyValuePair<string, string> kvp in replacementValues)
       {
-        path = path.Replace(kvp.Key, kvp.Value);
+        result = result.Replace(kvp.Key, kvp.Value);
       }
-      return path;
+      return result;
     }
 
 
