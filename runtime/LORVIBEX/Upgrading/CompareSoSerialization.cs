@@ -186,11 +186,11 @@ namespace LORVIBEX.Upgrading
         
         /// <summary>
         /// Compares a class record with its previous form, recursing into generics and fields.
-        /// classInfo is the previous form; null means there was no previous form, and the result is
-        /// NEW without recursing.
+        /// prevClassInfo is null when there was no previous form, and the result is then NEW without
+        /// recursing.
         /// </summary>
         private static SerializedClassComparison CheckForSoBreaks(string path, 
-            SerializedClassInfo classInfo, SerializedClassInfo curClassInfo, 
+            SerializedClassInfo prevClassInfo, SerializedClassInfo curClassInfo, 
             SerializedClassComparison parent, SerializedVersionComparison version)
         {
             SerializedClassComparison classResult = new SerializedClassComparison(parent, version);
@@ -199,7 +199,7 @@ namespace LORVIBEX.Upgrading
             classResult.result = ComparisonResult.NEW;
             classResult.curClassInfo = curClassInfo; // record what the class info looked like
 
-            if (classInfo == null) // there was no previous class info
+            if (prevClassInfo == null) // there was no previous class info
             {
                 return classResult;
             }
@@ -210,31 +210,31 @@ namespace LORVIBEX.Upgrading
 
             // A changed generic count, for example List<T> becoming Dictionary<K,V>, is a break.
             // Generics are compared by position only when the counts match.
-            if (classInfo.generics.Count != curClassInfo.generics.Count)
+            if (prevClassInfo.generics.Count != curClassInfo.generics.Count)
             {
                 classResult.SetMismatch();
             }
             else
             {
-                for (int g = 0; g < classInfo.generics.Count; g++)
+                for (int g = 0; g < prevClassInfo.generics.Count; g++)
                 {
-                    SerializedClassInfo genericInfo = classInfo.generics[g];
+                    SerializedClassInfo prevGenericInfo = prevClassInfo.generics[g];
                     SerializedClassInfo curGenericInfo = curClassInfo.generics[g];
                     
                     // The path gets "." + name + ">", for example "Foo.System.Int32>", so a
                     // generic argument can be told apart from a field.
-                    SerializedClassComparison genericComparison = CheckForSoBreaks(path + "." + curGenericInfo.typeName  + ">", genericInfo, curGenericInfo, classResult, version);
+                    SerializedClassComparison genericComparison = CheckForSoBreaks(path + "." + curGenericInfo.typeName  + ">", prevGenericInfo, curGenericInfo, classResult, version);
                     classResult.generics.Add(genericComparison);
                 }
             }
 
             // An enum becoming a non-enum, or the reverse, is a break. Between two enums, only a
             // removed value is a break; added values are allowed.
-            if (classInfo.isEnum || curClassInfo.isEnum)
+            if (prevClassInfo.isEnum || curClassInfo.isEnum)
             {
-                if (classInfo.isEnum && curClassInfo.isEnum)
+                if (prevClassInfo.isEnum && curClassInfo.isEnum)
                 {
-                    foreach (var val in classInfo.enumValues)
+                    foreach (var val in prevClassInfo.enumValues)
                     {
                         if (!curClassInfo.enumValues.Contains(val))
                         {
@@ -251,7 +251,7 @@ namespace LORVIBEX.Upgrading
 
 
             // check all old fields against all new fields for errors
-            foreach (var pair in classInfo.fields)
+            foreach (var pair in prevClassInfo.fields)
             {
                 string prevFieldName = pair.Key;
                 SerializedClassInfo prevFieldInfo = pair.Value;
@@ -323,7 +323,7 @@ namespace LORVIBEX.Upgrading
                 var fieldName = o.Key;
                 var curFieldInfo = o.Value;
                 
-                if (!classInfo.fields.ContainsKey(fieldName))
+                if (!prevClassInfo.fields.ContainsKey(fieldName))
                 {
                     classResult.newFields.Add(fieldName);
                     // load the new fields into the comparison data

@@ -75,8 +75,8 @@ namespace LORVIBEX.Upgrading
                 // The prefix data, such as versions and types, comes from Registry. The file only
                 // limits which version types get described.
                 ServerObjInfo soInfo = Registry.GetInfo(prefix);
-                ServerObjectSerializationInfo pb = DescribeServerObjectPrefix(soInfo, typesInSourceCode);
-                backend.registry.Add(prefix, pb);
+                ServerObjectSerializationInfo prefixInfo = DescribeServerObjectPrefix(soInfo, typesInSourceCode);
+                backend.registry.Add(prefix, prefixInfo);
             }
 
             return backend;
@@ -102,7 +102,7 @@ namespace LORVIBEX.Upgrading
                  */
                 if (typesInSourceCode.Contains(soType))
                 {
-                    List<Type> soTypes = new List<Type>();
+                    List<Type> parents = new List<Type>();
 
                     // an older class is upgradable if it has an upgrade path; the latest class always is
                     if (soType != info.LatestType)
@@ -115,7 +115,7 @@ namespace LORVIBEX.Upgrading
                         versionBackend.upgradable = true;
                     }
                     
-                    versionBackend.classInfo = GetClassBackend(soType, soTypes);                    
+                    versionBackend.classInfo = GetClassBackend(soType, parents);                    
 
                     prefixBackend.versions.Add(versionBackend.version, versionBackend);
                 }
@@ -187,7 +187,7 @@ namespace LORVIBEX.Upgrading
         {
             Dictionary<string, SerializedClassInfo> fieldsBackend = new Dictionary<string, SerializedClassInfo>();            
 
-            List<MemberCandidate> fields = new List<MemberCandidate>();                
+            List<MemberCandidate> candidates = new List<MemberCandidate>();                
 
             /*
              * We have to include both fields and properties here, as the serializer works with fields or properties.
@@ -198,12 +198,12 @@ namespace LORVIBEX.Upgrading
             // gather the reflection information into a common info object
             foreach (FieldInfo field in fieldsFromType)
             {
-                MemberCandidate fieldInfo = new MemberCandidate();
-                fieldInfo.Member = field;
-                fieldInfo.MemberType = field.FieldType;
-                fieldInfo.IsPrivate = field.IsPrivate;
-                fieldInfo.Attributes = field.GetCustomAttributes();
-                fields.Add(fieldInfo);
+                MemberCandidate candidate = new MemberCandidate();
+                candidate.Member = field;
+                candidate.MemberType = field.FieldType;
+                candidate.IsPrivate = field.IsPrivate;
+                candidate.Attributes = field.GetCustomAttributes();
+                candidates.Add(candidate);
             }
 
             foreach (PropertyInfo property in properties)
@@ -216,12 +216,12 @@ namespace LORVIBEX.Upgrading
                     // getters and setters can have different access
                     bool isPrivate = (setMethod != null && setMethod.IsPrivate);
                     
-                    MemberCandidate fieldInfo = new MemberCandidate();
-                    fieldInfo.Member = property;
-                    fieldInfo.MemberType = property.PropertyType;
-                    fieldInfo.IsPrivate = isPrivate;
-                    fieldInfo.Attributes = property.GetCustomAttributes();
-                    fields.Add(fieldInfo);
+                    MemberCandidate candidate = new MemberCandidate();
+                    candidate.Member = property;
+                    candidate.MemberType = property.PropertyType;
+                    candidate.IsPrivate = isPrivate;
+                    candidate.Attributes = property.GetCustomAttributes();
+                    candidates.Add(candidate);
                 }
             }
 
@@ -231,7 +231,7 @@ namespace LORVIBEX.Upgrading
              * then we must check all fields for ignore or member attribs
              */
             bool hasMembers = false;
-            foreach (MemberCandidate info in fields)
+            foreach (MemberCandidate info in candidates)
             {
                 foreach (Attribute attr in info.Attributes)
                 {
@@ -243,7 +243,7 @@ namespace LORVIBEX.Upgrading
                     break;
             }
 
-            foreach (var info in fields)
+            foreach (var info in candidates)
             {
                 // if the field is to be ignored, continue
                 bool ignore = false;

@@ -196,18 +196,18 @@ namespace LORVIBEX.Upgrading
                 upInfoStr = probType + ": ";
 
 
-                List<string> replacements = new List<string>();
+                List<string> missingUpgrades = new List<string>();
                 foreach (var pair in versions)
                 {
                     int version = pair.Key;
-                    SerializedVersionComparison v = pair.Value;
-                    if (v.currentlyUpgradable == false)
+                    SerializedVersionComparison versionComparison = pair.Value;
+                    if (versionComparison.currentlyUpgradable == false)
                     {
-                        replacements.Add($"    Missing upgrade for v{version} {v.classComparison.curClassInfo.typeName} (Was upgradable: {v.previouslyUpgradable})");
+                        missingUpgrades.Add($"    Missing upgrade for v{version} {versionComparison.classComparison.curClassInfo.typeName} (Was upgradable: {versionComparison.previouslyUpgradable})");
                     }
                 }
 
-                upInfoStr += string.Join("; ", replacements);
+                upInfoStr += string.Join("; ", missingUpgrades);
                 
                 strInfo.Add(upInfoStr);
             }
