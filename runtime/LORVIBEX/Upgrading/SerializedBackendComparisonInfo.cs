@@ -216,20 +216,16 @@ namespace LORVIBEX.Upgrading
             {
                 List<string> breaks = new List<string>();
 
-                string problemStr;
-
                 foreach (var breakVersion in brokenVersions)
                 {
                     SerializedVersionComparison versionComp = versions[breakVersion];
                     foreach (var incompatibleClass in versionComp.incompatibleClasses)
                     {
-                        string detail = incompatibleClass.GetBrokenMessage();
-                        breaks.Add(detail);
+                        breaks.Add(incompatibleClass.GetBrokenMessage());
                     }
                 }
 
-                problemStr = "Comparison Issues:\n" + string.Join("; ", breaks);
-                strInfo.Add(problemStr);
+                strInfo.Add("Comparison Issues:\n" + string.Join("; ", breaks));
             }
 
             return string.Join("\n", strInfo);
