@@ -25,12 +25,12 @@ namespace LORVIBEX.FieldOperations
                 throw new InvalidCastException("The type of this operation does not match the type of the field, '" + argumentType + "' supplied, '" + type + "' expected.");
             }
 
-            T tmp = (T)value;
+            T fieldValue = (T)value;
             // Linear scan in the collection's own order, stopping at the first match. Null items
             // match null values.
             foreach (var item in _values)
             {
-                if (FieldOperationHelper.Equals<T>(tmp, item))
+                if (FieldOperationHelper.Equals<T>(fieldValue, item))
                 {
                     return true;
                 }
@@ -43,8 +43,7 @@ namespace LORVIBEX.FieldOperations
         public override string ToString()
         {
             // For example, the values {1, 2} print as "In (1;2)".
-            string tmp = string.Join(";", _values);
-            return "In (" + tmp + ")";
+            return "In (" + string.Join(";", _values) + ")";
         }
     }
 }

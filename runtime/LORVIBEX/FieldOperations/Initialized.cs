@@ -26,8 +26,8 @@ namespace LORVIBEX.FieldOperations
             {
                 // Value types are compared with their default instance, so an int 0 or a false
                 // bool counts as uninitialized.
-                object tmp = Activator.CreateInstance(type);
-                return !value.Equals(tmp);
+                object defaultValue = Activator.CreateInstance(type);
+                return !value.Equals(defaultValue);
             }
         }
 
