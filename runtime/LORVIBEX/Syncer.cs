@@ -1127,7 +1127,7 @@ namespace LORVIBEX
 		}
 
 		/// <summary>
-		/// The data-path token the editor's autocomplete offers to link to the server session (editor LORVIBEXEditor/UI/AutoCompleteGUI.cs).
+		/// The data-path token the editor's autocomplete offers to link to the server session (AutoCompleteGUI.HasLinkOption).
 		/// </summary>
 		public static class HttpClient
 		{

@@ -70,7 +70,7 @@ namespace LORVIBEX
         /// </summary>
         public bool ClientOnly = false;
 
-        // Edited on the editor's settings page (editor LORVIBEXEditor/Settings/SettingsProvider.cs); the runtime does not read them yet.
+        // Edited on the editor's settings page (LORVIBEXSettingsProvider); the runtime does not read them yet.
         public bool loginEnabled;
         public bool cppiEnabled;
         public bool traceFileName;
