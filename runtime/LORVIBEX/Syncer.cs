@@ -867,15 +867,15 @@ namespace LORVIBEX
                 return;
             }
 
-            var commswait = mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+            var fieldWait = mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
             // The delay shares the caller's token, so a cancelled caller ends the delay as
             // canceled and no timeout error is raised.
             var delay = TimeService.Delay(timeout, cancellationToken);
 
-            var completed = await Task.WhenAny(commswait, delay);
-            if (completed == commswait)
+            var completed = await Task.WhenAny(fieldWait, delay);
+            if (completed == fieldWait)
             {
-                await commswait;
+                await fieldWait;
             }
             else
             {
