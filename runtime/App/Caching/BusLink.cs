@@ -14,107 +14,107 @@ namespace App.Caching
         private readonly EventBus m_Bus = new EventBus();
 
         /// <summary>
-        /// The source node of this link.
+        /// The node this link points to.
         /// </summary>
-        private TreeNode m_Source;
+        private TreeNode m_TargetNode;
         /// <summary>
-        /// The destination path of this link.
+        /// The path under the target node that this link points to.
         /// </summary>
-        private DottedPath m_Destination;
+        private DottedPath m_TargetPath;
         /// <summary>
-        /// The fallback path of this link.
+        /// The path where this link itself lives.
         /// </summary>
-        private DottedPath m_Fallback;
+        private DottedPath m_LinkPath;
         /// <summary>
-        /// The active flag of this link.
+        /// Set while the link is being resolved, to detect a cycle.
         /// </summary>
-        private bool m_IsActive;
+        private bool m_IsResolving;
 
         /// <summary>
-        /// Retrieves the source node.
+        /// Retrieves the target node.
         /// </summary>
-        /// <returns>The source node.</returns>
-        public TreeNode GetSource()
+        /// <returns>The target node.</returns>
+        public TreeNode GetTargetNode()
         {
-            return this.m_Source;
+            return this.m_TargetNode;
         }
 
         /// <summary>
-        /// Sets the source node.
+        /// Sets the target node.
         /// </summary>
-        /// <param name="t">The source node.</param>
-        private void SetSource(TreeNode t)
+        /// <param name="value">The target node.</param>
+        private void SetTargetNode(TreeNode value)
         {
-            this.m_Source = t;
+            this.m_TargetNode = value;
         }
         
         /// <summary>
-        /// Retrieves the destination path.
+        /// Retrieves the target path.
         /// </summary>
-        /// <returns>The destination path.</returns>
-        public DottedPath GetDestination()
+        /// <returns>The target path.</returns>
+        public DottedPath GetTargetPath()
         {
-            return this.m_Destination;
+            return this.m_TargetPath;
         }
 
         /// <summary>
-        /// Sets the destination path.
+        /// Sets the target path.
         /// </summary>
-        /// <param name="t">The destination path.</param>
-        private void SetDestination(DottedPath t)
+        /// <param name="value">The target path.</param>
+        private void SetTargetPath(DottedPath value)
         {
-            this.m_Destination = t;
+            this.m_TargetPath = value;
         }
 
         /// <summary>
-        /// Retrieves the fallback path.
+        /// Retrieves the link path.
         /// </summary>
-        /// <returns>The fallback path.</returns>
-        public DottedPath GetFallback()
+        /// <returns>The link path.</returns>
+        public DottedPath GetLinkPath()
         {
-            return this.m_Fallback;
+            return this.m_LinkPath;
         }
 
         /// <summary>
-        /// Sets the fallback path.
+        /// Sets the link path.
         /// </summary>
-        /// <param name="t">The fallback path.</param>
-        private void SetFallback(DottedPath t)
+        /// <param name="value">The link path.</param>
+        private void SetLinkPath(DottedPath value)
         {
-            this.m_Fallback = t;
+            this.m_LinkPath = value;
         }
 
         /// <summary>
-        /// Retrieves the active flag.
+        /// Retrieves the resolving flag.
         /// </summary>
-        /// <returns>The active flag.</returns>
-        public bool GetIsActive()
+        /// <returns>The resolving flag.</returns>
+        public bool GetIsResolving()
         {
-            return this.m_IsActive;
+            return this.m_IsResolving;
         }
 
         /// <summary>
-        /// Sets the active flag.
+        /// Sets the resolving flag.
         /// </summary>
-        /// <param name="t">The active flag.</param>
-        public void SetIsActive(bool t)
+        /// <param name="value">The resolving flag.</param>
+        public void SetIsResolving(bool value)
         {
-            this.m_IsActive = t;
+            this.m_IsResolving = value;
         }
 
         /// <summary>
         /// Constructs a link.
         /// </summary>
-        /// <param name="t">The source node.</param>
-        /// <param name="u">The destination path.</param>
-        /// <param name="v">The fallback path.</param>
-        public BusLink(TreeNode t, DottedPath u, DottedPath v)
+        /// <param name="targetNode">The target node.</param>
+        /// <param name="targetPath">The target path under the target node.</param>
+        /// <param name="linkPath">The path of the link itself.</param>
+        public BusLink(TreeNode targetNode, DottedPath targetPath, DottedPath linkPath)
         {
-            // The setters are private, so source, destination and fallback are fixed at
-            // construction. Only the active flag can change afterwards.
-            SetSource(t);
-            SetDestination(u);
-            SetFallback(v);
+            // The setters are private, so the target node, target path and link path are fixed at
+            // construction. Only the resolving flag can change afterwards.
+            SetTargetNode(targetNode);
+            SetTargetPath(targetPath);
+            SetLinkPath(linkPath);
         }
 
         /// <summary>
@@ -126,10 +126,10 @@ namespace App.Caching
             return this.m_Bus;
         }
 
-        public TreeNode Node { get { return this.GetSource(); } }
-        public DottedPath Path { get { return this.GetDestination(); } }
-        public DottedPath LinkPath { get { return this.GetFallback(); } }
-        public bool IsResolving { get { return this.GetIsActive(); } set { this.SetIsActive(value); } }
+        public TreeNode Node { get { return this.GetTargetNode(); } }
+        public DottedPath Path { get { return this.GetTargetPath(); } }
+        public DottedPath LinkPath { get { return this.GetLinkPath(); } }
+        public bool IsResolving { get { return this.GetIsResolving(); } set { this.SetIsResolving(value); } }
         public EventBus Bindings { get { return this.GetBus(); } }
 
         /// <summary>
@@ -138,11 +138,11 @@ namespace App.Caching
         /// <returns>The paths as a string.</returns>
         public override string ToString()
         {
-            // The fallback comes first, then a separator from the string table, then the
-            // destination. Both paths must be non-null, because neither is checked when the link
+            // The link path comes first, then a separator from the string table, then the
+            // target path. Both paths must be non-null, because neither is checked when the link
             // is built.
-            return this.GetFallback().ToString() + StringTable.GetString39()
-                + this.GetDestination().ToString();
+            return this.GetLinkPath().ToString() + StringTable.GetString39()
+                + this.GetTargetPath().ToString();
         }
 
     }
