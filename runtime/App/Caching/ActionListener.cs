@@ -14,13 +14,13 @@ namespace App.Caching
     {
         /// <summary>
         /// Exactly one of these three delegates is set, chosen by the constructor that was used.
-        /// Attach, Matches, State and Callback test them in the same order.
+        /// Deliver, Matches, Target and Callback test them in the same order.
         /// </summary>
         private readonly System.Action m_Listener;
         private readonly System.Action<T0> m_ListenerArg;
-        private readonly System.Action<T0, T0> m_ListenerAdd;
+        private readonly System.Action<T0, T0> m_ListenerOldNew;
         /// <summary>
-        /// Captured once so IsActive can inspect every target of a multicast delegate.
+        /// Captured once so IsDead can inspect every target of a multicast delegate.
         /// </summary>
         private readonly System.Delegate[] m_InvocationList;
         private readonly DottedPath m_Source;
@@ -109,17 +109,17 @@ namespace App.Caching
         /// <param name="u">The path tied to this listener.</param>
         public DSListenerDummyReceiver(Action<T0, T0> t, DottedPath u)
         {
-            m_ListenerAdd = t;
+            m_ListenerOldNew = t;
             m_Source = u;
             Entries(new HashSet<TreeNode.NodeEntry>());
-            m_InvocationList = m_ListenerAdd.GetInvocationList();
+            m_InvocationList = m_ListenerOldNew.GetInvocationList();
 
         }
         /// <summary>
         /// Invokes the listener with the message's payload.
         /// </summary>
         /// <param name="t">The message.</param>
-        public void Attach(Message t)
+        public void Deliver(Message t)
         {
             //if it is the void version we can call it right away.
             if (m_Listener != null)
@@ -140,7 +140,7 @@ namespace App.Caching
                 }
                 // The previous payload is passed whether or not an assignment is in progress. It
                 // is non-null only during SetPayload's own dispatch.
-                m_ListenerAdd((T0)t.GetPreviousPayload(), (T0)t.GetPayload());
+                m_ListenerOldNew((T0)t.GetPreviousPayload(), (T0)t.GetPayload());
                 return;
             }
             T0 newValue;
@@ -167,13 +167,13 @@ namespace App.Caching
                 // This conversion is outside the try, so a failure here reaches the bus, which
                 // logs it.
                 T0 oldValue = ValueConverter.ConvertTo<T0>(t.GetPreviousPayload());
-                m_ListenerAdd(oldValue, newValue);
+                m_ListenerOldNew(oldValue, newValue);
                 return;
             }
             // When no assignment is in progress, the new value is passed as both old and new. This
             // covers Clear, a direct Dispatch, and batched delivery that happens after SetPayload
             // returned.
-            m_ListenerAdd(newValue, newValue);
+            m_ListenerOldNew(newValue, newValue);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace App.Caching
             {
                 return true;
             }
-            if (m_ListenerAdd != null && m_ListenerAdd.Equals(t))
+            if (m_ListenerOldNew != null && m_ListenerOldNew.Equals(t))
             {
                 return true;
             }
@@ -206,12 +206,12 @@ namespace App.Caching
         /// case when every target it calls is a destroyed Unity component.
         /// </summary>
         /// <returns>True if the listener should be removed.</returns>
-        public bool IsActive()
+        public bool IsDead()
         {
             // Returns true only when every target is a destroyed Unity component.
             // EventBus.RemoveDead removes a listener when this is true.
             bool wouldRemove = true;
-            for (int i = 0; i < (int)m_InvocationList.Length; ++i)
+            for (int i = 0; i < m_InvocationList.Length; ++i)
             {
                 //Unity can destroy a gameobject, which would clear its components
                 object target = m_InvocationList[i].Target;
@@ -234,7 +234,7 @@ namespace App.Caching
         /// Retrieves the associated object for this method listener.
         /// </summary>
         /// <returns>The object.</returns>
-        public object State()
+        public object Target()
         {
             if (m_Listener != null)
             {
@@ -245,9 +245,9 @@ namespace App.Caching
             {
                 return m_ListenerArg.Target;
             }
-            if (m_ListenerAdd != null)
+            if (m_ListenerOldNew != null)
             {
-                return m_ListenerAdd.Target;
+                return m_ListenerOldNew.Target;
             }
             return null;
         }
@@ -266,9 +266,9 @@ namespace App.Caching
             {
                 return m_ListenerArg.Method;
             }
-            if (m_ListenerAdd != null)
+            if (m_ListenerOldNew != null)
             {
-                return m_ListenerAdd.Method;
+                return m_ListenerOldNew.Method;
             }
             return null;
         }

@@ -97,11 +97,11 @@ namespace App.Caching
         /// </summary>
         public void RemoveDead()
         {
-            // Removes a listener when IsActive returns true.
+            // Removes a listener when IsDead returns true.
             for(int i = 0; i < this.m_Listeners.Count; ++i)
             {
                 //remove listeners whose targets are gone
-                if(this.m_Listeners[i].IsActive() == true)
+                if(this.m_Listeners[i].IsDead() == true)
                 {
                     this.m_Listeners.RemoveAt(i);
                     // Steps back so the element that shifted into slot i is also checked.
@@ -147,7 +147,7 @@ namespace App.Caching
                     {
                         // An exception from one listener is logged, and the remaining listeners
                         // are still notified.
-                        this.m_Listeners[i].Attach(t);
+                        this.m_Listeners[i].Deliver(t);
                     }
                     catch (Exception e)
                     {
@@ -166,7 +166,7 @@ namespace App.Caching
             if (this.m_Listeners.Contains(u)) {
                 try
                 {
-                    u.Attach(t);
+                    u.Deliver(t);
                 }
                 catch (Exception e)
                 {
@@ -183,7 +183,7 @@ namespace App.Caching
             {
                 try
                 {
-                    this.m_Listeners[i].Attach(t);
+                    this.m_Listeners[i].Deliver(t);
                 }
                 catch (Exception e)
                 {
@@ -293,7 +293,7 @@ namespace App.Caching
                 = new List<Tuple<object, MethodInfo>>();
             foreach (var listener in this.m_Listeners)
             {
-                results.Add(new Tuple<object, MethodInfo>(listener.State(),
+                results.Add(new Tuple<object, MethodInfo>(listener.Target(),
                     listener.Callback()));
             }
             foreach (var listenerNode in this.m_Links)

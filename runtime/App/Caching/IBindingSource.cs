@@ -9,9 +9,9 @@ namespace App.Caching
     /// </summary>
     internal interface IBindingSource
     {
-        bool IsActive();
+        bool IsDead();
 
-        void Attach(BindingRequest request);
+        void Deliver(BindingRequest request);
 
         bool Matches(object value);
 
@@ -21,7 +21,7 @@ namespace App.Caching
 
         HashSet<TreeNode.NodeEntry> Entries { get; set; }
 
-        object State();
+        object Target();
 
         MethodInfo Callback();
     }
