@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
-using BindingRequest = App.Caching.Message;
+using DataStoreValue = App.Caching.Message;
 
 namespace App.Caching
 {
@@ -11,7 +11,7 @@ namespace App.Caching
     {
         bool IsDead();
 
-        void Deliver(BindingRequest request);
+        void Deliver(DataStoreValue value);
 
         bool Matches(object value);
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using App.Text;
 using PathSegment = App.Caching.TextSpan;
-using BindingRequest = App.Caching.Message;
+using DataStoreValue = App.Caching.Message;
 using BindingSet = App.Caching.EventBus;
 using NodeLink = App.Caching.BusLink;
 
@@ -41,7 +41,7 @@ namespace App.Caching
 
         private Dictionary<PathSegment, TreeNode> children = new Dictionary<PathSegment, TreeNode>();
 
-        private Dictionary<PathSegment, BindingRequest> values = new Dictionary<PathSegment, BindingRequest>();
+        private Dictionary<PathSegment, DataStoreValue> values = new Dictionary<PathSegment, DataStoreValue>();
 
         private Dictionary<PathSegment, NodeLink> links = new Dictionary<PathSegment, NodeLink>();
 
@@ -142,22 +142,22 @@ namespace App.Caching
             return null;
         }
 
-        public BindingRequest GetValue(DottedPath path, bool create, List<NodeLink> visitedLinks = null, HashSet<TreeNode.NodeEntry> entries = null)
+        public DataStoreValue GetValue(DottedPath path, bool create, List<NodeLink> visitedLinks = null, HashSet<TreeNode.NodeEntry> entries = null)
         {
             // Resolves the node that holds the last segment, then reads that segment locally on
             // it.
             TreeNode node = this.ResolveNode(path, path.SegmentCount - 1, create, visitedLinks, entries);
             if (node == null)
             {
-                // A BindingRequest that is not stored anywhere, so changes made to it are not kept
+                // A DataStoreValue that is not stored anywhere, so changes made to it are not kept
                 // in the tree.
-                return new BindingRequest();
+                return new DataStoreValue();
             }
             PathSegment last = path.GetSegment(path.SegmentCount - 1);
             return node.GetLocalValue(last, create, visitedLinks);
         }
 
-        private BindingRequest GetLocalValue(PathSegment segment, bool create, List<NodeLink> visitedLinks)
+        private DataStoreValue GetLocalValue(PathSegment segment, bool create, List<NodeLink> visitedLinks)
         {
             if (links.ContainsKey(segment))
             {
@@ -176,7 +176,7 @@ namespace App.Caching
                 }
                 try
                 {
-                    BindingRequest linked = link.Node.GetValue(link.Path, create, visitedLinks);
+                    DataStoreValue linked = link.Node.GetValue(link.Path, create, visitedLinks);
                     return linked;
                 }
                 finally
@@ -190,21 +190,21 @@ namespace App.Caching
             }
             if (create)
             {
-                BindingRequest created = new BindingRequest();
+                DataStoreValue created = new DataStoreValue();
                 values.Add(segment, created);
                 return created;
             }
-            return new BindingRequest();
+            return new DataStoreValue();
         }
 
-        public BindingRequest ReadValue(DottedPath path)
+        public DataStoreValue ReadValue(DottedPath path)
         {
             return this.GetValue(path, false);
         }
 
         public void SetValue(DottedPath path, object value, List<string> newTags)
         {
-            BindingRequest request = this.GetValue(path, true);
+            DataStoreValue request = this.GetValue(path, true);
             // Tags live on the child node that shares the value's name, not on the value itself.
             // That node is only created when there are tags to store.
             bool hasTags = newTags != null ? newTags.Count > 0 : false;
@@ -242,7 +242,7 @@ namespace App.Caching
         {
             List<NodeLink> visitedLinks = new List<NodeLink>();
             HashSet<NodeEntry> entries = new HashSet<NodeEntry>();
-            BindingRequest request = this.GetValue(path, false, visitedLinks, entries);
+            DataStoreValue request = this.GetValue(path, false, visitedLinks, entries);
             IBindingSource binding;
             // Picks the same set that AttachBinding chose: the first link's set when the path went
             // through a link.
@@ -293,7 +293,7 @@ namespace App.Caching
             PathSegment last = path.Last;
             if (node.values.ContainsKey(last))
             {
-                BindingRequest request = node.values[last];
+                DataStoreValue request = node.values[last];
                 // After Clear the entry can still be non-empty, for example when bindings remain
                 // on it; it is then kept.
                 request.Clear();
@@ -357,7 +357,7 @@ namespace App.Caching
                 if (!descended)
                 {
                     List<PathSegment> emptyKeys = new List<PathSegment>();
-                    foreach (KeyValuePair<PathSegment, BindingRequest> entry in node.values)
+                    foreach (KeyValuePair<PathSegment, DataStoreValue> entry in node.values)
                     {
                         entry.Value.Clear();
                         if (entry.Value.IsEmpty)
@@ -426,7 +426,7 @@ namespace App.Caching
             DottedPath remainder = target.Remainder();
             NodeLink link = new NodeLink(targetNode, remainder, linkPath);
             List<NodeLink> visitedLinks = new List<NodeLink>();
-            BindingRequest targetRequest = this.GetValue(target, true, visitedLinks);
+            DataStoreValue targetRequest = this.GetValue(target, true, visitedLinks);
             // When the target path itself goes through a link, the new link registers on that
             // first link's set.
             if (visitedLinks.Count > 0)
@@ -456,7 +456,7 @@ namespace App.Caching
             owner.links.Add(key, link);
             if (owner.values.ContainsKey(key))
             {
-                BindingRequest previous = owner.values[key];
+                DataStoreValue previous = owner.values[key];
                 link.Bindings.Merge(previous.Bindings);
                 owner.values.Remove(key);
             }
@@ -473,7 +473,7 @@ namespace App.Caching
             // Resolving linkPath follows this link first, so visitedLinks[0] is this link. When
             // the target path goes through another link as well, the link's registration is on
             // visitedLinks[1]; otherwise it is on the target request.
-            BindingRequest request = this.GetValue(linkPath, false, visitedLinks);
+            DataStoreValue request = this.GetValue(linkPath, false, visitedLinks);
             HashSet<NodeEntry> entries = new HashSet<NodeEntry>();
             TreeNode owner = this.ResolveNode(linkPath, linkPath.SegmentCount - 1, false, null, entries);
             PathSegment key = linkPath.GetSegment(linkPath.SegmentCount - 1);
@@ -513,7 +513,7 @@ namespace App.Caching
             // key.
             if (!link.Bindings.IsEmpty())
             {
-                BindingRequest restored = owner.GetValue(new DottedPath(key), true);
+                DataStoreValue restored = owner.GetValue(new DottedPath(key), true);
                 restored.Bindings.Merge(link.Bindings);
                 if (notify)
                 {
@@ -539,7 +539,7 @@ namespace App.Caching
             {
                 return node.tags.ToArray();
             }
-            BindingRequest request = this.GetValue(path, false);
+            DataStoreValue request = this.GetValue(path, false);
             if (request.Value is IEnumerable)
             {
                 return request.As<string[]>();
@@ -566,7 +566,7 @@ namespace App.Caching
                     keys.Add(entry.Key);
                 }
             }
-            foreach (KeyValuePair<PathSegment, BindingRequest> entry in values)
+            foreach (KeyValuePair<PathSegment, DataStoreValue> entry in values)
             {
                 if (!keys.Contains(entry.Key))
                 {
@@ -613,7 +613,7 @@ namespace App.Caching
 
         private LORVIBEX.Data.NodeInfo DescribeEntry(PathSegment key, string fullPath)
         {
-            BindingRequest request = this.GetValue(new DottedPath(key), false);
+            DataStoreValue request = this.GetValue(new DottedPath(key), false);
             bool hasValue = request.Value != null;
             string text = request.As<string>();
             Type valueType = hasValue ? request.Value.GetType() : null;
@@ -648,7 +648,7 @@ namespace App.Caching
             TreeNode owner = binding.Owner;
             List<NodeLink> visitedLinks = new List<NodeLink>();
             HashSet<NodeEntry> entries = new HashSet<NodeEntry>();
-            BindingRequest request = owner.GetValue(path, true, visitedLinks, entries);
+            DataStoreValue request = owner.GetValue(path, true, visitedLinks, entries);
             // These entries are what AddLink and RemoveLink later match against to find bindings
             // that pass through a link slot.
             binding.Entries = entries;
@@ -678,7 +678,7 @@ namespace App.Caching
             // changes until it is attached again.
             binding.Entries = new HashSet<NodeEntry>();
             List<NodeLink> visitedLinks = new List<NodeLink>();
-            BindingRequest request = owner.GetValue(path, false, visitedLinks);
+            DataStoreValue request = owner.GetValue(path, false, visitedLinks);
             if (visitedLinks.Count > 0)
             {
                 visitedLinks[0].Bindings.Remove(binding);
@@ -712,7 +712,7 @@ namespace App.Caching
             StringBuilder builder = new StringBuilder();
             string path = this.Path;
             builder.Append(path);
-            foreach (KeyValuePair<PathSegment, BindingRequest> entry in values)
+            foreach (KeyValuePair<PathSegment, DataStoreValue> entry in values)
             {
                 builder.Append(StringTable.GetString182());
                 string fullPath = path + StringTable.GetString0() + entry.Key.ToString();
@@ -759,7 +759,7 @@ namespace App.Caching
         public void PruneEmpty()
         {
             List<PathSegment> emptyValues = new List<PathSegment>();
-            foreach (KeyValuePair<PathSegment, BindingRequest> entry in values)
+            foreach (KeyValuePair<PathSegment, DataStoreValue> entry in values)
             {
                 if (entry.Value.IsEmpty)
                 {
@@ -785,7 +785,7 @@ namespace App.Caching
             }
         }
 
-        public BindingRequest CreateValue(DottedPath path) { return this.ReadValue(path); }
+        public DataStoreValue CreateValue(DottedPath path) { return this.ReadValue(path); }
         public void Set(DottedPath path, object value, List<string> newTags) { this.SetValue(path, value, newTags); }
         public void AddListener(DottedPath path, IBindingSource binding, bool notify) { this.AddBinding(path, binding, notify); }
         public bool HasListener(DottedPath path, object value) { return this.HasValue(path, value); }
