@@ -962,10 +962,10 @@ namespace LORVIBEX
 		}
 		public void Resume()
 		{
-            // Resume does not restart the processor itself; it resets object state and sets the
-            // state to CONNECTING.
+            // Resume does not restart the processor itself; it lets its connection loop run again
+            // and sets the state to CONNECTING.
             state = State.CONNECTING;
-			this.processor.ResetObjectState();
+			this.processor.ResumeConnecting();
 		}
 
         #region listener api >> connects a method on the client to a synced server object inside/on cloud

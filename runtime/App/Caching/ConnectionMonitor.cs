@@ -16,10 +16,10 @@ namespace App.Caching
         public SyncSession.SessionState ConnectionState;
         private TaskCompletionSource<bool> timeToRunSource;
 
-        public ConnectionMonitor(ITimeService t)
+        public ConnectionMonitor(ITimeService timeService)
         {
-            _timeService = t;
-            // Starts out completed, so the first RunAsync does not block until SignalConnected is
+            _timeService = timeService;
+            // Starts out completed, so the first RunAsync does not block until Resume is
             // called.
             this.timeToRunSource = new TaskCompletionSource<bool>();
             this.timeToRunSource.SetResult(true);
@@ -36,10 +36,9 @@ namespace App.Caching
                 var failCount = failedAttemptsCount++;
                 if (failCount != 0)
                 {
-                    var fibValue = FIBONACCI[Math.Min(failCount, FIBONACCI.Length -1)];
                     // The delay is given in milliseconds.
-                    var delaySeconds = fibValue * 1000;
-                    await _timeService.Delay(delaySeconds);
+                    var delayMilliseconds = FIBONACCI[Math.Min(failCount, FIBONACCI.Length -1)] * 1000;
+                    await _timeService.Delay(delayMilliseconds);
                 }
             }
             else
@@ -47,11 +46,11 @@ namespace App.Caching
                 //Internet is not reachable wait!
                 failedAttemptsCount = 0;
                 // The counter was reset just above, so backoff restarts once the network returns.
-                await startReconnect();
+                await WaitUntilReachableAsync();
             }
         }
 
-        private async Task startReconnect()
+        private async Task WaitUntilReachableAsync()
         {
             // Polls every 500 ms until the network is reachable and the session is no longer
             // interrupted.
@@ -68,7 +67,7 @@ namespace App.Caching
 
         private static int[] FIBONACCI = { 0, 1, 1, 2, 3, 5, 8 };
 
-        public void SignalConnected()
+        public void Resume()
         {
             // SetResult throws if the task is already completed, hence the guard.
             if(!this.timeToRunSource.Task.IsCompleted) {
@@ -76,7 +75,7 @@ namespace App.Caching
             }
         }
 
-        public void ResetSignal()
+        public void Pause()
         {
             // A new source is made only when the current one is completed, so callers already
             // awaiting a pending signal are not left waiting on a source nobody will complete.
@@ -85,6 +84,6 @@ namespace App.Caching
             }
         }
 
-        public bool IsWaiting => !this.timeToRunSource.Task.IsCompleted;
+        public bool IsPaused => !this.timeToRunSource.Task.IsCompleted;
     }
 }

@@ -306,7 +306,7 @@ namespace App.Caching
             // StopAsync are the open, version, ready and session request waits failed.
             if (!stopped)
             {
-                if (!monitor.IsWaiting)
+                if (!monitor.IsPaused)
                 {
                     syncer?.OnReconnecting();
                 }
@@ -1084,13 +1084,13 @@ namespace App.Caching
 
         public async Task ShutdownAsync()
         {
-            monitor.ResetSignal();
+            monitor.Pause();
             await CloseSocketAsync(WebSocketCloseCode.Normal);
         }
 
-        public void ResetObjectState()
+        public void ResumeConnecting()
         {
-            monitor.SignalConnected();
+            monitor.Resume();
         }
 
         public void ResetSessionState()
