@@ -527,7 +527,7 @@ namespace LORVIBEX
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
             //register this state change (ready for when new state will come from cloud side)
-            var setter = await this.mrCommsChannel.SendMessageAsync(soID, returnMessage);
+            var setter = await this.mrCommsChannel.EnqueueMessageAsync(soID, returnMessage);
 
             var awaitedTask = this.processor.SendUpdateAsync(soID, message_as_bytes);
             this.mrCommsChannel.AttachTask(soID, awaitedTask);
@@ -610,13 +610,13 @@ namespace LORVIBEX
 		internal void OnReconnecting()
 		{
 			state = State.RECONNECTING;
-			mrCommsChannel.ProcessAll();
+			mrCommsChannel.ResetQueuedCalls();
 		}
 
 		internal void OnReconnected()
 		{
 			state = State.CONNECTED;
-			mrCommsChannel.FlushAll();
+			mrCommsChannel.RequeueAll();
 		}
 
 		internal void SetAuthState(AuthState state)
@@ -868,12 +868,12 @@ namespace LORVIBEX
             // cancellation.
             if (timeout.TotalSeconds == 0)
             {
-                await mrCommsChannel.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+                await mrCommsChannel.WaitForFieldValueAsync(so.Id, fieldname, operation, cancellationToken);
                 return;
             }
 
             CancellationTokenSource source = new CancellationTokenSource();
-            var commswait = mrCommsChannel.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+            var commswait = mrCommsChannel.WaitForFieldValueAsync(so.Id, fieldname, operation, cancellationToken);
             // The delay shares the caller's token, so a cancelled caller ends the delay as
             // canceled and no timeout error is raised.
             var delay = TimeService.Delay(timeout, cancellationToken);

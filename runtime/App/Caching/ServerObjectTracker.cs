@@ -13,27 +13,27 @@ namespace App.Caching
     /// <summary>
     /// Keeps one ServerObjectSyncer per tracked id. Most members index the dictionary directly, so
     /// calling them with an untracked id throws KeyNotFoundException; only the Untrack methods,
-    /// IsTracked, WaitUntilReady and ApplyOperationAsync check first.
+    /// IsTracked, WaitUntilReady and WaitForFieldValueAsync check first.
     /// </summary>
     class ServerObjectTracker
     {
         private readonly ITimeService timeService;
         private readonly DataStore dataStore;
         private readonly CancellationToken cancellationToken;
-        private bool isServerSide;
+        private bool enableLogging;
         Dictionary<SOID, ServerObjectSyncer> states = new Dictionary<SOID, ServerObjectSyncer>();
 
-        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool isServerSide)
+        public ServerObjectTracker(ITimeService timeService, DataStore dataStore, CancellationToken cancellationToken, bool enableLogging)
         {
             this.timeService = timeService;
             this.dataStore = dataStore;
             this.cancellationToken = cancellationToken;
-            this.isServerSide = isServerSide;
+            this.enableLogging = enableLogging;
         }
 
         public void Track(SOID id, Type type)
         {
-            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, isServerSide);
+            ServerObjectSyncer state = new ServerObjectSyncer(id, type, timeService, dataStore, cancellationToken, enableLogging);
             // Dictionary.Add throws if the id is already tracked, so Untrack first before tracking
             // it again.
             states.Add(id, state);
@@ -87,23 +87,23 @@ namespace App.Caching
             await states[id].completionSource.Task;
         }
 
-        public async Task ApplyOperationAsync(SOID id, string fieldPath, IFieldOperation fieldOperation, CancellationToken cancellationToken)
+        public async Task WaitForFieldValueAsync(SOID id, string fieldName, IFieldOperation fieldOperation, CancellationToken cancellationToken)
         {
             if (!this.IsTracked(id))
             {
                 throw new Exception("Object not loaded: " + id);
             }
-            await states[id].WaitForFieldValue(fieldPath, fieldOperation, cancellationToken);
+            await states[id].WaitForFieldValue(fieldName, fieldOperation, cancellationToken);
         }
 
-        public async Task<TaskCompletionSource<ServerObjectMessage>> SendMessageAsync(  SOID id, ServerObjectMessage message)
+        public async Task<TaskCompletionSource<ServerObjectMessage>> EnqueueMessageAsync(  SOID id, ServerObjectMessage message)
         {
             return await states[id].EnqueueMessage(message);
         }
 
-        public void AttachTask(SOID id, Task result)
+        public void AttachTask(SOID id, Task sendTask)
         {
-            states[id].RotateQueueAfter(result);
+            states[id].RotateQueueAfter(sendTask);
         }
 
         public bool IsReady(SOID id)
@@ -117,14 +117,14 @@ namespace App.Caching
 ,           ulong order
 ,           bool success
 ,           string errorMsg
-,           ServerObject state
-,           bool isRemoteState
+,           ServerObject fullState
+,           bool isOwnUpdate
         )
         {
-            states[id].RecordUpdate(message, order, success, errorMsg, state, isRemoteState);
+            states[id].RecordUpdate(message, order, success, errorMsg, fullState, isOwnUpdate);
         }
 
-        public void ProcessAll()
+        public void ResetQueuedCalls()
         {
             foreach (KeyValuePair<SOID, ServerObjectSyncer> pair in states)
             {
@@ -132,7 +132,7 @@ namespace App.Caching
             }
         }
 
-        public void FlushAll()
+        public void RequeueAll()
         {
             foreach (KeyValuePair<SOID, ServerObjectSyncer> pair in states)
             {
@@ -145,9 +145,9 @@ namespace App.Caching
             return states[id].GetUpdateOrder();
         }
 
-        public void AddCallback(SOID id, Action cb, bool syncWithUpdate = true)
+        public void AddCallback(SOID id, Action cb, bool invokeNow = true)
         {
-            states[id].AddCallback(cb, syncWithUpdate);
+            states[id].AddCallback(cb, invokeNow);
         }
 
         /// <summary>
@@ -163,9 +163,9 @@ namespace App.Caching
             states[id].RemoveCallback(cb);
         }
 
-        public void AddCallback<T>(SOID id, Action<T> cb, bool syncWithUpdate = true) where T : ServerObject
+        public void AddCallback<T>(SOID id, Action<T> cb, bool invokeNow = true) where T : ServerObject
         {
-            states[id].AddCallback<T>(cb, syncWithUpdate);
+            states[id].AddCallback<T>(cb, invokeNow);
         }
 
         public bool TryAddCallback<T>(SOID id, Action<T> cb) where T : ServerObject
@@ -178,9 +178,9 @@ namespace App.Caching
             states[id].RemoveCallback<T>(cb);
         }
 
-        public void AddFieldCallback<T, TField>(SOID id, string fieldName, Action<T, string, TField, TField> cb, bool syncWithUpdate = true) where T : ServerObject
+        public void AddFieldCallback<T, TField>(SOID id, string fieldName, Action<T, string, TField, TField> cb, bool invokeNow = true) where T : ServerObject
         {
-            states[id].AddNamedCallback<T, TField>(fieldName, cb, syncWithUpdate);
+            states[id].AddNamedCallback<T, TField>(fieldName, cb, invokeNow);
         }
 
         public bool TryAddFieldCallback<T, TField>(SOID id, string fieldName, Action<T, string, TField, TField> cb) where T : ServerObject
@@ -196,8 +196,7 @@ namespace App.Caching
         public override string ToString()
         {
             List<string> txt = new List<string>();
-            string line0 = String.Format(StringTable.GetString223(), states.Count);
-            txt.Add(line0);
+            txt.Add(String.Format(StringTable.GetString223(), states.Count));
             foreach (KeyValuePair<SOID, ServerObjectSyncer> pair in states)
             {
                 txt.Add(pair.Value.ToString());
