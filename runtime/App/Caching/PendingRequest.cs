@@ -7,14 +7,14 @@ namespace App.Caching
     internal class PendingRequest
     {
         public TaskCompletionSource<ServerObjectMessage> ResponseSource;
-        public Task ResponseTask;
+        public Task StaleCheckTask;
         public ServerObjectMessage Message;
 		public bool IsSettled;
         public bool IsTimerStarted;
         public DateTime StartedAt;
 
         public TaskCompletionSource<bool> CompletionSource;
-        public Task CompletionTask;
+        public Task TimeoutTask;
         public bool Flagged;
 
         public ulong Sequence;
@@ -53,9 +53,8 @@ namespace App.Caching
 
 		public override string ToString()
 		{
-			string t = Message.GetType().Name;
 			return string.Format(global::App.Text.StringTable.GetString213(),
-			                     t,ResponseSource.Task.IsCompleted);
+			                     Message.GetType().Name,ResponseSource.Task.IsCompleted);
 		}
 	}
 }

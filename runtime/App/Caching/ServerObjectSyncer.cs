@@ -253,12 +253,12 @@ namespace App.Caching
         {
             // Each wait uses its own 30-second timer, which is cancelled by the syncer's token.
             Task timeout = timeService.Delay(TimeSpan.FromSeconds(30), cancellationToken);
-            call.CompletionTask = timeout;
+            call.TimeoutTask = timeout;
             Task first = await Task.WhenAny(call.ResponseSource.Task, timeout);
 
-            // CompletionTask is checked so that only the newest timer acts: a restart by
+            // TimeoutTask is checked so that only the newest timer acts: a restart by
             // ResetQueuedCalls or RequeueAll replaces it, and older timers then do nothing.
-            if (first == timeout && call.CompletionTask == timeout && !call.ResponseSource.Task.IsCompleted)
+            if (first == timeout && call.TimeoutTask == timeout && !call.ResponseSource.Task.IsCompleted)
             {
                 // Cancellation of the token cancels the response; a real timeout faults it with
                 // the message type in the text.
@@ -275,16 +275,16 @@ namespace App.Caching
             }
         }
 
-        public void RecordUpdate(ServerObjectMessage message, ulong order, bool queued, string errorMessage, ServerObject fullObject, bool completeImmediately)
+        public void RecordUpdate(ServerObjectMessage message, ulong order, bool success, string errorMessage, ServerObject fullObject, bool isOwnUpdate)
         {
-            // A message that is neither queued nor given a later completion counts as an immediate
-            // failed acknowledgement.
-            if (message != null && !queued && completeImmediately) CompleteCall(message, false, errorMessage, fullObject);
+            // A failed update of this client's own message is a failed acknowledgement of the
+            // oldest sent call; only successful updates are buffered.
+            if (message != null && !success && isOwnUpdate) CompleteCall(message, false, errorMessage, fullObject);
 
-            if (queued)
+            if (success)
             {
                 PendingUpdate update = new PendingUpdate();
-                update.CompleteImmediately = completeImmediately;
+                update.IsOwnUpdate = isOwnUpdate;
                 if (fullObject != null)
                     update.Payload = fullObject;
                 else if (message != null)
@@ -301,7 +301,7 @@ namespace App.Caching
         internal class PendingUpdate
         {
             public object Payload;
-            public bool CompleteImmediately;
+            public bool IsOwnUpdate;
         }
 
         /// <summary>
@@ -352,10 +352,10 @@ namespace App.Caching
                 pendingUpdates.Remove(CurrentObject().UpdateOrder);
 
                 NotifyCallbacks();
-                // Immediate updates acknowledge the oldest sent call. Other updates come from
+                // Own updates acknowledge the oldest sent call. Other updates come from
                 // elsewhere, so stale calls are dropped and prediction is rebuilt on the new
                 // state.
-                if (pending.CompleteImmediately)
+                if (pending.IsOwnUpdate)
                     CompleteCall(message, true, StringTable.GetString38(), fullObject);
                 else
                 {
@@ -500,14 +500,14 @@ namespace App.Caching
 
         /// <summary>
         /// Flagging sent calls after a reconnect makes new sends wait for them, and clearing
-        /// CompletionTask stops their old timers from firing.
+        /// TimeoutTask stops their old timers from firing.
         /// </summary>
         public void ResetQueuedCalls()
         {
             foreach (var call in sentQueue)
             {
-                call.CompletionTask = null;
-                call.ResponseTask = null;
+                call.TimeoutTask = null;
+                call.StaleCheckTask = null;
                 call.IsSettled = false;
                 call.Flagged = true;
             }
@@ -525,19 +525,19 @@ namespace App.Caching
             // Every sent call shares one 3-second delay. The timer start is recorded only when
             // some call has not started its timer yet, and then it is restamped for all calls.
             Task delay = timeService.Delay(changeCheckDelay);
-            bool firstMessageBeenWaitedMoreThanWaitAckTime = false;
+            bool anyTimerNotStarted = false;
             DateTime now = timeService.Now;
             foreach (var call in sentQueue)
                 if (!call.IsTimerStarted)
                 {
-                    firstMessageBeenWaitedMoreThanWaitAckTime = true;
+                    anyTimerNotStarted = true;
                     break;
                 }
 
             foreach (var call in sentQueue)
             {
-                call.ResponseTask = delay;
-                if (firstMessageBeenWaitedMoreThanWaitAckTime)
+                call.StaleCheckTask = delay;
+                if (anyTimerNotStarted)
                 {
                     call.IsTimerStarted = true;
                     call.StartedAt = now;
@@ -550,7 +550,7 @@ namespace App.Caching
             {
                 var response = call.ResponseSource.Task;
                 if (!response.IsCompleted)
-                    if (call.ResponseTask == delay)
+                    if (call.StaleCheckTask == delay)
                     {
                         call.IsSettled = true;
                         changed = true;
