@@ -3,7 +3,7 @@ using LORVIBEX.ServerObjects;
 
 namespace App.Caching
 {
-    partial class ActionObserver<TObject, TField> : IRecordEditor where TObject : ServerObject
+    class ActionObserver<TObject, TField> : IRecordEditor where TObject : ServerObject
     {
         private Action<TObject, string, TField, TField> callback;
 
@@ -21,10 +21,10 @@ namespace App.Caching
             callback((TObject)target, fieldName, (TField)oldValue, (TField)newValue);
         }
 
-        public bool Validate(object record)
+        public bool Matches(object other)
         {
             // Delegate equality with the caller's callback, as DSListenerDummyReceiver.Matches does.
-            return callback != null && callback.Equals(record);
+            return callback != null && callback.Equals(other);
         }
     }
 }

@@ -18,9 +18,9 @@ namespace App.Caching
         private Type memberType;
         private string fieldName;
 
-        public bool IsReady
+        public bool HasNoObservers
         {
-            // Ready means no observers are left, so the watcher can be dropped.
+            // With no observers left, the watcher can be dropped.
             get { return observers.Count == 0; }
         }
 
@@ -90,11 +90,11 @@ namespace App.Caching
             observers.Add(observer);
         }
 
-        public bool Verify(object callback)
+        public bool HasObserver(object callback)
         {
             for (int i = 0; i < observers.Count; i++)
             {
-                if (observers[i].Validate(callback))
+                if (observers[i].Matches(callback))
                 {
                     return true;
                 }
@@ -108,7 +108,7 @@ namespace App.Caching
             {
                 // Only the first matching observer is removed, so each call drops one
                 // registration.
-                if (observers[i].Validate(callback))
+                if (observers[i].Matches(callback))
                 {
                     observers.RemoveAt(i);
                     return;

@@ -7,6 +7,6 @@ namespace App.Caching
     {
         void UpdateField(object record, string field, object oldValue, object newValue);
 
-        bool Validate(object record);
+        bool Matches(object callback);
     }
 }

@@ -1,17 +1,17 @@
 namespace App.Caching
 {
     /// <summary>
-    /// Value holder for a binding; IsReady should be true before Current is read.
+    /// Watches a value for its observers; HasNoObservers turns true once the last one is removed.
     /// </summary>
     internal interface IValueBinding
     {
-        bool IsReady { get; }
+        bool HasNoObservers { get; }
 
         void Assign(object value);
 
-        void Register(IRecordEditor editor);
+        void Register(IRecordEditor observer);
 
-        bool Verify(object value);
+        bool HasObserver(object callback);
 
         void Remove(object value);
 

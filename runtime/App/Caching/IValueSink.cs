@@ -1,12 +1,13 @@
 namespace App.Caching
 {
     /// <summary>
-    /// Accept should only be called after CanAccept returns true for the same value.
+    /// Accept passes an object to the callback; Matches tells whether the sink holds the given
+    /// callback.
     /// </summary>
     internal interface IValueSink
     {
         void Accept(object value);
 
-        bool CanAccept(object value);
+        bool Matches(object value);
     }
 }

@@ -38,7 +38,7 @@ namespace App.Caching
                 LORVIBEX.Platform.Instance.logger.Exception(ex);
             }
         }
-        public bool CanAccept(object value)
+        public bool Matches(object value)
         {
             // A null argument matches only a sink holding no callback.
             if(value == null)

@@ -611,7 +611,7 @@ namespace App.Caching
         public bool HasCallback(Action callback)
         {
             foreach (var handler in callbacks)
-                if (handler.CanAccept(callback))
+                if (handler.Matches(callback))
                     return true;
             return false;
         }
@@ -624,7 +624,7 @@ namespace App.Caching
         {
             for (var index = 0; index < callbacks.Count; index++)
             {
-                if (callbacks[index].CanAccept(callback))
+                if (callbacks[index].Matches(callback))
                 {
                     callbacks.RemoveAt(index);
                     return;
@@ -662,7 +662,7 @@ namespace App.Caching
         public bool HasCallback<TObject>(Action<TObject> callback) where TObject : ServerObject
         {
             foreach (var handler in callbacks)
-                if (handler.CanAccept(callback))
+                if (handler.Matches(callback))
                     return true;
             return false;
         }
@@ -671,7 +671,7 @@ namespace App.Caching
         {
             for (var index = 0; index < callbacks.Count; index++)
             {
-                if (callbacks[index].CanAccept(callback))
+                if (callbacks[index].Matches(callback))
                 {
                     callbacks.RemoveAt(index);
                     return;
@@ -728,7 +728,7 @@ namespace App.Caching
             Type type = typeof(TObject);
             if (!fieldBindings[fieldName].ContainsKey(type))
                 return false;
-            return fieldBindings[fieldName][type].Verify(callback);
+            return fieldBindings[fieldName][type].HasObserver(callback);
         }
 
         public void RemoveNamedCallback<TObject, TValue>(string fieldName, Action<TObject, string, TValue, TValue> callback) where TObject : ServerObject
@@ -742,7 +742,7 @@ namespace App.Caching
             binding.Remove(callback);
             // Once the binding has no observers left, its watcher callback and empty dictionary
             // entries are removed, so the next registration starts fresh.
-            if (binding.IsReady)
+            if (binding.HasNoObservers)
             {
                 RemoveCallback<TObject>(new Action<TObject>(binding.Assign));
                 fieldBindings[fieldName].Remove(type);
