@@ -307,7 +307,7 @@ namespace App.Caching
 
         public void Add(IBindingSource t) { this.AddListener(t); }
         public void Remove(IBindingSource t) { this.RemoveListener(t); }
-        public IBindingSource Detach(object t) { return this.FindListener(t); }
+        public IBindingSource Find(object t) { return this.FindListener(t); }
         public bool Contains(object t) { return this.HasListener(t); }
         public void Notify(Message t, IBindingSource u) { this.PublishTo(t, u); }
         public void Apply(Message t) { this.Publish(t); }

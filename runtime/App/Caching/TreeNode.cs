@@ -233,7 +233,7 @@ namespace App.Caching
             this.AttachBinding(binding, notify);
         }
 
-        public bool HasValue(DottedPath path, object value)
+        public bool HasBinding(DottedPath path, object value)
         {
             return this.GetValue(path, false).Bindings.Contains(value);
         }
@@ -248,11 +248,11 @@ namespace App.Caching
             // through a link.
             if (visitedLinks.Count > 0)
             {
-                binding = visitedLinks[0].Bindings.Detach(target);
+                binding = visitedLinks[0].Bindings.Find(target);
             }
             else
             {
-                binding = request.Bindings.Detach(target);
+                binding = request.Bindings.Find(target);
             }
             if (binding != null)
             {
@@ -278,7 +278,7 @@ namespace App.Caching
             }
         }
 
-        public void Reset(DottedPath path)
+        public void NotifyAt(DottedPath path)
         {
             this.GetValue(path, false).Notify();
         }
@@ -788,9 +788,9 @@ namespace App.Caching
         public DataStoreValue CreateValue(DottedPath path) { return this.ReadValue(path); }
         public void Set(DottedPath path, object value, List<string> newTags) { this.SetValue(path, value, newTags); }
         public void AddListener(DottedPath path, IBindingSource binding, bool notify) { this.AddBinding(path, binding, notify); }
-        public bool HasListener(DottedPath path, object value) { return this.HasValue(path, value); }
+        public bool HasListener(DottedPath path, object value) { return this.HasBinding(path, value); }
         public void RemoveListener(DottedPath path, object target) { this.Unbind(path, target); }
-        public void Notify(DottedPath path) { this.Reset(path); }
+        public void Notify(DottedPath path) { this.NotifyAt(path); }
         public void Delete(DottedPath path) { this.RemoveValue(path); }
         public void DeleteTree(DottedPath path) { this.PruneAt(path); }
         public void Clear() { this.Prune(); }
