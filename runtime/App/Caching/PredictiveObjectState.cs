@@ -21,7 +21,7 @@ class PredictiveObjectState
     /// While this is false, queued messages are held and not applied, because an earlier message
     /// could not be predicted.
     /// </summary>
-    bool IsRemotePredicted;
+    bool CanReplay;
     ITimeService timeService;
     IGPFLogger logger = new FakeLogger();
     SOID Id;
@@ -58,7 +58,7 @@ class PredictiveObjectState
             // in.
             this.ServerReplica = ServerObject.Copy(state);
             ServerObject.SetID(this.ServerReplica, Id);
-            this.IsRemotePredicted = true;
+            this.CanReplay = true;
             this.ReplayPending();
         }
         else
@@ -91,7 +91,7 @@ class PredictiveObjectState
             }
             this.predictedMessages.Enqueue(queued);
 
-            if (IsRemotePredicted)
+            if (CanReplay)
             {
                 // run
                 this.RunPredictedMessage(queued);
@@ -119,7 +119,7 @@ class PredictiveObjectState
             {
                 // update locally from server info
                 this.UpdateObject(msg, oldestPredict.time);
-                IsRemotePredicted = true;
+                CanReplay = true;
                 this.ReplayPending();
             }
             else if (oldestPredict.prediction == HookPrediction.CORRECTABLE)
@@ -133,7 +133,7 @@ class PredictiveObjectState
                 {
                     // hard reset
                     this.ServerReplica = ServerObject.Copy(remoteState);
-                    IsRemotePredicted = true;
+                    CanReplay = true;
                     this.ReplayPending();
                 }
             }
@@ -146,14 +146,14 @@ class PredictiveObjectState
     }
 
     /// <summary>
-    /// Drops N queued predictions (throwing if fewer are queued) and then rebuilds from the given
-    /// state.
+    /// Drops count queued predictions (throwing if fewer are queued) and then rebuilds from the
+    /// given state.
     /// </summary>
-    public void Discard(ServerObject state, int N)
+    public void Discard(ServerObject state, int count)
     {
         if (IsPredictable)
         {
-            for (int i = 0; i < N; i++)
+            for (int i = 0; i < count; i++)
             {
                 this.predictedMessages.Dequeue();
             }
@@ -176,30 +176,30 @@ class PredictiveObjectState
 
     public void ReplayPending()
     {
-        foreach (QueuedMessage box in this.predictedMessages)
+        foreach (QueuedMessage queued in this.predictedMessages)
         {
             // Replay stops at the first unpredictable or full-sync message, because nothing after
             // it can be predicted until the server answers.
-            if (this.IsRemotePredicted == false)
+            if (this.CanReplay == false)
             {
                 break;
             }
 
-            this.RunPredictedMessage(box);
+            this.RunPredictedMessage(queued);
         }
         this.StoreToDataStore();
     }
 
-    void RunPredictedMessage(QueuedMessage box)
+    void RunPredictedMessage(QueuedMessage queued)
     {
-        if (box.prediction == HookPrediction.UNPREDICTABLE || box.fullSyncRequired)
+        if (queued.prediction == HookPrediction.UNPREDICTABLE || queued.fullSyncRequired)
         {
             // block processing further messages
-            this.IsRemotePredicted = false;
+            this.CanReplay = false;
         }
         else
         {
-            this.UpdateObject(box.message, box.time);
+            this.UpdateObject(queued.message, queued.time);
         }
     }
 

@@ -100,7 +100,7 @@ namespace App.Caching
             return GetDispatcherTraceText().ToString();
         }
 
-        public void Add(ServerObject sender, ulong m_traceCounter, MessageDest target, byte[] serializedMessage)
+        public void Add(ServerObject sender, ulong traceId, MessageDest target, byte[] serializedMessage)
         {
             // Entries are recorded only in the editor and only while RecordTraces is on.
             if (!Platform.Instance.isEditor || !Platform.Instance.RecordTraces)
@@ -109,7 +109,7 @@ namespace App.Caching
             Entries.Add(new TraceEntry()
             {
                 Sender = sender?.Id,
-                TraceId = m_traceCounter,
+                TraceId = traceId,
                 Message = serializedMessage,
                 Target = target,
                 Timestamp = timeService.Now,
