@@ -17,7 +17,7 @@ namespace App.Caching
 		/// Pending while empty; completed by the Enqueue that makes the queue non-empty or by
 		/// cancelling the token, and replaced when Dequeue empties it.
 		/// </summary>
-		private TaskCompletionSource<bool> tsc = new TaskCompletionSource<bool>();
+		private TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 		private CancellationToken cancellationToken;
 
 		public AsyncQueue()
@@ -32,31 +32,31 @@ namespace App.Caching
 
 		public async Task WaitForItemAsync()
 		{
-			TaskCompletionSource<bool> tscLocal = null;
+			TaskCompletionSource<bool> tcsLocal = null;
 			lock (monitor)
 			{
-				tscLocal = tsc;
+				tcsLocal = tcs;
 			}
-			if (tscLocal != null)
-				using (cancellationToken.Register(() => tscLocal.TrySetResult(false)))
-					await tscLocal.Task;
+			if (tcsLocal != null)
+				using (cancellationToken.Register(() => tcsLocal.TrySetResult(false)))
+					await tcsLocal.Task;
 		}
 
 		public void Enqueue(T t)
 		{
-			TaskCompletionSource<bool> tscLocal = null;
+			TaskCompletionSource<bool> tcsLocal = null;
 			lock (monitor)
 			{
 				// Only the empty-to-non-empty change completes the task, since it is already
 				// completed otherwise.
 				if (entities.Count == 0)
-					tscLocal = tsc;
+					tcsLocal = tcs;
 
 				entities.AddLast(t);
 			}
 			// Completed outside the lock so continuations do not run while the monitor is held.
-			if (tscLocal != null)
-				tscLocal.TrySetResult(true);
+			if (tcsLocal != null)
+				tcsLocal.TrySetResult(true);
 		}
 
 		public T Dequeue()
@@ -68,7 +68,7 @@ namespace App.Caching
 				t = entities.First.Value;
 				entities.RemoveFirst();
 				if (entities.Count == 0)
-					tsc = new TaskCompletionSource<bool>(cancellationToken);
+					tcs = new TaskCompletionSource<bool>(cancellationToken);
 			}
 			return t;
 		}

@@ -12,7 +12,7 @@ namespace App.Caching
         int endCursor;
         string fullString;
         int count;
-        int depth;
+        int currentIndex;
 
         public int SegmentCount
         {
@@ -22,8 +22,8 @@ namespace App.Caching
 
         public int CurrentIndex
         {
-            get { return depth; }
-            private set { this.depth = value; }
+            get { return currentIndex; }
+            private set { this.currentIndex = value; }
         }
 
 #pragma warning disable RECS0029
@@ -150,16 +150,16 @@ namespace App.Caching
             return new PathSegment(fullString, startCursor, endCursor);
         }
 
-        int FindSegmentStart(int start, int segmentCount)
+        int FindSegmentStart(int start, int segmentsToSkip)
         {
             // A request at or past the segment count goes to the end of the range instead of
             // searching.
-            if (segmentCount >= this.SegmentCount)
+            if (segmentsToSkip >= this.SegmentCount)
             {
                 return this.endCursor;
             }
             int startPos = start;
-            for (int i = 0; i < segmentCount; i++)
+            for (int i = 0; i < segmentsToSkip; i++)
             {
                 if (startPos >= this.endCursor)
                 {

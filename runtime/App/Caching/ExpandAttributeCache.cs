@@ -10,19 +10,19 @@ namespace App.Caching
     /// </summary>
     internal static class ExpandAttributeCache
     {
-        static Dictionary<Type, Dictionary<string, bool>> byMemberInfo = new Dictionary<Type, Dictionary<string, bool>>();
-        static Dictionary<Type, ExpandSettings> byTypes = new Dictionary<Type, ExpandSettings>();
-        static Dictionary<Type, Dictionary<string, ExpandSettings>> byMemberInfoIncludeMax = new Dictionary<Type, Dictionary<string, ExpandSettings>>();
+        static Dictionary<Type, Dictionary<string, bool>> isIgnoredByMember = new Dictionary<Type, Dictionary<string, bool>>();
+        static Dictionary<Type, ExpandSettings> expandSettingsByType = new Dictionary<Type, ExpandSettings>();
+        static Dictionary<Type, Dictionary<string, ExpandSettings>> expandSettingsByMember = new Dictionary<Type, Dictionary<string, ExpandSettings>>();
 
         public static bool GetExpandInfo(MemberInfo memberInfo, out bool recursiveCollections, out int maxDepth)
         {
             Type parentType = memberInfo.DeclaringType; // Gets the type to which this type member belongs
-            if (!byMemberInfoIncludeMax.ContainsKey(parentType))
+            if (!expandSettingsByMember.ContainsKey(parentType))
             {
-                byMemberInfoIncludeMax[parentType] = new Dictionary<string, ExpandSettings>();
+                expandSettingsByMember[parentType] = new Dictionary<string, ExpandSettings>();
             }
 
-            var dataMembers = byMemberInfoIncludeMax[parentType];
+            var dataMembers = expandSettingsByMember[parentType];
             // The key is the member name, so overloads and a field and property sharing a name
             // share one entry.
             string key = memberInfo.Name;
@@ -40,12 +40,12 @@ namespace App.Caching
         public static bool GetExpandInfo(Type type, out bool recursiveCollections, out int maxDepth)
         {
             ExpandSettings cachedValue;
-            if (!byTypes.ContainsKey(type))
+            if (!expandSettingsByType.ContainsKey(type))
             {
-                var res = GetExpandDataFromAttributeCollection(((MemberInfo)type).GetCustomAttributes());
-                byTypes.Add(type, res);
+                var res = GetExpandDataFromAttributeCollection(type.GetCustomAttributes());
+                expandSettingsByType.Add(type, res);
             }
-            cachedValue = byTypes[type];
+            cachedValue = expandSettingsByType[type];
             recursiveCollections = cachedValue.recursive;
             maxDepth = cachedValue.maxDepth;
             return cachedValue.hasExpand;
@@ -81,11 +81,11 @@ namespace App.Caching
         public static bool IsIgnored(System.Reflection.MemberInfo member)
         {
             Type parentType = member.DeclaringType; // Gets the type to which this type member belongs
-            if (!byMemberInfo.ContainsKey(parentType))
+            if (!isIgnoredByMember.ContainsKey(parentType))
             {
-                byMemberInfo[parentType] = new Dictionary<string, bool>();
+                isIgnoredByMember[parentType] = new Dictionary<string, bool>();
             }
-            var dataMembers = byMemberInfo[parentType];
+            var dataMembers = isIgnoredByMember[parentType];
             string key = member.Name;
             if (!dataMembers.ContainsKey(key))
             {
