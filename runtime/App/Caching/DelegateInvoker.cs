@@ -16,8 +16,7 @@ namespace App.Caching
 
         public object Invoke()
         {
-            var result = function.DynamicInvoke();
-            return result;
+            return function.DynamicInvoke();
         }
     }
 }

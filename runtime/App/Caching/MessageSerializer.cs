@@ -51,19 +51,12 @@ namespace App.Caching {
             {
                 serializer = MessagePackSerializer.Get<T>(arrayContext);
             }
-            try
-            {
-                using (var stream = new MemoryStream()) {
-                    // Skips the one-byte type header written by SerializeWithHeader. Empty data
-                    // makes the count -1 and throws.
-                    stream.Write(data, 1, data.Length - 1);
-                    stream.Position = 0;
-                    return serializer.Unpack(stream);
-                }
-            }
-            catch
-            {
-                throw;
+            using (var stream = new MemoryStream()) {
+                // Skips the one-byte type header written by SerializeWithHeader. Empty data
+                // makes the count -1 and throws.
+                stream.Write(data, 1, data.Length - 1);
+                stream.Position = 0;
+                return serializer.Unpack(stream);
             }
         }
 
@@ -73,12 +66,10 @@ namespace App.Caching {
         /// then the MessagePack bytes. A null message returns null.
         /// </summary>
         public Byte[] SerializeWithHeader(Byte header, System.Object message, System.Boolean asArray) {
-            Byte[] result;
             using (var stream = new MemoryStream()) {
                 stream.WriteByte(header);
-                result = Serialize(message, stream, asArray);
+                return Serialize(message, stream, asArray);
             }
-            return result;
         }
 
         private Byte[] Serialize(System.Object message, System.IO.MemoryStream stream, System.Boolean asArray) {

@@ -99,17 +99,12 @@ namespace App.Caching
 
         static void CopyField(object origin, object target, FieldInfo field)
         {
-            var type = field.FieldType;
-
             object objOrigin = field.GetValue(origin);
-            object objTarget = field.GetValue(target);
             field.SetValue(target, objOrigin);
         }
 
         static void CopyProperty(object origin, object target, PropertyInfo prop)
         {
-            var type = prop.PropertyType;
-
             object objOrigin = prop.GetValue(origin);
             object objTarget = prop.GetValue(target);
             prop.SetValue(target, objOrigin);

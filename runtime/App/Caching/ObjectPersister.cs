@@ -31,7 +31,7 @@ namespace App.Caching
             var fieldPath = pathAtt.GetPath(soIdString);
             var childrenNames = new List<string>();
 
-            if(soObject is ISetVariablesInDataStore && soObject is ISetVariablesInDataStore)
+            if(soObject is ISetVariablesInDataStore)
             {
                 (soObject as ISetVariablesInDataStore).SetVariables(ds, fieldPath);
             }
@@ -152,7 +152,7 @@ namespace App.Caching
 
             // Types that write themselves into the store take over completely, and reflection is
             // skipped.
-            if(value is ISetVariablesInDataStore && value is ISetVariablesInDataStore)
+            if(value is ISetVariablesInDataStore)
             {
                 (value as ISetVariablesInDataStore).SetVariables(ds, root);
                 return;

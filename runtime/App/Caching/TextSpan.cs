@@ -79,8 +79,7 @@ namespace App.Caching
         {
             if (obj is TextSpan)
             {
-                TextSpan other = (TextSpan)obj;
-                return Equals(other);
+                return Equals((TextSpan)obj);
             }
             return false;
         }

@@ -73,7 +73,7 @@ namespace App.Caching
                                 // Integer targets retry through double. For example, "3.7" fails
                                 // as an int directly, but 3.7 as a double converts to 4. Convert
                                 // rounds halves to even, so 2.5 gives 2.
-                                result = Convert.ChangeType((double) Convert.ChangeType(value, typeof(double)), targetType);
+                                result = Convert.ChangeType(Convert.ChangeType(value, typeof(double)), targetType);
                             }
                         }
                         else
@@ -308,10 +308,8 @@ namespace App.Caching
                 var parts = new List<string>();
                 foreach (var item in items)
                 {
-                    string text = null;
                     // Items go through ConvertTo<string>, so nested collections are joined too.
-                    text = ConvertTo<string>(item);
-                    parts.Add(text);
+                    parts.Add(ConvertTo<string>(item));
                 }
 
                 var joined = string.Join(StringTable.GetString58(), parts);
