@@ -42,22 +42,22 @@ namespace App.Caching
         /// <summary>
         /// Adds a listener to our set of listeners.
         /// </summary>
-        /// <param name="t">The listener we are adding.</param>
-        public void AddListener(IBindingSource t)
+        /// <param name="listener">The listener we are adding.</param>
+        public void AddListener(IBindingSource listener)
         {
-            this.m_Listeners.Add(t);
+            this.m_Listeners.Add(listener);
         }
 
         /// <summary>
         /// Determine if a given listener is in our set of listeners.
         /// </summary>
-        /// <param name="t">The listener we are checking.</param>
+        /// <param name="callback">The listener we are checking.</param>
         /// <returns>True if the listener is in our set, false otherwise.</returns>
-        public bool HasListener(object t)
+        public bool HasListener(object callback)
         {
             for (int i = 0; i < this.m_Listeners.Count; ++i)
             {
-                if (this.m_Listeners[i].Matches(t) == true)
+                if (this.m_Listeners[i].Matches(callback) == true)
                 {
                     return true;
                 }
@@ -68,13 +68,13 @@ namespace App.Caching
         /// <summary>
         /// Retrieves the listener if it exists.
         /// </summary>
-        /// <param name="t">The listener to retrieve.</param>
+        /// <param name="callback">The listener to retrieve.</param>
         /// <returns>The listener if it exists, null otherwise.</returns>
-        public IBindingSource FindListener(object t)
+        public IBindingSource FindListener(object callback)
         {
             for (int i = 0; i < this.m_Listeners.Count; ++i)
             {
-                if (this.m_Listeners[i].Matches(t) == true)
+                if (this.m_Listeners[i].Matches(callback) == true)
                 {
                     return this.m_Listeners[i];
                 }
@@ -85,10 +85,10 @@ namespace App.Caching
         /// <summary>
         /// Removes a listener from our set of listeners.
         /// </summary>
-        /// <param name="t">The listener we are removing from our set.</param>
-        public void RemoveListener(IBindingSource t)
+        /// <param name="listener">The listener we are removing from our set.</param>
+        public void RemoveListener(IBindingSource listener)
         {
-            this.m_Listeners.Remove(t);
+            this.m_Listeners.Remove(listener);
         }
 
         /// <summary>
@@ -114,15 +114,15 @@ namespace App.Caching
         /// Notifies all listeners in this container that they need to process
         /// a new value.
         /// </summary>
-        /// <param name="t">The new value.</param>
-        public void Publish(Message t)
+        /// <param name="value">The new value.</param>
+        public void Publish(Message value)
         {
             //notify the linked buses
             for (int i = 0; i < this.m_Links.Count; ++i)
             {
                 // Linked buses are published first and make their own batching decision, so they
                 // may deliver before this bus does.
-                this.m_Links[i].GetBus().Publish(t);
+                this.m_Links[i].GetBus().Publish(value);
             }
             // A bus that is still pending also defers when the depth is zero. This stops a flush
             // from delivering an older message after a newer one.
@@ -135,7 +135,7 @@ namespace App.Caching
                     s_PendingOrder.Remove(this);
                 }
                 s_PendingOrder.AddLast(this);
-                s_Pending[this] = t;
+                s_Pending[this] = value;
                 return;
             }
             {
@@ -147,7 +147,7 @@ namespace App.Caching
                     {
                         // An exception from one listener is logged, and the remaining listeners
                         // are still notified.
-                        this.m_Listeners[i].Deliver(t);
+                        this.m_Listeners[i].Deliver(value);
                     }
                     catch (Exception e)
                     {
@@ -160,13 +160,13 @@ namespace App.Caching
         /// Delivers to one listener only if it is still registered after pruning. This ignores
         /// batching and linked buses.
         /// </summary>
-        public void PublishTo(Message t, IBindingSource u)
+        public void PublishTo(Message value, IBindingSource listener)
         {
             RemoveDead();
-            if (this.m_Listeners.Contains(u)) {
+            if (this.m_Listeners.Contains(listener)) {
                 try
                 {
-                    u.Deliver(t);
+                    listener.Deliver(value);
                 }
                 catch (Exception e)
                 {
@@ -174,7 +174,7 @@ namespace App.Caching
                 }
             }
         }
-        private void NotifyListeners(Message t)
+        private void NotifyListeners(Message value)
         {
             //prune our list since one or more of the listeners may be
             //pointing to something that was destroyed
@@ -183,7 +183,7 @@ namespace App.Caching
             {
                 try
                 {
-                    this.m_Listeners[i].Deliver(t);
+                    this.m_Listeners[i].Deliver(value);
                 }
                 catch (Exception e)
                 {
@@ -195,37 +195,37 @@ namespace App.Caching
         /// <summary>
         /// Merges the listeners in one container to another container.
         /// </summary>
-        /// <param name="t">The container whose listeners and links we add.</param>
-        public void Merge(EventBus t)
+        /// <param name="other">The container whose listeners and links we add.</param>
+        public void Merge(EventBus other)
         {
             // Appends without removing duplicates, so a listener present in both buses is notified
             // twice.
-            for (int i = 0; i < t.m_Listeners.Count; ++i)
+            for (int i = 0; i < other.m_Listeners.Count; ++i)
             {
-                this.AddListener(t.m_Listeners[i]);
+                this.AddListener(other.m_Listeners[i]);
             }
-            for (int i = 0; i < t.m_Links.Count; ++i)
+            for (int i = 0; i < other.m_Links.Count; ++i)
             {
-                this.AddLink(t.m_Links[i]);
+                this.AddLink(other.m_Links[i]);
             }
         }
 
         /// <summary>
         /// Adds a link whose bus is notified along with this one.
         /// </summary>
-        /// <param name="t">The link.</param>
-        public void AddLink(BusLink t)
+        /// <param name="link">The link.</param>
+        public void AddLink(BusLink link)
         {
-            this.m_Links.Add(t);
+            this.m_Links.Add(link);
         }
 
         /// <summary>
         /// Removes the link.
         /// </summary>
-        /// <param name="t">The link.</param>
-        public void RemoveLink(BusLink t)
+        /// <param name="link">The link.</param>
+        public void RemoveLink(BusLink link)
         {
-            this.m_Links.Remove(t);
+            this.m_Links.Remove(link);
         }
 
         /// <summary>
@@ -305,12 +305,12 @@ namespace App.Caching
             return results;
         }
 
-        public void Add(IBindingSource t) { this.AddListener(t); }
-        public void Remove(IBindingSource t) { this.RemoveListener(t); }
-        public IBindingSource Find(object t) { return this.FindListener(t); }
-        public bool Contains(object t) { return this.HasListener(t); }
-        public void Notify(Message t, IBindingSource u) { this.PublishTo(t, u); }
-        public void Apply(Message t) { this.Publish(t); }
+        public void Add(IBindingSource listener) { this.AddListener(listener); }
+        public void Remove(IBindingSource listener) { this.RemoveListener(listener); }
+        public IBindingSource Find(object callback) { return this.FindListener(callback); }
+        public bool Contains(object callback) { return this.HasListener(callback); }
+        public void Notify(Message value, IBindingSource listener) { this.PublishTo(value, listener); }
+        public void Apply(Message value) { this.Publish(value); }
         public List<Tuple<object, MethodInfo>> GetHandlers() { return this.GetListeners(); }
         public static void PauseNotifications() { BeginBatch(); }
         public static void ResumeNotifications() { EndBatch(); }
