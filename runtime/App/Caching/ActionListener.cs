@@ -47,10 +47,10 @@ namespace App.Caching
         /// <summary>
         /// Sets the owner for this listener.
         /// </summary>
-        /// <param name="t">The owner.</param>
-        public void Owner(TreeNode t)
+        /// <param name="owner">The owner.</param>
+        public void Owner(TreeNode owner)
         {
-            this.m_Owner = t;
+            this.m_Owner = owner;
         }
         /// <summary>
         /// Retrieves the entries.
@@ -64,10 +64,10 @@ namespace App.Caching
         /// <summary>
         /// Sets the entries.
         /// </summary>
-        /// <param name="t">The entries.</param>
-        public void Entries(HashSet<TreeNode.NodeEntry> t)
+        /// <param name="entries">The entries.</param>
+        public void Entries(HashSet<TreeNode.NodeEntry> entries)
         {
-            this.m_Entries = t;
+            this.m_Entries = entries;
         }
 
         DottedPath IBindingSource.Source { get { return this.Source(); } }
@@ -76,12 +76,12 @@ namespace App.Caching
         /// <summary>
         /// Method without parameters.
         /// </summary>
-        /// <param name="t">The void method we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action t, DottedPath u)
+        /// <param name="listener">The void method we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action listener, DottedPath path)
         {
-            m_Listener = t;
-            m_Source = u;
+            m_Listener = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
             // The wrapped delegate must not be null, or GetInvocationList throws here.
             m_InvocationList = m_Listener.GetInvocationList();
@@ -91,12 +91,12 @@ namespace App.Caching
         /// <summary>
         /// Method with one parameter.
         /// </summary>
-        /// <param name="t">The method with one parameter we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action<T0> t, DottedPath u)
+        /// <param name="listener">The method with one parameter we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action<T0> listener, DottedPath path)
         {
-            m_ListenerArg = t;
-            m_Source = u;
+            m_ListenerArg = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
             m_InvocationList = m_ListenerArg.GetInvocationList();
 
@@ -105,12 +105,12 @@ namespace App.Caching
         /// <summary>
         /// Method with the old and the new value as parameters.
         /// </summary>
-        /// <param name="t">The method with two parameters we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action<T0, T0> t, DottedPath u)
+        /// <param name="listener">The method with two parameters we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action<T0, T0> listener, DottedPath path)
         {
-            m_ListenerOldNew = t;
-            m_Source = u;
+            m_ListenerOldNew = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
             m_InvocationList = m_ListenerOldNew.GetInvocationList();
 
@@ -118,8 +118,8 @@ namespace App.Caching
         /// <summary>
         /// Invokes the listener with the message's payload.
         /// </summary>
-        /// <param name="t">The message.</param>
-        public void Deliver(Message t)
+        /// <param name="value">The message.</param>
+        public void Deliver(Message value)
         {
             //if it is the void version we can call it right away.
             if (m_Listener != null)
@@ -135,12 +135,12 @@ namespace App.Caching
                 if (m_ListenerArg != null)
                 {
                     // When T0 is object, the payload is cast and not converted.
-                    m_ListenerArg((T0)t.GetPayload());
+                    m_ListenerArg((T0)value.GetPayload());
                     return;
                 }
                 // The previous payload is passed whether or not an assignment is in progress. It
                 // is non-null only during SetPayload's own dispatch.
-                m_ListenerOldNew((T0)t.GetPreviousPayload(), (T0)t.GetPayload());
+                m_ListenerOldNew((T0)value.GetPreviousPayload(), (T0)value.GetPayload());
                 return;
             }
             T0 newValue;
@@ -148,7 +148,7 @@ namespace App.Caching
             {
                 // A failed conversion logs a warning that names T0 and skips this listener. Other
                 // listeners on the bus still run.
-                newValue = ValueConverter.ConvertTo<T0>(t.GetPayload());
+                newValue = ValueConverter.ConvertTo<T0>(value.GetPayload());
             }
             catch
             {
@@ -162,11 +162,11 @@ namespace App.Caching
                 m_ListenerArg(newValue);
                 return;
             }
-            else if (t.IsAssigning() == true)
+            else if (value.IsAssigning() == true)
             {
                 // This conversion is outside the try, so a failure here reaches the bus, which
                 // logs it.
-                T0 oldValue = ValueConverter.ConvertTo<T0>(t.GetPreviousPayload());
+                T0 oldValue = ValueConverter.ConvertTo<T0>(value.GetPreviousPayload());
                 m_ListenerOldNew(oldValue, newValue);
                 return;
             }
@@ -180,21 +180,21 @@ namespace App.Caching
         /// Determines if this method has the same backing object or method as
         /// compared to another.
         /// </summary>
-        /// <param name="t">The other method.</param>
+        /// <param name="callback">The other method.</param>
         /// <returns>True if they are the equal, false otherwise.</returns>
-        public bool Matches(object t)
+        public bool Matches(object callback)
         {
             // Compares the caller's delegate with the wrapped one using delegate equality, not
             // with another listener object.
-            if (m_Listener != null && m_Listener.Equals(t))
+            if (m_Listener != null && m_Listener.Equals(callback))
             {
                 return true;
             }
-            if (m_ListenerArg != null && m_ListenerArg.Equals(t))
+            if (m_ListenerArg != null && m_ListenerArg.Equals(callback))
             {
                 return true;
             }
-            if (m_ListenerOldNew != null && m_ListenerOldNew.Equals(t))
+            if (m_ListenerOldNew != null && m_ListenerOldNew.Equals(callback))
             {
                 return true;
             }

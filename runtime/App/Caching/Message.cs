@@ -45,14 +45,14 @@ namespace App.Caching
         /// <summary>
         /// Sets the raw datum.
         /// </summary>
-        /// <param name="t">The raw datum.</param>
-        public void SetPayload(object t)
+        /// <param name="value">The raw datum.</param>
+        public void SetPayload(object value)
         {
             // The old payload is readable only during this dispatch. It is saved before the swap
             // and dropped right after Dispatch.
             this.SetIsAssigning(true);
             this.m_PreviousPayload = this.m_Payload;
-            this.m_Payload = t;
+            this.m_Payload = value;
             m_IsCleared = false;
             this.Dispatch();
             this.m_PreviousPayload = null;
@@ -85,10 +85,10 @@ namespace App.Caching
         /// <summary>
         /// Sets if a payload is being assigned.
         /// </summary>
-        /// <param name="t">True while a payload is being assigned, false otherwise.</param>
-        private void SetIsAssigning(bool t)
+        /// <param name="value">True while a payload is being assigned, false otherwise.</param>
+        private void SetIsAssigning(bool value)
         {
-            this.m_IsAssigning = t;
+            this.m_IsAssigning = value;
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace App.Caching
         public EventBus Bindings { get { return this.GetBus(); } }
         public object Value { get { return this.GetPayload(); } }
         public T As<T>() { return this.GetPayloadAs<T>(); }
-        public void SetValue(object t) { this.SetPayload(t); }
+        public void SetValue(object value) { this.SetPayload(value); }
         public void Notify() { this.Dispatch(); }
         public bool IsEmpty { get { return this.IsExhausted(); } }
     }

@@ -47,16 +47,16 @@ namespace App.Caching
         /// <summary>
         /// Attaches a string to our struct using the indices provided.
         /// </summary>
-        /// <param name="t">The string.</param>
-        /// <param name="u">The starting index.</param>
-        /// <param name="v">The ending index.</param>
-        public TextSpan(string t, int u, int v)
+        /// <param name="text">The string.</param>
+        /// <param name="start">The starting index.</param>
+        /// <param name="end">The ending index.</param>
+        public TextSpan(string text, int start, int end)
         {
             // Nothing is checked here. A null text, or indices outside the text or with End below
             // Start, cause an exception later in ToString, Equals or GetHashCode.
-            this.m_Text = t;
-            this.m_Start = u;
-            this.m_End = v;
+            this.m_Text = text;
+            this.m_Start = start;
+            this.m_End = end;
         }
 
         /// <summary>
@@ -128,24 +128,24 @@ namespace App.Caching
         /// <summary>
         /// Tests equality between one span and another.
         /// </summary>
-        /// <param name="t">The first Span.</param>
-        /// <param name="u">The second Span.</param>
+        /// <param name="left">The first Span.</param>
+        /// <param name="right">The second Span.</param>
         /// <returns>True if they are the same, false otherwise.</returns>
-        public static bool operator==(TextSpan t, TextSpan u)
+        public static bool operator==(TextSpan left, TextSpan right)
         {
             // A struct is never null, so this always compares characters.
-            return t.Equals(u);
+            return left.Equals(right);
         }
 
         /// <summary>
         /// Tests inequality between one span and another.
         /// </summary>
-        /// <param name="t">The first Span.</param>
-        /// <param name="u">The second Span.</param>
+        /// <param name="left">The first Span.</param>
+        /// <param name="right">The second Span.</param>
         /// <returns>False if they are the same, true otherwise.</returns>
-        public static bool operator!=(TextSpan t, TextSpan u)
+        public static bool operator!=(TextSpan left, TextSpan right)
         {
-            return !(t == u);
+            return !(left == right);
         }
     }
 }
