@@ -9,11 +9,11 @@ namespace App.Caching
         public TaskCompletionSource<ServerObjectMessage> ResponseSource;
         public Task StaleCheckTask;
         public ServerObjectMessage Message;
-		public bool IsSettled;
+		public bool MissedStaleCheck;
         public bool IsTimerStarted;
         public DateTime StartedAt;
 
-        public TaskCompletionSource<bool> CompletionSource;
+        public TaskCompletionSource<bool> SendCompletionSource;
         public Task TimeoutTask;
         public bool Flagged;
 
@@ -21,7 +21,7 @@ namespace App.Caching
 
         /// <summary>
         /// A request newer than the given sequence is never stale; older or equal ones are stale
-        /// once settled or timed out.
+        /// once they missed a stale check or timed out.
         /// </summary>
         public bool IsStale(ITimeService timeService, ulong sequence)
         {
@@ -29,7 +29,7 @@ namespace App.Caching
             {
                 return false;
             }
-            if (IsSettled)
+            if (MissedStaleCheck)
             {
                 return true;
             }

@@ -193,7 +193,7 @@ namespace App.Caching
             var call = new PendingRequest();
             call.Message = message;
             call.ResponseSource = new TaskCompletionSource<ServerObjectMessage>();
-            call.CompletionSource = new TaskCompletionSource<bool>();
+            call.SendCompletionSource = new TaskCompletionSource<bool>();
             PendingRequest previous = LastCall();
             sendQueue.AddLast(call);
 
@@ -246,7 +246,7 @@ namespace App.Caching
                 Platform.Instance.logger.Exception(error);
             }
 
-            call.CompletionSource.SetResult(true);
+            call.SendCompletionSource.SetResult(true);
         }
 
         private async void WaitForResponse(PendingRequest call)
@@ -508,7 +508,7 @@ namespace App.Caching
             {
                 call.TimeoutTask = null;
                 call.StaleCheckTask = null;
-                call.IsSettled = false;
+                call.MissedStaleCheck = false;
                 call.Flagged = true;
             }
         }
@@ -552,7 +552,7 @@ namespace App.Caching
                 if (!response.IsCompleted)
                     if (call.StaleCheckTask == delay)
                     {
-                        call.IsSettled = true;
+                        call.MissedStaleCheck = true;
                         changed = true;
                     }
                     else if (call.IsTimedOut(timeService))
