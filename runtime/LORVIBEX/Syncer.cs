@@ -523,7 +523,7 @@ namespace LORVIBEX
             returnMessage.Source = MessageDest.CreateFromSyncerOther();
 
             //register this state change (ready for when new state will come from cloud side)
-            var setter = await this.mrTracker.SendMessageAsync(soID, returnMessage);
+            var setter = await this.mrTracker.EnqueueMessageAsync(soID, returnMessage);
 
             var awaitedTask = this.processor.SendUpdateAsync(soID, messageBytes);
             this.mrTracker.AttachTask(soID, awaitedTask);
@@ -605,13 +605,13 @@ namespace LORVIBEX
 		internal void OnReconnecting()
 		{
 			state = State.RECONNECTING;
-			mrTracker.ProcessAll();
+			mrTracker.ResetQueuedCalls();
 		}
 
 		internal void OnReconnected()
 		{
 			state = State.CONNECTED;
-			mrTracker.FlushAll();
+			mrTracker.RequeueAll();
 		}
 
 		internal void SetAuthState(AuthState state)
@@ -863,11 +863,11 @@ namespace LORVIBEX
             // cancellation.
             if (timeout.TotalSeconds == 0)
             {
-                await mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+                await mrTracker.WaitForFieldValueAsync(so.Id, fieldname, operation, cancellationToken);
                 return;
             }
 
-            var fieldWait = mrTracker.ApplyOperationAsync(so.Id, fieldname, operation, cancellationToken);
+            var fieldWait = mrTracker.WaitForFieldValueAsync(so.Id, fieldname, operation, cancellationToken);
             // The delay shares the caller's token, so a cancelled caller ends the delay as
             // canceled and no timeout error is raised.
             var delay = TimeService.Delay(timeout, cancellationToken);
@@ -953,10 +953,10 @@ namespace LORVIBEX
 		}
 		public void Resume()
 		{
-            // Resume does not restart the processor itself; it resets object state and sets the
-            // state to CONNECTING.
+            // Resume does not restart the processor itself; it lets its connection loop run again
+            // and sets the state to CONNECTING.
             state = State.CONNECTING;
-			this.processor.ResetObjectState();
+			this.processor.ResumeConnecting();
 		}
 
         #region listener api >> connects a method on the client to a synced server object inside/on cloud

@@ -14,13 +14,13 @@ namespace App.Caching
     {
         /// <summary>
         /// Exactly one of these three delegates is set, chosen by the constructor that was used.
-        /// Attach, Matches, State and Callback test them in the same order.
+        /// Deliver, Matches, Target and Callback test them in the same order.
         /// </summary>
         private readonly System.Action m_Listener;
         private readonly System.Action<T0> m_ListenerArg;
-        private readonly System.Action<T0, T0> m_ListenerAdd;
+        private readonly System.Action<T0, T0> m_ListenerOldNew;
         /// <summary>
-        /// Captured once so IsActive can inspect every target of a multicast delegate.
+        /// Captured once so IsDead can inspect every target of a multicast delegate.
         /// </summary>
         private readonly System.Delegate[] m_InvocationList;
         private readonly DottedPath m_Source;
@@ -47,10 +47,10 @@ namespace App.Caching
         /// <summary>
         /// Sets the owner for this listener.
         /// </summary>
-        /// <param name="t">The owner.</param>
-        public void Owner(TreeNode t)
+        /// <param name="owner">The owner.</param>
+        public void Owner(TreeNode owner)
         {
-            this.m_Owner = t;
+            this.m_Owner = owner;
         }
         /// <summary>
         /// Retrieves the entries.
@@ -64,10 +64,10 @@ namespace App.Caching
         /// <summary>
         /// Sets the entries.
         /// </summary>
-        /// <param name="t">The entries.</param>
-        public void Entries(HashSet<TreeNode.NodeEntry> t)
+        /// <param name="entries">The entries.</param>
+        public void Entries(HashSet<TreeNode.NodeEntry> entries)
         {
-            this.m_Entries = t;
+            this.m_Entries = entries;
         }
 
         DottedPath IBindingSource.Source { get { return this.Source(); } }
@@ -76,12 +76,12 @@ namespace App.Caching
         /// <summary>
         /// Method without parameters.
         /// </summary>
-        /// <param name="t">The void method we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action t, DottedPath u)
+        /// <param name="listener">The void method we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action listener, DottedPath path)
         {
-            m_Listener = t;
-            m_Source = u;
+            m_Listener = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
             // The wrapped delegate must not be null, or GetInvocationList throws here.
             m_InvocationList = m_Listener.GetInvocationList();
@@ -91,12 +91,12 @@ namespace App.Caching
         /// <summary>
         /// Method with one parameter.
         /// </summary>
-        /// <param name="t">The method with one parameter we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action<T0> t, DottedPath u)
+        /// <param name="listener">The method with one parameter we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action<T0> listener, DottedPath path)
         {
-            m_ListenerArg = t;
-            m_Source = u;
+            m_ListenerArg = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
             m_InvocationList = m_ListenerArg.GetInvocationList();
 
@@ -105,21 +105,21 @@ namespace App.Caching
         /// <summary>
         /// Method with the old and the new value as parameters.
         /// </summary>
-        /// <param name="t">The method with two parameters we are wrapping.</param>
-        /// <param name="u">The path tied to this listener.</param>
-        public DSListenerDummyReceiver(Action<T0, T0> t, DottedPath u)
+        /// <param name="listener">The method with two parameters we are wrapping.</param>
+        /// <param name="path">The path tied to this listener.</param>
+        public DSListenerDummyReceiver(Action<T0, T0> listener, DottedPath path)
         {
-            m_ListenerAdd = t;
-            m_Source = u;
+            m_ListenerOldNew = listener;
+            m_Source = path;
             Entries(new HashSet<TreeNode.NodeEntry>());
-            m_InvocationList = m_ListenerAdd.GetInvocationList();
+            m_InvocationList = m_ListenerOldNew.GetInvocationList();
 
         }
         /// <summary>
         /// Invokes the listener with the message's payload.
         /// </summary>
-        /// <param name="t">The message.</param>
-        public void Attach(Message t)
+        /// <param name="value">The message.</param>
+        public void Deliver(Message value)
         {
             //if it is the void version we can call it right away.
             if (m_Listener != null)
@@ -135,12 +135,12 @@ namespace App.Caching
                 if (m_ListenerArg != null)
                 {
                     // When T0 is object, the payload is cast and not converted.
-                    m_ListenerArg((T0)t.GetPayload());
+                    m_ListenerArg((T0)value.GetPayload());
                     return;
                 }
                 // The previous payload is passed whether or not an assignment is in progress. It
                 // is non-null only during SetPayload's own dispatch.
-                m_ListenerAdd((T0)t.GetPreviousPayload(), (T0)t.GetPayload());
+                m_ListenerOldNew((T0)value.GetPreviousPayload(), (T0)value.GetPayload());
                 return;
             }
             T0 newValue;
@@ -148,7 +148,7 @@ namespace App.Caching
             {
                 // A failed conversion logs a warning that names T0 and skips this listener. Other
                 // listeners on the bus still run.
-                newValue = ValueConverter.ConvertTo<T0>(t.GetPayload());
+                newValue = ValueConverter.ConvertTo<T0>(value.GetPayload());
             }
             catch
             {
@@ -162,39 +162,39 @@ namespace App.Caching
                 m_ListenerArg(newValue);
                 return;
             }
-            else if (t.IsAssigning() == true)
+            else if (value.IsAssigning() == true)
             {
                 // This conversion is outside the try, so a failure here reaches the bus, which
                 // logs it.
-                T0 oldValue = ValueConverter.ConvertTo<T0>(t.GetPreviousPayload());
-                m_ListenerAdd(oldValue, newValue);
+                T0 oldValue = ValueConverter.ConvertTo<T0>(value.GetPreviousPayload());
+                m_ListenerOldNew(oldValue, newValue);
                 return;
             }
             // When no assignment is in progress, the new value is passed as both old and new. This
             // covers Clear, a direct Dispatch, and batched delivery that happens after SetPayload
             // returned.
-            m_ListenerAdd(newValue, newValue);
+            m_ListenerOldNew(newValue, newValue);
         }
 
         /// <summary>
         /// Determines if this method has the same backing object or method as
         /// compared to another.
         /// </summary>
-        /// <param name="t">The other method.</param>
+        /// <param name="callback">The other method.</param>
         /// <returns>True if they are the equal, false otherwise.</returns>
-        public bool Matches(object t)
+        public bool Matches(object callback)
         {
             // Compares the caller's delegate with the wrapped one using delegate equality, not
             // with another listener object.
-            if (m_Listener != null && m_Listener.Equals(t))
+            if (m_Listener != null && m_Listener.Equals(callback))
             {
                 return true;
             }
-            if (m_ListenerArg != null && m_ListenerArg.Equals(t))
+            if (m_ListenerArg != null && m_ListenerArg.Equals(callback))
             {
                 return true;
             }
-            if (m_ListenerAdd != null && m_ListenerAdd.Equals(t))
+            if (m_ListenerOldNew != null && m_ListenerOldNew.Equals(callback))
             {
                 return true;
             }
@@ -206,12 +206,12 @@ namespace App.Caching
         /// case when every target it calls is a destroyed Unity component.
         /// </summary>
         /// <returns>True if the listener should be removed.</returns>
-        public bool IsActive()
+        public bool IsDead()
         {
             // Returns true only when every target is a destroyed Unity component.
             // EventBus.RemoveDead removes a listener when this is true.
             bool wouldRemove = true;
-            for (int i = 0; i < (int)m_InvocationList.Length; ++i)
+            for (int i = 0; i < m_InvocationList.Length; ++i)
             {
                 //Unity can destroy a gameobject, which would clear its components
                 object target = m_InvocationList[i].Target;
@@ -234,7 +234,7 @@ namespace App.Caching
         /// Retrieves the associated object for this method listener.
         /// </summary>
         /// <returns>The object.</returns>
-        public object State()
+        public object Target()
         {
             if (m_Listener != null)
             {
@@ -245,9 +245,9 @@ namespace App.Caching
             {
                 return m_ListenerArg.Target;
             }
-            if (m_ListenerAdd != null)
+            if (m_ListenerOldNew != null)
             {
-                return m_ListenerAdd.Target;
+                return m_ListenerOldNew.Target;
             }
             return null;
         }
@@ -266,9 +266,9 @@ namespace App.Caching
             {
                 return m_ListenerArg.Method;
             }
-            if (m_ListenerAdd != null)
+            if (m_ListenerOldNew != null)
             {
-                return m_ListenerAdd.Method;
+                return m_ListenerOldNew.Method;
             }
             return null;
         }

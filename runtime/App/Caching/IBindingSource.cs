@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
-using BindingRequest = App.Caching.Message;
+using DataStoreValue = App.Caching.Message;
 
 namespace App.Caching
 {
@@ -9,9 +9,9 @@ namespace App.Caching
     /// </summary>
     internal interface IBindingSource
     {
-        bool IsActive();
+        bool IsDead();
 
-        void Attach(BindingRequest request);
+        void Deliver(DataStoreValue value);
 
         bool Matches(object value);
 
@@ -21,7 +21,7 @@ namespace App.Caching
 
         HashSet<TreeNode.NodeEntry> Entries { get; set; }
 
-        object State();
+        object Target();
 
         MethodInfo Callback();
     }

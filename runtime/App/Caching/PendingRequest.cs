@@ -7,21 +7,21 @@ namespace App.Caching
     internal class PendingRequest
     {
         public TaskCompletionSource<ServerObjectMessage> ResponseSource;
-        public Task ResponseTask;
+        public Task StaleCheckTask;
         public ServerObjectMessage Message;
-		public bool IsSettled;
+		public bool MissedStaleCheck;
         public bool IsTimerStarted;
         public DateTime StartedAt;
 
-        public TaskCompletionSource<bool> CompletionSource;
-        public Task CompletionTask;
+        public TaskCompletionSource<bool> SendCompletionSource;
+        public Task TimeoutTask;
         public bool Flagged;
 
         public ulong Sequence;
 
         /// <summary>
         /// A request newer than the given sequence is never stale; older or equal ones are stale
-        /// once settled or timed out.
+        /// once they missed a stale check or timed out.
         /// </summary>
         public bool IsStale(ITimeService timeService, ulong sequence)
         {
@@ -29,7 +29,7 @@ namespace App.Caching
             {
                 return false;
             }
-            if (IsSettled)
+            if (MissedStaleCheck)
             {
                 return true;
             }
@@ -53,9 +53,8 @@ namespace App.Caching
 
 		public override string ToString()
 		{
-			string t = Message.GetType().Name;
 			return string.Format(global::App.Text.StringTable.GetString213(),
-			                     t,ResponseSource.Task.IsCompleted);
+			                     Message.GetType().Name,ResponseSource.Task.IsCompleted);
 		}
 	}
 }

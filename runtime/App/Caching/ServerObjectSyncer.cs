@@ -193,7 +193,7 @@ namespace App.Caching
             var call = new PendingRequest();
             call.Message = message;
             call.ResponseSource = new TaskCompletionSource<ServerObjectMessage>();
-            call.CompletionSource = new TaskCompletionSource<bool>();
+            call.SendCompletionSource = new TaskCompletionSource<bool>();
             PendingRequest previous = LastCall();
             sendQueue.AddLast(call);
 
@@ -246,19 +246,19 @@ namespace App.Caching
                 Platform.Instance.logger.Exception(error);
             }
 
-            call.CompletionSource.SetResult(true);
+            call.SendCompletionSource.SetResult(true);
         }
 
         private async void WaitForResponse(PendingRequest call)
         {
             // Each wait uses its own 30-second timer, which is cancelled by the syncer's token.
             Task timeout = timeService.Delay(TimeSpan.FromSeconds(30), cancellationToken);
-            call.CompletionTask = timeout;
+            call.TimeoutTask = timeout;
             Task first = await Task.WhenAny(call.ResponseSource.Task, timeout);
 
-            // CompletionTask is checked so that only the newest timer acts: a restart by
+            // TimeoutTask is checked so that only the newest timer acts: a restart by
             // ResetQueuedCalls or RequeueAll replaces it, and older timers then do nothing.
-            if (first == timeout && call.CompletionTask == timeout && !call.ResponseSource.Task.IsCompleted)
+            if (first == timeout && call.TimeoutTask == timeout && !call.ResponseSource.Task.IsCompleted)
             {
                 // Cancellation of the token cancels the response; a real timeout faults it with
                 // the message type in the text.
@@ -275,16 +275,16 @@ namespace App.Caching
             }
         }
 
-        public void RecordUpdate(ServerObjectMessage message, ulong order, bool queued, string errorMessage, ServerObject fullObject, bool completeImmediately)
+        public void RecordUpdate(ServerObjectMessage message, ulong order, bool success, string errorMessage, ServerObject fullObject, bool isOwnUpdate)
         {
-            // A message that is neither queued nor given a later completion counts as an immediate
-            // failed acknowledgement.
-            if (message != null && !queued && completeImmediately) CompleteCall(message, false, errorMessage, fullObject);
+            // A failed update of this client's own message is a failed acknowledgement of the
+            // oldest sent call; only successful updates are buffered.
+            if (message != null && !success && isOwnUpdate) CompleteCall(message, false, errorMessage, fullObject);
 
-            if (queued)
+            if (success)
             {
                 PendingUpdate update = new PendingUpdate();
-                update.CompleteImmediately = completeImmediately;
+                update.IsOwnUpdate = isOwnUpdate;
                 if (fullObject != null)
                     update.Payload = fullObject;
                 else if (message != null)
@@ -301,7 +301,7 @@ namespace App.Caching
         internal class PendingUpdate
         {
             public object Payload;
-            public bool CompleteImmediately;
+            public bool IsOwnUpdate;
         }
 
         /// <summary>
@@ -352,10 +352,10 @@ namespace App.Caching
                 pendingUpdates.Remove(CurrentObject().UpdateOrder);
 
                 NotifyCallbacks();
-                // Immediate updates acknowledge the oldest sent call. Other updates come from
+                // Own updates acknowledge the oldest sent call. Other updates come from
                 // elsewhere, so stale calls are dropped and prediction is rebuilt on the new
                 // state.
-                if (pending.CompleteImmediately)
+                if (pending.IsOwnUpdate)
                     CompleteCall(message, true, StringTable.GetString38(), fullObject);
                 else
                 {
@@ -500,15 +500,15 @@ namespace App.Caching
 
         /// <summary>
         /// Flagging sent calls after a reconnect makes new sends wait for them, and clearing
-        /// CompletionTask stops their old timers from firing.
+        /// TimeoutTask stops their old timers from firing.
         /// </summary>
         public void ResetQueuedCalls()
         {
             foreach (var call in sentQueue)
             {
-                call.CompletionTask = null;
-                call.ResponseTask = null;
-                call.IsSettled = false;
+                call.TimeoutTask = null;
+                call.StaleCheckTask = null;
+                call.MissedStaleCheck = false;
                 call.Flagged = true;
             }
         }
@@ -525,19 +525,19 @@ namespace App.Caching
             // Every sent call shares one 3-second delay. The timer start is recorded only when
             // some call has not started its timer yet, and then it is restamped for all calls.
             Task delay = timeService.Delay(changeCheckDelay);
-            bool firstMessageBeenWaitedMoreThanWaitAckTime = false;
+            bool anyTimerNotStarted = false;
             DateTime now = timeService.Now;
             foreach (var call in sentQueue)
                 if (!call.IsTimerStarted)
                 {
-                    firstMessageBeenWaitedMoreThanWaitAckTime = true;
+                    anyTimerNotStarted = true;
                     break;
                 }
 
             foreach (var call in sentQueue)
             {
-                call.ResponseTask = delay;
-                if (firstMessageBeenWaitedMoreThanWaitAckTime)
+                call.StaleCheckTask = delay;
+                if (anyTimerNotStarted)
                 {
                     call.IsTimerStarted = true;
                     call.StartedAt = now;
@@ -550,9 +550,9 @@ namespace App.Caching
             {
                 var response = call.ResponseSource.Task;
                 if (!response.IsCompleted)
-                    if (call.ResponseTask == delay)
+                    if (call.StaleCheckTask == delay)
                     {
-                        call.IsSettled = true;
+                        call.MissedStaleCheck = true;
                         changed = true;
                     }
                     else if (call.IsTimedOut(timeService))
@@ -611,7 +611,7 @@ namespace App.Caching
         public bool HasCallback(Action callback)
         {
             foreach (var handler in callbacks)
-                if (handler.CanAccept(callback))
+                if (handler.Matches(callback))
                     return true;
             return false;
         }
@@ -624,7 +624,7 @@ namespace App.Caching
         {
             for (var index = 0; index < callbacks.Count; index++)
             {
-                if (callbacks[index].CanAccept(callback))
+                if (callbacks[index].Matches(callback))
                 {
                     callbacks.RemoveAt(index);
                     return;
@@ -662,7 +662,7 @@ namespace App.Caching
         public bool HasCallback<TObject>(Action<TObject> callback) where TObject : ServerObject
         {
             foreach (var handler in callbacks)
-                if (handler.CanAccept(callback))
+                if (handler.Matches(callback))
                     return true;
             return false;
         }
@@ -671,7 +671,7 @@ namespace App.Caching
         {
             for (var index = 0; index < callbacks.Count; index++)
             {
-                if (callbacks[index].CanAccept(callback))
+                if (callbacks[index].Matches(callback))
                 {
                     callbacks.RemoveAt(index);
                     return;
@@ -728,7 +728,7 @@ namespace App.Caching
             Type type = typeof(TObject);
             if (!fieldBindings[fieldName].ContainsKey(type))
                 return false;
-            return fieldBindings[fieldName][type].Verify(callback);
+            return fieldBindings[fieldName][type].HasObserver(callback);
         }
 
         public void RemoveNamedCallback<TObject, TValue>(string fieldName, Action<TObject, string, TValue, TValue> callback) where TObject : ServerObject
@@ -742,7 +742,7 @@ namespace App.Caching
             binding.Remove(callback);
             // Once the binding has no observers left, its watcher callback and empty dictionary
             // entries are removed, so the next registration starts fresh.
-            if (binding.IsReady)
+            if (binding.HasNoObservers)
             {
                 RemoveCallback<TObject>(new Action<TObject>(binding.Assign));
                 fieldBindings[fieldName].Remove(type);
