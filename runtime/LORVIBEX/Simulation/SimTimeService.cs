@@ -10,7 +10,7 @@ namespace LORVIBEX.Simulation
 {
     public class SimTimeService : LORVIBEX.ServerObjects.ITimeService
     {
-		private VirtualClock scheduler;
+		private VirtualClock clock;
         private SimTaskScheduler taskScheduler;
         private SimSyncContext syncContext;
         private AsyncQueue<Task> taskQueue;
@@ -20,12 +20,12 @@ namespace LORVIBEX.Simulation
 
         public DateTime Now
         {
-            get{return scheduler.CurrentTime();}
+            get{return clock.CurrentTime();}
         }
 
         public DateTime UtcNow
         {
-            get{return scheduler.CurrentTime().ToUniversalTime();}
+            get{return clock.CurrentTime().ToUniversalTime();}
         }
 
         public bool IsRealTime
@@ -41,8 +41,8 @@ namespace LORVIBEX.Simulation
             taskQueue = new AsyncQueue<Task>(cancel.Token);
             checkEventQueue = new AsyncQueue<int>(cancel.Token);
 
-            scheduler = new VirtualClock(cancel.Token);
-            taskScheduler = new SimTaskScheduler(scheduler, taskQueue, checkEventQueue);
+            clock = new VirtualClock(cancel.Token);
+            taskScheduler = new SimTaskScheduler(clock, taskQueue, checkEventQueue);
             syncContext = new SimSyncContext(taskScheduler);
             // Both loops are async void. They start here and run until Stop sets the flag, and
             // each resumes on whatever context awaited it.
@@ -52,22 +52,22 @@ namespace LORVIBEX.Simulation
 
         async public Task Delay(int milliseconds)
         {
-            await scheduler.WaitMilliseconds(milliseconds);
+            await clock.WaitMilliseconds(milliseconds);
         }
 
         async public Task Delay(int milliseconds, CancellationToken cancellationToken)
         {
-            await scheduler.WaitMilliseconds(milliseconds, cancellationToken);
+            await clock.WaitMilliseconds(milliseconds, cancellationToken);
         }
 
         async public Task Delay(TimeSpan timespan)
         {
-            await scheduler.WaitTimeSpan(timespan);
+            await clock.WaitTimeSpan(timespan);
         }
 
         async public Task Delay(TimeSpan timespan, CancellationToken cancellationToken)
         {
-            await scheduler.WaitTimeSpan(timespan, cancellationToken);
+            await clock.WaitTimeSpan(timespan, cancellationToken);
         }
 
         public void Run(SendOrPostCallback d, object state = null)
@@ -100,11 +100,11 @@ namespace LORVIBEX.Simulation
 
         public void Pause()
         {
-            scheduler.SetPaused(true);
+            clock.SetPaused(true);
         }
         public void Resume()
         {
-            scheduler.SetPaused(false);
+            clock.SetPaused(false);
         }
 
         public void Stop()
@@ -129,9 +129,9 @@ namespace App.Caching
 	{
 		readonly SimTaskScheduler scheduler;
 
-        public SimSyncContext(SimTaskScheduler s)
+        public SimSyncContext(SimTaskScheduler scheduler)
         {
-            scheduler = s;
+            this.scheduler = scheduler;
         }
 
         public override SynchronizationContext CreateCopy() 
@@ -165,7 +165,7 @@ namespace App.Caching
     {
         private AsyncQueue<int> checkEventQueue;
         private AsyncQueue<Task> taskQueue;
-        private VirtualClock des;
+        private VirtualClock clock;
 
         public override int MaximumConcurrencyLevel { get{return 1;} }
 
@@ -177,11 +177,11 @@ namespace App.Caching
         private Dictionary<int, int> taskId2TaskCompleteSignalId = new Dictionary<int, int>();
         private Dictionary<int, int> taskCompleteSignalId2TaskId = new Dictionary<int, int>();
 
-        public SimTaskScheduler(VirtualClock d, AsyncQueue<Task> t, AsyncQueue<int> b)
+        public SimTaskScheduler(VirtualClock clock, AsyncQueue<Task> taskQueue, AsyncQueue<int> checkEventQueue)
         {
-            des = d;
-            taskQueue = t;
-            checkEventQueue = b;
+            this.clock = clock;
+            this.taskQueue = taskQueue;
+            this.checkEventQueue = checkEventQueue;
         }
 
         protected override void QueueTask(Task task)
@@ -204,7 +204,7 @@ namespace App.Caching
 
             // The continuation is created before the task executes so that completion is always
             // observed, even if the task finishes synchronously inside TryExecuteTask.
-            var finalTask = task.ContinueWith(OnTaskFinised);
+            var finalTask = task.ContinueWith(OnTaskFinished);
             
             taskCompleteSignalId2TaskId.Add(finalTask.Id, task.Id);
             taskId2TaskCompleteSignalId.Add(task.Id, finalTask.Id);
@@ -218,7 +218,7 @@ namespace App.Caching
                 
         protected override IEnumerable<Task> GetScheduledTasks() => taskQueue.Snapshot();
 
-        private void OnTaskFinised(Task t)
+        private void OnTaskFinished(Task t)
         {
             // Any id that reaches ProcessNextTime without a map entry is logged as an error rather
             // than thrown.
@@ -252,8 +252,8 @@ namespace App.Caching
         {
             // Time moves only when no task is in flight and CanAdvance holds, so all pending work
             // settles before the clock jumps.
-            if(taskCompleteSignalId2TaskId.Count == 0 && des.CanAdvance())
-                des.ReleaseDue();
+            if(taskCompleteSignalId2TaskId.Count == 0 && clock.CanAdvance())
+                clock.ReleaseDue();
         }
     }
 	internal class VirtualClock
@@ -382,25 +382,25 @@ namespace App.Caching
         private class WaitEntry
         {
             int sequence;
-            int time;
+            int dueTime;
 
             CancellationToken cancellationToken;
             TaskCompletionSource<bool> trigger;
 
             public int GetSequence(){return sequence;}
             private void SetSequence(int i){sequence = i;}
-            public int GetDueTime(){return time;}
-            private void SetDueTime(int i){time = i;}
+            public int GetDueTime(){return dueTime;}
+            private void SetDueTime(int i){dueTime = i;}
             public CancellationToken GetToken(){return cancellationToken;}
             private void SetToken(CancellationToken c){cancellationToken = c;}
             public TaskCompletionSource<bool> GetCompletion(){return trigger;}
             private void SetCompletion(TaskCompletionSource<bool> t){trigger = t;}       
 
-            public WaitEntry(int t, CancellationToken c)
+            public WaitEntry(int dueTime, CancellationToken token)
             {
-                this.SetDueTime(t);
-                this.SetToken(c);
-                this.SetCompletion(new TaskCompletionSource<bool>((object)c));         
+                this.SetDueTime(dueTime);
+                this.SetToken(token);
+                this.SetCompletion(new TaskCompletionSource<bool>(token));         
             }
         }
 
