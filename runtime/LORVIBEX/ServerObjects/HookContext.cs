@@ -28,12 +28,8 @@ namespace LORVIBEX.ServerObjects
     /// </summary>
     public class HookInputSOs
     {
-        /// <summary>Additional SOs that are required to be loaded for serving a REST request.</summary>
-        internal static HashSet<SOID> additionalRestLoads = new HashSet<SOID>();
-        // The same set under the names its other readers use.
-        internal static HashSet<SOID> inputSOids => additionalRestLoads;
-        internal static HashSet<SOID> az => additionalRestLoads;
-        internal static HashSet<SOID> Instance => additionalRestLoads;
+        /// <summary>SOIDs of the hook-input server objects (from IMessageHookInputProvider).</summary>
+        internal static HashSet<SOID> inputSOids = new HashSet<SOID>();
 
         public static void SetSO(SOID soid, ServerObject so)
         {
@@ -128,7 +124,7 @@ namespace LORVIBEX.ServerObjects
 
         private void Common(SOID soid)
         {
-            if (!HookInputSOs.additionalRestLoads.Contains(soid))
+            if (!HookInputSOs.inputSOids.Contains(soid))
                 throw new ArgumentException(String.Format("Server Object '{0}' is a hook only input Server Object. " +
                     "REST calls cannot depend on more than one hook only input Server Object.", soid));
 

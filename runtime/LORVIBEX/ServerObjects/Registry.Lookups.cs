@@ -212,9 +212,9 @@ namespace LORVIBEX.ServerObjects
 
             foreach (var soid in provider.SOIDs)
             {
-                if (!HookInputSOs.Instance.Contains(soid))
+                if (!HookInputSOs.inputSOids.Contains(soid))
                 {
-                    HookInputSOs.Instance.Add(soid);
+                    HookInputSOs.inputSOids.Add(soid);
                 }
             }
         }
@@ -548,7 +548,7 @@ namespace LORVIBEX.ServerObjects
             // Initialize fills HookInputSOs through AddHookInputProvider, so it must run before
             // the copy.
             Initialize();
-            var list = new List<SOID>(HookInputSOs.Instance);
+            var list = new List<SOID>(HookInputSOs.inputSOids);
             return list;
         }
 

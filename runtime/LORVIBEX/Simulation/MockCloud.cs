@@ -1086,7 +1086,7 @@ namespace LORVIBEX.Simulation
             var soBytes = ServerObject.Serialize(so, info);
             savedSo.serializedBytes = soBytes;
 
-            if (HookInputSOs.az.Contains(savedSo.id))
+            if (HookInputSOs.inputSOids.Contains(savedSo.id))
             {
                 HookInputSOs.SetSO(savedSo.id, savedSo.Deserialize());
             }
