@@ -80,7 +80,7 @@ namespace LORVIBEX.ServerObjects
         {
             get
             {
-                return (ServerObject)_self;
+                return _self;
             }
             set
             {
@@ -122,7 +122,7 @@ namespace LORVIBEX.ServerObjects
 
         #region GetSO
 
-        private void Common(SOID soid)
+        private void EnsureInputSOAvailable(SOID soid)
         {
             if (!HookInputSOs.inputSOids.Contains(soid))
                 throw new ArgumentException(String.Format("Server Object '{0}' is a hook only input Server Object. " +
@@ -134,22 +134,20 @@ namespace LORVIBEX.ServerObjects
 
         public ServerObject GetSO(SOID soid)
         {
-            Common(soid);
+            EnsureInputSOAvailable(soid);
             return HookInputSOs.GetSO(soid);
         }
 
         public T GetSO<T>(SOID soid) where T : ServerObject
         {
-            Common(soid);
-            var so = HookInputSOs.GetSO(soid);
-            return so as T;
+            EnsureInputSOAvailable(soid);
+            return HookInputSOs.GetSO(soid) as T;
         }
 
         public T GetSO<T>(SOID<T> soid) where T : ServerObject
         {
-            Common(soid);
-            var so = HookInputSOs.GetSO(soid);
-            return so as T;
+            EnsureInputSOAvailable(soid);
+            return HookInputSOs.GetSO(soid) as T;
         }
 
         #endregion
@@ -176,7 +174,7 @@ namespace LORVIBEX.ServerObjects
         {
             get
             {
-                return (ServerObject)_self;
+                return _self;
             }
             set
             {
