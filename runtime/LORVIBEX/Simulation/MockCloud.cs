@@ -21,11 +21,11 @@ namespace LORVIBEX.Simulation
         public string PATH_TEMP_PART
             = string.Format(StringTable.GetString194(), DateTime.UtcNow.ToFileTimeUtc());
         private TaskCompletionSource<RESTResponseMessage> restResponseSource;
-        private bool bDown;
-        private ServerObjectTracer analytics;
+        private bool isShutDown;
+        private ServerObjectTracer tracer;
         private string logPath;
         private IGPFLogger logger;
-        private IGPFLogger log2
+        private IGPFLogger verificationLogger
             = new FakeLogger();
         private MockCloudConfigs configs;
         private static MockCloud defaultInstance;
@@ -44,10 +44,10 @@ namespace LORVIBEX.Simulation
         private class PendingOutcome
         {
             public Outcome outcome;
-            public MessageDest destination;
+            public MessageDest source;
             public string senderId;
             public TimeSpan delay;
-            public bool notifyClient;
+            public bool isSessionUpdate;
             public ushort requestId;
         }
 
@@ -90,7 +90,7 @@ namespace LORVIBEX.Simulation
 
         public static MockCloud CreateDefault(ITimeService timeService, ServerObjectsVersion newVersions, bool verifyDeterminism)
         {
-            if (defaultInstance != null && !defaultInstance.bDown)
+            if (defaultInstance != null && !defaultInstance.isShutDown)
             {
                 return defaultInstance;
             }
@@ -169,7 +169,7 @@ namespace LORVIBEX.Simulation
         private Dictionary<SOID, List<WebSocketMessageEventHandler>> serverObserversListeners
             = new Dictionary<SOID, List<WebSocketMessageEventHandler>>();
 
-        private Dictionary<MockWebSocket, ClientSession> extraData
+        private Dictionary<MockWebSocket, ClientSession> clientSessions
             = new Dictionary<MockWebSocket, ClientSession>();
 
 
@@ -179,7 +179,7 @@ namespace LORVIBEX.Simulation
             {
                 logPath
                     = StringTable.GetString343() + DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds.ToString();
-                analytics
+                tracer
                     = new ServerObjectTracer(configs.timeService);
                 Registry.Initialize(logger, null);
                 MockCloud.AddAuthServerLibs(logger);
@@ -251,37 +251,37 @@ namespace LORVIBEX.Simulation
 
         public void Connect(MockWebSocket socket)
         {
-            extraData.Add(socket, new ClientSession());
+            clientSessions.Add(socket, new ClientSession());
             socket.SendOpen();
         }
 
         public void Disconnect(MockWebSocket socket)
         {
-            extraData.Remove(socket);
+            clientSessions.Remove(socket);
         }
 
-        private void SaveServerObjectToStorage(byte[] serverOb, SOID id, ulong updateOrder)
+        private void SaveServerObjectToStorage(byte[] soBytes, SOID id, ulong updateOrder)
         {
             if (!savedSOs.ContainsKey(id))
             {
                 savedSOs[id] = new SavedSO();
             }
-            savedSOs[id].so = serverOb;
+            savedSOs[id].so = soBytes;
             var meta = savedSOsOwners[id];
             meta.UpdateOrder = updateOrder;
             var metaBytes = MessagePackUtil.MessagePackSerialize(meta);
             savedSOs[id].meta = metaBytes;
         }
 
-        private ServerObject GetSaveSO(SOID id, out SOMeta owner)
+        private ServerObject GetSaveSO(SOID id, out SOMeta soMeta)
         {
             var serverObjectBytes = savedSOs[id].so;
             var soInfo = Registry.GetInfo(id);
             var so = ServerObject.Deserialize(serverObjectBytes, soInfo, logger);
 
             var metaBytes = savedSOs[id].meta;
-            owner = MessagePackUtil.MessagePackDeserialize<SOMeta>(metaBytes);
-            so.UpdateOrder = owner.UpdateOrder;
+            soMeta = MessagePackUtil.MessagePackDeserialize<SOMeta>(metaBytes);
+            so.UpdateOrder = soMeta.UpdateOrder;
             return so;
         }
 
@@ -390,57 +390,57 @@ namespace LORVIBEX.Simulation
         
         public async void ReceiveBytes(MockWebSocket webSocket, byte[] message)
         {
-            var net = UpCommand.CreateFromBytes(message);
+            var command = UpCommand.CreateFromBytes(message);
             try
             {
-                if (!ValidCommunication(webSocket, net))
+                if (!ValidCommunication(webSocket, command))
                 {
                     return;
                 }
-                switch (net.Type)
+                switch (command.Type)
                 {
                     case UpCommandType.Update:
-                        var update = net.Msg as UpdateUpMsg;
-                        this.ProcessUpdate(webSocket, update.Id, MessageDest.CreateFromSyncerOther(), update.Value, TimeSpan.FromMilliseconds(50), net.Type);
+                        var update = command.Msg as UpdateUpMsg;
+                        this.ProcessUpdate(webSocket, update.Id, MessageDest.CreateFromSyncerOther(), update.Value, TimeSpan.FromMilliseconds(50), command.Type);
                         break;
                     case UpCommandType.Fast_Update:
                         if (!showAliases)
                             throw new Exception(StringTable.GetString346());
-                        var aliasUpdate = net.Msg as FastUpdateUpMsg;
-                        var aliasSoid = extraData[webSocket].soidAliases.GetSOID(aliasUpdate.alias);
-                        this.ProcessUpdate(webSocket, aliasSoid, MessageDest.CreateFromSyncerOther(), aliasUpdate.Value, TimeSpan.FromMilliseconds(50), net.Type);
+                        var aliasUpdate = command.Msg as FastUpdateUpMsg;
+                        var aliasSoid = clientSessions[webSocket].soidAliases.GetSOID(aliasUpdate.alias);
+                        this.ProcessUpdate(webSocket, aliasSoid, MessageDest.CreateFromSyncerOther(), aliasUpdate.Value, TimeSpan.FromMilliseconds(50), command.Type);
                         break;
                     case UpCommandType.Session_Update:
-                        var sessionMsg = net.Msg as SessionUpdateUpMsg;
-                        this.ProcessUpdate(webSocket, sessionMsg.Id, MessageDest.CreateFromSyncerOther(), sessionMsg.Value, TimeSpan.FromMilliseconds(50), net.Type, sessionMsg.RequestId, true);
+                        var sessionMsg = command.Msg as SessionUpdateUpMsg;
+                        this.ProcessUpdate(webSocket, sessionMsg.Id, MessageDest.CreateFromSyncerOther(), sessionMsg.Value, TimeSpan.FromMilliseconds(50), command.Type, sessionMsg.RequestId, true);
                         break;
                     case UpCommandType.Bind:
-                        var bind = net.Msg as BindUpMsg;
+                        var bind = command.Msg as BindUpMsg;
                         this.BindToServerObject(webSocket, bind.Id, bind.updateOrder);
                         break;
                     case UpCommandType.Server_exception_type:
-                        Utility.ThrowExceptionsByName((net.Msg as ExceptionUpMsg).ExceptionName);
+                        Utility.ThrowExceptionsByName((command.Msg as ExceptionUpMsg).ExceptionName);
                         break;
                     case UpCommandType.Unsubscribe_route_key:
-                        var sub = net.Msg as UnsubscribeUpMsg;
-                        this.UnbindFromServerObject(webSocket, sub.Id);
+                        var unsubscribeMsg = command.Msg as UnsubscribeUpMsg;
+                        this.UnbindFromServerObject(webSocket, unsubscribeMsg.Id);
                         if (showAliases)
-                            extraData[webSocket].soidAliases.Remove(sub.Id);
+                            clientSessions[webSocket].soidAliases.Remove(unsubscribeMsg.Id);
                         break;
                     case UpCommandType.Auth:
-                        var authMsg = net.Msg as AuthUpMsg;
+                        var authMsg = command.Msg as AuthUpMsg;
                         Authenticate(webSocket, authMsg.Token);
                         break;
                     case UpCommandType.Version:
-                        var check = net.Msg as VersionUpMsg;
-                        CheckVersion(webSocket, check.VersionJson);
+                        var versionMsg = command.Msg as VersionUpMsg;
+                        CheckVersion(webSocket, versionMsg.VersionJson);
                         break;
                     default:
                         {
                             var errorMessage = StringTable.GetString347();
                             await configs.timeService.Delay(250);
                             webSocket.SendError(errorMessage);
-                            Platform.Instance.logger.Error(string.Format(StringTable.GetString348(), net.Type));
+                            Platform.Instance.logger.Error(string.Format(StringTable.GetString348(), command.Type));
                             break;
                         }
                 }
@@ -451,11 +451,11 @@ namespace LORVIBEX.Simulation
             }
         }
 
-        private bool ValidCommunication(MockWebSocket webSocket, UpCommand net)
+        private bool ValidCommunication(MockWebSocket webSocket, UpCommand command)
         {
-            if (extraData.ContainsKey(webSocket))
+            if (clientSessions.ContainsKey(webSocket))
             {
-                if (!extraData[webSocket].versionMatches && net.Type != UpCommandType.Version)
+                if (!clientSessions[webSocket].versionMatches && command.Type != UpCommandType.Version)
                 {
                     var exceptionMessage = new ExceptionAtServerSideDownMsg
                     {
@@ -572,40 +572,40 @@ namespace LORVIBEX.Simulation
                 return bindDown;
             }
 
-            var strongServerObjectData = GetSaveServerObject(id);
+            var cachedSo = GetSaveServerObject(id);
 
             if (!serverObserversListeners.ContainsKey(id))
                 serverObserversListeners[id] = new List<WebSocketMessageEventHandler>();
             serverObserversListeners[id].Add(webSocket.SendMessageToClient);
 
-            SaveServerObjectToStorage(strongServerObjectData.serializedBytes, strongServerObjectData.id, strongServerObjectData.updateOrder);
+            SaveServerObjectToStorage(cachedSo.serializedBytes, cachedSo.id, cachedSo.updateOrder);
 
-            if (updateOrder == 0 || updateOrder != strongServerObjectData.updateOrder)
+            if (updateOrder == 0 || updateOrder != cachedSo.updateOrder)
             {
-                if (strongServerObjectData.serializedBytes.Length > MAX_INLINE_SIZE)
+                if (cachedSo.serializedBytes.Length > MAX_INLINE_SIZE)
                 {
                     bindDown.Path = id.ToString();
                 }
                 else
                 {
-                    bindDown.inlineData = strongServerObjectData.serializedBytes;
+                    bindDown.inlineData = cachedSo.serializedBytes;
                 }
             }
 
-            bindDown.Order = strongServerObjectData.updateOrder;
+            bindDown.Order = cachedSo.updateOrder;
             bindDown.success = true;
             if (showAliases)
             {
-                alias = extraData[webSocket].soidAliases.Upsert(id);
+                alias = clientSessions[webSocket].soidAliases.Upsert(id);
                 bindDown.alias = alias;
             }
             return bindDown;
         }
 
-        private void ProcessUpdate(MockWebSocket webSocket, SOID id, MessageDest source, byte[] value, TimeSpan waitFor, UpCommandType upCommandType, ushort requestId = 0, bool resolveSoWaitingQueue = false)
+        private void ProcessUpdate(MockWebSocket webSocket, SOID id, MessageDest source, byte[] value, TimeSpan waitFor, UpCommandType upCommandType, ushort requestId = 0, bool isSessionUpdate = false)
         //1) should load and parse SO, and send message to class
         {
-            var errorOb = new UpdateDownMsg
+            var errorUpdate = new UpdateDownMsg
             {
                 Id = id,
                 Value = value,
@@ -614,23 +614,23 @@ namespace LORVIBEX.Simulation
 
             if (id.Length > 512)
             {
-                errorOb.message = BaseSOID.MaxErrorMessage;
-                SendUpdateError(webSocket, errorOb, upCommandType, requestId);
+                errorUpdate.message = BaseSOID.MaxErrorMessage;
+                SendUpdateError(webSocket, errorUpdate, upCommandType, requestId);
                 return;
             }
 
             if (!ValidDataForType(id, value, source, upCommandType, out string message))
             {
-                errorOb.message = message;
-                SendUpdateError(webSocket, errorOb, upCommandType, requestId);
+                errorUpdate.message = message;
+                SendUpdateError(webSocket, errorUpdate, upCommandType, requestId);
             }
             else
             {
                 var accessInfo = CheckAccess(webSocket, id);
                 if (!accessInfo.success)
                 {
-                    errorOb.message = accessInfo.errorMessage;
-                    SendUpdateError(webSocket, errorOb, upCommandType, requestId);
+                    errorUpdate.message = accessInfo.errorMessage;
+                    SendUpdateError(webSocket, errorUpdate, upCommandType, requestId);
                     return;
                 }
                 var queueItem = new PendingOutcome
@@ -640,11 +640,11 @@ namespace LORVIBEX.Simulation
                         target = MessageDest.CreateFromSOID(id),
                         value = value
                     },
-                    destination = source,
+                    source = source,
                     senderId = webSocket.Id,
                     delay = waitFor,
                     requestId = requestId,
-                    notifyClient = resolveSoWaitingQueue
+                    isSessionUpdate = isSessionUpdate
                 };
                 EnqueueOutcome(queueItem);
             }
@@ -682,27 +682,27 @@ namespace LORVIBEX.Simulation
                 message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString201();
                 return false;
             }
-            var message1 = ServerObjectMessage.DeserializeFromBytes(value, source);
-            var messageInfo = info.GetMessageHandlerInfo(message1);
+            var soMessage = ServerObjectMessage.DeserializeFromBytes(value, source);
+            var messageInfo = info.GetMessageHandlerInfo(soMessage);
             if (messageInfo != null)
             {
                 if (isClient && isRegularUpdate)
                 {
                     if (!messageInfo.FromClient || !info.isSyncable)
                     {
-                        message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString202() + message1.GetType().Name + StringTable.GetString203();
+                        message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString202() + soMessage.GetType().Name + StringTable.GetString203();
                         return false;
                     }
                 }
                 if (isClient && isSessionUpdate && !messageInfo.ClientSession)
                 {
-                    message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString202() + message1.GetType().Name + StringTable.GetString204();
+                    message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString202() + soMessage.GetType().Name + StringTable.GetString204();
                     return false;
                 }
             }
             else
             {
-                message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString205() + message1.GetType().Name;
+                message = StringTable.GetString200() + info.LatestType.Name + StringTable.GetString205() + soMessage.GetType().Name;
                 return false;
             }
             message = StringTable.GetString38();
@@ -732,9 +732,9 @@ namespace LORVIBEX.Simulation
             }
 
             UserAuth user = null;
-            if (extraData.ContainsKey(webSocket))
+            if (clientSessions.ContainsKey(webSocket))
             {
-                user = extraData[webSocket].userAuth;
+                user = clientSessions[webSocket].userAuth;
             }
 
             var accessResult = Auth.HasAccess(user, id, ownerId);
@@ -769,7 +769,7 @@ namespace LORVIBEX.Simulation
             };
             if (success)
             {
-                extraData[webSocket].userAuth = user;
+                clientSessions[webSocket].userAuth = user;
                 AuthenticateAllSavedServerObjects(webSocket, user);
             }
             var msg = new DownCommand
@@ -801,9 +801,9 @@ namespace LORVIBEX.Simulation
                 Type = DownCommandType.Version,
                 Msg = versionDown
             }, webSocket.SendMessageToClient);
-            if (extraData.ContainsKey(webSocket))
+            if (clientSessions.ContainsKey(webSocket))
             {
-                extraData[webSocket].versionMatches = success;
+                clientSessions[webSocket].versionMatches = success;
             }
         }
 
@@ -813,14 +813,14 @@ namespace LORVIBEX.Simulation
             {
                 var id = kv.Key;
 
-                if (kv.Value.Contains(webSocket.SendMessageToClient) && HookToAuth(id))
+                if (kv.Value.Contains(webSocket.SendMessageToClient) && IsUnclaimedDelayedOwn(id))
                 {
                     AuthenticateServerObject(id, user);
                 }
             }
         }
 
-        private bool HookToAuth(SOID id)
+        private bool IsUnclaimedDelayedOwn(SOID id)
         {
             var info = Registry.GetInfo(id);
             if (info.AuthType == SOAuth.DELAYED_OWN && string.IsNullOrWhiteSpace(savedSOsOwners[id].owner))
@@ -843,7 +843,7 @@ namespace LORVIBEX.Simulation
             {
                 await startupCompletion.Task;
             }
-            if (bDown) return;
+            if (isShutDown) return;
             try
             {
                 var totalDelay = TimeSpan.FromSeconds(queueItem.outcome.delaySeconds) + queueItem.delay;
@@ -854,7 +854,7 @@ namespace LORVIBEX.Simulation
                 else
                 {
                     await configs.timeService.Delay((int)totalDelay.TotalMilliseconds);
-                    if (!bDown)
+                    if (!isShutDown)
                     {
                         ProcessNext(queueItem, configs.timeService.Now);
                     }
@@ -924,7 +924,7 @@ namespace LORVIBEX.Simulation
                 var queueItem = new PendingOutcome()
                 {
                     outcome = outcome,
-                    destination = source,
+                    source = source,
                 };
                 EnqueueOutcome(queueItem);
                 if (outcome.target.IsRest)
@@ -1003,18 +1003,18 @@ namespace LORVIBEX.Simulation
             {
                 if (update.source.IsRest && (e.InnerException as RESTException) != null)
                 {
-                    RESTResponseMessage responsed;
+                    RESTResponseMessage restResponse;
                     var restException = (RESTException)e.InnerException;
                     if (restException.Response == null)
                     {
-                        responsed = new RESTResponseMessage
+                        restResponse = new RESTResponseMessage
                         {
                             httpStatusCode = System.Net.HttpStatusCode.InternalServerError
                         };
                     }
                     else
                     {
-                        responsed = new RESTResponseMessage()
+                        restResponse = new RESTResponseMessage()
                         {
                             Headers = restException.Response.Headers,
                             httpStatusCode = restException.Response.httpStatusCode,
@@ -1022,7 +1022,7 @@ namespace LORVIBEX.Simulation
                             ContentType = restException.Response.ContentType,
                         };
                     }
-                    restResponseSource.SetResult(responsed);
+                    restResponseSource.SetResult(restResponse);
                 }
                 else if (update.source.IsClient)
                 {
@@ -1056,7 +1056,7 @@ namespace LORVIBEX.Simulation
             var messageBytes = ServerObjectMessage.SerializeToBytes(message);
             if (isSessionUpdate)
             {
-                foreach (var kv in extraData)
+                foreach (var kv in clientSessions)
                 {
                     var userWebsocket = kv.Key;
                     if (userWebsocket.Id == clientId)
@@ -1075,7 +1075,7 @@ namespace LORVIBEX.Simulation
                     }
                 }
             }
-            var so2 = savedSo.Deserialize();
+            var verificationSo = savedSo.Deserialize();
 
             Syncer.SoEnv = Syncer.Env.CLOUD;
             var result = await ServerObject.UpdateAsync(so, message, logger);
@@ -1093,14 +1093,14 @@ namespace LORVIBEX.Simulation
             if (info.messageHandlerInfo.NeedsVerification(type) && configs.verifyDeterminism)
             {
                 Syncer.SoEnv = Syncer.Env.VERIFICATION;
-                var message2 = ServerObjectMessage.DeserializeFromBytes(messageBytes, update.source);
-                await ServerObject.UpdateAsync(so2, message2, log2);
-                so2.UpdateOrder++;
+                var verificationMessage = ServerObjectMessage.DeserializeFromBytes(messageBytes, update.source);
+                await ServerObject.UpdateAsync(verificationSo, verificationMessage, verificationLogger);
+                verificationSo.UpdateOrder++;
                 Syncer.SoEnv = Syncer.Env.TASK;
-                if (!AreSOsEqual(so2, soBytes))
+                if (!AreSOsEqual(verificationSo, soBytes))
                 {
                     throw new Exception(string.Format(StringTable.GetString355(),
-                        message.GetType().Name, message, so.Id, so, so2));
+                        message.GetType().Name, message, so.Id, so, verificationSo));
                 }
             }
 
@@ -1110,17 +1110,17 @@ namespace LORVIBEX.Simulation
                 var oldHandlersFromDeadConnections = new List<WebSocketMessageEventHandler>();
                 foreach (var handler in serverObserversListeners[so.Id])
                 {
-                    var endOb = (handler.Target as MockWebSocket);
+                    var listenerSocket = (handler.Target as MockWebSocket);
                     var alteredSource = update.source;
-                    if (update.source.IsClient && endOb.Id == clientId)
+                    if (update.source.IsClient && listenerSocket.Id == clientId)
                         alteredSource = MessageDest.CreateFromSyncerSelf();
 
-                    if (endOb.State == WebSocketState.Open)
+                    if (listenerSocket.State == WebSocketState.Open)
                     {
-                        var aliases = extraData[endOb].soidAliases;
+                        var aliases = clientSessions[listenerSocket].soidAliases;
                         if (info.messageHandlerInfo.GetFullSyncRequired(type))
                         {
-                            var full = new UpdateWithSyncDownMsg
+                            var syncMsg = new UpdateWithSyncDownMsg
                             {
                                 Id = so.Id,
                                 Value = soBytes,
@@ -1128,13 +1128,13 @@ namespace LORVIBEX.Simulation
                                 Order = savedSo.updateOrder,
                                 success = true
                             };
-                            var update2 = new DownCommand
+                            var syncCommand = new DownCommand
                             {
                                 Type = DownCommandType.Update_With_Sync,
-                                Msg = full
+                                Msg = syncMsg
                             };
 
-                            deferredOutput.Add(new PendingSend() { handler = handler, payload = update2.ToBytes() });
+                            deferredOutput.Add(new PendingSend() { handler = handler, payload = syncCommand.ToBytes() });
                         }
                         else
                         {
@@ -1218,7 +1218,7 @@ namespace LORVIBEX.Simulation
         {
             TimeService.Current = configs.timeService;
             var savedSo = GetSaveServerObject(id);
-            analytics.Add(savedSo.Deserialize(), update.order, update.source, update.value);
+            tracer.Add(savedSo.Deserialize(), update.order, update.source, update.value);
             ProcessUpdateQueue(savedSo, update, clientId, requestId, isSessionUpdate);
         }
         
@@ -1226,12 +1226,12 @@ namespace LORVIBEX.Simulation
         {
             if (allMockClouds.Contains(this))
                 allMockClouds.Remove(this);
-            bDown = true;
+            isShutDown = true;
             if (Platform.Instance.isEditor && configs.saveProgress)
             {
                 SaveProgressToDisk();
             }
-            SaveTracesCommand.Save(analytics.GetDispatcherTraceString(), logPath);
+            SaveTracesCommand.Save(tracer.GetDispatcherTraceString(), logPath);
         }
         
         private void SaveProgressToDisk()
@@ -1288,7 +1288,7 @@ namespace LORVIBEX.Simulation
         private void ProcessNext(PendingOutcome queueItem, DateTime started)
         {
             var outcome = queueItem.outcome;
-            var source = queueItem.destination;
+            var source = queueItem.source;
             var clientId = queueItem.senderId;
             var soid = outcome.target.GetSOID();
             if (outcome.target.IsRest)
@@ -1308,7 +1308,7 @@ namespace LORVIBEX.Simulation
                 source = source,
                 order = selfOrder,
             }
-                , clientId, queueItem.requestId, queueItem.notifyClient);
+                , clientId, queueItem.requestId, queueItem.isSessionUpdate);
         }
 
         public void SaveServerObjectInStorage(ServerObject so)
@@ -1316,11 +1316,11 @@ namespace LORVIBEX.Simulation
             var info = Registry.GetInfo(so.Id);
             var soBytes = ServerObject.Serialize(so, info);
 
-            var newMMeta = new SOMeta
+            var soMeta = new SOMeta
             {
                 UpdateOrder = so.UpdateOrder,
             };
-            savedSOsOwners[so.Id] = newMMeta;
+            savedSOsOwners[so.Id] = soMeta;
 
             SaveServerObjectToStorage(soBytes, so.Id, so.UpdateOrder);
         }
@@ -1328,12 +1328,12 @@ namespace LORVIBEX.Simulation
         public async Task<RESTResponseMessage> SendRestAsync(RESTRequestMessage req)
         {
             RESTResponseMessage response = null;
-            var soidParsed = RequestValidator.Validate(req);
-            if (soidParsed.Handled)
+            var validationResult = RequestValidator.Validate(req);
+            if (validationResult.Handled)
             {
-                return soidParsed.Response;
+                return validationResult.Response;
             }
-            var soid = soidParsed.ObjectId;
+            var soid = validationResult.ObjectId;
             var message = ServerObjectMessage.SerializeToBytes(req);
             string errorMessage;
 
@@ -1353,7 +1353,7 @@ namespace LORVIBEX.Simulation
                     target = MessageDest.CreateFromSOID(soid),
                     value = ServerObjectMessage.SerializeToBytes(req)
                 },
-                destination = MessageDest.CreateFromREST()
+                source = MessageDest.CreateFromREST()
             };
             restResponseSource = new TaskCompletionSource<RESTResponseMessage>();
             ProcessNext(queueItem, configs.timeService.Now);
@@ -1370,7 +1370,7 @@ namespace LORVIBEX.Simulation
 
         private MockWebSocket GetWebSocketById(string clientId)
         {
-            foreach (var kv in extraData)
+            foreach (var kv in clientSessions)
             {
                 if (kv.Key.Id == clientId) return kv.Key;
             }
