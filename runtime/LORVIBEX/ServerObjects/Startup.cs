@@ -27,7 +27,7 @@ namespace LORVIBEX.ServerObjects
         {
             // A fresh hop budget of 10 limits how many times the message can be forwarded between
             // regions.
-            obj.remainingHops = 10;
+            obj.remainingHops = ServerObject.DefaultMaxHops;
             // The message is serialized right away, so changes made to obj after Send are not
             // sent.
             byte[] value = ServerObjectMessage.SerializeToBytes(obj);

@@ -555,7 +555,7 @@ namespace LORVIBEX.Simulation
                 alias = alias
             };
 
-            if (id.Length > 512)
+            if (id.Length > BaseSOID.MaxDirectIDLength)
             {
                 bindDown.message = BaseSOID.MaxErrorMessage;
                 return bindDown;
@@ -612,7 +612,7 @@ namespace LORVIBEX.Simulation
                 Source = StringTable.GetString102()
             };
 
-            if (id.Length > 512)
+            if (id.Length > BaseSOID.MaxDirectIDLength)
             {
                 errorUpdate.message = BaseSOID.MaxErrorMessage;
                 SendUpdateError(webSocket, errorUpdate, upCommandType, requestId);
@@ -1327,7 +1327,6 @@ namespace LORVIBEX.Simulation
 
         public async Task<RESTResponseMessage> SendRestAsync(RESTRequestMessage req)
         {
-            RESTResponseMessage response = null;
             var validationResult = RequestValidator.Validate(req);
             if (validationResult.Handled)
             {
@@ -1339,13 +1338,12 @@ namespace LORVIBEX.Simulation
 
             if (!ValidDataForType(soid, message, MessageDest.CreateFromREST(), UpCommandType.Update, out errorMessage))
             {
-                response = new RESTResponseMessage
+                return new RESTResponseMessage
                 {
                     httpStatusCode = System.Net.HttpStatusCode.InternalServerError
                 };
-                return response;
             }
-            req.remainingHops = 10;
+            req.remainingHops = ServerObject.DefaultMaxHops;
             var queueItem = new PendingOutcome()
             {
                 outcome = new Outcome()
@@ -1358,8 +1356,7 @@ namespace LORVIBEX.Simulation
             restResponseSource = new TaskCompletionSource<RESTResponseMessage>();
             ProcessNext(queueItem, configs.timeService.Now);
             await restResponseSource.Task;
-            response = restResponseSource.Task.Result;
-            return response;
+            return restResponseSource.Task.Result;
         }
 
         public async Task<byte[]> Download(string path)
