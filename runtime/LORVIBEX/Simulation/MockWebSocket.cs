@@ -59,7 +59,7 @@ namespace LORVIBEX.Simulation
         }
 
         // Simulate the function of connection to backend server, any message sent from websocket client will be intercepted and
-        // handled in MockCloud.csadapter
+        // handled in MockCloud
         public async Task Connect()
         {
             State = WebSocketState.Connecting;
@@ -70,7 +70,7 @@ namespace LORVIBEX.Simulation
         }
 
         // Simulate the function of sending message to backend server, any message sent from websocket client will be intercepted and
-        // handled in MockCloud.csadapter
+        // handled in MockCloud
         public async Task Send(byte[] message)
         {
             if (State != WebSocketState.Open)
