@@ -18,8 +18,8 @@ namespace LORVIBEX.ServerObjects
         public bool ImplicitVersion { get { return _ImplicitVersion; } private set { _ImplicitVersion = value; } }
 
         // Reference to the class serving as the implicit latest version
-        private Type _ImplictLatestType;
-        public Type ImplicitLatestType { get { return _ImplictLatestType; } private set { _ImplictLatestType = value; } }
+        private Type _ImplicitLatestType;
+        public Type ImplicitLatestType { get { return _ImplicitLatestType; } private set { _ImplicitLatestType = value; } }
 
         // Latest version
         // Which in this case is the version with the highest reported version number in the RegisterAttribute for this class
@@ -59,7 +59,7 @@ namespace LORVIBEX.ServerObjects
         }
 
 
-        private bool predictable;
+        private bool unpredictable;
         private bool populatedUnpredictable;
         public bool isUnpredictable
         {
@@ -67,10 +67,10 @@ namespace LORVIBEX.ServerObjects
             {
                 if (!populatedUnpredictable)
                 {
-                    predictable = Attribute.GetCustomAttribute(LatestType, typeof(UnpredictableAttribute)) != null;
+                    unpredictable = Attribute.GetCustomAttribute(LatestType, typeof(UnpredictableAttribute)) != null;
                     populatedUnpredictable = true;
                 }
-                return predictable;
+                return unpredictable;
             }
         }
 
