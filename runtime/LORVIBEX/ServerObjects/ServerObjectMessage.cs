@@ -31,8 +31,8 @@ namespace LORVIBEX.ServerObjects
         // Map of Type to index in orderedMessageTypes
         private static Dictionary<Type, int> messageTypeToIndex = new Dictionary<Type, int>();
 
-        // Size of the type header written in front of every message
-        private static HeaderKind headerLength;
+        // Kind of the type header written in front of every message
+        private static HeaderKind headerKind;
 
         // One cached serializer per registered message type
         private static MessagePackSerializer[] serializers;
@@ -120,16 +120,14 @@ namespace LORVIBEX.ServerObjects
         public static ServerObjectMessage DeserializeFromBytes(byte[] data, MessageDest source)
         {
             ServerObjectMessage ret = DeserializeFromBytes(data);
-            MessageDest newSource = source.Clone() as MessageDest;
-            ret.Source = newSource;
+            ret.Source = source.Clone() as MessageDest;
             return ret;
         }
 
         public static ServerObjectMessage DeserializeFromBytes(byte[] data, MessageDest source, Type toType)
         {
             ServerObjectMessage ret = DeserializeFromBytes(data, toType);
-            MessageDest newSource = source.Clone() as MessageDest;
-            ret.Source = newSource;
+            ret.Source = source.Clone() as MessageDest;
             return ret;
         }
 
@@ -148,9 +146,9 @@ namespace LORVIBEX.ServerObjects
         /// </summary>
         public static ServerObjectMessage DeserializeFromBytes(byte[] data, Type toType)
         {
-            HeaderKind headerType = GetHeaderLength(data[0]);
+            HeaderKind headerKind = GetHeaderKind(data[0]);
             int headerLength;
-            switch (headerType)
+            switch (headerKind)
             {
                 case HeaderKind.OneByte:
                     headerLength = 1;
@@ -192,26 +190,26 @@ namespace LORVIBEX.ServerObjects
             {
                 messageTypeToIndex[orderedMessageTypes[i]] = i;
             }
-            SetHeaderLength(orderedMessageTypes);
+            SetHeaderKind(orderedMessageTypes);
         }
 
         /// <summary>
         /// 0x7F (127) indexes fit in the 7 bits after a 0 marker bit. 0x3FFF (16383) fit in the 14
         /// bits after a two-bit 10 marker. For example, 200 registered types selects TwoBytes.
         /// </summary>
-        private static void SetHeaderLength(List<Type> orderedMessageTypes)
+        private static void SetHeaderKind(List<Type> orderedMessageTypes)
         {
             if (orderedMessageTypes.Count <= 0x7F)
             {
-                headerLength = HeaderKind.OneByte;
+                headerKind = HeaderKind.OneByte;
             }
             else if (orderedMessageTypes.Count <= 0x3FFF)
             {
-                headerLength = HeaderKind.TwoBytes;
+                headerKind = HeaderKind.TwoBytes;
             }
             else
             {
-                headerLength = HeaderKind.FourBytes;
+                headerKind = HeaderKind.FourBytes;
             }
         }
 
@@ -231,12 +229,12 @@ namespace LORVIBEX.ServerObjects
             serializer.Pack(stream, obj);
         }
 
-        private static ServerObjectMessage Get(Type type, byte[] data, int toIndx)
+        private static ServerObjectMessage Get(Type type, byte[] data, int headerLength)
         {
             using (var stream = new MemoryStream(data))
             {
                 // Skips the type header so unpacking starts at the body.
-                stream.Position = toIndx;
+                stream.Position = headerLength;
                 return Get(type, stream);
             }
         }
@@ -264,30 +262,29 @@ namespace LORVIBEX.ServerObjects
         {
             if (!messageTypeToIndex.ContainsKey(t))
                 throw new ArgumentException("Unknown Type " + t.Name + " to ServerObjectMessage.serialize.  Not registered");
-            int indx = messageTypeToIndex[t];
-            switch (headerLength)
+            int typeIndex = messageTypeToIndex[t];
+            switch (headerKind)
             {
                 case HeaderKind.OneByte:
                     {
-                        var b1 = (byte)indx; // this is safe because it will not be greater than 2^7-1
-                        return new byte[] { b1 };
+                        return new byte[] { (byte)typeIndex }; // this is safe because it will not be greater than 2^7-1
                     }
                 case HeaderKind.TwoBytes:
                     {
                         byte[] b = new byte[2];
-                        byte[] bytes = BitConverter.GetBytes((ushort)indx);
+                        byte[] bytes = BitConverter.GetBytes((ushort)typeIndex);
                         b[0] = (byte)(bytes[1] | 0x80); // starts with 10
-                        b[1] = (byte)bytes[0];
+                        b[1] = bytes[0];
                         return b;
                     }
                 case HeaderKind.FourBytes:
                     {
                         byte[] b = new byte[4];
-                        byte[] bytes = BitConverter.GetBytes(indx);
+                        byte[] bytes = BitConverter.GetBytes(typeIndex);
                         b[0] = (byte)(bytes[3] | 0xC0); // starts with 11
-                        b[1] = (byte)bytes[2];
-                        b[2] = (byte)bytes[1];
-                        b[3] = (byte)bytes[0];
+                        b[1] = bytes[2];
+                        b[2] = bytes[1];
+                        b[3] = bytes[0];
                         return b;
                     }
                 default:
@@ -297,12 +294,12 @@ namespace LORVIBEX.ServerObjects
 
         private static Type GetTypeFromHeader(byte[] data)
         {
-            HeaderKind headerLength = GetHeaderLength(data[0]);
-            int indx;
-            switch (headerLength)
+            HeaderKind headerKind = GetHeaderKind(data[0]);
+            int typeIndex;
+            switch (headerKind)
             {
                 case HeaderKind.OneByte:
-                    indx = (int)data[0];
+                    typeIndex = data[0];
                     break;
                 case HeaderKind.TwoBytes:
                     // Rebuilds the little-endian buffer that BitConverter expects: data[1] is the
@@ -310,7 +307,7 @@ namespace LORVIBEX.ServerObjects
                     // gives 300.
                     byte[] twoByteBuf = new byte[] { 0x00, (byte)(data[0] & 0x3F) }; // remove first two bits from first byte leaving 6
                     twoByteBuf[0] = data[1];
-                    indx = BitConverter.ToUInt16(twoByteBuf, 0);
+                    typeIndex = BitConverter.ToUInt16(twoByteBuf, 0);
                     break;
                 case HeaderKind.FourBytes:
 
@@ -318,23 +315,23 @@ namespace LORVIBEX.ServerObjects
                     fourByteBuf[2] = data[1];
                     fourByteBuf[1] = data[2];
                     fourByteBuf[0] = data[3];
-                    indx = BitConverter.ToInt32(fourByteBuf, 0);
+                    typeIndex = BitConverter.ToInt32(fourByteBuf, 0);
                     break;
                 default:
                     throw new NotImplementedException();
             }
-            if (indx >= orderedMessageTypes.Count || indx < 0)
+            if (typeIndex >= orderedMessageTypes.Count || typeIndex < 0)
             {
-                throw new ArgumentException(String.Format("Illegal Message Index {0} (max={1})", indx, orderedMessageTypes.Count));
+                throw new ArgumentException(String.Format("Illegal Message Index {0} (max={1})", typeIndex, orderedMessageTypes.Count));
             }
-            return orderedMessageTypes[indx];
+            return orderedMessageTypes[typeIndex];
         }
 
         /// <summary>
         /// A top bit of 0 means a one-byte header (0..127). A leading 10 means two bytes and 11
         /// means four.
         /// </summary>
-        private static HeaderKind GetHeaderLength(byte b)
+        private static HeaderKind GetHeaderKind(byte b)
         {
             bool bit0 = (b & 0x80) > 0;
             bool bit1 = (b & 0x40) > 0;
@@ -375,11 +372,11 @@ namespace LORVIBEX.ServerObjects
         public static byte[] ConvertToType(byte[] data, Type t)
         {
             var headerBytes = GetTypeHeader(t);
-            var oldHeaderLength = GetHeaderLength(data[0]);
-            var oldHeaderSize = oldHeaderLength == HeaderKind.OneByte ? 1 : oldHeaderLength == HeaderKind.TwoBytes ? 2 : 4;
+            var oldHeaderKind = GetHeaderKind(data[0]);
+            var oldHeaderSize = oldHeaderKind == HeaderKind.OneByte ? 1 : oldHeaderKind == HeaderKind.TwoBytes ? 2 : 4;
             var increaseInSize = headerBytes.Length - oldHeaderSize;
             var newData = new byte[data.Length + increaseInSize];
-            if (headerLength == oldHeaderLength) // no need to copy
+            if (headerKind == oldHeaderKind) // no need to copy
             {
                 newData = data;
             }
