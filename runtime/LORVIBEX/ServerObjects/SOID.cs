@@ -47,18 +47,18 @@ namespace LORVIBEX.ServerObjects
                                       .Replace(StringTable.GetString166(), StringTable.GetString15())
                                       .Replace(StringTable.GetString168(), StringTable.GetString167()));
         }
-        private static bool? use_deterministic_generation = null;
+        private static bool? useDeterministicGeneration = null;
         public static IdSuffix GenerateUnique()
         {
             // The environment variable is read once per process. A missing or unparsable value
             // counts as false.
-            if (!use_deterministic_generation.HasValue)
+            if (!useDeterministicGeneration.HasValue)
             {
                 bool tmp;
                 Boolean.TryParse(Environment.GetEnvironmentVariable("LORVIBEX_USE_DETERMIN_GEN_UNIQUE"), out tmp);
-                use_deterministic_generation = tmp;
+                useDeterministicGeneration = tmp;
             }
-            if (use_deterministic_generation.Value)
+            if (useDeterministicGeneration.Value)
                 return SDK.DeterministicSuffixGenerator.GetSuffix();
             else
                 return SDK.SecureSuffixGenerator.GetSuffix();
@@ -131,7 +131,7 @@ namespace LORVIBEX.ServerObjects
         // The id can get very long in cases where the suffix id is huge
         // In this case we only use the first characters of the suffix id followed by "..."
         private const int MAX_SUFFIX_WIDTH_IN_TO_STRING = 16;
-        private const string ELIPSIS = "...";
+        private const string ELLIPSIS = "...";
 
         // The max size of an suffix. If the suffix is bigger than this then the entire
         // soid must be bigger than this as well.
@@ -201,17 +201,14 @@ namespace LORVIBEX.ServerObjects
                 return;
 
             }
-            var suf = new IdSuffix(value.Substring(idx + StringTable.GetString168().Length, value.Length - (idx + StringTable.GetString168().Length)));
-            suffix = suf;
+            suffix = new IdSuffix(value.Substring(idx + StringTable.GetString168().Length, value.Length - (idx + StringTable.GetString168().Length)));
             if (idx == 0)
             {
                 prefix = new IdPrefix(StringTable.GetString38());
             }
             else
             {
-                var pre = new IdPrefix(value.Substring(0, idx));
-                prefix = pre;
-                suffix = suf;
+                prefix = new IdPrefix(value.Substring(0, idx));
             }
         }
 
@@ -229,9 +226,9 @@ namespace LORVIBEX.ServerObjects
             if (other != null)
                 return other.prefix == prefix && other.suffix == suffix;
             // A MessageDest can compare equal to a SOID, but only in this direction.
-            var other2 = obj as MessageDest;
-            if (other2 != null)
-                return MessageDest.EqualsSoid(other2, this);
+            var otherDest = obj as MessageDest;
+            if (otherDest != null)
+                return MessageDest.EqualsSoid(otherDest, this);
             return false;
         }
 
@@ -291,7 +288,7 @@ namespace LORVIBEX.ServerObjects
                 var suf = suffix.ToString();
                 // Long suffixes keep 13 characters plus "...", giving 16 in total.
                 if (suf.Length > MAX_SUFFIX_WIDTH_IN_TO_STRING)
-                    suf = suf.Substring(0, (MAX_SUFFIX_WIDTH_IN_TO_STRING - ELIPSIS.Length)) + ELIPSIS;
+                    suf = suf.Substring(0, (MAX_SUFFIX_WIDTH_IN_TO_STRING - ELLIPSIS.Length)) + ELLIPSIS;
                 return string.Format("{0}{1}{2}", prefix, StringTable.GetString168(), suf);
             }
         }
@@ -400,9 +397,9 @@ namespace LORVIBEX.ServerObjects
                 this.prefix = Registry.GetPrefix(typeof(T));
             else
             {
-                var Info = typeof(T).GetCustomAttribute<RegisterAttribute>();
-                if (Info != null)
-                    this.prefix = Info.Prefix;
+                var registerAttribute = typeof(T).GetCustomAttribute<RegisterAttribute>();
+                if (registerAttribute != null)
+                    this.prefix = registerAttribute.Prefix;
             }
         }
 
@@ -428,9 +425,9 @@ namespace LORVIBEX.ServerObjects
         {
             if (soID != null)
             {
-                var TsoID = new SOID<T>();
-                SetValues(TsoID, soID.Prefix, soID.Suffix);
-                return TsoID;
+                var typedSoid = new SOID<T>();
+                SetValues(typedSoid, soID.Prefix, soID.Suffix);
+                return typedSoid;
             }
             return null;
         }
@@ -446,6 +443,6 @@ namespace LORVIBEX.ServerObjects
         }
 
         // create a new SOID of this type with a unique suffix.
-        public static SOID<T> CreateUnique() { return (SOID<T>)SOID.CreateUnique(typeof(T)); }
+        public static SOID<T> CreateUnique() { return SOID.CreateUnique(typeof(T)); }
     }
 }
