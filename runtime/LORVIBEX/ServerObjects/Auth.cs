@@ -108,12 +108,12 @@ namespace LORVIBEX.ServerObjects
         /// Lists all the ids of the implemented auth servers by searching for types implementing IAuthServer in the given assembly.
         /// Creates an instance of each auth server to retrieve the id.
         /// </summary>
-        public static List<string> ListAllAuthServerIds(Assembly a)
+        public static List<string> ListAllAuthServerIds(Assembly assembly)
         {
             // Every concrete IAuthServer needs a public parameterless constructor, because
             // Activator throws otherwise.
             List<string> ids = new List<string>();
-            foreach (var type in a.GetTypes())
+            foreach (var type in assembly.GetTypes())
             {
                 if (type.IsAbstract || type.IsInterface)
                 {
@@ -136,20 +136,20 @@ namespace LORVIBEX.ServerObjects
         private static List<IAuthServer> _authServers = new List<IAuthServer>();
         // Audience is used for the connection id to decide which auth server to use, and it's also used
         // to decide what access token from the front to use.
-        private static Dictionary<string, IAuthServer> _connectionIdToAuthServers = new Dictionary<string, IAuthServer>();
+        private static Dictionary<string, IAuthServer> _authServerByAudience = new Dictionary<string, IAuthServer>();
 
         /// <summary>
         /// A null config registers nothing, and then Verify returns null for every token. Only
         /// servers whose Id is listed in allowedAuthServerIds are registered.
         /// </summary>
-        public static void Initialize(Assembly a, AuthServerConfigs authServerConfigs, IGPFLogger logger)
+        public static void Initialize(Assembly assembly, AuthServerConfigs authServerConfigs, IGPFLogger logger)
         {
             if (authServerConfigs == null)
             {
                 return;
             }
 
-            foreach (var type in a.GetTypes())
+            foreach (var type in assembly.GetTypes())
             {
                 if (type.IsAbstract || type.IsInterface)
                 {
@@ -166,15 +166,14 @@ namespace LORVIBEX.ServerObjects
                 {
                     // Each registered server gets its own context holding the given logger and a
                     // new ServerEnv.
-                    var context = new AuthContext(logger, new ServerEnv());
-                    authServer.Context = context;
+                    authServer.Context = new AuthContext(logger, new ServerEnv());
 
                     _authServers.Add(authServer);
                     foreach (var audience in authServer.GetAudiences())
                     {
                         // The last server registered for an audience wins if two servers share
                         // one.
-                        _connectionIdToAuthServers[audience] = authServer;
+                        _authServerByAudience[audience] = authServer;
                     }
                 }
             }
@@ -185,13 +184,13 @@ namespace LORVIBEX.ServerObjects
         /// </summary>
         public static async Task<UserAuth> Verify(string token, DateTime now, IGPFLogger logger)
         {
-            JoseHeader tmp;
+            JoseHeader header;
             string aud;
             try
             {
                 // Header and payload are read here without checking the signature, only to choose
                 // the auth server. A malformed token returns null.
-                tmp = JWT.Headers<JoseHeader>(token);
+                header = JWT.Headers<JoseHeader>(token);
                 aud = JWT.Payload<JsonWebToken>(token).aud;
             }
             catch (Exception e)
@@ -200,13 +199,13 @@ namespace LORVIBEX.ServerObjects
             }
 
             // Get correct instance of IAuthServer.
-            if (!_connectionIdToAuthServers.ContainsKey(aud))
+            if (!_authServerByAudience.ContainsKey(aud))
             {
                 // A token whose audience maps to no registered server returns null.
                 return null;
             }
 
-            IAuthServer currentAuthServer = _connectionIdToAuthServers[aud];
+            IAuthServer currentAuthServer = _authServerByAudience[aud];
             try
             {
                 // A failing refresh returns null, the same as an unknown token.
@@ -218,7 +217,7 @@ namespace LORVIBEX.ServerObjects
             }
 
             // Get correct key
-            string keyId = tmp.kid;
+            string keyId = header.kid;
 
             // The key is chosen by the header's kid, so the auth server must know every kid it
             // issues.
