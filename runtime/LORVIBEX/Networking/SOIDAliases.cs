@@ -24,7 +24,7 @@ namespace LORVIBEX.Networking
         /// <summary>
         /// Counterpart of 'aliases'
         /// </summary>
-        private Dictionary<ushort, SOID> rev = new Dictionary<ushort, SOID>();
+        private Dictionary<ushort, SOID> soidByAlias = new Dictionary<ushort, SOID>();
 
         /// <summary>
         /// If the SOID is not contained in the list, add it with a new unique value.
@@ -34,22 +34,22 @@ namespace LORVIBEX.Networking
         /// <returns></returns>
         public ushort Upsert(SOID soid)
         {
-            // The limit throws once rev holds 65535 entries. That leaves at least one of the 65536
+            // The limit throws once soidByAlias holds 65535 entries. That leaves at least one of the 65536
             // ushort values free, so the search loop below always ends.
             if (!aliases.ContainsKey(soid))
             {
                 // we need to make sure there will be no 2-way mappings or we will return the wrong ISOID if this is a client and gets ushorts.
-                if (rev.Count > ushort.MaxValue - 1)
-                    throw new Exception(String.Format(StringTable.GetString106(), rev.Count + 1));
+                if (soidByAlias.Count > ushort.MaxValue - 1)
+                    throw new Exception(String.Format(StringTable.GetString106(), soidByAlias.Count + 1));
 
-                while (rev.ContainsKey(lastValue))    // skips a value that Add took meanwhile
+                while (soidByAlias.ContainsKey(lastValue))    // skips a value that Add took meanwhile
                     lastValue++;
-                rev[lastValue] = soid;
+                soidByAlias[lastValue] = soid;
                 aliases[soid] = lastValue;               // authorize next value to be used in the future
                 // In the default unchecked context, lastValue++ wraps from 65535 to 0, and the
-                // loop skips values still present in rev. For example, with 0 and 1 taken after a
+                // loop skips values still present in soidByAlias. For example, with 0 and 1 taken after a
                 // wrap, the next alias is 2.
-                while (rev.ContainsKey(lastValue))    // Handle rollover
+                while (soidByAlias.ContainsKey(lastValue))    // Handle rollover
                     lastValue++;                        // This logic only works if the amount of connections of a same object is always less than ushort.MaxValue
             }
 
@@ -78,12 +78,12 @@ namespace LORVIBEX.Networking
             if (aliases.ContainsKey(soid) && aliases[soid] != alias)
                 throw new Exception(String.Format(StringTable.GetString107(), soid, aliases[soid]));
 
-            if (rev.ContainsKey(alias) && rev[alias] != soid)   // Check that no other SOID is using that alias
-                throw new Exception(String.Format(StringTable.GetString108(), alias, rev[alias]));
+            if (soidByAlias.ContainsKey(alias) && soidByAlias[alias] != soid)   // Check that no other SOID is using that alias
+                throw new Exception(String.Format(StringTable.GetString108(), alias, soidByAlias[alias]));
 
             // The last value is skipped at this point, but it is going to catch up, since the replacement of a value will be one by one...
             aliases[soid] = alias;
-            rev[alias] = soid;
+            soidByAlias[alias] = soid;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace LORVIBEX.Networking
 
             aliases.Remove(soid);
             // The freed alias can be handed out again by Upsert once lastValue reaches it.
-            rev.Remove(alias);
+            soidByAlias.Remove(alias);
         }
 
         /// <summary>
@@ -124,12 +124,12 @@ namespace LORVIBEX.Networking
         /// <returns></returns>
         public SOID GetSOID(ushort alias)
         {
-            if (this.rev.ContainsKey(alias))
-                return this.rev[alias];
+            if (this.soidByAlias.ContainsKey(alias))
+                return this.soidByAlias[alias];
 
             // An unknown alias throws rather than returning a default SOID; the message includes
             // the alias and the current number of entries.
-            throw new Exception(String.Format(StringTable.GetString110(), alias, rev.Count));
+            throw new Exception(String.Format(StringTable.GetString110(), alias, soidByAlias.Count));
         }
     }
 }
