@@ -44,11 +44,11 @@ namespace LORVIBEX.Networking
                 throw new ArgumentException(StringTable.GetString311());
             }
 			
-            string Protocol = m_Uri.Scheme;
+            string uriScheme = m_Uri.Scheme;
 			
-            if (!Protocol.Equals(StringTable.GetString283()) && !Protocol.Equals(StringTable.GetString284()))
+            if (!uriScheme.Equals(StringTable.GetString283()) && !uriScheme.Equals(StringTable.GetString284()))
             {
-                throw new ArgumentException(StringTable.GetString312() + Protocol);   
+                throw new ArgumentException(StringTable.GetString312() + uriScheme);   
             }
         }
 		
@@ -65,7 +65,7 @@ namespace LORVIBEX.Networking
                 // The certificate policy is process-wide. It is swapped in only for the connect
                 // call and always restored in the finally block, so other connections keep the
                 // previous policy even if the connect throws.
-                var cert = System.Net.ServicePointManager.CertificatePolicy;
+                var previousPolicy = System.Net.ServicePointManager.CertificatePolicy;
                 if(m_policy != null){
                     System.Net.ServicePointManager.CertificatePolicy = m_policy;
                 }
@@ -76,7 +76,7 @@ namespace LORVIBEX.Networking
                 }
                 finally
                 {
-                    System.Net.ServicePointManager.CertificatePolicy = cert;
+                    System.Net.ServicePointManager.CertificatePolicy = previousPolicy;
                 }
                 
                 if (OnOpen != null)
