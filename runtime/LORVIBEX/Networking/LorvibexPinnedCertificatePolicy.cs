@@ -27,7 +27,7 @@ namespace LORVIBEX.Networking
             }
 
             X509Certificate2 cert = new X509Certificate2(certificate);
-            var publicKey = certificate.GetPublicKeyString();
+            var publicKeyHex = certificate.GetPublicKeyString();
             var publicKeyBase64 = Convert.ToBase64String(certificate.GetPublicKey());
 
             // Validate
@@ -46,7 +46,7 @@ namespace LORVIBEX.Networking
 
             if (pinningSettings.PublicKeysHex != null)
                 foreach (var key in pinningSettings.PublicKeysHex)
-                    ok |= string.Equals(key, publicKey);
+                    ok |= string.Equals(key, publicKeyHex);
 
             // If every list is null or empty, ok stays false and every certificate is rejected.
             if (!ok)

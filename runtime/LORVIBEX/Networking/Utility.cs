@@ -8,8 +8,8 @@ public class Utility
     {
         // Resolves only types in the calling or core assembly under this namespace; an unresolved
         // name gives null and CreateInstance throws.
-        var ourType = Type.GetType("LORVIBEX.ServerObjects.Exceptions." + typeName);
-        return (Exception)Activator.CreateInstance(ourType);
+        var exceptionType = Type.GetType("LORVIBEX.ServerObjects.Exceptions." + typeName);
+        return (Exception)Activator.CreateInstance(exceptionType);
     }
 
     public static void ThrowExceptionsByName(string exceptionName)
