@@ -19,22 +19,13 @@ namespace LORVIBEX.ServerObjects
     internal class HookMethodMetaData
     {
         public Type MessageType = null;
-        public MethodInfo Info = null;
-        public HookPrediction prediction;
-        public int MessageArgumentPos = -1;
-        public int ContextArgumentPos = -1;
-        public HookSecurity security;
-        public bool isAsync = false;
-        public bool useInputSOs;
-
-        // The names Registry reads.
-        public MethodInfo HookMethod => Info;
-        public HookPrediction Prediction => prediction;
-        public HookSecurity Security => security;
-        public bool HasTask => isAsync;
-        public bool HookInputSOs => useInputSOs;
-        public int HookContextParamIndex => ContextArgumentPos;
-        public int MessageParamIndex => MessageArgumentPos;
+        public MethodInfo HookMethod = null;
+        public HookPrediction Prediction;
+        public int MessageParamIndex = -1;
+        public int HookContextParamIndex = -1;
+        public HookSecurity Security;
+        public bool ReturnsTask = false;
+        public bool UsesInputSOs;
 
         private HookMethodMetaData()
         {
@@ -50,13 +41,13 @@ namespace LORVIBEX.ServerObjects
         public static HookMethodMetaData ExtractMetaData(MethodInfo m, IGPFLogger logger)
         {
             HookMethodMetaData result = new HookMethodMetaData();
-            result.Info = m;
+            result.HookMethod = m;
             var parms = m.GetParameters();
             var returnType = m.ReturnType;
-            result.isAsync = returnType != null && typeof(System.Threading.Tasks.Task).IsAssignableFrom(returnType);
+            result.ReturnsTask = returnType != null && typeof(System.Threading.Tasks.Task).IsAssignableFrom(returnType);
             bool returnsVoid = (returnType == typeof(void));
 
-            if (!result.isAsync && !returnsVoid)
+            if (!result.ReturnsTask && !returnsVoid)
             {
                 logger.Warning($"{m.DeclaringType}/{m} is a hook method that must either return void or a Task.");
             }
@@ -64,7 +55,7 @@ namespace LORVIBEX.ServerObjects
             // Validate method handler signatures
             if (parms.Length == 1)
             {
-                result.MessageArgumentPos = 0;
+                result.MessageParamIndex = 0;
                 var type0 = parms[0].ParameterType;
                 if (((!type0.IsInterface) && (!typeof(ServerObjectMessage).IsAssignableFrom(type0))) ||
                    type0 == typeof(IHookContext))
@@ -83,11 +74,11 @@ namespace LORVIBEX.ServerObjects
                     var parm = parms[k].ParameterType;
                     if (parm == typeof(IHookContext))
                     {
-                        result.ContextArgumentPos = k;
+                        result.HookContextParamIndex = k;
                     }
                     else if (parm.IsInterface || typeof(ServerObjectMessage).IsAssignableFrom(parm))
                     {
-                        result.MessageArgumentPos = k;
+                        result.MessageParamIndex = k;
                         result.MessageType = parm;
                     }
                     else
@@ -97,7 +88,7 @@ namespace LORVIBEX.ServerObjects
                         throw new InvalidHookException(error);
                     }
                 }
-                if ((result.MessageArgumentPos == -1) || (result.ContextArgumentPos == -1))
+                if ((result.MessageParamIndex == -1) || (result.HookContextParamIndex == -1))
                 {
                     string error = "Method '" + m.DeclaringType.Name + "." + m.Name +
                          "' has an invalid signature; the arguments must be a " + nameof(ServerObjectMessage) + " and the " + nameof(IHookContext);
@@ -111,10 +102,10 @@ namespace LORVIBEX.ServerObjects
                 throw new InvalidHookException(error);
             }
 
-            var atribute = m.GetCustomAttribute<MessageHookAttribute>();
-            result.prediction = atribute.isClientPredictable ? HookPrediction.CORRECTABLE : HookPrediction.UNPREDICTABLE;
-            result.security = atribute.security;
-            result.useInputSOs = atribute.useInputSOs;
+            var attribute = m.GetCustomAttribute<MessageHookAttribute>();
+            result.Prediction = attribute.isClientPredictable ? HookPrediction.CORRECTABLE : HookPrediction.UNPREDICTABLE;
+            result.Security = attribute.security;
+            result.UsesInputSOs = attribute.useInputSOs;
 
             return result;
         }

@@ -241,9 +241,9 @@ namespace LORVIBEX.ServerObjects
                         // replaces NO_HOOK.
                         if (hook.Prediction == HookPrediction.UNPREDICTABLE) handlerInfo.HookPredictionType = HookPrediction.UNPREDICTABLE;
                         else if (handlerInfo.HookPredictionType == HookPrediction.NO_HOOK) handlerInfo.HookPredictionType = HookPrediction.CORRECTABLE;
-                        handlerInfo.HasTaskHook |= hook.HasTask;
+                        handlerInfo.HasTaskHook |= hook.ReturnsTask;
                         handlerInfo.HasServerSecretHook |= hook.Security == HookSecurity.SERVER_SECRET;
-                        handlerInfo.HookRequiresInputSOs |= hook.HookInputSOs;
+                        handlerInfo.HookRequiresInputSOs |= hook.UsesInputSOs;
                     }
                 }
             }
@@ -286,7 +286,7 @@ namespace LORVIBEX.ServerObjects
                 if (messageTypeHook.HookContextParamIndex >= 0)
                 {
                     IHookContext context;
-                    if (messageTypeHook.HookInputSOs)
+                    if (messageTypeHook.UsesInputSOs)
                     {
                         context = new HookContext
                         {
@@ -315,7 +315,7 @@ namespace LORVIBEX.ServerObjects
                     args = new object[] { message };
                 }
                 var invoke = messageTypeHook.HookMethod.Invoke(null, args);
-                if (messageTypeHook.HasTask)
+                if (messageTypeHook.ReturnsTask)
                 {
                     var taskHook = invoke as Task;
                     // Awaited in sequence, so hooks run one after another and an exception stops
