@@ -85,7 +85,7 @@ namespace LORVIBEX.ServerObjects
             }
         }
 
-        static void AddServerInfos(IGPFLogger logger)
+        static void BuildMessageHandlerInfos(IGPFLogger logger)
         {
             foreach (var kv in infoDict)
             {
@@ -158,7 +158,7 @@ namespace LORVIBEX.ServerObjects
         {
             // Without Instance only static methods are returned, which matches the null target
             // used when hooks are invoked.
-            var methods = t.GetMethods(BindingFlags.Default | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            var methods = t.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
             foreach (var m in methods)
             {
                 var attr = m.GetCustomAttribute<MessageHookAttribute>();
@@ -220,9 +220,9 @@ namespace LORVIBEX.ServerObjects
         }
 
         /// <summary>
-        /// Must run after AddServerInfos, since it reads messageHandlerInfo from every info.
+        /// Must run after BuildMessageHandlerInfos, since it reads messageHandlerInfo from every info.
         /// </summary>
-        public static void PutHookInfoInSoHanderInfo()
+        public static void PutHookInfoInSoHandlerInfo()
         {
             foreach (var kv in infoDict)
             {
@@ -269,17 +269,17 @@ namespace LORVIBEX.ServerObjects
                 // client-session handlers, so secret-only logic never runs where clients could see
                 // it.
                 var info = GetInfo(so.Id);
-                var setContext = false;
+                var isClientSessionHandler = false;
                 if (info.messageHandlerInfo.MessageHandlers.ContainsKey(message.GetType()))
                 {
                     var handler = info.messageHandlerInfo.MessageHandlers[message.GetType()];
-                    setContext = handler.ClientSession;
+                    isClientSessionHandler = handler.ClientSession;
                 }
-                if (messageTypeHook.Security == HookSecurity.SERVER_SECRET && (info.isSyncable || setContext))
+                if (messageTypeHook.Security == HookSecurity.SERVER_SECRET && (info.isSyncable || isClientSessionHandler))
                 {
                     var subclassMessageTypeName = (messageTypeHook.MessageType == message.GetType()) ? message.GetType().Name : (message.GetType().Name + " (extends " + messageTypeHook.MessageType.Name + ")");
-                    var messageHandlerName = messageTypeHook.HookMethod.DeclaringType.Name + "." + messageTypeHook.HookMethod.Name;
-                    var msg = $"Security violation. Attempt to handle non server secret kind message (type={subclassMessageTypeName}) in hook({messageHandlerName}/{messageTypeHook.Security}).";
+                    var hookName = messageTypeHook.HookMethod.DeclaringType.Name + "." + messageTypeHook.HookMethod.Name;
+                    var msg = $"Security violation. Attempt to handle non server secret kind message (type={subclassMessageTypeName}) in hook({hookName}/{messageTypeHook.Security}).";
                     throw new SecurityException(msg);
                 }
                 object[] args;
@@ -314,13 +314,12 @@ namespace LORVIBEX.ServerObjects
                 {
                     args = new object[] { message };
                 }
-                var invoke = messageTypeHook.HookMethod.Invoke(null, args);
+                var hookResult = messageTypeHook.HookMethod.Invoke(null, args);
                 if (messageTypeHook.ReturnsTask)
                 {
-                    var taskHook = invoke as Task;
                     // Awaited in sequence, so hooks run one after another and an exception stops
                     // the remaining hooks.
-                    await taskHook;
+                    await (hookResult as Task);
                 }
             }
             // True means at least one hook matched, even if none changed anything.
@@ -389,8 +388,7 @@ namespace LORVIBEX.ServerObjects
                     baseHooks.Add(hookDict[closestAncestor]);
                 }
 
-                var parent = closestAncestor.BaseType;
-                closestAncestor = parent;
+                closestAncestor = closestAncestor.BaseType;
             }
             while (closestAncestor != null);
 
@@ -452,11 +450,11 @@ namespace LORVIBEX.ServerObjects
             bool isMessageClassFound = false;
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                var customerAssembly = assembly.GetType(className);
-                if (customerAssembly != null)
+                var messageMapClass = assembly.GetType(className);
+                if (messageMapClass != null)
                 {
                     isMessageClassFound = true;
-                    var fieldInfo = customerAssembly.GetField(fieldName);
+                    var fieldInfo = messageMapClass.GetField(fieldName);
                     var orderedMessages = fieldInfo.GetValue(null) as List<Type>;
                     foreach (var type in orderedMessages)
                     {
@@ -503,10 +501,10 @@ namespace LORVIBEX.ServerObjects
                 var customerAssembly = Assembly.Load(assemblyName);
 
                 AddInfo(customerAssembly);
-                AddServerInfos(logger);
+                BuildMessageHandlerInfos(logger);
                 DoWarm(customerAssembly);
                 DoDynamicReadMessageOrder(customerAssembly);
-                PutHookInfoInSoHanderInfo();
+                PutHookInfoInSoHandlerInfo();
                 Auth.Initialize(customerAssembly, authServerConfigs, logger);
             }
             else
@@ -517,9 +515,9 @@ namespace LORVIBEX.ServerObjects
                     DoWarm(assembly);
                     Auth.Initialize(assembly, authServerConfigs, logger);
                 }
-                AddServerInfos(logger);
+                BuildMessageHandlerInfos(logger);
                 DoReadMessageOrder(serverObjectMessageMapClassname, ORDERED_MESSAGE_TYPES_NAME);
-                PutHookInfoInSoHanderInfo();
+                PutHookInfoInSoHandlerInfo();
             }
         }
 
@@ -548,8 +546,7 @@ namespace LORVIBEX.ServerObjects
             // Initialize fills HookInputSOs through AddHookInputProvider, so it must run before
             // the copy.
             Initialize();
-            var list = new List<SOID>(HookInputSOs.inputSOids);
-            return list;
+            return new List<SOID>(HookInputSOs.inputSOids);
         }
 
         public static void Warm()
@@ -579,8 +576,7 @@ namespace LORVIBEX.ServerObjects
 
         public static IdPrefix GetPrefix<T>()
         {
-            var serverObjectType = typeof(T);
-            return GetPrefix(serverObjectType);
+            return GetPrefix(typeof(T));
         }
 
         /// <summary>
@@ -591,8 +587,7 @@ namespace LORVIBEX.ServerObjects
         {
             var idPrefix = soID.Prefix;
             Initialize();
-            var type = infoDict[idPrefix].LatestType;
-            return type;
+            return infoDict[idPrefix].LatestType;
         }
 
         public static ServerObjInfo GetInfo(IdPrefix prefix)
@@ -638,8 +633,7 @@ namespace LORVIBEX.ServerObjects
             }
             // Values are joined in key order, so the same keys in another order give a different
             // ID; keys a,b with 1 and 2 give "1:2".
-            var combined = string.Join(":", fields);
-            return combined;
+            return string.Join(":", fields);
         }
 
         public static T GetField<T>(string token, string key)
@@ -655,8 +649,7 @@ namespace LORVIBEX.ServerObjects
             {
                 // A direct cast only succeeds for the exact boxed JSON type; JSON integers become
                 // long, so asking for int returns default.
-                var typedField = (T)field;
-                return typedField;
+                return (T)field;
             }
             catch
             {
@@ -673,15 +666,13 @@ namespace LORVIBEX.ServerObjects
                 byte[] data = Encoding.ASCII.GetBytes(suffix);
                 byte[] hash = md5.ComputeHash(data);
                 var fullBase64 = Convert.ToBase64String(hash);
-                var idSuffix = IdSuffix.Clean(fullBase64);
-                return idSuffix;
+                return IdSuffix.Clean(fullBase64);
             }
         }
 
         public static string UncleanId(string cleanedId)
         {
-            var uncleanId = cleanedId.Replace("_", "/").Replace("-", "+").Replace("col", ":");
-            return uncleanId;
+            return cleanedId.Replace("_", "/").Replace("-", "+").Replace("col", ":");
         }
 
         /// <summary>
