@@ -21,16 +21,14 @@ public abstract partial class ServerObject {
             $"{exception.Message}\n{exception.StackTrace}");
     }
 
-    public static SOUpdateResult UpdateBlocking(ServerObject so, ServerObjectMessage msg, IGPFLogger Logger) {
-        Task<SOUpdateResult> t = UpdateAsync(so, msg, Logger);
+    public static SOUpdateResult UpdateBlocking(ServerObject so, ServerObjectMessage msg, IGPFLogger logger) {
         // Blocks the calling thread on the async update until it finishes.
-        SOUpdateResult result = t.Result;
-        return result;
+        return UpdateAsync(so, msg, logger).Result;
     }
 
-    public static async Task<SOUpdateResult> UpdateAsync(ServerObject so, ServerObjectMessage msg, IGPFLogger Logger) {
+    public static async Task<SOUpdateResult> UpdateAsync(ServerObject so, ServerObjectMessage msg, IGPFLogger logger) {
         bool success = false;
-        so.Logger = Logger;
+        so.Logger = logger;
         // A new list replaces the old one, so lists taken earlier from GetOutcomes are left
         // untouched.
         ClearOutcomes(so);
@@ -123,8 +121,7 @@ public abstract partial class ServerObject {
 
     private static bool IsAsyncStateMachine(MethodInfo method) {
         Type attributeType = typeof(AsyncStateMachineAttribute);
-        var attribute = method.GetCustomAttribute(attributeType) as AsyncStateMachineAttribute;
-        return attribute != null;
+        return method.GetCustomAttribute(attributeType) != null;
     }
 
     public static MethodInfo GetHandler(Type soType, Type messageType) {
@@ -157,21 +154,21 @@ public abstract partial class ServerObject {
                 var isAsync = IsAsyncStateMachine(mi);
 
                 if (mi.Name != MessageHandlerFunctionName) {
-                    info.HasPreMessage |= HasOverridenHandler(mi, nameof(PreMessage));
-                    info.HasPreMessageAsync |= HasOverridenHandler(mi, nameof(PreMessageAsync));
-                    info.HasPostMessage |= HasOverridenHandler(mi, nameof(PostMessage));
-                    info.HasPostMessageAsync |= HasOverridenHandler(mi, nameof(PostMessageAsync));
+                    info.HasPreMessage |= HasOverriddenHandler(mi, nameof(PreMessage));
+                    info.HasPreMessageAsync |= HasOverriddenHandler(mi, nameof(PreMessageAsync));
+                    info.HasPostMessage |= HasOverriddenHandler(mi, nameof(PostMessage));
+                    info.HasPostMessageAsync |= HasOverriddenHandler(mi, nameof(PostMessageAsync));
                     continue;
                 }
 
                 var parms = mi.GetParameters();
                 if (parms.Length != 1) continue;
-                var mt = parms[0].ParameterType;
-                if (!typeof(ServerObjectMessage).IsAssignableFrom(mt)) continue;
+                var messageType = parms[0].ParameterType;
+                if (!typeof(ServerObjectMessage).IsAssignableFrom(messageType)) continue;
                 // Types are scanned from most derived upwards, so a derived handler for a message
                 // type wins over one in a base class.
-                if (!info.MessageHandlers.ContainsKey(mt)) {
-                    info.AddHandler(mi, mt, returnsTask, isAsync);
+                if (!info.MessageHandlers.ContainsKey(messageType)) {
+                    info.AddHandler(mi, messageType, returnsTask, isAsync);
                 }
 
                 // Handlers should return void or a Task; any other return value triggers only a
@@ -188,7 +185,7 @@ public abstract partial class ServerObject {
         return info;
     }
 
-    public static bool HasOverridenHandler(MethodInfo method, string methodName) {
+    public static bool HasOverriddenHandler(MethodInfo method, string methodName) {
         if (method.Name == methodName) {
             var parms = method.GetParameters();
             if (parms.Length == 1) {
@@ -234,8 +231,7 @@ public abstract partial class ServerObject {
         // TargetInvocationException.
         var res = messageHandlerInfo.Method.Invoke(this, new object[] { message });
         if (messageHandlerInfo.IsTask) {
-            var resTask = res as Task;
-            await resTask;
+            await (res as Task);
         }
     }
 
@@ -245,8 +241,7 @@ public abstract partial class ServerObject {
     /// </summary>
     public static ServerObject CreateDefault(Type type) {
         try {
-            var obj = Activator.CreateInstance(type) as ServerObject;
-            return obj;
+            return Activator.CreateInstance(type) as ServerObject;
         } catch (TargetInvocationException ex) {
             Exception e = ex;
             if (ex.InnerException != null) {
@@ -338,8 +333,7 @@ public abstract partial class ServerObject {
             versions.Add(t, v);
         }
 
-        var latestType = info.LatestType;
-        _GetMigrationPath(migrationMethods, latestType, currentSoType, versions);
+        FindMigrationPath(migrationMethods, info.LatestType, currentSoType, versions);
 
         return migrationMethods;
     }
@@ -349,23 +343,23 @@ public abstract partial class ServerObject {
     /// on soType that returns soType and takes a registered type is one edge. A path is kept only
     /// if it ends exactly at the current type; dead ends are removed again.
     /// </summary>
-    private static bool _GetMigrationPath(List<MethodInfo> migrationMethods, Type soType, Type currentSoType, Dictionary<Type, int> versions) {
+    private static bool FindMigrationPath(List<MethodInfo> migrationMethods, Type soType, Type currentSoType, Dictionary<Type, int> versions) {
         int currentVersion = versions[currentSoType];
-        int latestVersion = versions[soType];
+        int targetVersion = versions[soType];
         const string migrationMethodName = nameof(ISOMigration.MigrateToLatest);
 
         var methods = soType.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         foreach (var methodInfo in methods) {
             if (methodInfo.Name != migrationMethodName) continue;
             if (methodInfo.ReturnType != soType) continue;
-            var generics = methodInfo.GetParameters();
-            if (generics.Length != 1) continue;
-            var otherSoType = generics[0].ParameterType;
+            var parameters = methodInfo.GetParameters();
+            if (parameters.Length != 1) continue;
+            var otherSoType = parameters[0].ParameterType;
             if (!versions.ContainsKey(otherSoType)) continue;
             int otherVersion = versions[otherSoType];
-            // Only source versions between the current and the latest version are followed, so the
+            // Only source versions between the current and the target version are followed, so the
             // search cannot step outside that range.
-            if (latestVersion < otherVersion || otherVersion < currentVersion) continue;
+            if (targetVersion < otherVersion || otherVersion < currentVersion) continue;
 
             //add found migration method
             migrationMethods.Add(methodInfo);
@@ -374,7 +368,7 @@ public abstract partial class ServerObject {
             if (otherSoType == currentSoType) return true;
 
             //try to find target version, backtrack if not found
-            bool found = _GetMigrationPath(migrationMethods, otherSoType, currentSoType, versions);
+            bool found = FindMigrationPath(migrationMethods, otherSoType, currentSoType, versions);
             if (found) return true;
 
             //else remove that migration method
