@@ -153,13 +153,13 @@ namespace LORVIBEX.ServerObjects
         {
             return !MessageDest.EqualsSoid(lhs, rhs);
         }
-        public static bool operator ==(BaseSOID rhs, MessageDest lhs)
+        public static bool operator ==(BaseSOID soid, MessageDest dest)
         {
-            return MessageDest.EqualsSoid(lhs, rhs);
+            return MessageDest.EqualsSoid(dest, soid);
         }
-        public static bool operator !=(BaseSOID rhs, MessageDest lhs)
+        public static bool operator !=(BaseSOID soid, MessageDest dest)
         {
-            return !MessageDest.EqualsSoid(lhs, rhs);
+            return !MessageDest.EqualsSoid(dest, soid);
         }
         public static string SerializeToString(MessageDest dest)
         {
