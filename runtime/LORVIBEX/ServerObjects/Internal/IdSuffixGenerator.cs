@@ -16,17 +16,17 @@ namespace LORVIBEX.ServerObjects.Internal
             // 1, so the zero-valued character is never produced alone.
             long number = Interlocked.Increment(ref uniqueNumber);
 
-            var rootstuff = new StringBuilder();
+            var digits = new StringBuilder();
             do
             {
                 // Base-52 digits are prepended, most significant first. For example, 53 becomes
                 // Alphabet[1] followed by Alphabet[1]. ALPHABET needs at least 52 characters.
-                rootstuff.Insert(0, Alphabet[number % 52]);
+                digits.Insert(0, Alphabet[number % 52]);
                 number /= 52;
             }
             while (number > 0);
             
-            return (IdSuffix)rootstuff.ToString();
+            return digits.ToString();
         }
     }
 
@@ -44,8 +44,7 @@ namespace LORVIBEX.ServerObjects.Internal
             // 32 bytes become 44 Base64 characters before cleaning.
             string randomString = Convert.ToBase64String(bytes);
             
-            var idSuffix = IdSuffix.Clean(randomString);
-            return idSuffix;
+            return IdSuffix.Clean(randomString);
         }
     }
 }
