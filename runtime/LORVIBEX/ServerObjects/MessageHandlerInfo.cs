@@ -227,9 +227,9 @@ namespace LORVIBEX.ServerObjects
         public static byte[] MessagePackSerialize(object obj)
         {
             // The stream is disposed here, after ToArray has already copied the bytes out.
-            using (MemoryStream sbuf = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
-                return MessagePackSerialize(obj, sbuf);
+                return MessagePackSerialize(obj, stream);
             }
         }
 
@@ -300,7 +300,7 @@ namespace LORVIBEX.ServerObjects
                     ms.Write(data, 0, data.Length);
                     ms.Position = 0;
                     var ser = MessagePackSerializer.Get(t);
-                    return (object) ser.Unpack(ms);
+                    return ser.Unpack(ms);
                 }
             }
             catch
@@ -324,7 +324,7 @@ namespace LORVIBEX.ServerObjects
                     ms.Write(data, 0, data.Length);
                     ms.Position = 0;
                     MessagePackSerializer<T> ser = MessagePackSerializer.Get<T>();
-                    return (T) ser.Unpack(ms);
+                    return ser.Unpack(ms);
                 }
             }
             catch
