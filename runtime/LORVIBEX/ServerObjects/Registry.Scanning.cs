@@ -43,7 +43,7 @@ namespace LORVIBEX.ServerObjects
         /// <summary>
         /// A set, so a startup type found twice is created and started only once.
         /// </summary>
-        private static HashSet<Type> type_Startup = new HashSet<Type>();
+        private static HashSet<Type> startupTypes = new HashSet<Type>();
         private static bool _initialized = false;
         /// <summary>
         /// Guards Warm separately from Initialize, so warming can run before or after
@@ -75,7 +75,7 @@ namespace LORVIBEX.ServerObjects
                     if (type.IsAbstract || type.IsInterface) continue;
 
                     ProcessServerObject(type);
-                    Processstartup(type);
+                    ProcessStartup(type);
                     ProcessHookInputType(type);
                 }
             }
@@ -150,13 +150,13 @@ namespace LORVIBEX.ServerObjects
             }
         }
 
-        private static void Processstartup(Type type)
+        private static void ProcessStartup(Type type)
         {
             if (type.IsSubclassOf(typeof(Startup)))
             {
-                if (!type_Startup.Contains(type))
+                if (!startupTypes.Contains(type))
                 {
-                    type_Startup.Add(type);
+                    startupTypes.Add(type);
                 }
             }
         }
@@ -238,11 +238,11 @@ namespace LORVIBEX.ServerObjects
             var list = new List<HookRegistration>();
 
             IEnumerable<Type> interfaces = type.GetInterfaces();
-            foreach (Type inter in interfaces)
+            foreach (Type interfaceType in interfaces)
             {
-                if (messageHookInfo.ContainsKey(inter))
+                if (messageHookInfo.ContainsKey(interfaceType))
                 {
-                    HookRegistration i = messageHookInfo[inter];
+                    HookRegistration i = messageHookInfo[interfaceType];
                     list.Add(i);
                 }
             }
@@ -279,13 +279,13 @@ namespace LORVIBEX.ServerObjects
         {
             // Looks up the generated serializer class by its full name; assemblies without it are
             // skipped.
-            Type intance = a.GetType($"{Registry.generatedCodeNamespace}.{Registry.registerSerializersClassName}");
-            if (intance != null)
+            Type serializersClass = a.GetType($"{Registry.generatedCodeNamespace}.{Registry.registerSerializersClassName}");
+            if (serializersClass != null)
             {
                 // Server objects and messages each have their own MsgPack context, so both
                 // registration methods must run.
-                intance.GetMethod(Registry.registerServerObjectSerializersMethodName).Invoke(null, new object[1] { ServerObject.msgPackContext });
-                intance.GetMethod(Registry.registerSoMessageSerializersMethodName).Invoke(null, new object[1] { ServerObjectMessage.msgPackContext });
+                serializersClass.GetMethod(Registry.registerServerObjectSerializersMethodName).Invoke(null, new object[1] { ServerObject.msgPackContext });
+                serializersClass.GetMethod(Registry.registerSoMessageSerializersMethodName).Invoke(null, new object[1] { ServerObjectMessage.msgPackContext });
             }
         }
 
@@ -293,12 +293,12 @@ namespace LORVIBEX.ServerObjects
 
         private static void SetOrderedMessagesFromNames(Assembly a)
         {
-            Type intance = a.GetType(StringTable.GetString151());
-            if (intance != null)
+            Type messageListClass = a.GetType(StringTable.GetString151());
+            if (messageListClass != null)
             {
-                List<string> orderdMessageTypeNames = intance.GetField(Registry.ORDERED_MESSAGE_TYPES_NAME).GetValue(null) as List<string>;
-                var s2c = new List<Type>();
-                foreach (string name in orderdMessageTypeNames)
+                List<string> orderedMessageTypeNames = messageListClass.GetField(Registry.ORDERED_MESSAGE_TYPES_NAME).GetValue(null) as List<string>;
+                var orderedTypes = new List<Type>();
+                foreach (string name in orderedMessageTypeNames)
                 {
                     Type messageType = a.GetType(name);
                     if (messageType == null)
@@ -312,12 +312,12 @@ namespace LORVIBEX.ServerObjects
                     {
                         messageType = typeof(object);
                     }
-                    s2c.Add(messageType);
+                    orderedTypes.Add(messageType);
                     // With several unknown names, the object entry is overwritten but its value
                     // stays the same.
                     typeByFullName[messageType.FullName] = messageType;
                 }
-                ServerObjectMessage.SetOrderedMessageTypes(s2c);
+                ServerObjectMessage.SetOrderedMessageTypes(orderedTypes);
             }
         }
 
@@ -328,11 +328,11 @@ namespace LORVIBEX.ServerObjects
             {
                 // Despite the parameter name, assemblyName is looked up as a full type name in
                 // each loaded assembly.
-                Type intance = assem.GetType(assemblyName);
-                if (intance != null)
+                Type holderType = assem.GetType(assemblyName);
+                if (holderType != null)
                 {
                     foundAssembly = true;
-                    ServerObjectMessage.SetOrderedMessageTypes(intance.GetField(typeName).GetValue(null) as List<Type>);
+                    ServerObjectMessage.SetOrderedMessageTypes(holderType.GetField(typeName).GetValue(null) as List<Type>);
                     break;
                 }
             }
