@@ -19,10 +19,10 @@ namespace LORVIBEX.ServerObjects
         public Type SoType;
         public Type MsgType;
 
-        public MissingHandlerException(Type SoType, Type MsgType)
+        public MissingHandlerException(Type soType, Type msgType)
         {
-            this.SoType = SoType;
-            this.MsgType = MsgType;
+            SoType = soType;
+            MsgType = msgType;
         }
     }
 }
