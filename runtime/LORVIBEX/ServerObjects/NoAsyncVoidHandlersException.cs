@@ -7,8 +7,8 @@ using LORVIBEX.ServerObjects;
 namespace LORVIBEX.ServerObjects
 {
     /// <summary>
-    /// Instances of this type should be thrown when a server exception handler has detected a request
-    /// for a server object message combination that does not have a server object message handler.
+    /// Instances of this type should be thrown when the server object message handler found for a
+    /// server object message combination is async void, so it cannot be awaited.
     /// </summary>
     public class NoAsyncVoidHandlersException : Exception
     {
