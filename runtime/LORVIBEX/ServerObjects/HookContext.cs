@@ -28,12 +28,8 @@ namespace LORVIBEX.ServerObjects
     /// </summary>
     public class HookInputSOs
     {
-        /// <summary>Additional SOs that are required to be loaded for serving a REST request.</summary>
-        internal static HashSet<SOID> additionalRestLoads = new HashSet<SOID>();
-        // The same set under the names its other readers use.
-        internal static HashSet<SOID> inputSOids => additionalRestLoads;
-        internal static HashSet<SOID> az => additionalRestLoads;
-        internal static HashSet<SOID> Instance => additionalRestLoads;
+        /// <summary>SOIDs of the hook-input server objects (from IMessageHookInputProvider).</summary>
+        internal static HashSet<SOID> inputSOids = new HashSet<SOID>();
 
         public static void SetSO(SOID soid, ServerObject so)
         {
@@ -84,7 +80,7 @@ namespace LORVIBEX.ServerObjects
         {
             get
             {
-                return (ServerObject)_self;
+                return _self;
             }
             set
             {
@@ -126,9 +122,9 @@ namespace LORVIBEX.ServerObjects
 
         #region GetSO
 
-        private void Common(SOID soid)
+        private void EnsureInputSOAvailable(SOID soid)
         {
-            if (!HookInputSOs.additionalRestLoads.Contains(soid))
+            if (!HookInputSOs.inputSOids.Contains(soid))
                 throw new ArgumentException(String.Format("Server Object '{0}' is a hook only input Server Object. " +
                     "REST calls cannot depend on more than one hook only input Server Object.", soid));
 
@@ -138,22 +134,20 @@ namespace LORVIBEX.ServerObjects
 
         public ServerObject GetSO(SOID soid)
         {
-            Common(soid);
+            EnsureInputSOAvailable(soid);
             return HookInputSOs.GetSO(soid);
         }
 
         public T GetSO<T>(SOID soid) where T : ServerObject
         {
-            Common(soid);
-            var so = HookInputSOs.GetSO(soid);
-            return so as T;
+            EnsureInputSOAvailable(soid);
+            return HookInputSOs.GetSO(soid) as T;
         }
 
         public T GetSO<T>(SOID<T> soid) where T : ServerObject
         {
-            Common(soid);
-            var so = HookInputSOs.GetSO(soid);
-            return so as T;
+            EnsureInputSOAvailable(soid);
+            return HookInputSOs.GetSO(soid) as T;
         }
 
         #endregion
@@ -180,7 +174,7 @@ namespace LORVIBEX.ServerObjects
         {
             get
             {
-                return (ServerObject)_self;
+                return _self;
             }
             set
             {
