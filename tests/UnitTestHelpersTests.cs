@@ -169,7 +169,7 @@ namespace LORVIBEX.Tests
                 Assert.Equal(5, alice.points);
 
                 // SendREST reaches the simulated REST gateway (MockCloud.SendRestAsync), which stops at once: the content
-                // types it accepts are hidden strings (StringTable.GetString208/209, App/Caching/MockDataRestClient.cs:59).
+                // types it accepts are hidden strings (StringTable.GetString208/209, App/Caching/RequestValidator.cs:59).
                 var response = await SendREST(new RESTRequest(), "leaderboard");
                 Assert.Equal(HttpStatusCode.UnsupportedMediaType, response.httpStatusCode);
                 WallClockMs = clock.ElapsedMilliseconds;

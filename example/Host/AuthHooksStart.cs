@@ -189,7 +189,7 @@ namespace LORVIBEXHost
         /// <summary>
         /// `rest`: REST requests through MockCloud.SendRestAsync (the simulated REST gateway) to the example's board
         /// and to an object that does not exist. The gateway's accepted content types and the name of its object-id
-        /// header are hidden strings (App/Caching/MockDataRestClient.cs, RequestValidator.Validate): the request
+        /// header are hidden strings (App/Caching/RequestValidator.cs, RequestValidator.Validate): the request
         /// carries the default content type and no id header, and the answers show where the gateway stops.
         /// </summary>
         [Start("rest")]
