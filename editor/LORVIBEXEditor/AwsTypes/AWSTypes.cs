@@ -68,11 +68,11 @@ namespace LORVIBEXEditor.AwsTypes
         public const string UNKNOWN_TEXT = "Unknown";
         public const string REMOVED_STATE = "REMOVED";
         // Passed to AwsCliCommand as the output format of the describe-stacks calls, whose JSON is parsed.
-        public const string CLOUD_FORMATION = "json";
+        public const string JSON_OUTPUT_FORMAT = "json";
 
         public static class StacksPanel
         {
-            public const string DESCRIBING_STACKS_DESC = "cloudformation describe-stacks";
+            public const string DESCRIBE_STACKS_COMMAND = "cloudformation describe-stacks";
             // Passed unquoted as the --reason of ecs stop-task, so one word each.
             public const string DEACTIVATED_VIA_CLEAR_STACK_STATE = "ClearStack";
             public const string DEACTIVATED_VIA_RESTART_STATE = "RestartStack";

@@ -10,7 +10,7 @@ namespace LORVIBEXEditor.AwsTypes
         public const string BlankString = "";
         public const string HttpsPrefix = "https://";
         public const string PathSeparator = "/";
-        public const string QUICSuffix = "/";
+        public const string UriTrailingSlash = "/";
     }
 
     /// <summary>
@@ -18,10 +18,10 @@ namespace LORVIBEXEditor.AwsTypes
     /// </summary>
     public static class Constant
     {
-        public const string COMPLIANCE_FOLDER_PATH = "Library/LORVIBEX";
+        public const string LOCAL_DATA_FOLDER_PATH = "Library/LORVIBEX";
         public const string LORVIBEX_TAG = "LORVIBEX";
         public const string LORVIBEX_TAG_VALUE = "true";
-        public const string COMPLIANCE_FARGATE_ECS_TASK_ARN = "FargateEcsTaskArn";
+        public const string FARGATE_ECS_TASK_ARN_OUTPUT_KEY = "FargateEcsTaskArn";
     }
 
     public static class LORVIBEXComponent
@@ -42,7 +42,7 @@ namespace LORVIBEXEditor.AwsTypes
     /// <summary>
     /// The stack the deploy window shows is the user's selected stack.
     /// </summary>
-    public static class FGSaveStack
+    public static class DeployWindowSelectedStack
     {
         public static StackIdentifier StackId => LORVIBEXSettings.userSettings.serverSettings.selectedStack;
 
@@ -87,7 +87,7 @@ namespace LORVIBEXEditor.AwsTypes
         public static string DockerImage { get; set; }
     }
 
-    public static class DeploymentPropertiesWindow
+    public static class ServerApiVersion
     {
         public const string DefaultAPIVersion = "1";
     }

@@ -44,7 +44,7 @@ namespace LORVIBEXEditor.AwsTypes
         {
             // Folder name joins name and region with a hyphen, e.g. name "game" in region
             // "eu-west-1" gives "game-eu-west-1".
-            get { return Path.Combine(Constant.COMPLIANCE_FOLDER_PATH, LORVIBEXComponent.AWS_COMPONENT_TYPE, name + "-" + region); }
+            get { return Path.Combine(Constant.LOCAL_DATA_FOLDER_PATH, LORVIBEXComponent.AWS_COMPONENT_TYPE, name + "-" + region); }
         }
 
         public bool isValid
@@ -187,7 +187,7 @@ namespace LORVIBEXEditor.AwsTypes
                     }
                 }
 
-                return !string.IsNullOrEmpty(GetOutputValue(Constant.COMPLIANCE_FARGATE_ECS_TASK_ARN));
+                return !string.IsNullOrEmpty(GetOutputValue(Constant.FARGATE_ECS_TASK_ARN_OUTPUT_KEY));
             }
         }
 

@@ -90,9 +90,9 @@ namespace LORVIBEXEditor.AwsTypes
         {
             availableAuthServers = Registry.GetAllAuthServerIds();
 
-            if (FGSaveStack.StackId != null && FGSaveStack.StackId.isValid)
+            if (DeployWindowSelectedStack.StackId != null && DeployWindowSelectedStack.StackId.isValid)
             {
-                LorvibexServerDeployWindow.SetStack(FGSaveStack.StackId);
+                LorvibexServerDeployWindow.SetStack(DeployWindowSelectedStack.StackId);
             }
             else
             {
@@ -123,7 +123,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// </summary>
         private void OnDestroy()
         {
-            FGSaveStack.SetStack(new StackIdentifier());
+            DeployWindowSelectedStack.SetStack(new StackIdentifier());
         }
 
         private static void ResetToDefaultSettings()
@@ -163,7 +163,7 @@ namespace LORVIBEXEditor.AwsTypes
             selectedStack = identifier;
             showEnvironmentVariables = stackSettings.SoEnv.Count != 0;
 
-            FGSaveStack.SetStack(selectedStack);
+            DeployWindowSelectedStack.SetStack(selectedStack);
         }
 
         /// <summary>

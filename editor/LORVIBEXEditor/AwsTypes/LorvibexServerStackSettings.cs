@@ -136,13 +136,13 @@ namespace LORVIBEXEditor.AwsTypes
 					domain = domain.Substring(0, domain.Length - 1);
 				}
 
-				return Defaults.HttpsPrefix + domain + Defaults.QUICSuffix;
+				return Defaults.HttpsPrefix + domain + Defaults.UriTrailingSlash;
 			}
 			else
 			{
 				// With DNS off the address is built from PublicIp, and Domain and Subdomain are
 				// ignored.
-				return Defaults.HttpsPrefix + PublicIp + Defaults.QUICSuffix;
+				return Defaults.HttpsPrefix + PublicIp + Defaults.UriTrailingSlash;
 			}
 		}
 	}

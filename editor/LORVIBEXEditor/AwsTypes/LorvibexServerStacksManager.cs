@@ -459,8 +459,8 @@ namespace LORVIBEXEditor.AwsTypes
                 RefreshingRegions.Add(region);
             }
 
-            string stackDescription = Constants.StacksPanel.DESCRIBING_STACKS_DESC;
-            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, region, Constants.CLOUD_FORMATION);
+            string stackDescription = Constants.StacksPanel.DESCRIBE_STACKS_COMMAND;
+            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, region, Constants.JSON_OUTPUT_FORMAT);
             await command.RunWait();
             if ( command.Success )
             {
@@ -547,8 +547,8 @@ namespace LORVIBEXEditor.AwsTypes
                 RefreshingStacks.Add(stackInfo);
             }
             
-            string stackDescription = Constants.StacksPanel.DESCRIBING_STACKS_DESC + " --stack-name " + stackInfo.name;
-            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, stackInfo.region, Constants.CLOUD_FORMATION);
+            string stackDescription = Constants.StacksPanel.DESCRIBE_STACKS_COMMAND + " --stack-name " + stackInfo.name;
+            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, stackInfo.region, Constants.JSON_OUTPUT_FORMAT);
             await command.RunWait();
             if (!command.Success)
             {
@@ -867,7 +867,7 @@ namespace LORVIBEXEditor.AwsTypes
                 {
                     allCurrentVars[defaultVars.Key] = defaultVars.Value;
                 }
-                allCurrentVars[LORVIBEXBuildEvents.OLD_API_VERSION_ENV_VAR_NAME] = DeploymentPropertiesWindow.DefaultAPIVersion;
+                allCurrentVars[LORVIBEXBuildEvents.OLD_API_VERSION_ENV_VAR_NAME] = ServerApiVersion.DefaultAPIVersion;
                 foreach (var cfPair in result)
                 {
                     if ( !allCurrentVars.ContainsKey( cfPair.Key ) )
