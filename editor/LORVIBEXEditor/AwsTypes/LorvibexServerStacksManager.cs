@@ -18,7 +18,7 @@ namespace LORVIBEXEditor.AwsTypes
     public static class LorvibexServerStacksManager
     {
         // Limit on the number of region refreshes running at the same time.
-        const int s_updateGap = 3;
+        const int s_regionRefreshLimit = 3;
 
         // Current state of the manager.
         static State s_state;
@@ -410,8 +410,7 @@ namespace LORVIBEXEditor.AwsTypes
             // Finally update the IP for dns disabled servers
             if ( !settings.UseDNS )
             {
-                var ip = await LorvibexServerStackOperations.GetPublicIp(settings.ClusterId, region);
-                settings.PublicIp = ip;
+                settings.PublicIp = await LorvibexServerStackOperations.GetPublicIp(settings.ClusterId, region);
             }
         }
 
@@ -428,9 +427,9 @@ namespace LORVIBEXEditor.AwsTypes
                 while ( regions.Count > 0 )
                 {
                     // Up to four region refreshes run at once. A new one starts while three or
-                    // fewer are pending, because the check uses <= s_updateGap. With six regions,
+                    // fewer are pending, because the check uses <= s_regionRefreshLimit. With six regions,
                     // four start at once, and each later region waits for one of those to finish.
-                    if ( (regions.Count > 0) && (refreshingTasks.Count <= s_updateGap) )
+                    if ( (regions.Count > 0) && (refreshingTasks.Count <= s_regionRefreshLimit) )
                     {
                         // Start a new task
                         string region = regions[0];
@@ -459,8 +458,7 @@ namespace LORVIBEXEditor.AwsTypes
                 RefreshingRegions.Add(region);
             }
 
-            string stackDescription = Constants.StacksPanel.DESCRIBE_STACKS_COMMAND;
-            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, region, Constants.JSON_OUTPUT_FORMAT);
+            var command = new AwsCliCommand(Constants.StacksPanel.DESCRIBE_STACKS_COMMAND, LORVIBEXSettings.userSettings.aws.profile, region, Constants.JSON_OUTPUT_FORMAT);
             await command.RunWait();
             if ( command.Success )
             {
@@ -532,23 +530,23 @@ namespace LORVIBEXEditor.AwsTypes
         /// <summary>
         /// Refreshes the stack with the provided ID.
         /// </summary>
-        /// <param name="stackInfo">Identifier of the stack to refresh.</param>
+        /// <param name="stackId">Identifier of the stack to refresh.</param>
         /// <param name="refreshIP">Whether or not the IP should be updated</param>
         /// <param name="refreshSettings">Whether or not the LorvibexServerStackSettings should be updated</param>
         /// <param name="refreshCerts">Whether or not the certificates used by this stack should be refreshed.</param>
         /// <returns></returns>
-        public static async Task RefreshStack(StackIdentifier stackInfo, bool refreshIP = true, 
+        public static async Task RefreshStack(StackIdentifier stackId, bool refreshIP = true, 
                                               bool refreshSettings = true, bool refreshCerts = true)
         {
             // The stack may already be listed by RefreshAllStacks or Deactivate, so it is added
             // only once.
-            if (!RefreshingStacks.Contains(stackInfo))
+            if (!RefreshingStacks.Contains(stackId))
             {
-                RefreshingStacks.Add(stackInfo);
+                RefreshingStacks.Add(stackId);
             }
             
-            string stackDescription = Constants.StacksPanel.DESCRIBE_STACKS_COMMAND + " --stack-name " + stackInfo.name;
-            var command = new AwsCliCommand(stackDescription, LORVIBEXSettings.userSettings.aws.profile, stackInfo.region, Constants.JSON_OUTPUT_FORMAT);
+            string describeArgs = Constants.StacksPanel.DESCRIBE_STACKS_COMMAND + " --stack-name " + stackId.name;
+            var command = new AwsCliCommand(describeArgs, LORVIBEXSettings.userSettings.aws.profile, stackId.region, Constants.JSON_OUTPUT_FORMAT);
             await command.RunWait();
             if (!command.Success)
             {
@@ -557,17 +555,17 @@ namespace LORVIBEXEditor.AwsTypes
                 {
                     identifier = new StackIdentifier()
                     {
-                        name = stackInfo.name,
-                        region = stackInfo.region
+                        name = stackId.name,
+                        region = stackId.region
                     }
                 };
 
                 // When settings for the stack already exist, that same object is changed below, so
                 // the stored entry itself is flagged as removed instead of being replaced by a
                 // blank one.
-                if ( LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey( stackInfo ) )
+                if ( LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey( stackId ) )
                 {
-                    updatedSettings = LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackInfo];
+                    updatedSettings = LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackId];
                 }
 
                 updatedSettings.Active = false;
@@ -578,9 +576,9 @@ namespace LORVIBEXEditor.AwsTypes
 
                 // The local data folder, including any pulled certificate, is deleted when the
                 // stack can no longer be described.
-                if (Directory.Exists(stackInfo.StackFolderPath))
+                if (Directory.Exists(stackId.StackFolderPath))
                 {
-                    Directory.Delete(stackInfo.StackFolderPath, recursive: true);
+                    Directory.Delete(stackId.StackFolderPath, recursive: true);
                 }
 
                 LORVIBEXUserSettings.WriteUserSettings(LORVIBEXSettings.userSettings);
@@ -588,16 +586,16 @@ namespace LORVIBEXEditor.AwsTypes
                 // After a failed describe the stack is kept in the manager with Removed set, not
                 // dropped. InProgress and IsUnsupported therefore return false for it, and
                 // GetStackState returns the removed state.
-                s_stackSettings[stackInfo] = updatedSettings;
+                s_stackSettings[stackId] = updatedSettings;
             }
             else
             {
                 var stackData = JsonConvert.DeserializeObject<LorvibexServerStackDescriptions>(command.Output);
-                await UpdateStackSettings(stackData, stackInfo.region, refreshIP, refreshSettings, refreshCerts);
+                await UpdateStackSettings(stackData, stackId.region, refreshIP, refreshSettings, refreshCerts);
             }
 
             // The stack is removed from the list on both the success and the failure path.
-            RefreshingStacks.Remove(stackInfo);
+            RefreshingStacks.Remove(stackId);
         }
 
         // Updates the data from AWS for the given stack.
@@ -619,7 +617,7 @@ namespace LORVIBEXEditor.AwsTypes
 
                     var ipToUse = Constants.UNKNOWN_TEXT;
                     SoSerializationResult soSerialization = null;
-                    bool waitForDNS = false;
+                    bool pullCertificate = false;
 
                     // IP, serialization and certificate lookups happen only for stacks in a
                     // completed create or update state that have a management bucket. Other stacks
@@ -631,26 +629,24 @@ namespace LORVIBEXEditor.AwsTypes
                     {
                         if (refreshIP && !stackConfig.UseDNS)
                         {
-                            var ip = await LorvibexServerStackOperations.GetPublicIp(stackConfig.ClusterId, region);
-                            ipToUse = ip;
+                            ipToUse = await LorvibexServerStackOperations.GetPublicIp(stackConfig.ClusterId, region);
                         }
 
                         if (refreshSettings)
                         {
-                            var soSerializationTask = GetSoSerializationFromS3(stackConfig, region);
-                            soSerialization = await soSerializationTask;
+                            soSerialization = await GetSoSerializationFromS3(stackConfig, region);
                         }
 
                         // A certificate is pulled only for stacks that don't use DNS, and only
                         // when certificate refresh was requested.
-                        waitForDNS = refreshCerts && !stackConfig.UseDNS;
+                        pullCertificate = refreshCerts && !stackConfig.UseDNS;
                     }
 
                     // When refreshIP is false or the stack uses DNS, the stored PublicIp becomes
                     // the unknown text, not the earlier address.
                     var updatedSettings = LorvibexServerStacksManager.AssignDataToStackSettings(stackConfig, region, ipToUse, soSerialization);
 
-                    if (waitForDNS)
+                    if (pullCertificate)
                     {
                         await PullCertificateFromAWS(updatedSettings);
                     }
@@ -716,26 +712,21 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 // With no result the SoSerialization field keeps whatever default a new settings
                 // object has.
-                updatedSettings.SoSerialization = soSerialization.TheSo;
+                updatedSettings.SoSerialization = soSerialization.SerializationInfo;
             }
             return updatedSettings;
         }
 
         class SoSerializationResult
         {
-            public SoSerializationInfo TheSo = new SoSerializationInfo();
+            public SoSerializationInfo SerializationInfo = new SoSerializationInfo();
         }
 
         static async Task<SoSerializationResult> GetSoSerializationFromS3(LorvibexServerStackDescription stack, string region)
         {
-            Task<string> getTask = LorvibexServerStackOperations.GetS3ObjectContents(stack.ManagementS3Bucket,
+            string serializationInfo = await LorvibexServerStackOperations.GetS3ObjectContents(stack.ManagementS3Bucket,
                                                                                 Constants.BackendOSDefinitions.DEFINITIONS_BASE_FILENAME,
                                                                                 region);
-
-            // The task is awaited first, so reading Result does not block.
-            await getTask;
-
-            string serializationInfo = getTask.Result;
             SoSerializationResult result = new SoSerializationResult();
 
             // An empty or missing so.json returns a result holding a default SoSerializationInfo,
@@ -749,8 +740,8 @@ namespace LORVIBEXEditor.AwsTypes
             try
             {
                 // The raw JSON is saved for the stack only when deserialization doesn't throw. On
-                // an exception TheSo keeps its default instance.
-                result.TheSo = JsonConvert.DeserializeObject<SoSerializationInfo>( serializationInfo );
+                // an exception SerializationInfo keeps its default instance.
+                result.SerializationInfo = JsonConvert.DeserializeObject<SoSerializationInfo>( serializationInfo );
                 SerializationManager.Save( new StackIdentifier { name = stack.StackName, region = region }, serializationInfo );
             }
             catch ( Exception ex )
