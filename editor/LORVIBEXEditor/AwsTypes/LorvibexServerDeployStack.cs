@@ -22,13 +22,13 @@ namespace LORVIBEXEditor.AwsTypes
         private const string DeployLogFileName = "deploy.log";
         private const string DeployCommandFileName = "deploycommand.txt";
         private const string DeployTemplateFileName = "DeployTemplate.json";
-        private const string DockerfileName = "LorvibexDockerfile.dockerfile";
+        private const string DockerfileTemplateName = "LorvibexDockerfile.dockerfile";
         public const string EDITOR_DEPLOY = "EditorDeploy";
         public const string PRODUCTION_DOCKER_IMAGE_URL = "public.ecr.aws/example/lorvibex-server-base:latest";
 
         public static string backupPathToSamProject;
 
-        private static string ChangeLogPath
+        private static string DeployLogPath
         {
             get {
                 return Path.Combine(tempFolder, DeployLogFileName);
@@ -42,7 +42,7 @@ namespace LORVIBEXEditor.AwsTypes
             }
         }
 
-        private static string tempFolderPathDeploy
+        private static string ManagementFolderPath
         {
             get {
                 return Path.Combine(tempFolder, ManagementFolderName);
@@ -210,7 +210,7 @@ namespace LORVIBEXEditor.AwsTypes
             if(_status == null) {
                 return "";
             }
-            var lines = LastNormalLines(_status.getLog(), count);
+            var lines = LastLines(_status.getLog(), count);
             return string.Join("\r\n", lines);
         }
         /// <summary>
@@ -218,7 +218,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// inserted at the front so they come back oldest first, at most count of them. A trailing
         /// newline yields an empty last line.
         /// </summary>
-        private static List<string> LastNormalLines ( string text, int count )
+        private static List<string> LastLines ( string text, int count )
          {
              var lines = new List<string>();
              for(var m = Regex.Match(text, "^.*\r?$", RegexOptions.RightToLeft | RegexOptions.Multiline);
@@ -236,7 +236,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// Checks that the server name and region are set.
         /// Logs an error and returns false if one of them is missing.
         /// </summary>
-        private static bool FixFaultyValues(LorvibexServerStackSettings stackSettings)
+        private static bool HasRequiredStackValues(LorvibexServerStackSettings stackSettings)
         {
             if (string.IsNullOrWhiteSpace(stackSettings.identifier.name))
             {
@@ -305,7 +305,7 @@ namespace LORVIBEXEditor.AwsTypes
             try {
                 Predeploy?.Invoke(stackSettings);
 
-                if (!FixFaultyValues(stackSettings))
+                if (!HasRequiredStackValues(stackSettings))
                 {
                     throw new ArgumentException("You need to resolve the errors in settings before attempting deployment.");
                 }
@@ -372,8 +372,8 @@ namespace LORVIBEXEditor.AwsTypes
             }
 
             Directory.CreateDirectory(tempFolder);
-            Directory.CreateDirectory(tempFolderPathDeploy);
-            WriteConfigurationFilesToFolder(tempFolderPathDeploy, stackSettings);
+            Directory.CreateDirectory(ManagementFolderPath);
+            WriteConfigurationFilesToFolder(ManagementFolderPath, stackSettings);
             CopyCfDeployTemplate();
         }
 
@@ -404,13 +404,13 @@ namespace LORVIBEXEditor.AwsTypes
                 var regionString = identifier.region;
                 var cleanStorage = _status.settings.ClearStorageOnDeploy;
 
-                _status.logFileWriter = File.CreateText(ChangeLogPath);
+                _status.logFileWriter = File.CreateText(DeployLogPath);
 
                 _status.state = DeployState.GETTING_PROFILE;
                 await GetAwsAccount();
                 if(string.IsNullOrEmpty(_status.account))
                 {
-                    var msg = string.Format("Failed to read your AWS account. Do you have a valid AWS profile configured?");
+                    var msg = "Failed to read your AWS account. Do you have a valid AWS profile configured?";
                     _status.addToLog(msg);
                     _status.state = DeployState.COMPLETE;
                     throw new Exception(msg);
@@ -431,16 +431,16 @@ namespace LORVIBEXEditor.AwsTypes
                     return;
                 }
 
-                bool soChanged = false;
+                bool hadActiveStack = false;
                 // Only a stack that is already known and active gets the storage compatibility
-                // check and has its tasks stopped. A first deploy skips both and leaves soChanged
+                // check and has its tasks stopped. A first deploy skips both and leaves hadActiveStack
                 // false.
-                if (LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey((string)identifier))
+                if (LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(identifier))
                 {
-                    var currentSettings = LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings[(string)identifier];
+                    var currentSettings = LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings[identifier];
                     if (currentSettings.Active)
                     {
-                        soChanged = true;
+                        hadActiveStack = true;
                         var oldSoSerialization = SerializationManager.Load(_status.settings.identifier);
                         var comparisonResult = CompareSoSerialization.Compare(oldSoSerialization, ServerObjectsBuild.CurrentSoSerialization);
                         // An incompatible storage format blocks the deploy unless force is set or
@@ -488,7 +488,7 @@ namespace LORVIBEXEditor.AwsTypes
                 await LorvibexServerStacksManager.RefreshStack(identifier, false, refreshSettings:false, refreshCerts:false);
                 // The stack must be present in the refreshed settings, because the bucket, cluster
                 // and service IDs come from that entry and not from the settings passed in.
-                if(!LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey((string)identifier))
+                if(!LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(identifier))
                 {
                     var msg = string.Format("Missing stack {0} after deployment.", identifier);
                     _status.buildFailed = true;
@@ -496,7 +496,7 @@ namespace LORVIBEXEditor.AwsTypes
                     throw new Exception(msg);
                 }
 
-                var settings = LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings[(string)identifier];
+                var settings = LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.serverSettings.stackSettings[identifier];
 
                 if (!string.IsNullOrEmpty(_status.settings.BackupBucket))
                 {
@@ -516,7 +516,7 @@ namespace LORVIBEXEditor.AwsTypes
                     throw new Exception(msg);
                 }
 
-                succeeded = await LorvibexServerStackOperations.CopyFolderToBucket(tempFolderPathDeploy, settings.ManagementS3Bucket, regionString, LogToStatusMessage);
+                succeeded = await LorvibexServerStackOperations.CopyFolderToBucket(ManagementFolderPath, settings.ManagementS3Bucket, regionString, LogToStatusMessage);
                 if (!succeeded)
                 {
                     var msg = string.Format("Failed to upload new server configuration files to s3 bucket {0} in server {1}'s management stack.", settings.ManagementS3Bucket, identifier);
@@ -569,7 +569,7 @@ namespace LORVIBEXEditor.AwsTypes
                     LogToStatusMessage("New task spawned.");
                 } else {
                     LogToStatusMessage("Timeout while waiting for new task to spawn.");
-                    var msg = string.Format("No Task");
+                    var msg = "No Task";
                     _status.buildFailed = true;
                     _status.state = DeployState.COMPLETE;
                     throw new Exception(msg);
@@ -582,8 +582,8 @@ namespace LORVIBEXEditor.AwsTypes
 
                 LogToStatusMessage("Done.");
                 // PostStackCleared fires only if storage was wiped or there was no earlier active
-                // stack. It is also skipped when AnalyticsURIs returns false.
-                if(cleanStorage || !soChanged)
+                // stack. It is also skipped when TryGetStackServiceUris returns false.
+                if(cleanStorage || !hadActiveStack)
                 {
                     if (Settings.AutoSettings.TryGetStackServiceUris(identifier, out var urlBases, out var sslPinning))
                     {
@@ -623,7 +623,7 @@ namespace LORVIBEXEditor.AwsTypes
         {
             foreach (var file in Directory.GetFiles("Assets/LORVIBEX/CfDeployTemplate"))
             {
-                var destination = Path.Combine(tempFolderPathDeploy, Path.GetFileName(file));
+                var destination = Path.Combine(ManagementFolderPath, Path.GetFileName(file));
                 File.Copy(file, destination, true);
             }
         }
@@ -681,7 +681,7 @@ namespace LORVIBEXEditor.AwsTypes
 
         private static void CopyDockerfile()
         {
-            string dockerfile = File.ReadAllText(FindFilePath(DockerfileName));
+            string dockerfile = File.ReadAllText(FindFilePath(DockerfileTemplateName));
             string dockerImage = PRODUCTION_DOCKER_IMAGE_URL;
             if (!string.IsNullOrWhiteSpace(DockerImageOverride.DockerImage))
             {

@@ -353,7 +353,7 @@ namespace LORVIBEXEditor.AwsTypes
             foreach (var kv in serverSettings.ToList())
             {
                 var stackId = kv.Value.identifier;
-                var settings = nextUserSettings.serverSettings.stackSettings[(string)stackId];
+                var settings = nextUserSettings.serverSettings.stackSettings[stackId];
 
                 EditorGUILayout.BeginHorizontal();
                 EditorGUILayout.LabelField(stackId.name + gk.hl.aw() + stackId.region, GUILayout.MinWidth(10));

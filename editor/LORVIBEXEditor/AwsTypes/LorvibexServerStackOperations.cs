@@ -67,12 +67,12 @@ namespace LORVIBEXEditor.AwsTypes
         {
             // An unknown stack id returns false before anything runs. That looks the same as a
             // failed clear, so callers cannot tell the two apart.
-            if (!LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey((string)stackId))
+            if (!LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(stackId))
             {
                 return false;
             }
 
-            return await ClearBucket(LORVIBEXSettings.userSettings.serverSettings.stackSettings[(string)stackId].ManagementS3Bucket, stackId.region, onOutputLine);
+            return await ClearBucket(LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackId].ManagementS3Bucket, stackId.region, onOutputLine);
         }
         /// <summary>
         /// Destroy an AWS Stack
