@@ -6,7 +6,7 @@ namespace LORVIBEXEditor.AwsTypes
     /// One hosted DNS zone as read from a cloud reply; fields left absent keep their defaults, so
     /// PrivateZone is false and the record count is 0.
     /// </summary>
-    public class HostedZonesInfo
+    public class HostedZoneInfo
     {
         public class ConfigInfo
         {
@@ -28,7 +28,7 @@ namespace LORVIBEXEditor.AwsTypes
         /// <summary>
         /// Null when the reply carries no HostedZones field.
         /// </summary>
-        public List<HostedZonesInfo> HostedZones;
+        public List<HostedZoneInfo> HostedZones;
     }
 
     public class CertificateSummaryListInfo

@@ -212,8 +212,8 @@ namespace LORVIBEXEditor.AwsTypes
                 stackSettings.identifier.name = EditorGUILayout.TextField(LORVIBEXStrings.SELECTED_SERVER_NAME, stackSettings.identifier.name, GUILayout.MinWidth(300));
             }
             stackSettings.UseDNS = EditorGUILayout.Toggle(LORVIBEXStrings.USE_CUSTOM_DNS, stackSettings.UseDNS);
-            // Domain and certificate controls are greyed out while custom DNS is off. Line 263
-            // turns enabling back on for the rest of the window.
+            // Domain and certificate controls are greyed out while custom DNS is off. GUI.enabled
+            // is set back to true after the certificate controls.
             GUI.enabled = stackSettings.UseDNS;
             Texture2D refreshIcon = EditorGUIUtility.FindTexture(LORVIBEXStrings.REFRESH_ICON);
             if (LorvibexServerDomains.DomainsReady)
@@ -223,7 +223,7 @@ namespace LORVIBEXEditor.AwsTypes
                 List<string> domainNames = new List<string>();
                 for (int i = 0; i < LorvibexServerDomains.Domains.Count; i++)
                 {
-                    HostedZonesInfo domain = LorvibexServerDomains.Domains[i];
+                    HostedZoneInfo domain = LorvibexServerDomains.Domains[i];
                     domainNames.Add(domain.Name);
                     // With no matching zone the popup shows index 0, and the assignment below then
                     // stores the first domain. Any non-empty domain list therefore always leaves a
@@ -347,11 +347,11 @@ namespace LORVIBEXEditor.AwsTypes
                 stackSettings.AuthServerConfigs.allowedAuthServerIds = updatedAllAuthServerList;
             }
 
-            showEnvironmentVariables = EditorGUILayout.Foldout(showEnvironmentVariables, LORVIBEXStrings.SERVER_S0_ENV_VARIABLES);
+            showEnvironmentVariables = EditorGUILayout.Foldout(showEnvironmentVariables, LORVIBEXStrings.SERVER_ENV_VARIABLES);
             if (showEnvironmentVariables)
             {
-                string removeTooltip = LORVIBEXStrings.SERVER_S0_ENV_REMOVE_ROW;
-                GUIContent removeIcon = EditorGUIUtility.IconContent(LORVIBEXStrings.SERVER_S0_ENV_REMOVE_CONTENT, removeTooltip);
+                string removeTooltip = LORVIBEXStrings.SERVER_ENV_REMOVE_ROW;
+                GUIContent removeIcon = EditorGUIUtility.IconContent(LORVIBEXStrings.SERVER_ENV_REMOVE_ICON, removeTooltip);
                 removeIcon.tooltip = removeTooltip;
                 for (int i = 0; i < stackSettings.SoEnv.Count; ++i)
                 {
@@ -369,8 +369,8 @@ namespace LORVIBEXEditor.AwsTypes
                     }
                     EditorGUILayout.EndHorizontal();
                 }
-                string addTooltip = LORVIBEXStrings.SERVER_S0_ENV_ADD_ROW;
-                GUIContent addIcon = EditorGUIUtility.IconContent(LORVIBEXStrings.SERVER_S0_ENV_ADD_CONTENT, addTooltip);
+                string addTooltip = LORVIBEXStrings.SERVER_ENV_ADD_ROW;
+                GUIContent addIcon = EditorGUIUtility.IconContent(LORVIBEXStrings.SERVER_ENV_ADD_ICON, addTooltip);
                 addIcon.tooltip = addTooltip;
                 if (GUILayout.Button(addIcon, GUI.skin.button, GUILayout.Width(EditorGUIUtility.singleLineHeight * 1.5f)))
                 {
@@ -385,23 +385,23 @@ namespace LORVIBEXEditor.AwsTypes
 
             // Stays empty when the stack has no saved settings, which still forces a reload the
             // first time a valid identifier appears.
-            var savedVersions = "";
+            var savedStorageVersion = "";
             if(LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(stackSettings.identifier))
             {
-                savedVersions = LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackSettings.identifier].Versions.Storage;
+                savedStorageVersion = LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackSettings.identifier].Versions.Storage;
             }
 
             if (stackSettings.identifier != null && stackSettings.identifier.isValid)
             {
                 // Serialization info is loaded from disk only when the stack or its saved storage
                 // version changes, not on every repaint.
-                if (!stackSettings.identifier.Equals(prevIdentifier) || prevStorageVersion != savedVersions)
+                if (!stackSettings.identifier.Equals(prevIdentifier) || prevStorageVersion != savedStorageVersion)
                 {
                     currentSoSerialization = SerializationManager.Load(stackSettings.identifier);
                     // Stored as a copy, because the identifier fields are edited in place by the
                     // name and region controls and a shared reference would always compare equal.
                     prevIdentifier = new StackIdentifier() { name = stackSettings.identifier.name, region = stackSettings.identifier.region };
-                    prevStorageVersion = savedVersions;
+                    prevStorageVersion = savedStorageVersion;
                 }
             }
             else
@@ -424,7 +424,7 @@ namespace LORVIBEXEditor.AwsTypes
                         // data.
                         if (compareResult.HasProblem && !stackSettings.ClearStorageOnDeploy)
                         {
-                            GUIContent deployContent = EditorGUIUtility.IconContent(LORVIBEXStrings.ERROR_LIGHT_ICON);
+                            GUIContent deployContent = EditorGUIUtility.IconContent(LORVIBEXStrings.WARNING_ICON);
                             if (compareResult.HasError)
                             {
                                 deployContent = EditorGUIUtility.IconContent(LORVIBEXStrings.ERROR_ICON);
@@ -470,8 +470,8 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 EditorGUILayout.LabelField(LORVIBEXStrings.DEPLOYMENT_LOG);
             }
-            string status1 = LorvibexServerDeployStack.GetLog(int.MaxValue); // This log stores objects, thus it stores data when logging at debug, so make sure we're viewing debug log
-            EditorGUILayout.TextArea(status1, GUILayout.MinHeight(200));
+            string deployLog = LorvibexServerDeployStack.GetLog(int.MaxValue);
+            EditorGUILayout.TextArea(deployLog, GUILayout.MinHeight(200));
             EditorGUILayout.EndScrollView();
             EditorGUILayout.EndVertical();
 
@@ -515,13 +515,13 @@ namespace LORVIBEXEditor.AwsTypes
         /// <summary>
         /// Returns the name unchanged only when a single regex match covers the whole name.
         /// Otherwise it returns the name with invalid characters stripped, and an empty name gets
-        /// LORVIBEXStrings.BAD_SERVER_NAME, which the caller never treats as a match.
+        /// LORVIBEXStrings.DEFAULT_SERVER_NAME, which the caller never treats as a match.
         /// </summary>
         static string SuggestValidStackName()
         {
             if (string.IsNullOrEmpty(stackSettings.identifier.name))
             {
-                return LORVIBEXStrings.BAD_SERVER_NAME;
+                return LORVIBEXStrings.DEFAULT_SERVER_NAME;
             }
 
             MatchCollection matches = Regex.Matches(stackSettings.identifier.name, LORVIBEXStrings.VALID_SERVER_NAME_REGEX);
@@ -631,7 +631,7 @@ namespace LORVIBEXEditor.AwsTypes
 
         int MemoryChoiceToMBs(int choice)
         {
-            return Mathf.RoundToInt(memoryOptions[choice].Megabytes);
+            return memoryOptions[choice].Megabytes;
         }
 
         /// <summary>
@@ -660,16 +660,16 @@ namespace LORVIBEXEditor.AwsTypes
             // Clamps the CPU index into the row's range. For example, choosing 16384 MB (2 to 4)
             // while 0.5 vCPU is selected gives the index of 2 vCPU, which is 3.
             MemoryVsCpu newMemoryOption = memoryOptions[memoryChoice];
-            int cpuCase1 = CpuUnitsToChoice(CpuFloatToUnits(newMemoryOption.CpuMin));
-            if (cpuChoice <= cpuCase1)
+            int minCpuChoice = CpuUnitsToChoice(CpuFloatToUnits(newMemoryOption.CpuMin));
+            if (cpuChoice <= minCpuChoice)
             {
-                return cpuCase1;
+                return minCpuChoice;
             }
 
-            int cpuCase2 = CpuUnitsToChoice(CpuFloatToUnits(newMemoryOption.CpuMax));
-            if (cpuChoice >= cpuCase2)
+            int maxCpuChoice = CpuUnitsToChoice(CpuFloatToUnits(newMemoryOption.CpuMax));
+            if (cpuChoice >= maxCpuChoice)
             {
-                return cpuCase2;
+                return maxCpuChoice;
             }
 
             return cpuChoice;

@@ -13,7 +13,7 @@ namespace LORVIBEXEditor.AwsTypes
     public static class LorvibexServerDomains
     {
         private static bool _domainsReady = false;
-        public static List<HostedZonesInfo> Domains = new();
+        public static List<HostedZoneInfo> Domains = new();
         public static List<CertificateSummaryListInfo> Certs = new();
         public static bool DomainsReady
         {

@@ -470,14 +470,14 @@ namespace LORVIBEXEditor.AwsTypes
         /// Call Route53 to retrieve a list of the available domains for the current profile/region
         /// </summary>
         /// <returns></returns>
-        public static async Task<List<HostedZonesInfo>> GetDomains()
+        public static async Task<List<HostedZoneInfo>> GetDomains()
         {
             var cliCommand = "route53 list-hosted-zones";
             // A null region leaves the region to the profile or CLI defaults. Route53 is a global
             // service.
             var awsOperation = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, null);
             await RunAwsCliCommand(awsOperation);
-            var allDomains = new List<HostedZonesInfo>();
+            var allDomains = new List<HostedZoneInfo>();
             // Failure and parse errors both give an empty list, never null, so callers cannot tell
             // "no domains" from an error.
             if (awsOperation.Success) 

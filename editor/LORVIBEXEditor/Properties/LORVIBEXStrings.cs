@@ -40,13 +40,13 @@ namespace LORVIBEXEditor.Properties
         public const string DEPLOYMENT_LOG_LEVEL = "Server log level";
         public const string LIMIT_AUTH_SERVERS = "Limit auth servers";
 
-        public const string SERVER_S0_ENV_VARIABLES = "Server environment variables";
-        public const string SERVER_S0_ENV_REMOVE_ROW = "Remove this variable";
-        public const string SERVER_S0_ENV_REMOVE_CONTENT = "Toolbar Minus";
-        public const string SERVER_S0_ENV_ADD_ROW = "Add a variable";
-        public const string SERVER_S0_ENV_ADD_CONTENT = "Toolbar Plus";
+        public const string SERVER_ENV_VARIABLES = "Server environment variables";
+        public const string SERVER_ENV_REMOVE_ROW = "Remove this variable";
+        public const string SERVER_ENV_REMOVE_ICON = "Toolbar Minus";
+        public const string SERVER_ENV_ADD_ROW = "Add a variable";
+        public const string SERVER_ENV_ADD_ICON = "Toolbar Plus";
 
-        public const string ERROR_LIGHT_ICON = "console.warnicon";
+        public const string WARNING_ICON = "console.warnicon";
         public const string ERROR_ICON = "console.erroricon";
         public const string DEPLOYMENTS_DEPLOY = "Deploy";
         public const string DEPLOYMENTS_DEPLOY_REMEDY = "The stack's stored server objects do not match this build: clear the storage on deploy, or force the deploy.";
@@ -59,7 +59,7 @@ namespace LORVIBEXEditor.Properties
         public const string CURRENT_DEPLOY = "Deploying: ";
         public const string DEPLOYMENT_LOG = "Last deployment log";
 
-        public const string BAD_SERVER_NAME = "LorvibexServer";
+        public const string DEFAULT_SERVER_NAME = "LorvibexServer";
         public const string VALID_SERVER_NAME_REGEX = "[a-zA-Z][-a-zA-Z0-9]*";
         public const string INVALID_SERVER_NAME_REGEX = "[^-a-zA-Z0-9]";
         public const string ERROR_SERVER_NAME = "The server name is not a valid stack name; a valid one: ";
