@@ -267,7 +267,7 @@ namespace LORVIBEXEditor.AwsTypes
                 LorvibexServerStacksManager.RefreshStacksInAllRegions();
             EditorGUILayout.EndHorizontal();
 
-            List<string> regionAdd = new List<string>(AWSConfigs.REGION_LIST);
+            List<string> unchosenRegions = new List<string>(AWSConfigs.REGION_LIST);
 
             //past this point, until we exit the scope, we explicitly want to give currentUserSettings some benefit of the doubt in case something is "missing"
             if (curUserSettings.aws.regions != null)
@@ -275,7 +275,7 @@ namespace LORVIBEXEditor.AwsTypes
                 //remove any region which already exists
                 foreach (var region in curUserSettings.aws.regions)
                 {
-                    regionAdd.Remove(region);
+                    unchosenRegions.Remove(region);
                 }
 
                 // This loop reads nextUserSettings.aws.regions, which is assumed non-null whenever
@@ -286,15 +286,15 @@ namespace LORVIBEXEditor.AwsTypes
 
                     if (!LorvibexServerStacksManager.RefreshingRegions.Contains(region))
                     {
-                        List<string> addList = new List<string>(regionAdd);
-                        addList.Insert(0, region);
+                        List<string> regionChoices = new List<string>(unchosenRegions);
+                        regionChoices.Insert(0, region);
 
                         EditorGUILayout.BeginHorizontal();
 
                         // Index 0 is always the region's current value, so the popup shows it as
                         // selected.
-                        int newRegionIndex = EditorGUILayout.Popup(0, addList.ToArray());
-                        nextUserSettings.aws.regions[i] = addList[newRegionIndex];
+                        int newRegionIndex = EditorGUILayout.Popup(0, regionChoices.ToArray());
+                        nextUserSettings.aws.regions[i] = regionChoices[newRegionIndex];
 
                         if (GUILayout.Button(gk.hl.ca(), GUILayout.Width(75)))
                             LorvibexServerStacksManager.RefreshStacksInRegion(nextUserSettings.aws.regions[i]);
@@ -324,23 +324,23 @@ namespace LORVIBEXEditor.AwsTypes
 
             // The first region not yet chosen is added. The list is created here if the settings
             // had none.
-            if (regionAdd.Count > 0 && GUILayout.Button(gk.hl.cC(), GUILayout.Width(100)))
+            if (unchosenRegions.Count > 0 && GUILayout.Button(gk.hl.cC(), GUILayout.Width(100)))
             {
                 nextUserSettings.aws.regions ??= new List<string>();
-                nextUserSettings.aws.regions.Add(regionAdd[0]);
+                nextUserSettings.aws.regions.Add(unchosenRegions[0]);
             }
         }
 
 
         private static void DrawStacksSection(LORVIBEXUserSettings nextUserSettings)
         {
-            Dictionary<string, LorvibexServerStackSettings> serverSettings = nextUserSettings.serverSettings.stackSettings;
+            Dictionary<string, LorvibexServerStackSettings> stackSettings = nextUserSettings.serverSettings.stackSettings;
 
             EditorGUILayout.LabelField(gk.hl.d());
 
             EditorGUILayout.BeginHorizontal();
             GUILayout.Label(gk.hl.cc(), EditorStyles.boldLabel);
-            if (serverSettings.Count > 0
+            if (stackSettings.Count > 0
                 && GUILayout.Button(gk.hl.cD(), GUILayout.Width(150)))
             {
                 LorvibexServerStacksManager.RefreshAllStacks();
@@ -350,7 +350,7 @@ namespace LORVIBEXEditor.AwsTypes
 
             // The loop iterates over a snapshot, because the stack manager calls below may change
             // the dictionary during iteration.
-            foreach (var kv in serverSettings.ToList())
+            foreach (var kv in stackSettings.ToList())
             {
                 var stackId = kv.Value.identifier;
                 var settings = nextUserSettings.serverSettings.stackSettings[stackId];
@@ -403,10 +403,10 @@ namespace LORVIBEXEditor.AwsTypes
                 }
                 else
                 {
-                    var inactive = settings.Removed;
+                    var removed = settings.Removed;
                     // A stack can be removed only when it cannot be deactivated, meaning it is
                     // inactive or already removed. Clearing also requires the clearable flag.
-                    var canDeactivate = settings.Active && !inactive;
+                    var canDeactivate = settings.Active && !removed;
                     var canClear = settings.clearable && canDeactivate;
 
 
