@@ -200,9 +200,9 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 switch (StackStatus)
                 {
-                    case "CREATE_COMPLETE":
-                    case "UPDATE_COMPLETE":
-                    case "UPDATE_ROLLBACK_COMPLETE":
+                    case Constants.StackStatus.CREATE_COMPLETE:
+                    case Constants.StackStatus.UPDATE_COMPLETE:
+                    case Constants.StackStatus.UPDATE_ROLLBACK_COMPLETE:
                     case "ROLLBACK_COMPLETE":
                     case "OTHER_ACTIVE_STATUS":
                         return true;

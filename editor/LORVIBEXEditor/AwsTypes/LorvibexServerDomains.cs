@@ -46,9 +46,6 @@ namespace LORVIBEXEditor.AwsTypes
         // Statics init
         static LorvibexServerDomains()
         {
-            Domains = new();
-            Certs = new();
-
             // Starts the domain scan on first access to the class, so the domain list fills in
             // later rather than during construction.
             RefreshDomains();

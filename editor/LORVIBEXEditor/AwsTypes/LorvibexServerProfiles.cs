@@ -129,18 +129,18 @@ namespace LORVIBEXEditor.AwsTypes
         /// <returns>A task that completes after one profile has been refreshed.</returns>
         async private static Task RefreshOneProfile(string profile)
         {
-            var account = new AwsCliCommand( "sts get-caller-identity", profile, null);
-            await account.RunWait();
-            if (!account.Success)
+            var identityCommand = new AwsCliCommand( "sts get-caller-identity", profile, null);
+            await identityCommand.RunWait();
+            if (!identityCommand.Success)
             {
-                Debug.LogWarning($"Unable to evaluate profile {profile}: {account.Error}");
+                Debug.LogWarning($"Unable to evaluate profile {profile}: {identityCommand.Error}");
                 // A profile with no resolvable identity is marked missing a placeholder entry
                 // rather than action names, so it still appears as lacking access.
                 _profileMissingPermissions[profile] = new List<string> { "Required account access" };
                 return;
             }
 
-            var identity = JsonUtility.FromJson<AWSProfileInfo>( account.Output);
+            var identity = JsonUtility.FromJson<AWSProfileInfo>( identityCommand.Output);
             if( ! string.IsNullOrEmpty(identity?.Account) )
             {
                 _profileAccountIds[profile] = identity.Account;

@@ -598,13 +598,13 @@ namespace LORVIBEXEditor.AwsTypes
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
 
-        public static async Task<bool> AwaitKeyExists(string fn, string bucket, string region)
+        public static async Task<bool> AwaitKeyExists(string key, string bucket, string region)
         {
             // Checks up to 12 times with 1 second between tries, so it gives up after about 12
             // seconds.
             for (int i=0; i<12; i++)
             {
-                var cliCommand =$"s3 ls s3://{bucket}/{fn}";
+                var cliCommand =$"s3 ls s3://{bucket}/{key}";
                 var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
                 // Success is taken from the ls exit status alone. A key that is only a prefix of
                 // another key also counts.

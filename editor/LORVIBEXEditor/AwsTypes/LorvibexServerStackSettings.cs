@@ -117,11 +117,11 @@ namespace LORVIBEXEditor.AwsTypes
 			// Deep copy via a JSON round trip. Newtonsoft serializes public fields and properties,
 			// so private backing fields come across through their public properties; anything
 			// without a public accessor is lost in the copy.
-			var json = JsonConvert.DeserializeObject<LorvibexServerStackSettings>(JsonConvert.SerializeObject(this));
+			var copy = JsonConvert.DeserializeObject<LorvibexServerStackSettings>(JsonConvert.SerializeObject(this));
 			// SoSerialization is [NonSerialized]; it is reassigned after the round trip, so the
 			// copy shares this instance rather than holding its own.
-			json.SoSerialization = this.SoSerialization;
-			return json;
+			copy.SoSerialization = this.SoSerialization;
+			return copy;
 		}
 
 		public string GetUri()

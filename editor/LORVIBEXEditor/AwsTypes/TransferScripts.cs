@@ -93,9 +93,6 @@ namespace LORVIBEXEditor.AwsTypes
                         continue;
                     }
 
-                    // Load the path for the 'main' asset.
-                    var mainPath = Path.GetFileNameWithoutExtension(asset);
-
                     // See if we already have an asset with this name.
                     if (!transferInfo.namesToGuids.ContainsKey(a.name))
                     {
