@@ -52,9 +52,9 @@ namespace LORVIBEXEditor.Settings
         public static void UpdatePlayerPrefs()
         {
             // Booleans are stored as 1 or 0 because PlayerPrefs has no bool type.
-            PlayerPrefs.SetInt(E4.PrefsSaveProgressKey, LORVIBEXSettings.userSettings.debugSettings.saveProgress ? 1 : 0);
-            PlayerPrefs.SetInt(E4.PrefsUseTestAccountKey, LORVIBEXSettings.userSettings.debugSettings.newAccount ? 1 : 0);
-            PlayerPrefs.SetString(E4.PrefsTestAccountNameKey, LORVIBEXSettings.userSettings.debugSettings.accountName);
+            PlayerPrefs.SetInt(PlayerPrefsKeys.PrefsSaveProgressKey, LORVIBEXSettings.userSettings.debugSettings.saveProgress ? 1 : 0);
+            PlayerPrefs.SetInt(PlayerPrefsKeys.PrefsNewAccountKey, LORVIBEXSettings.userSettings.debugSettings.newAccount ? 1 : 0);
+            PlayerPrefs.SetString(PlayerPrefsKeys.PrefsAccountNameKey, LORVIBEXSettings.userSettings.debugSettings.accountName);
         }
 
         /// <summary>

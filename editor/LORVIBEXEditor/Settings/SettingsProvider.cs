@@ -217,7 +217,7 @@ namespace LORVIBEXEditor.Settings
             GUILayout.Label("Authentication", EditorStyles.boldLabel);
 
             sp2.boolValue = EditorGUILayout.Toggle("Login", sp2.boolValue);
-            sp3.boolValue = EditorGUILayout.Toggle(Strings.cpiInFirstLogin, sp3.boolValue);
+            sp3.boolValue = EditorGUILayout.Toggle(Strings.cppiInFirstLogin, sp3.boolValue);
             // Edited with a bool toggle, so traceFileName has to be a bool property for boolValue
             // to work.
             sp4.boolValue = EditorGUILayout.Toggle("Trace file", sp4.boolValue);
@@ -314,7 +314,7 @@ namespace LORVIBEXEditor.Settings
                 // Show that the local ServerObjects differ from the ones in the server
                 if (localVersion.Library != selectedStackVersion.Library)
                 {
-                    tooltip = Strings.localVersionNewerThanCloudVersion;
+                    tooltip = Strings.localVersionDiffersFromCloudVersion;
                 }
 
                 var content = EditorGUIUtility.IconContent(Strings.errorTexture, tooltip);
@@ -323,7 +323,7 @@ namespace LORVIBEXEditor.Settings
             }
             else
             {
-                var tooltip = Strings.localVersionEqualThanCloudVersion;
+                var tooltip = Strings.localVersionEqualsCloudVersion;
                 var content = EditorGUIUtility.IconContent(Strings.checkTexture, tooltip);
                 content.tooltip = tooltip;
                 EditorGUILayout.LabelField(content, GUILayout.Width(EditorGUIUtility.singleLineHeight));
@@ -407,7 +407,7 @@ namespace LORVIBEXEditor.Settings
                     // Keeps the part after "Assets/"; for example ".../Assets/Server/Objects"
                     // becomes "Server/Objects", then separators are replaced.
                     relativePath = sofRoot.Substring(appRoot.Length, sofRoot.Length - appRoot.Length);
-                    relativePath = relativePath.Replace(Strings.bar, Strings.reverseBar);
+                    relativePath = relativePath.Replace(Strings.backslash, Strings.slash);
                 }
             }
 
@@ -477,7 +477,7 @@ namespace LORVIBEXEditor.Settings
 
         class Styles
         {
-            public static GUIContent cpiInFirstLogin = new GUIContent(Strings.cpiInFirstLogin);
+            public static GUIContent cppiInFirstLogin = new GUIContent(Strings.cppiInFirstLogin);
             public static GUIContent dontDestroyOnLoad = new GUIContent(Strings.dontDestroyOnLoad);
         }
 

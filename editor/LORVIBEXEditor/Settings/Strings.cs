@@ -6,10 +6,10 @@ namespace LORVIBEXEditor.Settings
     internal static class Strings
     {
         public const string empty = "";
-        public const string bar = "\\";
-        public const string reverseBar = "/";
+        public const string backslash = "\\";
+        public const string slash = "/";
 
-        public const string cpiInFirstLogin = "CPPI at first login";
+        public const string cppiInFirstLogin = "CPPI at first login";
         public const string dontDestroyOnLoad = "Don't destroy on load";
 
         public const string envVarCreateTooltip = "Add a variable";
@@ -21,17 +21,17 @@ namespace LORVIBEXEditor.Settings
         public const string errorTexture = "console.erroricon";
         public const string checkTexture = "TestPassed";
         public const string failedToGetStackInfo = "Failed to get the stack's info.";
-        public const string localVersionNewerThanCloudVersion = "The local server objects differ from the stack's.";
-        public const string localVersionEqualThanCloudVersion = "The stack runs the local server objects.";
+        public const string localVersionDiffersFromCloudVersion = "The local server objects differ from the stack's.";
+        public const string localVersionEqualsCloudVersion = "The stack runs the local server objects.";
     }
 
     /// <summary>
     /// The PlayerPrefs keys that LORVIBEXPlayerSettings reads.
     /// </summary>
-    internal static class E4
+    internal static class PlayerPrefsKeys
     {
         public const string PrefsSaveProgressKey = "LORVIBEX:saveProgress";
-        public const string PrefsUseTestAccountKey = "LORVIBEX:newAccount";
-        public const string PrefsTestAccountNameKey = "LORVIBEX:accountName";
+        public const string PrefsNewAccountKey = "LORVIBEX:newAccount";
+        public const string PrefsAccountNameKey = "LORVIBEX:accountName";
     }
 }
