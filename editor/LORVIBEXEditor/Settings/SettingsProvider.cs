@@ -27,7 +27,7 @@ namespace LORVIBEXEditor.Settings
         /// Set when the folder field changes and cleared once a rebuild runs, so a rebuild waits
         /// until editing of the folder has finished.
         /// </summary>
-        bool buildingServerObjects;
+        bool serverObjectsBuildPending;
         /// <summary>
         /// Instance id of the window focused at the last inspector update; -1 means no window had
         /// focus.
@@ -48,14 +48,14 @@ namespace LORVIBEXEditor.Settings
         {
             // A fresh SerializedObject each repaint so edits go through ApplyModifiedProperties
             // and land in the project asset with undo support.
-            var settingsCopy = new SerializedObject(LORVIBEXSettings.projectSettings);
-            settingsCopy.Update();
+            var serializedSettings = new SerializedObject(LORVIBEXSettings.projectSettings);
+            serializedSettings.Update();
 
-            var sp = settingsCopy.FindProperty(nameof(LORVIBEXProjectSettings.serverObjectsFolder));
-            var sp2 = settingsCopy.FindProperty(nameof(LORVIBEXProjectSettings.loginEnabled));
-            var sp3 = settingsCopy.FindProperty(nameof(LORVIBEXProjectSettings.cppiEnabled));
-            var sp4 = settingsCopy.FindProperty(nameof(LORVIBEXProjectSettings.traceFileName));
-            var sp5 = settingsCopy.FindProperty(nameof(LORVIBEXProjectSettings.dontDestroyOnLoad));
+            var serverObjectsFolderProperty = serializedSettings.FindProperty(nameof(LORVIBEXProjectSettings.serverObjectsFolder));
+            var loginEnabledProperty = serializedSettings.FindProperty(nameof(LORVIBEXProjectSettings.loginEnabled));
+            var cppiEnabledProperty = serializedSettings.FindProperty(nameof(LORVIBEXProjectSettings.cppiEnabled));
+            var traceFileNameProperty = serializedSettings.FindProperty(nameof(LORVIBEXProjectSettings.traceFileName));
+            var dontDestroyOnLoadProperty = serializedSettings.FindProperty(nameof(LORVIBEXProjectSettings.dontDestroyOnLoad));
 
             // Two deep copies: fields read their current value from this one and write into the
             // next, so the closing Equals can tell whether anything changed.
@@ -65,7 +65,7 @@ namespace LORVIBEXEditor.Settings
 
             // Drawn first and only reported here; any rebuild is started at the end of OnGUI,
             // after the other settings are saved.
-            var restartServerObjectsBuild = ServerObjectFolderField(sp);
+            var folderChanged = ServerObjectFolderField(serverObjectsFolderProperty);
 
             GUILayout.Label(Strings.empty);
             GUILayout.Label("Deploy environment", EditorStyles.boldLabel);
@@ -216,12 +216,12 @@ namespace LORVIBEXEditor.Settings
             GUILayout.Label(Strings.empty);
             GUILayout.Label("Authentication", EditorStyles.boldLabel);
 
-            sp2.boolValue = EditorGUILayout.Toggle("Login", sp2.boolValue);
-            sp3.boolValue = EditorGUILayout.Toggle(Strings.cppiInFirstLogin, sp3.boolValue);
+            loginEnabledProperty.boolValue = EditorGUILayout.Toggle("Login", loginEnabledProperty.boolValue);
+            cppiEnabledProperty.boolValue = EditorGUILayout.Toggle(Strings.cppiInFirstLogin, cppiEnabledProperty.boolValue);
             // Edited with a bool toggle, so traceFileName has to be a bool property for boolValue
             // to work.
-            sp4.boolValue = EditorGUILayout.Toggle("Trace file", sp4.boolValue);
-            sp5.boolValue = EditorGUILayout.Toggle(Strings.dontDestroyOnLoad, sp5.boolValue);
+            traceFileNameProperty.boolValue = EditorGUILayout.Toggle("Trace file", traceFileNameProperty.boolValue);
+            dontDestroyOnLoadProperty.boolValue = EditorGUILayout.Toggle(Strings.dontDestroyOnLoad, dontDestroyOnLoadProperty.boolValue);
 
             GUILayout.Label(Strings.empty);
             GUILayout.Label("Paths", EditorStyles.boldLabel);
@@ -235,7 +235,7 @@ namespace LORVIBEXEditor.Settings
             ToolPaths.SetAwsPath(newAwsPath);
             ToolPaths.SetDotnetPath(newDotnetPath);
 
-            settingsCopy.ApplyModifiedProperties();
+            serializedSettings.ApplyModifiedProperties();
 
             // Comparison goes through the JSON text, so any edit, including a reordered or emptied
             // env var, rewrites all user settings files.
@@ -248,18 +248,18 @@ namespace LORVIBEXEditor.Settings
 
             // A folder change only arms the rebuild; running it per keystroke would rebuild on
             // each partial path.
-            if (restartServerObjectsBuild && !buildingServerObjects)
+            if (folderChanged && !serverObjectsBuildPending)
             {
-                buildingServerObjects = true;
+                serverObjectsBuildPending = true;
             }
 
-            if (buildingServerObjects)
+            if (serverObjectsBuildPending)
             {
                 // Rebuilds once focus leaves the folder field, Return is pressed, or the mouse is
                 // used, so a typed path is complete before the build.
                 if (GUI.GetNameOfFocusedControl() != nameof(LORVIBEXProjectSettings.serverObjectsFolder) || Event.current.keyCode == KeyCode.Return || Event.current.isMouse)
                 {
-                    RestartServerObjectsBuild();
+                    RunPendingServerObjectsBuild();
                 }
             }
         }
@@ -270,7 +270,7 @@ namespace LORVIBEXEditor.Settings
         /// </summary>
         StackIdentifier SelectStackIdentifier(List<StackIdentifier> stackIdentifiers, StackIdentifier selectedStackIdentifier)
         {
-            var di = stackIdentifiers.IndexOf(selectedStackIdentifier);
+            var selectedIndex = stackIdentifiers.IndexOf(selectedStackIdentifier);
 
             var stackNames = new List<string>();
             foreach (var stackIdentifier in stackIdentifiers)
@@ -281,11 +281,10 @@ namespace LORVIBEXEditor.Settings
             }
 
             GUILayout.Label("Stack", GUILayout.Width(50));
-            var newStackIndex = EditorGUILayout.Popup(di, stackNames.ToArray());
+            var newStackIndex = EditorGUILayout.Popup(selectedIndex, stackNames.ToArray());
             if (newStackIndex >= 0)
             {
-                selectedStackIdentifier = stackIdentifiers[newStackIndex];
-                return selectedStackIdentifier;
+                return stackIdentifiers[newStackIndex];
             }
 
             return null;
@@ -369,8 +368,8 @@ namespace LORVIBEXEditor.Settings
                 serverObjectsFolderGUIContent,
                 sp);
 
-            var fullPath = sp.stringValue;
-            var relativePath = fullPath;
+            var previousFolder = sp.stringValue;
+            var relativePath = previousFolder;
 
             var fullPathServerObjects = Path.Combine(Application.dataPath, relativePath);
             if (GUILayout.Button("Pick Folder", GUILayout.Width(100)))
@@ -387,18 +386,18 @@ namespace LORVIBEXEditor.Settings
                 }
 
                 // A cancelled panel returns an empty string and the current folder is kept.
-                var sof = EditorUtility.OpenFolderPanel("Server Objects folder", folder, Strings.empty);
-                if (!string.IsNullOrEmpty(sof))
+                var pickedFolder = EditorUtility.OpenFolderPanel("Server Objects folder", folder, Strings.empty);
+                if (!string.IsNullOrEmpty(pickedFolder))
                 {
-                    fullPathServerObjects = sof;
+                    fullPathServerObjects = pickedFolder;
                 }
 
                 // The trailing separator makes Assets itself and sibling folders such as
                 // "AssetsOld" fail the prefix check; only subfolders pass.
-                var appRoot = Path.GetFullPath(Application.dataPath) + Path.DirectorySeparatorChar; ;
-                var sofRoot = Path.GetFullPath(fullPathServerObjects);
+                var appRoot = Path.GetFullPath(Application.dataPath) + Path.DirectorySeparatorChar;
+                var folderFullPath = Path.GetFullPath(fullPathServerObjects);
 
-                if (!sofRoot.StartsWith(appRoot))
+                if (!folderFullPath.StartsWith(appRoot))
                 {
                     Debug.LogError("Selected folder must be within Assests!");
                 }
@@ -406,7 +405,7 @@ namespace LORVIBEXEditor.Settings
                 {
                     // Keeps the part after "Assets/"; for example ".../Assets/Server/Objects"
                     // becomes "Server/Objects", then separators are replaced.
-                    relativePath = sofRoot.Substring(appRoot.Length, sofRoot.Length - appRoot.Length);
+                    relativePath = folderFullPath.Substring(appRoot.Length, folderFullPath.Length - appRoot.Length);
                     relativePath = relativePath.Replace(Strings.backslash, Strings.slash);
                 }
             }
@@ -421,7 +420,7 @@ namespace LORVIBEXEditor.Settings
 
             // Compared with the value read at the start of the call, so picking or typing the same
             // path does not arm a rebuild.
-            return sp.stringValue != fullPath;
+            return sp.stringValue != previousFolder;
         }
 
         /// <summary>
@@ -429,7 +428,7 @@ namespace LORVIBEXEditor.Settings
         /// </summary>
         public override void OnDeactivate()
         {
-            RestartServerObjectsBuild();
+            RunPendingServerObjectsBuild();
         }
         
         /// <summary>
@@ -446,7 +445,7 @@ namespace LORVIBEXEditor.Settings
 
             if(instanceId != lastFocusedWindow)
             {
-                RestartServerObjectsBuild();
+                RunPendingServerObjectsBuild();
             }
 
             lastFocusedWindow = instanceId;
@@ -456,12 +455,12 @@ namespace LORVIBEXEditor.Settings
         /// Runs the build only when one is pending and clears the flag, so repeated triggers build
         /// once.
         /// </summary>
-        void RestartServerObjectsBuild()
+        void RunPendingServerObjectsBuild()
         {
-            if (buildingServerObjects)
+            if (serverObjectsBuildPending)
             {
                 ServerObjectsBuild.BuildServerObjectsCoreLib();
-                buildingServerObjects = false;
+                serverObjectsBuildPending = false;
             }
         }
 
