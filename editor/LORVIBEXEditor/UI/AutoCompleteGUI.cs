@@ -102,14 +102,14 @@ namespace LORVIBEXEditor.UI
 
         public static void AutoCompleteField(Rect position, SerializedProperty property, ICollection<string> always = null, bool forceValid = false)
         {
-            string prefix = GetContextKey(property);
+            string contextKey = GetContextKey(property);
             // Creates the context lazily the first time a property is drawn.
-            if (!Contexts.ContainsKey(prefix))
+            if (!Contexts.ContainsKey(contextKey))
             {
-                Contexts.Add(prefix, new Context(prefix));
+                Contexts.Add(contextKey, new Context(contextKey));
             }
 
-            Context context = Contexts[prefix];
+            Context context = Contexts[contextKey];
 
             Event currentEvent = Event.current;
 
@@ -137,7 +137,7 @@ namespace LORVIBEXEditor.UI
             var targetObject = property.serializedObject.targetObject;
 
             // get the available options for the property
-            var options = AutoComplete.GetOptions(property.stringValue, always, targetObject, out var reference);
+            var options = AutoComplete.GetOptions(property.stringValue, always, targetObject, out var propProvider);
 
 
             // Appends the fixed symbols after the store options. A symbol is shown bold when it
@@ -165,7 +165,7 @@ namespace LORVIBEXEditor.UI
             }
 
             // draw the property as a text field as well as store any selected option from the dropdown list
-            string text = DrawAutoCompleteField(position, property.stringValue, options, context, reference, out var selected, targetObject, always, forceValid);
+            string text = DrawAutoCompleteField(position, property.stringValue, options, context, propProvider, out var selected, targetObject, always, forceValid);
 
             // restore the initial indent level
             EditorGUI.indentLevel = prevIndentLevel;
@@ -247,8 +247,7 @@ namespace LORVIBEXEditor.UI
             }
             else if (EditorApplication.isPlaying)
             {
-                key = text;
-                key = Props.GetPropProvider(targetObject).GetAddress(key);
+                key = Props.GetPropProvider(targetObject).GetAddress(text);
                 valid = Query(key);
             }
             else
@@ -258,7 +257,7 @@ namespace LORVIBEXEditor.UI
 
             // draw the text field
             // the text is then returned from the function and stored in the serialized property
-            string result = RemoveInvalidChars(position, text, valid, context, propProvider, key);
+            string result = DrawTextField(position, text, valid, context, propProvider, key);
 
             if (context.showOptionsPopup)
             {
@@ -294,9 +293,9 @@ namespace LORVIBEXEditor.UI
         private static bool Query(string text, List<AutoComplete.Entry> options, System.Collections.Generic.ICollection<string> symbols = null)
         {
             int i = text.LastIndexOf(".");
-            string text2 = i >= 0 ? text.Substring(i + 1, text.Length - (i + 1)) : text;
+            string lastNode = i >= 0 ? text.Substring(i + 1, text.Length - (i + 1)) : text;
 
-            if (symbols != null && symbols.Contains(text2))
+            if (symbols != null && symbols.Contains(lastNode))
             {
                 // A symbol counts as invalid when the option list holds only the symbols, which
                 // means the store gave no options for this path.
@@ -310,7 +309,7 @@ namespace LORVIBEXEditor.UI
 
             foreach (var o in options)
             {
-                if (o.Path == text2)
+                if (o.Path == lastNode)
                 {
                     return true;
                 }
@@ -350,7 +349,7 @@ namespace LORVIBEXEditor.UI
         /// Draws the text field, yellow when invalid, and the link or no-link icon at its right
         /// edge when HasLinkOption applies.
         /// </summary>
-        private static string RemoveInvalidChars(Rect position, string text, bool valid, Context context, Component propProvider, string fullKey)
+        private static string DrawTextField(Rect position, string text, bool valid, Context context, Component propProvider, string fullKey)
         {
             // create a custom text field guistyle
             var textStyle = new GUIStyle(EditorStyles.textField);
@@ -408,10 +407,10 @@ namespace LORVIBEXEditor.UI
                 else
                 {
                     var overlap = new GUIStyle(EditorStyles.label);
-                    var orangered = Color.yellow;
-                    overlap.normal.textColor = orangered;
-                    overlap.hover.textColor = orangered;
-                    overlap.active.textColor = orangered;
+                    var warningColor = Color.yellow;
+                    overlap.normal.textColor = warningColor;
+                    overlap.hover.textColor = warningColor;
+                    overlap.active.textColor = warningColor;
 
                     string tooltip = "LORVIBEX: No link";
                     var content = EditorGUIUtility.IconContent("ScriptableObject Icon", tooltip);
@@ -432,17 +431,17 @@ namespace LORVIBEXEditor.UI
         /// </summary>
         private static void DebugObject(Component propProvider, string text, string fullKey)
         {
-            string sessionRef;
-            string error = Application.isPlaying ? "<color=green>Linked to running game client</color>\n" : "<color=yellow>No link</color>\n";
+            string contentDescription;
+            string linkStatus = Application.isPlaying ? "<color=green>Linked to running game client</color>\n" : "<color=yellow>No link</color>\n";
 
             string key;
             if (!string.IsNullOrEmpty(fullKey))
             {
                 key = fullKey;
             }
-            else if (propProvider is IPropAutoComplete ref2 && ref2 is object)
+            else if (propProvider is IPropAutoComplete autoComplete)
             {
-                key = ref2.GetFullDebugPath(text);
+                key = autoComplete.GetFullDebugPath(text);
             }
             else
             {
@@ -454,35 +453,35 @@ namespace LORVIBEXEditor.UI
             NodeInfo info = DataStore.Instance.GetInfo(key);
             if (info is null)
             {
-                sessionRef = "Does not exist";
+                contentDescription = "Does not exist";
             }
             else if (info.ValueType is null)
             {
                 if (info.HasChildren)
                 {
-                    sessionRef = "[Array]";
+                    contentDescription = "[Array]";
                 }
                 else
                 {
-                    sessionRef = "Does not exist";
+                    contentDescription = "Does not exist";
                 }
             }
             else if (string.IsNullOrEmpty(info.Value))
             {
-                sessionRef = "Does not exist [of Type: " + info.ValueType.FullName + "]";
+                contentDescription = "Does not exist [of Type: " + info.ValueType.FullName + "]";
             }
             else
             {
-                sessionRef = "text: <" + info.Value + "]";
+                contentDescription = "text: <" + info.Value + "]";
             }
 
             if (Application.isPlaying)
             {
-                UnityEngine.Debug.Log("text: <" + text + "> \nmapped to " + error + "Data Location = " + key + "\nContent:\n" + sessionRef);
+                UnityEngine.Debug.Log("text: <" + text + "> \nmapped to " + linkStatus + "Data Location = " + key + "\nContent:\n" + contentDescription);
             }
             else
             {
-                UnityEngine.Debug.Log("text: <" + text + "> \nmapped to " + error + "Data Location = " + key + "]");
+                UnityEngine.Debug.Log("text: <" + text + "> \nmapped to " + linkStatus + "Data Location = " + key + "]");
             }
         }
 
