@@ -128,10 +128,10 @@ namespace LORVIBEXEditor.UI
                 do
                 {
                     autocompleteProvider = Props.GetNearestComponent<IPropAutoComplete>(comp);
-                    var fc = autocompleteProvider as PropMapper;
-                    if (autocompleteProvider != null && fc != null && start.gameObject == fc.gameObject)
+                    var mapper = autocompleteProvider as PropMapper;
+                    if (mapper != null && start.gameObject == mapper.gameObject)
                     {
-                        comp = fc;
+                        comp = mapper;
                         continue;
                     }
                     break;
@@ -176,8 +176,8 @@ namespace LORVIBEXEditor.UI
                 {
                     if (symbols.Contains(queryNodes[i]))
                     {
-                        var symbolQueryNodes = (string.Join(".", queryNodes, 0, i) + ".");
-                        var result = m_LocalDataStore.List(symbolQueryNodes);
+                        var symbolParentPath = string.Join(".", queryNodes, 0, i) + ".";
+                        var result = m_LocalDataStore.List(symbolParentPath);
                         if (result.Length > 0)
                         {
                             queryNodes[i] = result[0].Name;
@@ -230,8 +230,8 @@ namespace LORVIBEXEditor.UI
 
             var queryNodes = rawQuery.Split('.');
 
-            PropProvider.PropMap propmap2Use = null;
-            var isGonnaUsePropmap = false;
+            PropProvider.PropMap propMapToUse = null;
+            var queryIsInsidePropMap = false;
             // In complex mode the query must match a mapping id exactly or continue past it with a
             // dot to pick that mapping.
             if (pathType == PropProvider.Complexity.MULTI_VALUE)
@@ -241,34 +241,34 @@ namespace LORVIBEXEditor.UI
                     var targetPath = "props." + map.id;
                     if (rawQuery == targetPath)
                     {
-                        propmap2Use = map;
+                        propMapToUse = map;
                         break;
                     }
 
                     if (rawQuery.StartsWith(targetPath + "."))
                     {
-                        propmap2Use = map;
-                        isGonnaUsePropmap = true;
+                        propMapToUse = map;
+                        queryIsInsidePropMap = true;
                         break;
                     }
                 }
             }
             else if (rawQuery.StartsWith("props"))
             {
-                propmap2Use = new PropProvider.PropMap() {id = "", target = simple};
+                propMapToUse = new PropProvider.PropMap() {id = "", target = simple};
             }
 
-            if (propmap2Use != null)
+            if (propMapToUse != null)
             {
                 finalSymbols.UnionWith(autoComplete.Symbols);
 
                 var idQuery = "props";
-                if (!string.IsNullOrEmpty(propmap2Use.id))
+                if (!string.IsNullOrEmpty(propMapToUse.id))
                 {
-                    idQuery = "props." + propmap2Use.id;
+                    idQuery = "props." + propMapToUse.id;
                 }
 
-                var mapQuery = propmap2Use.target;
+                var mapQuery = propMapToUse.target;
                 // The "props" or "props.id" prefix is swapped for the mapping target, so
                 // "props.hp.x" with target "player.stats" becomes "player.stats.x".
                 var queryUsedForExpr = mapQuery + rawQuery.Substring(idQuery.Length);
@@ -287,11 +287,11 @@ namespace LORVIBEXEditor.UI
 
                 var queryUsedForExpressions = new HashSet<string> {queryUsedForExpr};
 
-                var setOfQueries = true;
+                var expandAgain = true;
                 // Each pass expands the first symbol in every query into the concrete paths found
                 // at that point, repeating until no query still holds a symbol. Options that
                 // contain a symbol are dropped, so the expansion cannot feed itself.
-                while (setOfQueries)
+                while (expandAgain)
                 {
                     var queriesWithSymbols = new List<string>();
                     var additionalQueries = new List<string>();
@@ -343,13 +343,13 @@ namespace LORVIBEXEditor.UI
                             if (!queryUsedForExpressions.Contains(query))
                             {
                                 queryUsedForExpressions.Add(query);
-                                setOfQueries = true;
+                                expandAgain = true;
                             }
                         }
                     }
                     else
                     {
-                        setOfQueries = false;
+                        expandAgain = false;
                     }
                 }
 
@@ -388,7 +388,7 @@ namespace LORVIBEXEditor.UI
 
             // Mapping ids are offered while the query is not yet inside a mapping; with one node
             // they carry the full "props." prefix.
-            if (!isGonnaUsePropmap && pathType == PropProvider.Complexity.MULTI_VALUE)
+            if (!queryIsInsidePropMap && pathType == PropProvider.Complexity.MULTI_VALUE)
             {
                 foreach (var map in propmap)
                 {
