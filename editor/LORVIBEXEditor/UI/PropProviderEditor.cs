@@ -36,12 +36,12 @@ namespace LORVIBEXEditor.UI {
         }
 
         void DrawPathField() {
-            DataPath[] replacements = ((PropProvider) this.target).replacements;
-            int num = replacements == null ? 0 : replacements.Length;
-            var strs = new string[num];
+            DataPath[] replacementPaths = ((PropProvider) this.target).replacements;
+            int replacementCount = replacementPaths == null ? 0 : replacementPaths.Length;
+            var symbols = new string[replacementCount];
             // One hint per replacement entry, built from its index, so an empty or null
             // replacements array gives no hints.
-            for (var i = 0; i < num; i++) strs[i] = lorvibex.pvt.master_raw.gk.hl.eJ() + i + lorvibex.pvt.master_raw.gk.hl.dA();
+            for (var i = 0; i < replacementCount; i++) symbols[i] = lorvibex.pvt.master_raw.gk.hl.eJ() + i + lorvibex.pvt.master_raw.gk.hl.dA();
             var content = new GUIContent(this.path.displayName);
             var position = GUILayoutUtility.GetRect(content, EditorStyles.textField);
             // BeginProperty lets the label and field take part in prefab override and context-menu
@@ -50,7 +50,7 @@ namespace LORVIBEXEditor.UI {
             EditorGUI.LabelField(position, lorvibex.pvt.master_raw.gk.hl.ef());
             // The first 52 pixels are left for the label drawn above; the flag passes whether play
             // mode is running.
-            AutoCompleteGUI.AutoCompleteField(new Rect(position.x + 52f, position.y, position.width - 52f, position.height), this.path, strs, Application.isPlaying);
+            AutoCompleteGUI.AutoCompleteField(new Rect(position.x + 52f, position.y, position.width - 52f, position.height), this.path, symbols, Application.isPlaying);
             EditorGUI.EndProperty();
         }
     }

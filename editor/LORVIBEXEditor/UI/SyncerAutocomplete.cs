@@ -93,7 +93,7 @@ public class SyncerAutocomplete
             id = regAtt.Prefix.ToString();
         }
 
-        return id + (".1");
+        return id + ".1";
     }
 
     private static void LoadSyncedObject(Type type, DataStore dataStore)
@@ -112,12 +112,12 @@ public class SyncerAutocomplete
         var path = dataPath.GetPath(id);
 
 
-        var inters = new List<Type>(type.GetInterfaces());
+        var interfaces = new List<Type>(type.GetInterfaces());
 
         // Types that write their own variables are built with ID 1 and initialised with a
         // simulated time service first. Their failures are logged, and the reflected defaults are
         // still added afterwards.
-        if (inters.Contains(typeof(ISetVariablesInDataStore)))
+        if (interfaces.Contains(typeof(ISetVariablesInDataStore)))
         {
             // This object sets its own variables in the datastore.
             try
@@ -140,11 +140,11 @@ public class SyncerAutocomplete
 
     public static void LoadSyncerStaticVars(DataStore dataStore)
     {
-        var variables = typeof(Syncer.DataStoreVariables);
-        foreach (var var in variables.GetFields(BindingFlags.Static | BindingFlags.Public))
+        var variablesType = typeof(Syncer.DataStoreVariables);
+        foreach (var field in variablesType.GetFields(BindingFlags.Static | BindingFlags.Public))
         {
             // Only constant string fields are registered, each set to true so the path exists.
-            if (var.GetRawConstantValue() is string varName)
+            if (field.GetRawConstantValue() is string varName)
             {
                 dataStore.Set(varName, true);
             }
