@@ -69,11 +69,11 @@ public class DataStoreAutocomplete
     }
 
 
-    public const int DEFAULT_MAX_DEPTH = 30;
+    public const int MAX_DEPTH = 30;
 
     
     /// <summary>
-    /// maxRecursiveDepth -1 means unlimited. Independently, the hard cap of DEFAULT_MAX_DEPTH
+    /// maxRecursiveDepth -1 means unlimited. Independently, the hard cap of MAX_DEPTH
     /// levels stops cyclic types.
     /// </summary>
     public static void Add(Type type, string path, DataStore datastore, bool recursiveCollection = false, int maxRecursiveDepth = -1)
@@ -83,7 +83,7 @@ public class DataStoreAutocomplete
 
     private static void Add(Type type, string path, DataStore datastore, int depth, bool recursiveCollection, int maxRecursiveDepth)
     {
-        if (depth > DEFAULT_MAX_DEPTH)
+        if (depth > MAX_DEPTH)
         {
             return;
         }
@@ -104,17 +104,17 @@ public class DataStoreAutocomplete
             {
                 if (isExpandDataAttrib(types[1], recursiveCollection, maxRecursiveDepth))
                 {
-                    var nextRecRecursiveDepth = maxRecursiveDepth - 1;
+                    var nextMaxRecursiveDepth = maxRecursiveDepth - 1;
                     // -1 means unlimited. Decrementing it gives -2, which is put back to -1 so
                     // unlimited stays unlimited.
-                    if (nextRecRecursiveDepth == -2) // -1 == infinte
+                    if (nextMaxRecursiveDepth == -2) // -1 == infinte
                     {
-                        nextRecRecursiveDepth = -1;
+                        nextMaxRecursiveDepth = -1;
                     }
 
                     // Recursion into the element type uses its own depth budget. At a budget of 0
                     // the element gets only a default value.
-                    Add(types[1], path + ".-", datastore, depth + 1, recursiveCollection, nextRecRecursiveDepth);
+                    Add(types[1], path + ".-", datastore, depth + 1, recursiveCollection, nextMaxRecursiveDepth);
                 }
                 else
                 {
@@ -148,13 +148,13 @@ public class DataStoreAutocomplete
             {
                 if (isExpandDataAttrib(elementType, recursiveCollection, maxRecursiveDepth))
                 {
-                    var nextRecRecursiveDepth = maxRecursiveDepth - 1; 
-                    if (nextRecRecursiveDepth == -2) // -1 == infinte
+                    var nextMaxRecursiveDepth = maxRecursiveDepth - 1; 
+                    if (nextMaxRecursiveDepth == -2) // -1 == infinte
                     {
-                        nextRecRecursiveDepth = -1;
+                        nextMaxRecursiveDepth = -1;
                     }
 
-                    Add(elementType, path + ".-", datastore, depth + 1, recursiveCollection, nextRecRecursiveDepth);
+                    Add(elementType, path + ".-", datastore, depth + 1, recursiveCollection, nextMaxRecursiveDepth);
                 }
                 else
                 {
@@ -197,7 +197,7 @@ public class DataStoreAutocomplete
         {
             return "";
         }
-        var v = (object)null;
+        object v = null;
         try
         {
             v = Activator.CreateInstance(type);
@@ -226,13 +226,13 @@ public class DataStoreAutocomplete
 
         // The member's ExpandData attribute supplies both the recursion flag and the depth budget.
         // Without the attribute the budget is 0.
-        bool recursiveCollection = isExpandDataAttrib(member, out var maxDepth);
+        bool recursiveCollection = GetExpandDataSettings(member, out var maxDepth);
 
         // Recurses when the member or its type carries ExpandData. Otherwise the member becomes a
         // single leaf value.
-        bool isDictCol = isExpandDataAttrib(member) || isExpandDataAttrib(type, false, 0);
+        bool expand = isExpandDataAttrib(member) || isExpandDataAttrib(type, false, 0);
 
-        if (isDictCol)
+        if (expand)
         {
             Add(type, path, datastore, depth, recursiveCollection, maxDepth);
             return;
@@ -303,7 +303,7 @@ public class DataStoreAutocomplete
         return false;
     }
 
-    private static bool isExpandDataAttrib(MemberInfo member, out int maxDepth)
+    private static bool GetExpandDataSettings(MemberInfo member, out int maxDepth)
     {
         maxDepth = 0;
         var attribs = member.GetCustomAttributes();
