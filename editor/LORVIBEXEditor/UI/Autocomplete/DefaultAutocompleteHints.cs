@@ -18,11 +18,11 @@ namespace LORVIBEXEditor.UI.Autocomplete {
     public static class DefaultAutocompleteHints {
 
         static Dictionary<Type, string> TypePrefixMap;
-        static Dictionary<string, MemberInfo> memberringMap;
+        static Dictionary<string, MemberInfo> memberByPath;
 
         static DefaultAutocompleteHints() {
             TypePrefixMap = new Dictionary<Type, string>();
-            memberringMap = new Dictionary<string, MemberInfo>();
+            memberByPath = new Dictionary<string, MemberInfo>();
             FindTypes();
             AutoComplete.AddHintLoader(AddPaths);
         }
@@ -64,7 +64,7 @@ namespace LORVIBEXEditor.UI.Autocomplete {
         /// detection covers only this load.
         /// </summary>
         static void AddPaths(DataStore datastoreData) {
-            memberringMap.Clear();
+            memberByPath.Clear();
             foreach (var kv in TypePrefixMap)
                 AddPaths(kv.Key, kv.Value, datastoreData);
         }
@@ -83,7 +83,7 @@ namespace LORVIBEXEditor.UI.Autocomplete {
                 if (!string.IsNullOrEmpty(prefix)) value = prefix + lorvibex.pvt.master_raw.gk.hl.V() + value;
                 // A duplicate path is reported but still processed, and the later member then
                 // replaces the earlier one in the map.
-                if (memberringMap.ContainsKey(value)) Debug.LogError(string.Format(lorvibex.pvt.master_raw.gk.hl.eK(), value, member.DeclaringType, member.Name, memberringMap[value].DeclaringType, memberringMap[value].Name));
+                if (memberByPath.ContainsKey(value)) Debug.LogError(string.Format(lorvibex.pvt.master_raw.gk.hl.eK(), value, member.DeclaringType, member.Name, memberByPath[value].DeclaringType, memberByPath[value].Name));
                 var valueField = member.GetCustomAttribute<DataPaths.ValueAttribute>();
                 var expandField = member.GetCustomAttribute<DataPaths.ExpandAttribute>();
                 var soAliasField = member.GetCustomAttribute<DataPaths.SoAliasAttribute>();
@@ -105,8 +105,8 @@ namespace LORVIBEXEditor.UI.Autocomplete {
                         // still load.
                         if (interfaces.Contains(typeof(ISetVariablesInDataStore))) {
                             try {
-                                var x = Activator.CreateInstance(expandField.type) as ISetVariablesInDataStore;
-                                x.SetVariables(datastoreData, value);
+                                var variablesSetter = Activator.CreateInstance(expandField.type) as ISetVariablesInDataStore;
+                                variablesSetter.SetVariables(datastoreData, value);
                             } catch (Exception e) {
                                 Debug.LogException(e);
                                 Debug.LogError(string.Format(lorvibex.pvt.master_raw.gk.hl.ek(), expandField.type, lorvibex.pvt.master_raw.gk.hl.eL()));
@@ -135,7 +135,7 @@ namespace LORVIBEXEditor.UI.Autocomplete {
                         datastoreData.Set(value, lorvibex.pvt.master_raw.gk.hl.em());
                     }
                 }
-                memberringMap[value] = member;
+                memberByPath[value] = member;
             }
         }
     }
