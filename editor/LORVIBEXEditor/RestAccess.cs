@@ -32,8 +32,7 @@ namespace LORVIBEXEditor
         /// <returns>The response to the request from the Standard Object Model</returns>
         static public async Task<LORVIBEX.ServerObjects.RESTResponseMessage> SendToCurrentBackend(RESTRequest reqSom)
         {
-            var urlProvider = GetCurrentUrlProvider();
-            return await Send(reqSom, null, urlProvider);
+            return await Send(reqSom, null, GetCurrentUrlProvider());
         }
 
         /// <summary>
@@ -43,8 +42,7 @@ namespace LORVIBEXEditor
         /// <returns>The response to the request from the Standard Object Model</returns>
         static public async Task<LORVIBEX.ServerObjects.RESTResponseMessage> SendToCurrentBackend(RESTRequest reqSom, string relativeUri)
         {
-            var urlProvider = GetCurrentUrlProvider();
-            return await Send(reqSom, relativeUri, urlProvider);
+            return await Send(reqSom, relativeUri, GetCurrentUrlProvider());
         }
 
         /// <summary>
@@ -73,7 +71,7 @@ namespace LORVIBEXEditor
                 var stackId = LORVIBEXSettings.userSettings.serverSettings.selectedStack;
                 // The stack id is cast to string to look up per-stack settings; a missing entry is
                 // an error, but the found value itself is not used.
-                if (LORVIBEXSettings.userSettings.serverSettings.stackSettings.TryGetValue((string)stackId, out var serverSettings))
+                if (LORVIBEXSettings.userSettings.serverSettings.stackSettings.TryGetValue((string)stackId, out _))
                 {
                     if (AutoSettings.TryGetStackServiceUris(stackId, out var uri, out var pinning))
                     {
@@ -157,7 +155,6 @@ namespace LORVIBEXEditor
             restRequest.Headers = req.Headers;
             restRequest.Method = req.Method;
             restRequest.Uri = uri;
-            restRequest.Uri = uri;
             return SendREST(restRequest, sslPinning);
         }
         static protected async Task<LORVIBEX.ServerObjects.RESTResponseMessage> SendREST(LORVIBEX.ServerObjects.RESTRequestMessage reqSom, LorvibexSslPinning sslPinning)
@@ -187,8 +184,6 @@ namespace LORVIBEXEditor
                 using (var stream = await req.GetRequestStreamAsync())
                 {
                     stream.Write(postDataBytes, 0, postDataBytes.Length);
-                    stream.Close();
-                    postDataBytes = null;
                 }
             }
             else
@@ -222,7 +217,7 @@ namespace LORVIBEXEditor
 
                 // Cast X509Certificate to X509Certificate2
                 var cert2 = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
-                string keySHA1 = cert.GetPublicKeyString();
+                string keyHex = cert.GetPublicKeyString();
                 string keyB64 = Convert.ToBase64String(cert.GetPublicKey());
 
                 // A match in any one of the three lists is enough; empty or null lists add no
@@ -230,9 +225,9 @@ namespace LORVIBEXEditor
                 bool isCertValid = false;
 
                 // Compare Public Key hash or certificate thumbprint
-                if (sslPinning!.Thumbprint != null)
+                if (sslPinning.Thumbprint != null)
                 {
-                    foreach (var expectedThumbprint in sslPinning!.Thumbprint)
+                    foreach (var expectedThumbprint in sslPinning.Thumbprint)
                     {
                         // Thumbprints are compared case-insensitively, while both key formats
                         // below must match exactly.
@@ -250,9 +245,9 @@ namespace LORVIBEXEditor
 
                 if (sslPinning.PublicKeysHex != null)
                 {
-                    foreach (var expectedSHA1 in sslPinning.PublicKeysHex)
+                    foreach (var expectedHex in sslPinning.PublicKeysHex)
                     {
-                        isCertValid |= string.Equals(expectedSHA1, keySHA1);
+                        isCertValid |= string.Equals(expectedHex, keyHex);
                     }
                 }
 
