@@ -27,7 +27,7 @@ namespace LORVIBEXEditor
 
         private SOID<T> soid;
 
-        private ulong serializedState;
+        private ulong currentUpdateOrder;
 
         private ServerObjInfo serverObjInfo;
 
@@ -75,16 +75,16 @@ namespace LORVIBEXEditor
             soid = new SOID<T>( (IdSuffix)suffix );
             serverObjInfo = Registry.GetInfo( soid );
             so = new T();
-            serializedState = 0;
+            currentUpdateOrder = 0;
 
-            // Id is set through reflection before the first snapshot, so the baseline bytes
-            // already include the identity.
-            SetID( so, soid );
+            // Id is set before the first snapshot, so the baseline bytes already include the
+            // identity.
+            ServerObject.SetID( so, soid );
             unchangedSOBytes = ServerObject.Serialize( so, serverObjInfo );
             logState( so );
         }
 
-        private async Task<SentMessages> sendClientMessage( MessageDest messageSource, ServerObjectMessage message, float delay )
+        private async Task<SentMessages> DeliverMessage( MessageDest messageSource, ServerObjectMessage message, float delay )
         {
             // A message may carry no Source or the same one the tester uses; any other preset
             // Source is rejected so tests cannot fake a sender through ClientSend.
@@ -95,8 +95,8 @@ namespace LORVIBEXEditor
             // The object must still serialize to the bytes captured after the last handler; any
             // difference means a field was changed outside a handler, so the test fails before the
             // message is delivered.
-            byte[] bytesSO = ServerObject.Serialize( so, serverObjInfo );
-            if ( !unchangedSOBytes.SequenceEqual( bytesSO ) )
+            byte[] bytesBeforeHooks = ServerObject.Serialize( so, serverObjInfo );
+            if ( !unchangedSOBytes.SequenceEqual( bytesBeforeHooks ) )
             {
                 logUnexpectedState( so );
                 throw new ServerObjectFieldAlteredException();
@@ -114,7 +114,7 @@ namespace LORVIBEXEditor
             byte[] serializedMessage = ServerObjectMessage.SerializeToBytes( message );
             ServerObjectMessage messageSendReference = ServerObjectMessage.DeserializeFromBytes( serializedMessage, messageSource );
             // A fixed hop budget is given to every message delivered in tests.
-            messageSendReference.remainingHops = 10;
+            messageSendReference.remainingHops = ServerObject.DefaultMaxHops;
             // The fake clock advances before the hooks run, so hooks and the handler observe the
             // delayed time.
             fakeTimeService.Wait( TimeSpan.FromSeconds( delay ) );
@@ -130,8 +130,8 @@ namespace LORVIBEXEditor
 
             // Hooks may only rewrite the message, never the object, so the state is compared
             // against the snapshot again after the hooks have run.
-            byte[] serverBytesSO = ServerObject.Serialize( so, serverObjInfo );
-            if ( !unchangedSOBytes.SequenceEqual( serverBytesSO ) )
+            byte[] bytesAfterHooks = ServerObject.Serialize( so, serverObjInfo );
+            if ( !unchangedSOBytes.SequenceEqual( bytesAfterHooks ) )
             {
                 logUnexpectedState( so );
                 throw new HookAlteredStateException( so.GetType(), messageSendReference.GetType() );
@@ -140,7 +140,7 @@ namespace LORVIBEXEditor
             // Keep track of the "next timestamp" for the actual update.  We haven't
             // done the actual update yet so we can't update the ServerObject member quite
             //  yet - we do that right after calling Update().
-            ulong nextTime = serializedState + 1;
+            ulong nextTime = currentUpdateOrder + 1;
 
             // Both the live object and the verification copy are rebuilt from the same snapshot,
             // so each starts from identical state and the handler sees no leftovers from earlier
@@ -182,7 +182,7 @@ namespace LORVIBEXEditor
 
             // Advanced only after every check passes, so a thrown exception leaves the counter at
             // its last good value.
-            serializedState = nextTime;
+            currentUpdateOrder = nextTime;
 
             if ( !updateResult.Success )
             {
@@ -225,30 +225,26 @@ namespace LORVIBEXEditor
 
         public async Task<SentMessages> ClientSend( ServerObjectMessage msg )
         {
-            var clientType = serverObjInfo.GetMessageHandlerInfo( msg );
+            var handlerInfo = serverObjInfo.GetMessageHandlerInfo( msg );
 
             // Only handlers marked FromClient or ClientSession accept client messages; a type with
             // no handler is rejected too.
-            if ( clientType == null || ( !clientType.FromClient && !clientType.ClientSession ) )
+            if ( handlerInfo == null || ( !handlerInfo.FromClient && !handlerInfo.ClientSession ) )
             {
                 throw new HandlerDoesNotAcceptClientMessagesException( so.GetType(), msg.GetType() );
             }
 
-            return await sendClientMessage( MessageDest.CreateFromSyncerOther(), msg, 0 );
+            return await DeliverMessage( MessageDest.CreateFromSyncerOther(), msg, 0 );
         }
 
         public async Task<SentMessages> TrustedSend<SourceSO>( SOID<SourceSO> soid, ServerObjectMessage msg, float delay = 0 ) where SourceSO : ServerObject
         {
-            var messageDest = MessageDest.CreateFromSOID( soid );
-
-            return await sendClientMessage( messageDest, msg, delay );
+            return await DeliverMessage( MessageDest.CreateFromSOID( soid ), msg, delay );
         }
 
         public async Task<SentMessages> TrustedSend( SOID soid, ServerObjectMessage msg, float delay = 0 )
         {
-            var messageDest = MessageDest.CreateFromSOID( soid );
-
-            return await sendClientMessage( messageDest, msg, delay );
+            return await DeliverMessage( MessageDest.CreateFromSOID( soid ), msg, delay );
         }
 
         public void Wait( int milliseconds )
@@ -259,12 +255,6 @@ namespace LORVIBEXEditor
         public void Wait( TimeSpan duration )
         {
             fakeTimeService.Wait(duration);
-        }
-
-        private static void SetID( ServerObject so, SOID soid )
-        {
-            // Id has no public setter here, so it is written through reflection.
-            typeof( ServerObject ).GetProperty( "Id" ).SetValue( so, soid );
         }
 
         private void log( string msg )
@@ -307,7 +297,7 @@ namespace LORVIBEXEditor
             }
             receivedToken["MessageContents"]["Message"] = source;
 
-            log( name, (object)receivedToken );
+            log( name, receivedToken );
         }
 
         private void log( List<SentMessage> msgList )
@@ -389,7 +379,7 @@ namespace LORVIBEXEditor
         {
             // Gives a fresh instance each time, so changes to it never touch the stored snapshot.
             var tempSO = ServerObject.Deserialize( unchangedSOBytes, serverObjInfo, logger );
-            tempSO.UpdateOrder = serializedState;
+            tempSO.UpdateOrder = currentUpdateOrder;
             ServerObject.SetID( tempSO, soid );
 
             return (T)tempSO;
@@ -437,15 +427,15 @@ namespace LORVIBEXEditor
 
         }
 
-        private static string generateMessage( Type soType, SOID expectedSoid ) { return $"No messages of type {soType.FullName} found for {expectedSoid}."; }
+        private static string generateMessage( Type expectedMessageType, SOID expectedSoid ) { return $"No messages of type {expectedMessageType.FullName} found for {expectedSoid}."; }
         /// <summary>
         /// Lists each sent message type once, in first-seen order, to show what was sent instead.
         /// </summary>
-        private static string generateMessage( Type soType, SentMessage[] allMessages )
+        private static string generateMessage( Type expectedMessageType, SentMessage[] allMessages )
         {
             if ( allMessages.Length == 0 )
             {
-                return "No messages found for " + soType.FullName;
+                return "No messages found for " + expectedMessageType.FullName;
             }
 
             HashSet<string> seenTypes = new HashSet<string>();
@@ -456,10 +446,10 @@ namespace LORVIBEXEditor
             }
 
             string messagesStr = string.Join( ",", seenTypes );
-            return "Messages of type" + soType.FullName + " were not found.Sent messages were:" + messagesStr;
+            return "Messages of type" + expectedMessageType.FullName + " were not found.Sent messages were:" + messagesStr;
         }
 
-        private static string generateMessage( Type soType, SOID expectedSoid,
+        private static string generateMessage( Type expectedMessageType, SOID expectedSoid,
             SentMessage<ServerObjectMessage>[] correctType,
     SentMessage<ServerObjectMessage>[] correctDest,
     SentMessage[] allMessages )
@@ -468,10 +458,10 @@ namespace LORVIBEXEditor
             // messages, only the type matching, or only the target matching.
             if ( correctType.Length == 0 && correctDest.Length == 0 )
             {
-                return $@"soType {soType.FullName} expectedSoid {expectedSoid} does not exist in unittest framework. (Did you forget to call Wait()? Did you forget to add hook to your SO?).
+                return $@"soType {expectedMessageType.FullName} expectedSoid {expectedSoid} does not exist in unittest framework. (Did you forget to call Wait()? Did you forget to add hook to your SO?).
 If this is not the problem,
 This could also mean that a message that was previously verified and working may be receiving different parameters than expected.
-Check the log file for entries messages that happen after {soType.FullName} received message of type {soType.FullName} to see if this is happening";
+Check the log file for entries messages that happen after {expectedMessageType.FullName} received message of type {expectedMessageType.FullName} to see if this is happening";
             }
             else if ( correctType.Length != 0 && correctDest.Length != 0 )
             {
@@ -482,33 +472,33 @@ Check the log file for entries messages that happen after {soType.FullName} rece
                 }
                 string wrongDestinationsStr = string.Join( ",", wrongDestinations );
 
-                return $"Message of type {soType.FullName}, expectedSoid {expectedSoid} has messages with correct type and correct destination but they did not match on same SentMessage." +
+                return $"Message of type {expectedMessageType.FullName}, expectedSoid {expectedSoid} has messages with correct type and correct destination but they did not match on same SentMessage." +
 $"We saw these combinations: {wrongDestinationsStr}. Somewhere a SO handles this message incorrectly adding a different target for the same SO.";
             }
             else if ( correctType.Length != 0 )
             {
-                HashSet<string> UniqueDestinations = new HashSet<string>();
+                HashSet<string> uniqueDestinations = new HashSet<string>();
                 foreach ( var msg in correctType )
                 {
-                    if ( !UniqueDestinations.Contains( msg.Target.ToString() ) )
-                        UniqueDestinations.Add( msg.Target.ToString() );
+                    if ( !uniqueDestinations.Contains( msg.Target.ToString() ) )
+                        uniqueDestinations.Add( msg.Target.ToString() );
                 }
 
-                string seenTypesStr = string.Join( ",", UniqueDestinations );
-                return $@"Expected to see message {soType.FullName} sent to {expectedSoid}, but the message was instead sent to {seenTypesStr}
+                string destinationsStr = string.Join( ",", uniqueDestinations );
+                return $@"Expected to see message {expectedMessageType.FullName} sent to {expectedSoid}, but the message was instead sent to {destinationsStr}
 Somewhere a SO is handling this message incorrectly changing the target.";
             }
             else
             {
-                HashSet<string> UniqueMessageTypes = new HashSet<string>();
+                HashSet<string> uniqueMessageTypes = new HashSet<string>();
                 foreach ( var msg in correctDest )
                 {
-                    if ( !UniqueMessageTypes.Contains( msg.Message.GetType().FullName ) )
-                        UniqueMessageTypes.Add( msg.Message.GetType().FullName );
+                    if ( !uniqueMessageTypes.Contains( msg.Message.GetType().FullName ) )
+                        uniqueMessageTypes.Add( msg.Message.GetType().FullName );
                 }
 
-                string seenTypesStr = string.Join( ",", UniqueMessageTypes );
-                return $@"soType {soType.FullName}expectedSoid {expectedSoid} was sent to the correct place, but with the incorrect message. {seenTypesStr} arrived, instead.
+                string seenTypesStr = string.Join( ",", uniqueMessageTypes );
+                return $@"soType {expectedMessageType.FullName}expectedSoid {expectedSoid} was sent to the correct place, but with the incorrect message. {seenTypesStr} arrived, instead.
 Somewhere a SO is handling this message incorrectly changing the message type";
             }
         }
