@@ -795,7 +795,7 @@ namespace LORVIBEXEditor.AwsTypes
 
             // describe server objects
             var plainServerObjects = LORVIBEX.Upgrading.DescribeSoSerialization.DescribeServerObjects(
-                Path.Combine(ServerObjectsBuild.ExportedSettingsFolder, ServerObjectsBuild.FileName));
+                Path.Combine(ServerObjectsBuild.ExportedSettingsFolder, ServerObjectsBuild.ServerObjectListFileName));
             string plainServerObjectsStr = Newtonsoft.Json.JsonConvert.SerializeObject(plainServerObjects);
 
             var envVars = new List<Tuple<string, string>>();
@@ -810,7 +810,7 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 Directory.CreateDirectory(folder);
             }
-            File.WriteAllText(Path.Combine(folder, ServerObjectsBuild.exportName), serObjectsStr);
+            File.WriteAllText(Path.Combine(folder, ServerObjectsBuild.versionsExportName), serObjectsStr);
             File.WriteAllText(Path.Combine(folder, ServerObjectsBuild.authServerConfigsExportName), authServerConfigsStr);
             File.WriteAllText(Path.Combine(folder, ServerObjectsBuild.SettingsFileName), serverEnvStr);
             File.WriteAllText(Path.Combine(folder, ServerObjectsBuild.soExportName), plainServerObjectsStr);
@@ -840,7 +840,7 @@ namespace LORVIBEXEditor.AwsTypes
             {
                 res[kv.Key] = kv.Value;
             }
-            res[ServerObjectsBuild.envTs] = ServerObjectsBuild.envTsValue;
+            res[ServerObjectsBuild.DeployTimestampEnvVar] = ServerObjectsBuild.DeployTimestampValue;
             return res;
         }
 

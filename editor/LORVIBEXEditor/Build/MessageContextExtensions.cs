@@ -26,7 +26,7 @@ namespace LORVIBEXEditor.Build
         /// <summary>
         /// The runtime's own messages (RESTRequestMessage, RESTResponseMessage), by full name.
         /// </summary>
-        public static List<Type> builtInMessageType => MessageTypes(typeof(ServerObjectMessage).Assembly);
+        public static List<Type> builtInMessageTypes => MessageTypes(typeof(ServerObjectMessage).Assembly);
 
         /// <summary>
         /// The concrete message classes of an assembly, sorted ordinally by full name so the order is

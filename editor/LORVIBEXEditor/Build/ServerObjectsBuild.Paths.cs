@@ -15,7 +15,7 @@ namespace LORVIBEXEditor.Build
         /// The generated sources go to a subfolder of the server-objects folder, so Unity compiles them with the
         /// server objects and the server project takes them too.
         /// </summary>
-        public static string serverObjectsPath => Path.Combine(ServerObjectsUnityPath, ServerObjectBuildUtil.GeneratedFolderName);
+        public static string generatedServerObjectsPath => Path.Combine(ServerObjectsUnityPath, ServerObjectBuildUtil.GeneratedFolderName);
 
         /// <summary>
         /// Importing a file of this name rebuilds the server objects when the folder setting has changed.
@@ -26,10 +26,10 @@ namespace LORVIBEXEditor.Build
         /// Where a build exports the list of server-object types that the serialization description reads.
         /// </summary>
         public const string ExportedSettingsFolder = "Temp/LORVIBEXExportedSettings";
-        public const string FileName = "ServerObjectList.txt";
+        public const string ServerObjectListFileName = "ServerObjectList.txt";
 
         // The configuration files a deploy uploads to the stack's management bucket.
-        public const string exportName = "versions.json";
+        public const string versionsExportName = "versions.json";
         public const string authServerConfigsExportName = "authserverconfigs.json";
         public const string SettingsFileName = "soenv.json";
         public const string soExportName = "so.json";
@@ -37,7 +37,7 @@ namespace LORVIBEXEditor.Build
         /// <summary>
         /// Set in the server environment on each deploy, so every deploy changes the task definition.
         /// </summary>
-        public const string envTs = "LORVIBEX_DEPLOY_TIMESTAMP";
-        public static string envTsValue => System.DateTime.UtcNow.ToString("o");
+        public const string DeployTimestampEnvVar = "LORVIBEX_DEPLOY_TIMESTAMP";
+        public static string DeployTimestampValue => System.DateTime.UtcNow.ToString("o");
     }
 }

@@ -9,7 +9,6 @@ using LORVIBEXEditor.Internal;
 using LORVIBEXEditor.Settings;
 using LORVIBEX.ServerObjects;
 using LORVIBEX.Upgrading;
-using Newtonsoft.Json;
 using UnityEngine;
 using UnityEditor;
 using UnityEditor.Build;
@@ -39,16 +38,16 @@ namespace LORVIBEXEditor.Build
         public const string generateSOInfoFilename = "GeneratedServerObjectInfo.cs";
         public const string messageListFilename = "MessageList.cs";
         public const string projectFileName = "LORVIBEXServerObjects.csproj";
-        public static readonly string generatedserverCodePath = serverObjectsPath;
+        public static readonly string generatedServerCodePath = generatedServerObjectsPath;
         public static string copyOutputDirectory;
         private static bool performAssetsImportedWork = false;
-        private static bool DidReloadScripts = false;
+        private static bool didReloadScripts = false;
 
         static ServerObjectsBuild()
         {
             Registry.Initialize(null, null);
             AssemblyReloadEvents.beforeAssemblyReload += OnBeforeAssemblyReload;
-            EditorApplication.update += AfterDomainreload;
+            EditorApplication.update += AfterDomainReload;
         }
 
         // That method runs on the main thread (editor import thread)
@@ -58,22 +57,22 @@ namespace LORVIBEXEditor.Build
             // The compile needs both this flag and performAssetsImportedWork, and whichever of the
             // two callbacks runs second starts it, so the order of reload callbacks does not
             // matter.
-            DidReloadScripts = true;
+            didReloadScripts = true;
             if (performAssetsImportedWork)
             {
                 CompileServerObjects();
             }
         }
 
-        private static void AfterDomainreload()
+        private static void AfterDomainReload()
         {
             if (!EditorApplication.isPlayingOrWillChangePlaymode)
             {
                 // Unsubscribes itself so the check runs once per domain reload, not on every
                 // editor frame.
-                EditorApplication.update -= AfterDomainreload;
+                EditorApplication.update -= AfterDomainReload;
                 performAssetsImportedWork = true;
-                if (DidReloadScripts)
+                if (didReloadScripts)
                 {
                     CompileServerObjects();
                 }
@@ -210,8 +209,8 @@ namespace LORVIBEXEditor.Build
             }
             string relativeProjAssetPath = AssetDatabase.GUIDToAssetPath(findResultsCsProj[0]);
 
-            // Called before the worker thread starts and never released in this file.
-            SoProcessor.LockCallbacks();
+            // Takes the types on the main thread, before the worker thread starts.
+            SoProcessor.LockTypes();
 
             var soBuildInfo = new SOBuildInfo()
             {
@@ -361,11 +360,11 @@ namespace LORVIBEXEditor.Build
 
                 Directory.CreateDirectory(workingDirectory);
 
-                Directory.CreateDirectory(generatedserverCodePath);
-                GenerateAnchors.Generate(generatedserverCodePath);
+                Directory.CreateDirectory(generatedServerCodePath);
+                GenerateAnchors.Generate(generatedServerCodePath);
                 // The returned deploy environment names both the build output subfolder and the
                 // Storage field of the version.
-                deployEnv = GenerateSerializers.Generate(generatedserverCodePath, soBuildInfo.types);
+                deployEnv = GenerateSerializers.Generate(generatedServerCodePath, soBuildInfo.types);
             }
 
             if (soBuildInfo.End)
@@ -375,8 +374,8 @@ namespace LORVIBEXEditor.Build
 
             lock (soBuildInfo.myLock)
             {
-                GenerateRegistryInfo.Generate(generatedserverCodePath, soBuildInfo.types);
-                string messageListFileName = Path.Combine(generatedserverCodePath, messageListFilename);
+                GenerateRegistryInfo.Generate(generatedServerCodePath, soBuildInfo.types);
+                string messageListFileName = Path.Combine(generatedServerCodePath, messageListFilename);
                 GenerateMessageList.GenerateOrderedNameList(MessageContextExtensions.orderedMessageTypeList,
                     messageListFileName);
             }
@@ -391,7 +390,7 @@ namespace LORVIBEXEditor.Build
             {
                 customerLibVersion = ServerObjectBuildUtil.GetCustomerLibVersion(soBuildInfo.sourceFolder);
             }
-            GeneratePredefinitionsThroughModelWriter(soBuildInfo);
+            WriteServerObjectsProject(soBuildInfo);
 
             if (soBuildInfo.skipDotNetBuild)
                 return;
@@ -432,7 +431,7 @@ namespace LORVIBEXEditor.Build
                     Debug.Log(
                         $"{deployEnv} message for {outDestinationPath}:\n{soBuildInfo.consoleMessage}");
                 }
-                if (copyOutputDirectory != null && !string.IsNullOrWhiteSpace(copyOutputDirectory))
+                if (!string.IsNullOrWhiteSpace(copyOutputDirectory))
                 {
                     if (Directory.Exists(copyOutputDirectory))
                     {
@@ -449,7 +448,6 @@ namespace LORVIBEXEditor.Build
                     Library = customerLibVersion,
                     Storage = deployEnv
                 };
-                JsonConvert.SerializeObject(version);
                 cachedServerObjectsVersion = version;
                 CurrentSoSerialization = soBuildInfo.soSerializationInfo;
                 // Complete is one-shot: later builds update the cached version and serialization
@@ -461,36 +459,36 @@ namespace LORVIBEXEditor.Build
             }
         }
 
-        private static void GeneratePredefinitionsThroughModelWriter(SOBuildInfo soBuildInfo)
+        private static void WriteServerObjectsProject(SOBuildInfo soBuildInfo)
         {
-            string relativeLibAssetPath = SoModelChecker.NoUnityServerObjects;
+            string targetDir = SoModelChecker.OutputSubfolder;
             string sourcePattern = soBuildInfo.sourcePattern;
-            string libAssetPath = soBuildInfo.absoluteLibAssetPath;
+            string sharedCoreLibPath = soBuildInfo.absoluteLibAssetPath;
             // Without skipDotNetBuild the generated sources are compiled from
-            // generatedserverCodePath; with it, paths are redirected to the SoModelChecker folders
+            // generatedServerCodePath; with it, paths are redirected to the SoModelChecker folders
             // and the source and shared core lib are copied there.
-            string absoluteLibAssetPath = Path.GetFullPath(generatedserverCodePath) + "/*.cs";
+            string generatedSourcesPattern = Path.GetFullPath(generatedServerCodePath) + "/*.cs";
             if (soBuildInfo.skipDotNetBuild)
             {
-                sourcePattern = SoModelChecker.ServerObjectsSrcFolder;
-                libAssetPath = SoModelChecker.SharedCoreLibFileName;
+                sourcePattern = SoModelChecker.ServerObjectsSrcPattern;
+                sharedCoreLibPath = SoModelChecker.SharedCoreLibFileName;
                 Directory.CreateDirectory(SoModelChecker.ServerObjectsSrcPath);
-                Directory.CreateDirectory(SoModelChecker.GeneratedWithoutUnityServerObjectsProject);
+                Directory.CreateDirectory(SoModelChecker.GeneratedWithoutUnitySourcesPath);
                 DirectoryCopy(soBuildInfo.sourceFolder, SoModelChecker.ServerObjectsSrcPath, true);
                 // File.Copy without overwrite throws if the lib file is already present from an
                 // earlier run.
-                File.Copy(soBuildInfo.absoluteLibAssetPath, SoModelChecker.UnityServerObjectsSrc + libAssetPath);
-                absoluteLibAssetPath = SoModelChecker.GeneratedWithoutUnityServerObjectsPattern;
+                File.Copy(soBuildInfo.absoluteLibAssetPath, SoModelChecker.WorkingDirectoryPrefix + sharedCoreLibPath);
+                generatedSourcesPattern = SoModelChecker.GeneratedWithoutUnityServerObjectsPattern;
             }
 
             // The template csproj holds placeholder tokens, each replaced with the concrete path
             // for this build.
             var projFileContent = File.ReadAllText(soBuildInfo.relativeProjAssetPath)
                 .Replace(SoModelChecker.RelativeProjRelativeAssetsDirToken, SoModelChecker.RelativeProjRelativeAssetsDir);
-            projFileContent = projFileContent.Replace(SoModelChecker.RelativeProjTargetDirToken, relativeLibAssetPath);
+            projFileContent = projFileContent.Replace(SoModelChecker.RelativeProjTargetDirToken, targetDir);
             projFileContent = projFileContent.Replace(SoModelChecker.RelativeProjCompileItemPathToken, sourcePattern);
-            projFileContent = projFileContent.Replace(SoModelChecker.RelativeUnitySOCompilationItemPathToken, absoluteLibAssetPath);
-            projFileContent = projFileContent.Replace(SoModelChecker.RelativeProjSharedCoreLibPathToken, libAssetPath);
+            projFileContent = projFileContent.Replace(SoModelChecker.RelativeUnitySOCompilationItemPathToken, generatedSourcesPattern);
+            projFileContent = projFileContent.Replace(SoModelChecker.RelativeProjSharedCoreLibPathToken, sharedCoreLibPath);
             File.WriteAllText(SoModelChecker.ProjectPath, projFileContent);
         }
 
@@ -549,7 +547,7 @@ namespace LORVIBEXEditor.Build
                 };
                 // Stdout and stderr are drained on separate threads so a full pipe buffer cannot
                 // stall dotnet before WaitForExit returns.
-                consoleOut = new Thread(o => ReadStreamToStringBuilder(o));
+                consoleOut = new Thread(ReadStreamToStringBuilder);
                 consoleOut.Start(consoleReaderInfo);
 
                 var errorReaderInfo = new ProcessStreamReaderInfo()
@@ -585,9 +583,9 @@ namespace LORVIBEXEditor.Build
 
                 consoleMessage = soBuildInfo.consoleMessage.ToString();
                 errorMessage = soBuildInfo.errorMessage.ToString();
-                // A build is a failure on a non-zero exit code or when stdout holds the asset
-                // database error token, even if the exit code is zero.
-                failed = consoleMessage.Contains(SoModelChecker.ErrorAssetDBToken);
+                // A build is a failure on a non-zero exit code or when stdout holds the MSBuild
+                // error token, even if the exit code is zero.
+                failed = consoleMessage.Contains(SoModelChecker.MsBuildErrorToken);
                 if (returnCode != 0 | failed)
                 {
                     soBuildInfo.failed = true;
@@ -664,7 +662,7 @@ namespace LORVIBEXEditor.Build
             GeneratePredefinitionsInProject();
             GenerateSerializersInProject(ServerObjectBuildUtil.GeneratedCodeProjectPath);
             string messageListFileName = Path.Combine(ServerObjectBuildUtil.GeneratedCodeProjectPath, messageListFilename);
-            GenerateMessageList.GenerateOrderedTypeList(MessageContextExtensions.builtInMessageType, messageListFileName);
+            GenerateMessageList.GenerateOrderedTypeList(MessageContextExtensions.builtInMessageTypes, messageListFileName);
             AssetDatabase.Refresh();
         }
 

@@ -17,7 +17,7 @@ namespace LORVIBEXEditor.Build
         /// <summary>
         /// An MSBuild error line; its presence fails the build even when dotnet exits with 0.
         /// </summary>
-        public const string ErrorAssetDBToken = ": error ";
+        public const string MsBuildErrorToken = ": error ";
 
         public static string ProjectPath => Path.Combine(ServerObjectsBuild.workingDirectory, ServerObjectsBuild.projectFileName);
 
@@ -29,14 +29,14 @@ namespace LORVIBEXEditor.Build
         /// <summary>
         /// The output folder under net8.0/ (see GenerateSerializers.deployEnv).
         /// </summary>
-        public const string NoUnityServerObjects = GenerateSerializers.deployEnv;
+        public const string OutputSubfolder = GenerateSerializers.deployEnv;
 
         // The copy made without Unity, inside the working directory; paths in the project are relative to it.
-        public const string ServerObjectsSrcFolder = "src/*.cs";
+        public const string ServerObjectsSrcPattern = "src/*.cs";
         public const string SharedCoreLibFileName = ServerObjectsBuild.lorvibexCoreLib + ".dll";
-        public static string UnityServerObjectsSrc => ServerObjectsBuild.workingDirectory + "/";
+        public static string WorkingDirectoryPrefix => ServerObjectsBuild.workingDirectory + "/";
         public static string ServerObjectsSrcPath => Path.Combine(ServerObjectsBuild.workingDirectory, "src");
-        public static string GeneratedWithoutUnityServerObjectsProject => Path.Combine(ServerObjectsSrcPath, ServerObjectBuildUtil.GeneratedFolderName);
+        public static string GeneratedWithoutUnitySourcesPath => Path.Combine(ServerObjectsSrcPath, ServerObjectBuildUtil.GeneratedFolderName);
         public const string GeneratedWithoutUnityServerObjectsPattern = "src/" + ServerObjectBuildUtil.GeneratedFolderName + "/*.cs";
     }
 }

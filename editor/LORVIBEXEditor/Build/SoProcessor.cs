@@ -22,7 +22,7 @@ namespace LORVIBEXEditor.Build
         /// On the main thread, before the build's worker thread starts: takes the server objects and
         /// the message order that the build then generates from.
         /// </summary>
-        public static void LockCallbacks()
+        public static void LockTypes()
         {
             lockedTypes = GetRegisteredServerObjectTypes();
             lockedMessageTypes = GetOrderedMessageTypes();
@@ -34,7 +34,7 @@ namespace LORVIBEXEditor.Build
         /// </summary>
         public static List<Type> GetOrderedMessageTypes()
         {
-            var messages = MessageContextExtensions.builtInMessageType;
+            var messages = MessageContextExtensions.builtInMessageTypes;
             var customerAssembly = GetCustomerAssembly();
             if (customerAssembly != null)
             {
@@ -54,7 +54,7 @@ namespace LORVIBEXEditor.Build
                 soBuildInfo.types = lockedTypes ?? GetRegisteredServerObjectTypes();
                 MessageContextExtensions.orderedMessageTypeList = lockedMessageTypes ?? GetOrderedMessageTypes();
 
-                string listFile = Path.Combine(ServerObjectsBuild.ExportedSettingsFolder, ServerObjectsBuild.FileName);
+                string listFile = Path.Combine(ServerObjectsBuild.ExportedSettingsFolder, ServerObjectsBuild.ServerObjectListFileName);
                 Directory.CreateDirectory(ServerObjectsBuild.ExportedSettingsFolder);
                 File.WriteAllLines(listFile, soBuildInfo.types.Keys.Select(t => t.FullName).OrderBy(n => n, StringComparer.Ordinal));
                 soBuildInfo.soSerializationInfo = DescribeSoSerialization.DescribeServerObjects(listFile);
