@@ -50,7 +50,7 @@ namespace LORVIBEXEditor
         /// </summary>
         private static Dictionary<string, DataStore> dataStores = new Dictionary<string, DataStore>();
         
-        private SimTimeService fakeTimerService;
+        private SimTimeService simTimeService;
         private Task executionTask;
         private DateTime testStartTime;
 
@@ -76,16 +76,15 @@ namespace LORVIBEXEditor
         [UnityTest]
         public IEnumerator Test()
         {
-            string baseLogName = GetType().Name;
             logLevel = (int)LORVIBEXSettings.userSettings.debugSettings.syncedentities_debug_level;
             
-            fakeTimerService = null;
+            simTimeService = null;
             // Simulated time is used only in a simulated environment, and only when the test does
             // not ask for real time. Otherwise delays take wall-clock time.
             if( RuntimeSettings.DeployEnv.IsSimulated && !UseRealTime )
             {
-                fakeTimerService = new SimTimeService();
-                timeService = fakeTimerService;
+                simTimeService = new SimTimeService();
+                timeService = simTimeService;
             }
             else
             {
@@ -93,10 +92,10 @@ namespace LORVIBEXEditor
             }
 
             // run our test on the fake timer
-            if (fakeTimerService != null)
+            if (simTimeService != null)
             {
                 // run the task on the timer's thread
-                fakeTimerService.Run((_) =>
+                simTimeService.Run((_) =>
                 {
                     executionTask = InitAndRun();
                 }, null);
@@ -114,7 +113,7 @@ namespace LORVIBEXEditor
                 yield return null;
             }
 
-            fakeTimerService?.Stop();
+            simTimeService?.Stop();
             // check results, propagate an exception here so we get an error
             executionTask.GetAwaiter().GetResult();
         }
@@ -127,15 +126,11 @@ namespace LORVIBEXEditor
             // mockCloud stays null and is passed to syncers as null.
             if (RuntimeSettings.DeployEnv.IsSimulated)
             {
-                bool newAccount = true;
-                bool saveProgress = false;
-                string accountName = "TestPlayerAccount";
-                
                 var configs = new MockCloud.MockCloudConfigs()
                 {
-                    newAccount = newAccount,
-                    saveProgress = saveProgress,
-                    accountName = accountName,
+                    newAccount = true,
+                    saveProgress = false,
+                    accountName = "TestPlayerAccount",
                     timeService = timeService,
                     versions = loadedVersions, 
                     disableStartupMessages = DisableStartupMessages(),
@@ -333,7 +328,7 @@ namespace LORVIBEXEditor
             // This waits until the given offset from the test start. For example, DelayTo(5000)
             // with 3200 ms already elapsed waits 1800 ms. If the offset has already passed, it
             // waits 0 ms.
-            double timeToWait = (double)milliseconds -
+            double timeToWait = milliseconds -
                             (timeService.Now - testStartTime).TotalMilliseconds;
 
             if (timeToWait < 0.0)
@@ -346,12 +341,12 @@ namespace LORVIBEXEditor
         public void PauseSimTime()
         {
             // On real time there is no sim timer, so pausing and resuming do nothing.
-            fakeTimerService?.Pause();
+            simTimeService?.Pause();
         }
 
         public void ResumeSimTime()
         {
-            fakeTimerService?.Resume();
+            simTimeService?.Resume();
         }
 
         public async Task<RESTResponseMessage> SendREST(RESTRequest req, string relativeUri = null)
@@ -379,8 +374,7 @@ namespace LORVIBEXEditor
                 // Against a real server, the request goes through RestAccess, using the URI
                 // provider from the runtime settings.
                 IUriProvider uriProvider = RuntimeSettings.GetUriProvider();
-                var responseMessage = await LORVIBEXEditor.RestAccess.Send(req, relativeUri, uriProvider);
-                return responseMessage;
+                return await LORVIBEXEditor.RestAccess.Send(req, relativeUri, uriProvider);
             }
         }
 
