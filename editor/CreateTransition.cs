@@ -23,12 +23,12 @@ public class CreateTransition : AssetPostprocessor
         // ordinary imports do nothing.
         if (mController != null) {
             for (int i = 0; i < importedAssets.Length; ++i) {
-                AnimatorController o = AssetDatabase.LoadAssetAtPath<AnimatorController>(importedAssets[i]);
+                AnimatorController controller = AssetDatabase.LoadAssetAtPath<AnimatorController>(importedAssets[i]);
                 // Only the asset whose loaded object is the pending controller is set up; other
                 // imports in the same batch are ignored.
-                if (o == mController) {
+                if (controller == mController) {
                     mSelectedPath= importedAssets[i];
-                    EditorApplication.update += delayCall;
+                    EditorApplication.update += SetupAfterImport;
                     return;
                 }
             }
@@ -39,17 +39,17 @@ public class CreateTransition : AssetPostprocessor
         mController = new AnimatorController();
     }
 
-    private static void delayCall() {
+    private static void SetupAfterImport() {
         // Unsubscribe first so the setup runs once, on the first editor update after the import,
         // and not on every frame.
-        EditorApplication.update -= delayCall;
+        EditorApplication.update -= SetupAfterImport;
 
         // The problem here: when our asset is imported - the editor process
         // it in delayed mode (in a worker thread) so we can't do apply any changes right here
         // ( see the log file: Editor.log(%UserAppData% \ Unity \ Editor.log) there will be something like
         //  ST[1492]: *** Exception occurred during delayed import, Expect unrealistic values for leak detection diagnostics )
 
-        // Thats why we adding this dealyCall and we do apply all changes we need in editor main thread - no delay mode so everything will work perfect.
+        // Thats why we adding this SetupAfterImport and we do apply all changes we need in editor main thread - no delay mode so everything will work perfect.
         SetupController(mSelectedPath);
     }
 
@@ -85,17 +85,17 @@ public class CreateTransition : AssetPostprocessor
         mainTransition.hasExitTime = false;
         mainTransition.duration = 0.0f;
 
-        AnimatorStateTransition BackTransition = mainState.AddTransition(startupState);
-        BackTransition.AddCondition(AnimatorConditionMode.If, 0, gk.hl.a());
-        BackTransition.hasExitTime = false;
-        BackTransition.duration = 0.0f;
+        AnimatorStateTransition backTransition = mainState.AddTransition(startupState);
+        backTransition.AddCondition(AnimatorConditionMode.If, 0, gk.hl.a());
+        backTransition.hasExitTime = false;
+        backTransition.duration = 0.0f;
 
         string mainAnimPath = System.IO.Path.GetDirectoryName(path) + gk.hl.C() + System.IO.Path.GetFileNameWithoutExtension(path)+gk.hl.c();
-        mainAnimPath = getUniqueFileName(mainAnimPath,gk.hl.d());
+        mainAnimPath = GetUniqueFileName(mainAnimPath,gk.hl.d());
         AssetDatabase.CreateAsset(mClipMain, mainAnimPath);
 
         string offAnimPath = System.IO.Path.GetDirectoryName(path) + gk.hl.C() + System.IO.Path.GetFileNameWithoutExtension(path) + gk.hl.D();
-        offAnimPath = getUniqueFileName(offAnimPath,gk.hl.d());
+        offAnimPath = GetUniqueFileName(offAnimPath,gk.hl.d());
         AssetDatabase.CreateAsset(mClipEmpty, offAnimPath);
 		
 		EditorUtility.SetDirty(mController);
@@ -109,7 +109,7 @@ public class CreateTransition : AssetPostprocessor
         AssetDatabase.Refresh();
     }
 
-    private static string getUniqueFileName(string path, string defaultName) {
+    private static string GetUniqueFileName(string path, string defaultName) {
         string ext = Path.GetExtension(path);
         string name = Path.GetFileNameWithoutExtension(path);
         string dir = Path.GetDirectoryName(path);
@@ -119,8 +119,8 @@ public class CreateTransition : AssetPostprocessor
         // The first candidate appends defaultName, later ones append 1, 2, 3 and so on until no
         // file exists at that path, so existing clips are never overwritten.
         do {
-            string num = (n==0) ? defaultName : n.ToString();
-            newpath = Path.Combine(dir, name+num+ext);
+            string suffix = (n==0) ? defaultName : n.ToString();
+            newpath = Path.Combine(dir, name+suffix+ext);
             ++n;
         } while (System.IO.File.Exists(newpath));
 
