@@ -23,10 +23,9 @@ namespace LORVIBEXEditor.Analytics
 
         // https://developers.google.com/analytics/devguides/collection/protocol/v1/reference#top_level
         // https://developers.google.com/analytics/devguides/collection/protocol/v1/devguide
-        private static async void sendRequest(string eventType, string uid, Dictionary<string, string> parameters)
+        private static async void SendRequest(string eventType, string uid, Dictionary<string, string> parameters)
         {
-            // collectionEnabled is never set in this class, so it stays false unless changed
-            // elsewhere; while false, nothing is sent.
+            // Nothing is sent unless collectionEnabled is set.
             if (collectionEnabled)
             {
                 // The protocol fields overwrite any caller keys with the same names. Because the
@@ -56,7 +55,7 @@ namespace LORVIBEXEditor.Analytics
         /// <param name="action">Action the user has taken.</param>
         /// <param name="label">Data for the action that the user has taken. Ex: Install or delete a package.</param>
         /// <param name="value">Associated value with the action.</param>
-        public static void sendEvent(string uid, string category, string action, string label = "", int value = 0)
+        public static void SendEvent(string uid, string category, string action, string label = "", int value = 0)
         {
             var parameters = new Dictionary<string, string>
             {
@@ -77,7 +76,7 @@ namespace LORVIBEXEditor.Analytics
             }
 
             // This call does not wait for the request; it returns before the request completes.
-            sendRequest("event", uid, parameters);
+            SendRequest("event", uid, parameters);
         }
 
         /// Description: A description of the exception. Warning: For privacy reasons, care should be taken to never send Personally Identifying Information (PII) as part of the exception description.
@@ -88,7 +87,7 @@ namespace LORVIBEXEditor.Analytics
         /// </summary>
         /// <param name="uid">Unique id to designate the current user.</param>
         /// <param name="description">Description of the exception. Ex:Failed to install the package.</param>
-        public static void sendException(string uid, string description)
+        public static void SendException(string uid, string description)
         {
             // The description is sent as given, so callers must keep personal data out of it.
             var parameters = new Dictionary<string, string>
@@ -96,7 +95,7 @@ namespace LORVIBEXEditor.Analytics
                 { "exd", description }
             };
 
-            sendRequest("exception", uid, parameters);
+            SendRequest("exception", uid, parameters);
         }
     }
 }

@@ -466,7 +466,7 @@ namespace LORVIBEXEditor.AwsTypes
                 }
 
                 _status.state = DeployState.CLOUD_FORMATION_DEPLOY;
-                GAHelper.sendEvent(_status.account, "deploy", _status.state.ToString(), "", 0);
+                GAHelper.SendEvent(_status.account, "deploy", _status.state.ToString(), "", 0);
                 WriteDeployTemplate(_status.settings, 0);
 
                 var command = CreateDeployCommand(_status.settings, DeployTemplatePath);
@@ -578,7 +578,7 @@ namespace LORVIBEXEditor.AwsTypes
                 _status.state = DeployState.REFRESHING;
                 await LorvibexServerStacksManager.RefreshStack(identifier, true, refreshSettings:true, refreshCerts:true);
 
-                GAHelper.sendEvent(_status.account, "deploy", _status.state.ToString(), "", 0);
+                GAHelper.SendEvent(_status.account, "deploy", _status.state.ToString(), "", 0);
 
                 LogToStatusMessage("Done.");
                 // PostStackCleared fires only if storage was wiped or there was no earlier active

@@ -3,8 +3,8 @@ using System;
 namespace LORVIBEXEditor.Settings
 {
     /// <summary>
-    /// Serialized with the user settings, so renaming fields drops stored values. Ports are bases,
-    /// presumably offset per instance.
+    /// Serialized with the user settings, so renaming fields drops stored values. Ports are bases:
+    /// the editor addresses server i at BaseLorvibexPort + i.
     /// </summary>
     [System.Serializable]
     public class LocalServerSettings
