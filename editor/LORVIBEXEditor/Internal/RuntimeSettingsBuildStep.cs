@@ -29,18 +29,18 @@ namespace LORVIBEXEditor.Internal
         {
             // Falls back to this path when no RuntimeSettings asset exists; otherwise the first
             // match found is replaced.
-            string serverURI = "Assets/Resources/RuntimeSettings.asset";
-            var settingsItems = AssetDatabase.FindAssets("RuntimeSettings t:RuntimeSettings");
-            if (settingsItems != null && settingsItems.Length > 0)
-                serverURI = AssetDatabase.GUIDToAssetPath(settingsItems[0]);
+            string settingsAssetPath = "Assets/Resources/RuntimeSettings.asset";
+            var guids = AssetDatabase.FindAssets("RuntimeSettings t:RuntimeSettings");
+            if (guids != null && guids.Length > 0)
+                settingsAssetPath = AssetDatabase.GUIDToAssetPath(guids[0]);
 
             RuntimeSettings rs = ScriptableObject.CreateInstance<RuntimeSettings>();
             rs.deployEnv = LORVIBEXEditor.Settings.AutoSettings.CreateDeployEnv();
             rs.syncerDebugLevel = (int)LORVIBEXEditor.Settings.LORVIBEXSettings.userSettings.debugSettings.syncedentities_debug_level;
             // A fresh instance is created on every build, so the deploy environment and debug
             // level always come from current settings.
-            AssetDatabase.CreateAsset(rs, serverURI);
-            AssetDatabase.ImportAsset(serverURI, ImportAssetOptions.ForceUpdate | ImportAssetOptions.ForceSynchronousImport);
+            AssetDatabase.CreateAsset(rs, settingsAssetPath);
+            AssetDatabase.ImportAsset(settingsAssetPath, ImportAssetOptions.ForceUpdate | ImportAssetOptions.ForceSynchronousImport);
         }
     }
 }

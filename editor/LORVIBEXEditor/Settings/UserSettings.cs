@@ -113,10 +113,7 @@ namespace LORVIBEXEditor.Settings
         /// </summary>
         public LORVIBEXUserSettings Copy()
         {
-            var original = this;
-            var serialized = JsonConvert.SerializeObject(original);
-            var deserialized = JsonConvert.DeserializeObject<LORVIBEXUserSettings>(serialized);
-            return deserialized;
+            return JsonConvert.DeserializeObject<LORVIBEXUserSettings>(JsonConvert.SerializeObject(this));
         }
 
         public override bool Equals(object obj)
