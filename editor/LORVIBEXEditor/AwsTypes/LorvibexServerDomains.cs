@@ -13,7 +13,7 @@ namespace LORVIBEXEditor.AwsTypes
     public static class LorvibexServerDomains
     {
         private static bool _domainsReady = false;
-        public static List<HostedZonesInfo> Domains = new();
+        public static List<HostedZoneInfo> Domains = new();
         public static List<CertificateSummaryListInfo> Certs = new();
         public static bool DomainsReady
         {
@@ -46,9 +46,6 @@ namespace LORVIBEXEditor.AwsTypes
         // Statics init
         static LorvibexServerDomains()
         {
-            Domains = new();
-            Certs = new();
-
             // Starts the domain scan on first access to the class, so the domain list fills in
             // later rather than during construction.
             RefreshDomains();

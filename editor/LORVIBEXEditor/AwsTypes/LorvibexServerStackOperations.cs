@@ -67,12 +67,12 @@ namespace LORVIBEXEditor.AwsTypes
         {
             // An unknown stack id returns false before anything runs. That looks the same as a
             // failed clear, so callers cannot tell the two apart.
-            if (!LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey((string)stackId))
+            if (!LORVIBEXSettings.userSettings.serverSettings.stackSettings.ContainsKey(stackId))
             {
                 return false;
             }
 
-            return await ClearBucket(LORVIBEXSettings.userSettings.serverSettings.stackSettings[(string)stackId].ManagementS3Bucket, stackId.region, onOutputLine);
+            return await ClearBucket(LORVIBEXSettings.userSettings.serverSettings.stackSettings[stackId].ManagementS3Bucket, stackId.region, onOutputLine);
         }
         /// <summary>
         /// Destroy an AWS Stack
@@ -470,14 +470,14 @@ namespace LORVIBEXEditor.AwsTypes
         /// Call Route53 to retrieve a list of the available domains for the current profile/region
         /// </summary>
         /// <returns></returns>
-        public static async Task<List<HostedZonesInfo>> GetDomains()
+        public static async Task<List<HostedZoneInfo>> GetDomains()
         {
             var cliCommand = "route53 list-hosted-zones";
             // A null region leaves the region to the profile or CLI defaults. Route53 is a global
             // service.
             var awsOperation = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, null);
             await RunAwsCliCommand(awsOperation);
-            var allDomains = new List<HostedZonesInfo>();
+            var allDomains = new List<HostedZoneInfo>();
             // Failure and parse errors both give an empty list, never null, so callers cannot tell
             // "no domains" from an error.
             if (awsOperation.Success) 
@@ -598,13 +598,13 @@ namespace LORVIBEXEditor.AwsTypes
             return await RunAwsCliCommand(new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region), onOutputLine);
         }
 
-        public static async Task<bool> AwaitKeyExists(string fn, string bucket, string region)
+        public static async Task<bool> AwaitKeyExists(string key, string bucket, string region)
         {
             // Checks up to 12 times with 1 second between tries, so it gives up after about 12
             // seconds.
             for (int i=0; i<12; i++)
             {
-                var cliCommand =$"s3 ls s3://{bucket}/{fn}";
+                var cliCommand =$"s3 ls s3://{bucket}/{key}";
                 var awsOp = new AwsCliCommand(cliCommand, LORVIBEXSettings.userSettings.aws.profile, region);
                 // Success is taken from the ls exit status alone. A key that is only a prefix of
                 // another key also counts.
